@@ -1,0 +1,9 @@
+using Xamarin.Forms;
+
+namespace Bratetor.CustomRenderer
+{
+    public class ThmWebView : WebView
+    {
+        public ThmWebView() { }
+    }
+}
