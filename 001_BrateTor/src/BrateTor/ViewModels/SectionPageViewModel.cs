@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
 
 using Xamarin.Forms;
@@ -12,12 +13,16 @@ using System.Threading.Tasks;
 
 namespace Bratetor.ViewModels
 {
+    [QueryProperty(nameof(Sec), "sec")]
     public class SectionPageViewModel : BaseViewModel
     {
         public Command LoadCommand { get; set; }
         public Command LoadMoreCommand { get; set; }
+        public Command RefreshCommand => LoadCommand;
+        public Command<Article> TapCommand { get; set; }
 
         public string Section { get; set; }
+        public string Sec { set { Section = value; Title = Site?.Sections.FirstOrDefault(n => n.Route == Section)?.Name ?? ""; } }
         public SystemObjectType SystemObjectType { get; set; }
 
         public int PageIndex { get; set; } = 1;
@@ -38,6 +43,8 @@ namespace Bratetor.ViewModels
 
                 LoadCommand = new Command(async () => { await ExecuteLoadCommand(false); });
                 LoadMoreCommand = new Command(async () => { await ExecuteLoadCommand(true); });
+                TapCommand = new Command<Article>(async a => await Shell.Current.GoToAsync(
+                    $"webviewpage?url={WebUtility.UrlEncode(a.Url)}&webtitle={WebUtility.UrlEncode(a.Title)}&vip={a.IsVip}"));
                 Analytics.TrackEvent("SectionPage finished loading.");
             }
             catch (Exception x)
@@ -58,7 +65,10 @@ namespace Bratetor.ViewModels
             {
                 // clear current list if request not for more data
                 if (!loadmore)
+                {
                     Articles.Clear();
+                    PageIndex = 1;
+                }
 
                 // get data from service
                 var feed = await FeedService.GetFeed(Site, Section, PageIndex, PageSize);
@@ -66,10 +76,14 @@ namespace Bratetor.ViewModels
                 // add feed to list
                 foreach (var item in feed)
                     Articles.Add(item);
+
+                // the next load-more asks for the page after this one, until the feed ends
+                if (feed.Any())
+                    PageIndex++;
             }
             catch (Exception)
             {
-                await new ContentPage().DisplayAlert("Error", "Unable to load...", "OK");
+                await Shell.Current.DisplayAlert("Error", "Unable to load...", "OK");
             }
             finally
             {

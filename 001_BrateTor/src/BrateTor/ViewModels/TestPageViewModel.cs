@@ -22,6 +22,7 @@ namespace Bratetor.ViewModels
                 Uri = "https://www.newssite.example"
             }));
             NavigateCommand = new Command(() => Shell.Current.GoToAsync(@"//root/tipsheet"));
+            HybridWebViewCommand = new Command(() => Shell.Current.GoToAsync("webviewpage?url=https://www.newssite.example&webtitle=Hybrid Web"));
         }
         #endregion
 
@@ -31,6 +32,7 @@ namespace Bratetor.ViewModels
         }
 
         public ICommand NavigateCommand { get; set; }
+        public ICommand HybridWebViewCommand { get; set; }
 
         public ICommand OpenWebCommand { get; }
         public ICommand SocialShareCommand { get; }

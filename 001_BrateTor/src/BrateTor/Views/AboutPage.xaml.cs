@@ -2,7 +2,7 @@ using System;
 using System.ComponentModel;
 using System.Net;
 using CoreLib;
-using CoreLib.ViewModels;
+using Bratetor.ViewModels;
 using Xamarin.Forms;
 
 namespace Bratetor.Views

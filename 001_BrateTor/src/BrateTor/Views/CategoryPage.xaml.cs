@@ -1,5 +1,5 @@
 using System;
-using CoreLib.ViewModels;
+using Bratetor.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -22,7 +22,7 @@ namespace Bratetor.Views
             if (ViewModel != null &&
                 ViewModel.CanLoadMore &&
                 ViewModel.Articles.Count == 0 &&
-                !ViewModel.IsBusy && !ViewModel.IsRefreshing)
+                !ViewModel.IsBusy && !ViewModel.IsPullToRefreshBusy)
             {
                 ViewModel.CanLoadMore = false;
                 ViewModel.LoadCommand.Execute(null);

@@ -1,5 +1,5 @@
 using System;
-using CoreLib.ViewModels;
+using Bratetor.ViewModels;
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;
 
@@ -21,7 +21,7 @@ namespace Bratetor.Views
                 ViewModel.CanLoadMore &&
                 ViewModel.Articles.Count <= 0 &&
                 !ViewModel.IsBusy &&
-                !ViewModel.IsRefreshing)
+                !ViewModel.IsPullToRefreshBusy)
             {
                 ViewModel.CanLoadMore = false;
                 ViewModel.LoadCommand.Execute(null);

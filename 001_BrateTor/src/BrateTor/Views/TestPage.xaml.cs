@@ -1,4 +1,4 @@
-using CoreLib.ViewModels;
+using Bratetor.ViewModels;
 
 using Xamarin.Forms;
 using Xamarin.Forms.Xaml;

@@ -1,0 +1,16 @@
+namespace CoreLib.Helpers
+{
+    /// <summary>
+    /// The site the app shows, set when the app starts.
+    /// </summary>
+    public static class AppConfig
+    {
+        public static Site Site { get; set; }
+        public static string AppDomain { get; set; }
+
+        /// <summary>
+        /// The feed's address; when null, the site's own FeedBaseUrl.
+        /// </summary>
+        public static string FeedBaseUrl { get; set; }
+    }
+}
