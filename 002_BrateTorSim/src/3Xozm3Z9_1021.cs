@@ -1,13 +1,20 @@
 using System.Linq;
 using System.Text.Json.Serialization;
 
-using BrateTor.Dsl;
-
 namespace BrateTor.Sim;
 
 // ============================================================
 // ------------------------- ZONING ---------------------------
 // ============================================================
+
+/// <summary>
+/// Zone a rectangle: fills it with ⟨Zone⟩.
+/// </summary>
+public sealed record ZoneCmd(
+    Rect Rect,
+    Zone Zone,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] Density Density = Density.None,
+    [property: JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingDefault)] ZoneAim Aim = ZoneAim.Best) : Command;
 
 /// <summary>
 /// Zone a diamond area: fills it with ⟨Zone⟩.

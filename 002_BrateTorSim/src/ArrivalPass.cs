@@ -1,7 +1,5 @@
 namespace BrateTor.Sim;
 
-using BrateTor.Grid;
-
 public static partial class ArrivalPass
 {
     public static GrowthChange Run(Map map, LotTable lots, BuildingTable buildings, CommuterTable commuters,
@@ -310,8 +308,7 @@ public static partial class ArrivalPass
             // At or under the neutral cost the commute is not what keeps people away, so another
             // term is at fault.
             if (cost <= neutral) return null;
-            var closer = mood;
-            closer.Commute = HappinessPass.CommuteTerm(neutral, t);
+            var closer = mood with { Commute = HappinessPass.CommuteTerm(neutral, t) };
             return closer.Target >= t.UnhappyBelow ? false : null;
         }
 
@@ -327,7 +324,7 @@ public static partial class ArrivalPass
             else otherTiles++;
         }
 
-        bool IsLand(int i) => map.Zone[i] == Zone.Housing && map.Lot[i] == 0 && !Roads.IsRoad(map, i);
+        bool IsLand(int i) => map.Zone[i] == (byte)Zone.Housing && map.Lot[i] == 0 && !Roads.IsRoad(map, i);
 
         foreach (var lot in lots.All)
         {
@@ -507,7 +504,7 @@ public static partial class ArrivalPass
     private static bool AnyLand(Map map, Dictionary<int, bool> plantable, Tuning t)
     {
         for (var i = 0; i < map.TileCount; i++)
-            if (map.Zone[i] == Zone.Housing && map.Lot[i] == 0 && map.Settle[i] == 0 && map.Rubble[i] == 0 && NextToRoad(map, i) && CanPlant(map, i, plantable, t)) return true;
+            if (map.Zone[i] == (byte)Zone.Housing && map.Lot[i] == 0 && map.Settle[i] == 0 && map.Rubble[i] == 0 && NextToRoad(map, i) && CanPlant(map, i, plantable, t)) return true;
         return false;
     }
 
@@ -628,7 +625,7 @@ public static partial class ArrivalPass
                     var (nx, ny) = (x + dx, y + dy);
                     if (!map.InBounds(nx, ny)) continue;
                     var j = map.Index(nx, ny);
-                    if (map.Zone[j] != Zone.Housing || map.Lot[j] != 0 || map.Settle[j] != 0 || map.Rubble[j] != 0 || seen[j] == gen) continue;   // an empty tile open to building on
+                    if (map.Zone[j] != (byte)Zone.Housing || map.Lot[j] != 0 || map.Settle[j] != 0 || map.Rubble[j] != 0 || seen[j] == gen) continue;   // an empty tile open to building on
                     seen[j] = gen;
                     if (!CanPlant(map, j, day.Plantable, t)) continue;
                     var desirability = DesirabilityPass.At(map, j, level);
@@ -704,7 +701,7 @@ public static partial class ArrivalPass
             built |= GrowthChange.Lots;
         }
 
-        lots.SetVacant(map, lot, HomeType.Cabin);
+        lots.SetVacant(map, lot, LotTable.UnderConstruction);
         var types = Densities.TypesFitting(density, lot.Placement.Frontage);
         // With one fitting type, no random draw is taken.
         lot.Type = types.Length == 1 ? types[0] : types[day.Rng.NextInt(types.Length)];
@@ -754,7 +751,7 @@ public static partial class ArrivalPass
             if (built is null) continue;
             built.Built = day.Tick;
             built.Level = household.Level;
-            lots.SetVacant(map, built, HomeType.Cabin);
+            lots.SetVacant(map, built, LotTable.UnderConstruction);
             day.Arrivals.Add(Arrive(built, day.Tick + t.BuildTicks));
             day.Plantable.Clear();   // the lot is claimed (and building now occupies cells)
             return GrowthChange.Built | GrowthChange.Lots;
@@ -809,7 +806,7 @@ public static partial class ArrivalPass
             // BuildTicks later. OpenJobs is also given the arrivals list, so the job stays counted
             // as taken until then.
             open[job]--;   // the lot is claimed: others choose elsewhere
-            lots.SetVacant(map, b2, HomeType.Cabin);   // the shells hold no people
+            lots.SetVacant(map, b2, LotTable.UnderConstruction);   // the shells hold no people
             day.Arrivals.Add(new(b2.Id, map.Index(b2.X, b2.Y), workId, atPlant, jobAt, stays.Residents, stays.Workers,
                                  day.Tick + t.BuildTicks, false, null, null, false, level, level, stays.AtHome));
             return GrowthChange.Built | GrowthChange.Lots;
@@ -954,7 +951,7 @@ public static partial class ArrivalPass
             if (built is null) continue;
             built.Built = day.Tick;
             built.Level = household.Level;
-            lots.SetVacant(map, built, HomeType.Cabin);
+            lots.SetVacant(map, built, LotTable.UnderConstruction);
             // The household leaves now and comes back as a moving arrival when the shell lands.
             // Settling keeps it from moving again right away.
             Leave(map, lots, day.Commuters, from, household, job, second, why);   // the building started; the move completes when the shell lands
@@ -1088,7 +1085,7 @@ public static partial class ArrivalPass
         var roads = new System.Collections.Generic.HashSet<int>();
         for (var i = 0; i < map.TileCount; i++)
         {
-            if (map.Zone[i] != Zone.Manufacturing || map.Lot[i] != 0 || map.Settle[i] != 0 || map.Rubble[i] != 0) continue;
+            if (map.Zone[i] != (byte)Zone.Manufacturing || map.Lot[i] != 0 || map.Settle[i] != 0 || map.Rubble[i] != 0) continue;
             var x = i % map.Width;
             var y = i / map.Width;
             var ok = false;
@@ -1133,10 +1130,9 @@ public static partial class ArrivalPass
     private static bool NoClinic(Day day, Candidate c, Newcomer who)
     {
         if (!day.Clinics.HasValue || !day.Shops.HasValue) return false;
-        var mood = PlaceMood(day, c, who);
         // The mood with the clinic term removed, to test whether the clinic alone makes the
         // difference.
-        mood.NoClinic = 0;
+        var mood = PlaceMood(day, c, who) with { NoClinic = 0 };
         return mood.Target >= day.T.UnhappyBelow;
     }
 
@@ -1190,7 +1186,7 @@ public static partial class ArrivalPass
             var b = GrowthPass.PlantOver(map, lots, cand.Tile, rng, t);
             if (b is null) continue;
             b.Built = day.Tick;
-            lots.SetVacant(map, b, HomeType.Cabin);
+            lots.SetVacant(map, b, LotTable.UnderConstruction);
             day.Arrivals.Add(new(b.Id, map.Index(b.X, b.Y), 0, false, -1, stays.Residents, stays.Workers,
                                  day.Tick + t.BuildTicks, false, null, null, true, Wealth.Low, Wealth.Low, stays.AtHome));
             // The cached plantable answers are stale once the shell takes up cells.

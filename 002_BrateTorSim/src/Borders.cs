@@ -209,7 +209,7 @@ public static class Borders
         {
             var x = outer.X + dx * step;
             var y = outer.Y + dy * step;
-            if (!map.InBounds(x, y) || map.Terrain[map.Index(x, y)] != Terrain.Land || Slopes.Of(map, x, y) != Slope.Flat) return false;
+            if (!map.InBounds(x, y) || map.Terrain[map.Index(x, y)] != (byte)Terrain.Land || Slopes.Of(map, x, y) != TileSlope.Flat) return false;
             // An export already at the gate waives the emptiness test, so its own stub does not
             // strip the gate when the border is rebuilt.
             if (existing == null && !Validation.IsEmptyLand(map, map.Index(x, y))) return false;

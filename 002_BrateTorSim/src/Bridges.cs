@@ -47,7 +47,7 @@ public static class Bridges
             var ti = map.Index(path[i].X, path[i].Y);
             // Only a water tile that is not yet on a run and not already decked starts a run. Runs
             // widen forward, so later tiles may already be marked.
-            if (onDeck[i] || map.Terrain[ti] == Terrain.Land || IsDeck(map, ti)) continue;
+            if (onDeck[i] || map.Terrain[ti] == (byte)Terrain.Land || IsDeck(map, ti)) continue;
 
             var from = i;
             var to = i;
@@ -98,11 +98,11 @@ public static class Bridges
         var i = map.Index(t.X, t.Y);
         // An existing deck never widens a new run.
         if (IsDeck(map, i)) return false;
-        if (map.Terrain[i] != Terrain.Land) return true;
+        if (map.Terrain[i] != (byte)Terrain.Land) return true;
         // Flat land, or land with road or track, ends the run, so an abutment can be flat. With
         // water at 2, a slope whose lowest corner is 2 joins the run, and one at 3 does not.
         return !Roads.IsRoad(map, i) && !Rails.IsTrack(map, i)
-            && Slopes.Of(map, t.X, t.Y) != Slope.Flat && Lowest(map, t) <= water;
+            && Slopes.Of(map, t.X, t.Y) != TileSlope.Flat && Lowest(map, t) <= water;
     }
 
     static int Lowest(Map map, Tile t)
@@ -118,7 +118,7 @@ public static class Bridges
         foreach (var t in new[] { path[run.From - 1], path[run.To + 1] })
         {
             var i = map.Index(t.X, t.Y);
-            if (map.Terrain[i] != Terrain.Land || IsDeck(map, i)) return RejectReason.Water;
+            if (map.Terrain[i] != (byte)Terrain.Land || IsDeck(map, i)) return RejectReason.Water;
         }
         var dx = path[run.From].X - path[run.From - 1].X;
         var dy = path[run.From].Y - path[run.From - 1].Y;
@@ -128,14 +128,14 @@ public static class Bridges
             if (path[i].X - path[i - 1].X != dx || path[i].Y - path[i - 1].Y != dy)
                 return RejectReason.BridgeMalformed;
         // With the default maxLength, no length is refused.
-        return run.Length > maxLength ? RejectReason.BridgeTooLong : null;
+        return run.Length > maxLength ? RejectReason.TooLong : null;
     }
 
     // ==================================================================== raising the deck
 
     public static TileCheck DeckTile(Map map, int i)
-        => IsDeck(map, i) || map.Network[i] != NetworkType.None || map.Rail[i] != RailType.None
-           || map.Building[i] != 0 || map.Zone[i] != ZoneValue.None || map.InBand(i)
+        => IsDeck(map, i) || map.Network[i] != 0 || map.Rail[i] != 0
+           || map.Building[i] != 0 || map.Zone[i] != (byte)Zone.None || map.InBand(i)
             ? TileCheck.Blocked : TileCheck.Ok;
 
     /// <summary>The level a run's deck stands at: that of its flat abutments when both share it, it is at least 1, and no
@@ -145,7 +145,7 @@ public static class Bridges
         if (!HasAbutments(path, run)) return null;
         var ta = path[run.From - 1];
         var tb = path[run.To + 1];
-        if (Slopes.Of(map, ta.X, ta.Y) != Slope.Flat || Slopes.Of(map, tb.X, tb.Y) != Slope.Flat) return null;
+        if (Slopes.Of(map, ta.X, ta.Y) != TileSlope.Flat || Slopes.Of(map, tb.X, tb.Y) != TileSlope.Flat) return null;
         // Both abutments are flat, so one corner gives the whole tile's level.
         var level = map.Elevation[map.CornerIndex(ta.X, ta.Y)];
         if (level < 1 || map.Elevation[map.CornerIndex(tb.X, tb.Y)] != level) return null;

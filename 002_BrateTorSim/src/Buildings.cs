@@ -169,7 +169,7 @@ public static class Rails
         var plan = new Plan(map, path);
         foreach (var tile in path)
         {
-            if (!Fits(plan.Links(tile.X, tile.Y))) yield return (tile, RejectReason.RailShape);
+            if (!Fits(plan.Links(tile.X, tile.Y))) yield return (tile, RejectReason.TooSharp);
         }
 
         foreach (var tile in path)
@@ -179,7 +179,7 @@ public static class Rails
             // along one axis. A platform the path leaves alone is never rejected here.
             if (Stations.IsPlatform(map, index) && plan.Links(tile.X, tile.Y) != Links(map, tile.X, tile.Y)
                 && !OneLine(plan.Links(tile.X, tile.Y)))
-                yield return (tile, RejectReason.RailShape);
+                yield return (tile, RejectReason.Bent);
         }
 
         // A bend with another bend within the gap along the track would read
@@ -193,7 +193,7 @@ public static class Rails
                 if ((links & 1 << dir) != 0
                     && plan.Near(tile.X, tile.Y, dir, tuning.RailBendGap, (x, y) => Curved(plan.Links(x, y))))
                 {
-                    yield return (tile, RejectReason.RailShape);
+                    yield return (tile, RejectReason.TooSharp);
                     break;
                 }
             }

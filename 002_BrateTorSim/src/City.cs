@@ -198,7 +198,7 @@ public sealed class City
     /// Replaced once per cycle. Passes that run earlier in that cycle read the previous cycle's
     /// census.
     /// </summary>
-    public Census Census { get; internal set; }
+    public Census Census { get; internal set; } = new();
 
     /// <summary>
     /// Replaced by each traffic pass; its Employed figure feeds the census and the budget.
@@ -316,17 +316,17 @@ public sealed class City
             return Post(new CommandRejected(command, RejectReason.Occupied));
         }
         // This gate runs before the letter lock, so a School placed before any BrateTor gets
-        // NeedsBrateTor rather than ShutOff.
+        // NoBrateTor rather than Unread.
         if (command is PlaceCmd { Kind: var gated }
             && NeedsBrateTor(gated) && !HasBrateTor)
         {
-            return Post(new CommandRejected(command, RejectReason.NeedsBrateTor));
+            return Post(new CommandRejected(command, RejectReason.NoBrateTor));
         }
-        // Kinds still locked by the letters read so far are refused as ShutOff.
+        // Kinds still locked by the letters read so far are refused as Unread.
         if (command is PlaceCmd { Kind: var placed }
             && !Sim.Milestones.IsOpen(placed, MailRead))
         {
-            return Post(new CommandRejected(command, RejectReason.ShutOff));
+            return Post(new CommandRejected(command, RejectReason.Unread));
         }
         // A dev fire needs a lot under the tile that can catch fire. The same lookup runs again
         // when the command is applied, and nothing changes in between.
@@ -1331,7 +1331,7 @@ public sealed class City
                 var housing = b.Zone == Zone.Housing ? 1 : 0;
                 var shops = b.Zone == Zone.Retail ? 1 : 0;
                 var factories = b.Zone is Zone.Housing or Zone.Retail or Zone.Office ? 0 : 1;
-                SendNews(NewsKind.Fire, [housing, shops, factories,
+                SendNews(NewsKind.Fires, [housing, shops, factories,
                     b.Zone == Zone.Office ? 1 : 0]);
             }
         }

@@ -2,6 +2,40 @@ using System.Text.Json.Serialization;
 
 namespace BrateTor.Sim;
 
+/// <summary>
+/// One change the player asks of the town. Replays store commands by their concrete type: the
+/// "$type" name is written first, and a reader needs it first.
+/// </summary>
+[JsonPolymorphic]
+[JsonDerivedType(typeof(ZoneCmd), "zone")]
+[JsonDerivedType(typeof(ZoneDiamondCmd), "zoneDiamond")]
+[JsonDerivedType(typeof(DezoneCmd), "dezone")]
+[JsonDerivedType(typeof(RoadCmd), "road")]
+[JsonDerivedType(typeof(StreetCmd), "street")]
+[JsonDerivedType(typeof(DirtRoadCmd), "dirtRoad")]
+[JsonDerivedType(typeof(TrailCmd), "trail")]
+[JsonDerivedType(typeof(WalkwayCmd), "walkway")]
+[JsonDerivedType(typeof(PowerLineCmd), "powerLine")]
+[JsonDerivedType(typeof(RailCmd), "rail")]
+[JsonDerivedType(typeof(PlaceCmd), "place")]
+[JsonDerivedType(typeof(PlaceSiteCmd), "placeSite")]
+[JsonDerivedType(typeof(SiteZoneCmd), "siteZone")]
+[JsonDerivedType(typeof(BulldozeCmd), "bulldoze")]
+[JsonDerivedType(typeof(SetTaxRateCmd), "setTaxRate")]
+[JsonDerivedType(typeof(NameCityCmd), "nameCity")]
+[JsonDerivedType(typeof(ReadMailCmd), "readMail")]
+[JsonDerivedType(typeof(TutorialMailCmd), "tutorialMail")]
+[JsonDerivedType(typeof(DevSendMailCmd), "devSendMail")]
+[JsonDerivedType(typeof(DevSendNewsCmd), "devSendNews")]
+[JsonDerivedType(typeof(DevStartFireCmd), "devStartFire")]
+[JsonDerivedType(typeof(DevStopFiresCmd), "devStopFires")]
+[JsonDerivedType(typeof(OpenCrossingCmd), "openCrossing")]
+[JsonDerivedType(typeof(CloseCrossingCmd), "closeCrossing")]
+[JsonDerivedType(typeof(TerraformCmd), "terraform")]
+[JsonDerivedType(typeof(PlantTreesCmd), "plantTrees")]
+[JsonDerivedType(typeof(ClearTreesCmd), "clearTrees")]
+public abstract record Command;
+
 // --- Site placement and zoning ---------------------------------------------
 
 public sealed record PlaceSiteCmd(

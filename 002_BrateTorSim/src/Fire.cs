@@ -50,7 +50,7 @@ public static class Fire
     public static double Reach(int tiles, int reach) => Police.Reach(tiles, reach);
 
     /// <summary>Only an occupied lot has anything to lose: bare ground stays as it is.</summary>
-    public static bool Burns(Zone zone) => zone is Zone.Residential or Zone.Manufacturing or Zone.Retail or Zone.Office;
+    public static bool Burns(Zone zone) => zone is Zone.Housing or Zone.Manufacturing or Zone.Retail or Zone.Office;
 
     /// <summary>
     /// A lot's fire is read from the Burning cell under its X, Y tile, and any nonzero value counts

@@ -183,6 +183,9 @@ public static class Grading
         }
     }
 
+    /// <summary>Whether a road path must be graded: its slopes or bridge ends fault on the ground as it is.</summary>
+    public static bool Needed(Tile[] path, Map map) => Bridges.RoadFault(map, path, Bridges.Find(map, path)) is not null;
+
     /// <summary>Runs <paramref name="check"/> with the plan's moves applied to the elevation, then puts
     /// every corner back.</summary>
     public static T Graded<T>(Map map, TerraformPlan plan, Func<T> check)

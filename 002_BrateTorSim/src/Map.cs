@@ -96,6 +96,12 @@ public sealed class Map
     public int Height { get; }
     public int TileCount => Width * Height;
 
+    /// <summary>The Lot and Claim value of a tile that holds none, and the Vacant value of a filled lot.</summary>
+    public const ushort NoLot = 0, NoClaim = 0;
+    public const byte NotVacant = 0;
+    /// <summary>The Terrain value of a water tile.</summary>
+    public const byte Water = (byte)Sim.Terrain.Water;
+
     public Layer<byte> Terrain { get; }
     public Layer<byte> Ground { get; }
     public Layer<byte> Resource { get; }

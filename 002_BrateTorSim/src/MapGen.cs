@@ -431,7 +431,7 @@ public static class MapGen
         {
             int i = map.Index(s.X, s.Y);
             if (point.IsRoad)
-                map.Network[i] = (byte)(map.Network[i] | (byte)Networks.Road);
+                map.Network[i] = (byte)(map.Network[i] | (byte)NetworkFlags.Road);
             Forest.Clear(map, i);
         }
 
@@ -658,7 +658,7 @@ public static class MapGen
                 int hi = Math.Max(Math.Max(nw, ne), Math.Max(sw, se));
                 bool high = lo >= t.GenRockLevel
                     || (Slopes.Of(map, x, y) == TileSlope.Rough && hi - lo > 1);
-                if (high) Lay(map, i, Ground.Rocky);
+                if (high) Lay(map, i, Ground.Rock);
             }
         }
     }
@@ -729,7 +729,7 @@ public static class MapGen
             {
                 var (nw, ne, sw, se) = Slopes.CornerLevels(map, i % w, i / w);
                 int hi = Math.Max(Math.Max(nw, ne), Math.Max(sw, se));
-                bool steep = hi > t.GenSwellLevels || map.Ground[i] == (byte)Ground.Rocky;
+                bool steep = hi > t.GenSwellLevels || map.Ground[i] == (byte)Ground.Rock;
                 Lay(map, i, steep ? Ground.Mesa : Ground.Desert);
             }
             else if (band[i] >= silted && map.Ground[i] == (byte)Ground.Plain)
@@ -1266,7 +1266,7 @@ public static class MapGen
         if (t.GenRockShoreShare > 0)
         {
             foreach (int i in shore)
-                if (!ShoreRock(i)) Lay(map, i, Ground.Rocky);
+                if (!ShoreRock(i)) Lay(map, i, Ground.Rock);
         }
 
         int BeachStep(int i)
@@ -1296,7 +1296,7 @@ public static class MapGen
         bool RockShore(int i, int step)
         {
             if (map.Ground[i] != (byte)Ground.Plain || Rockiness(i) < step) return false;
-            Lay(map, i, Ground.Rocky);
+            Lay(map, i, Ground.Rock);
             return true;
         }
 

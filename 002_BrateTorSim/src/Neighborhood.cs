@@ -49,7 +49,7 @@ public static class Neighborhood
     private static bool IsSource(Map map, NoiseSource source, bool[]? plant, int i) => source switch
     {
         NoiseSource.Plant => plant![i],
-        NoiseSource.Factory => map.Zone[i] == (byte)Zone.Industrial && map.Lot[i] != Map.NoLot && map.Vacant[i] == 0,
+        NoiseSource.Factory => map.Zone[i] == (byte)Zone.Manufacturing && map.Lot[i] != Map.NoLot && map.Vacant[i] == 0,
         NoiseSource.Mine => Worked(map, i, Sector.Mining),
         NoiseSource.Forestry => Worked(map, i, Sector.Forestry),
         _ => false,
@@ -271,11 +271,11 @@ public static class Neighborhood
     {
         var net = (NetworkFlags)map.Network[i];
         if (!net.HasFlag(NetworkFlags.Road)) return RoadKind.None;
-        // Street is tested before Dirt, so a tile flagged with both ranks as Paved. A road with
-        // neither flag is Residential.
-        return net.HasFlag(NetworkFlags.Street) ? RoadKind.Paved
+        // Street is tested before Dirt, so a tile flagged with both ranks as Street. A road with
+        // neither flag is Road.
+        return net.HasFlag(NetworkFlags.Street) ? RoadKind.Street
             : net.HasFlag(NetworkFlags.Dirt) ? RoadKind.Dirt
-            : RoadKind.Residential;
+            : RoadKind.Road;
     }
 
     /// <summary>

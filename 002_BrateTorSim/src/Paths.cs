@@ -36,14 +36,14 @@ public static class Paths
 	/// </summary>
 	private static (int X, int Y, PathFlags Flag) Holder(int x, int y, int dir) => dir switch
 	{
-		0 => (x, y - 1, PathFlags.LinkS),
-		1 => (x + 1, y - 1, PathFlags.LinkSW),
-		2 => (x, y, PathFlags.LinkE),
-		3 => (x, y, PathFlags.LinkSE),
-		4 => (x, y, PathFlags.LinkS),
-		5 => (x, y, PathFlags.LinkSW),
-		6 => (x - 1, y, PathFlags.LinkE),
-		_ => (x - 1, y - 1, PathFlags.LinkSE)
+		0 => (x, y - 1, PathFlags.PathSouth),
+		1 => (x + 1, y - 1, PathFlags.PathSouthWest),
+		2 => (x, y, PathFlags.PathEast),
+		3 => (x, y, PathFlags.PathSouthEast),
+		4 => (x, y, PathFlags.PathSouth),
+		5 => (x, y, PathFlags.PathSouthWest),
+		6 => (x - 1, y, PathFlags.PathEast),
+		_ => (x - 1, y - 1, PathFlags.PathSouthEast)
 	};
 
 	/// <summary>Whether the tile is linked to its neighbour in that

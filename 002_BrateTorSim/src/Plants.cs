@@ -110,7 +110,7 @@ public static class Plants
             totalKw += tuning.SpecFor(b.Kind)?.PowerKw ?? 0;
         if (totalKw == 0) return;
 
-        double loadMw = PowerPass.Load(map, lots, tuning).Wanted / 1000.0;
+        double loadMw = PowerPass.Load(map, lots, tuning).Total / 1000.0;
         foreach (Building b in buildings.All)
         {
             if (tuning.SpecFor(b.Kind) is not { PowerKw: > 0 } spec) continue;

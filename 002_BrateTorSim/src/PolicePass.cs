@@ -37,7 +37,7 @@ public static class PolicePass
         int[] toVacant = DistanceField.Compute(map, i => map.Lot[i] != Map.NoLot && map.Vacant[i] != Map.NotVacant, reach);
         // A range of 1 means the retail term hits only open shop tiles and their direct
         // neighbours.
-        int[] toRetail = DistanceField.Compute(map, i => map.Zone[i] == (byte)Zone.Shopping && map.Lot[i] != Map.NoLot && map.Vacant[i] == Map.NotVacant, 1);
+        int[] toRetail = DistanceField.Compute(map, i => map.Zone[i] == (byte)Zone.Retail && map.Lot[i] != Map.NoLot && map.Vacant[i] == Map.NotVacant, 1);
 
         // Each tile draws on the share out of work among the households nearby.
         var jobless = new JoblessShare(map, lots);

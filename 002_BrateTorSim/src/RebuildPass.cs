@@ -108,8 +108,8 @@ public static class RebuildPass
         // Needs one employed person per household.
         if (employed < homes)                   return RebuildWait.NoWorker;
         if (!GrowthPass.Powered(map, lot))      return RebuildWait.Unpowered;
-        // Water is asked only of densities above First, and only when WaterRules is on.
-        if (t.WaterRules && density > Density.First && !WaterPass.Watered(map, lot))
+        // Water is asked only of densities above Single, and only when WaterRules is on.
+        if (t.WaterRules && density > Density.Single && !WaterPass.Watered(map, lot))
             return RebuildWait.NoWater;
         return RebuildWait.None;
     }

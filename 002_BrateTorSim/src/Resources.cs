@@ -10,10 +10,10 @@ public static class Resources
     public const byte Full = 255;
 
     /// <summary>What kind of resource a tile currently shows - a tile with trees shows
-    /// Timber, any other its ground's resource.</summary>
+    /// Forest, any other its ground's resource.</summary>
     public static Resource Shown(Map map, int i) =>
         (Resource)(map.TreeKind[i] != 0
-            ? (byte)Resource.Timber
+            ? (byte)Resource.Forest
             : map.Resource[i]);
 
     /// <summary>Units a tile currently holds - its trees where it has them, else the

@@ -12,6 +12,7 @@ public static class Roads
     /// indexes are orthogonal and odd ones diagonal.
     /// </summary>
     public const int Directions = 8;
+    public const int North = 0, NorthEast = 1, East = 2, SouthEast = 3, South = 4, SouthWest = 5, West = 6;
     /// <summary>
     /// Orthogonal and Diagonal mask the direction bits from Links: bits 0, 2, 4, 6 and bits 1, 3,
     /// 5, 7.

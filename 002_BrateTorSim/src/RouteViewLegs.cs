@@ -27,7 +27,7 @@ public sealed partial record RouteView
             // The first stretch follows the group's own route. It is a drive only when the car was
             // parked at the station.
             var driving = new RouteLeg(RouteKind.Commute, t.Parked ? RouteMode.Car : RouteMode.Walk, g.Size, g.Route, home, board);
-            var riding = new RouteLeg(RouteKind.Commute, RouteMode.Rail, g.Size, t.Rail, board, alight);
+            var riding = new RouteLeg(RouteKind.Commute, RouteMode.Train, g.Size, t.Rail, board, alight);
             var onfoot = new RouteLeg(RouteKind.Commute, RouteMode.Walk, g.Size, t.Egress, alight, work);
 
             // Building is only compared in a station view. A station that is both the boarding and
@@ -44,7 +44,7 @@ public sealed partial record RouteView
         // Shopping legs are listed whatever the focus, because the shopper list was already
         // filtered to the selection.
         foreach (var r in Shoppers)
-            yield return new RouteLeg(RouteKind.Shop, r.Mode == TripMode.Walk ? RouteMode.Walk : RouteMode.Car,
+            yield return new RouteLeg(RouteKind.Shopping, r.Mode == TripMode.Walk ? RouteMode.Walk : RouteMode.Car,
                 r.Count, r.Route, LegEnd.Lot(r.From, r.FromAt), LegEnd.Lot(r.To, r.ToAt));
         foreach (var r in Freight)
         {
@@ -53,9 +53,9 @@ public sealed partial record RouteView
             // the road haul shows everywhere but on bare track; the rail haul only at the
             // depot and on the track
             if (Focus != RouteFocus.Track)
-                yield return new RouteLeg(RouteKind.Freight, RouteMode.Freight, r.Count, r.Route, LegEnd.Lot(r.From, r.FromAt), to);
+                yield return new RouteLeg(RouteKind.Freight, RouteMode.Truck, r.Count, r.Route, LegEnd.Lot(r.From, r.FromAt), to);
             if (r.Rail is { } rail && Focus is RouteFocus.Depot or RouteFocus.Track)
-                yield return new RouteLeg(RouteKind.Freight, RouteMode.FreightRail, r.Count, rail, to, LegEnd.None);
+                yield return new RouteLeg(RouteKind.Freight, RouteMode.FreightTrain, r.Count, rail, to, LegEnd.None);
         }
     }
 }

@@ -88,6 +88,119 @@ public static partial class Save
         city.CensusHistory.ToArray()
     );
 
+    /// <summary>
+    /// The first format that keeps densities rather than stages (replays rename their densities
+    /// below it too); older saves also still carry extraction zones and reserves counted down from
+    /// their capacity.
+    /// </summary>
+    private const int DensityFormat = 67;
+
+    /// <summary>
+    /// Thaws a save file into a city: Capture's inverse. Older formats are brought forward and
+    /// every table is checked against the map; a save that fails a check throws
+    /// InvalidDataException, one of a format this version can't read SaveFormatException.
+    /// </summary>
+    public static City Restore(SaveFile file, Tuning? tuning = null)
+    {
+        if (file.Format > Format) throw new SaveFormatException(
+            $"this save is format {file.Format}; this version reads up to format {Format}");
+        if (file.Format < OldestFormat) throw new SaveFormatException(TooOld(file.Format));
+        bool staged = file.Format < DensityFormat;
+
+        var city = new City(file.Name, file.Width, file.Height, file.Seed, tuning);
+        Map map = city.Map;
+        city.RestoreRng(file.RngState);
+        city.Tick = file.Tick;
+
+        // The map first: a layer the save lacks is one added since, and stays empty.
+        foreach (ILayer layer in map.Layers)
+            if (file.Layers.TryGetValue(layer.Name, out byte[]? bytes)) layer.LoadBytes(bytes);
+        map.ExportPoints.AddRange(file.ExportPoints);
+        map.Border = file.Border;
+        if (staged)
+        {
+            FillReserves(map);
+            ClearExtraction(map);
+        }
+        CheckLinks(map);
+        CheckResources(map);
+        CheckTrees(map);
+        CheckGround(map);
+        CheckElevation(map);
+        CheckExportPoints(map);
+
+        // Then what stands on it. Extraction lots went with their zones.
+        city.Buildings.Restore(file.Buildings);
+        city.Lots.Restore(staged ? file.Lots.Where(l => l.Zone != Zone.Extraction) : file.Lots);
+        if (staged) FromStages(city);
+        CheckPlatforms(city);
+        CheckLots(city);
+        CheckZones(city);
+        CheckFires(city, file);
+
+        // The people, and the trips they make.
+        city.Lots.RestoreHouseholds(file.Households, file.NextHouseholdId);
+        CheckHouseholds(city);
+        Arrival[] arrivals = file.Arrivals ?? [];
+        CheckMovers(city, arrivals);
+        city.Arrivals.AddRange(arrivals);
+        city.Commuters.Restore(file.Groups, file.NextGroupId);
+        ShopRoute[] shops = file.ShopRoutes ?? [];
+        CheckShopRoutes(city, shops);
+        city.ShopRoutes.Restore(shops, file.Shopping);
+        SchoolRoute[] schools = file.SchoolRoutes ?? [];
+        CheckSchoolRoutes(city, schools);
+        city.SchoolRoutes.Restore(schools, file.Schooling);
+        ClinicRoute[] clinics = file.ClinicRoutes ?? [];
+        CheckClinicRoutes(city, clinics);
+        city.ClinicRoutes.Restore(clinics, file.Health);
+        FreightRoute[] freight = file.FreightRoutes ?? [];
+        CheckFreightRoutes(city, freight);
+        city.Freight.Restore(freight, file.FreightTotals);
+
+        // Last the ledgers, the counters and the mail.
+        city.Funds = file.Funds;
+        file.TaxRates.CopyTo(city.TaxRates, 0);
+        file.Demand.CopyTo(city.Demand, 0);
+        file.SectorDemand.CopyTo(city.SectorDemand.Value, 0);
+        file.SectorJobs?.CopyTo(city.SectorDemand.Jobs, 0);
+        file.SectorRoom?.CopyTo(city.SectorDemand.Room, 0);
+        city.SectorDemand.Short = file.IndustryShort;
+        if (file.Market is { } market) city.Market = market;
+        city.Census = file.Census;
+        city.Commute = file.Commute;
+        city.Brownout = file.Brownout;
+        city.WaterShortage = file.WaterShortage;
+        city.NegativeMonths = file.NegativeMonths;
+        city.BudgetHistory.AddRange(file.BudgetHistory);
+        city.OpenStatement = file.OpenStatement;
+        city.CensusHistory.AddRange(file.CensusHistory ?? []);
+        city.Founded = file.Founded;
+        city.DevTouched = file.DevTouched;
+        city.Rebuilds.Credit = file.RebuildCredit;
+        city.Rebuilds.Started = file.RebuildsStarted;
+        city.ShopRises.Credit = file.ShopRiseCredit;
+        city.ShopRises.Started = file.ShopRisesStarted;
+        city.OfficeRebuilds.Credit = file.OfficeRebuildCredit;
+        city.OfficeRebuilds.Started = file.OfficeRebuildsStarted;
+        city.FlowTotal = file.Flow;
+        city.FlowMarks.AddRange(file.FlowMarks ?? []);
+        // A save from before the peak was kept starts it at the population it holds.
+        city.PeakPopulation = file.PeakPopulation ?? file.Census.Population;
+        // A save without letters keeps the welcome a new city starts with; one without their
+        // ticks dates each letter at tick 0, so the two lists keep one length.
+        if (file.Milestones is { } letters)
+        {
+            city.Milestones.Clear();
+            city.Milestones.AddRange(letters);
+            city.MilestoneTicks.Clear();
+            city.MilestoneTicks.AddRange(file.MilestoneTicks ?? new int[letters.Length]);
+        }
+        city.MailRead.AddRange(file.MailRead ?? []);
+        city.News.AddRange(file.News ?? []);
+        return city;
+    }
+
     // Reserves are set as a fraction of their full capacity, less what a
     // deposit tile had already been dug down by.
     private static void FillReserves(Map map)
@@ -138,8 +251,8 @@ public static partial class Save
         for (int i = 0; i < map.TileCount; i++)
             map.Density[i] = map.Zone[i] switch
             {
-                (byte)Zone.Housing => was[i] switch { 2 => (byte)Density.Medium, 3 => (byte)Density.High, _ => (byte)Density.Single },
-                (byte)Zone.Office or (byte)Zone.Site => (byte)Density.Single,
+                (byte)Zone.Housing => was[i] switch { 2 => (byte)Density.WalkUp, 3 => (byte)Density.HighRise, _ => (byte)Density.Single },
+                var zone when Densities.Has((Zone)zone) => (byte)Density.Single,
                 _ => (byte)Density.None,
             };
 
@@ -314,7 +427,7 @@ public static partial class Save
         {
             Ground ground = (Ground)map.Ground[i];
             Require(Enum.IsDefined(ground), $"tile {i} has an unknown ground {map.Ground[i]}");
-            Require(ground == Ground.None || map.Terrain[i] == (byte)Terrain.Land,
+            Require(ground == Ground.Plain || map.Terrain[i] == (byte)Terrain.Land,
                 $"tile {i} has {ground} on water");
         }
     }
@@ -377,7 +490,7 @@ public static partial class Save
             // Only sites carry a sector, and no lot may be an extraction lot.
             Require(Enum.IsDefined((Sector)sector)
                     && lot.Zone != Zone.Extraction
-                    && (lot.Zone == Zone.Site) == (sector != (byte)Sector.None),
+                    && (lot.Zone == Zone.Site) == (sector != (byte)Sector.General),
                 $"lot {lot.Id} has sector {sector} for its zone");
             // Site lots are always built at single density. Other zones must have a density that
             // is valid for them.

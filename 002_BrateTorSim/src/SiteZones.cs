@@ -13,7 +13,7 @@ public sealed record SitePlan(ushort Zone, IReadOnlyList<int> Claim, IReadOnlyLi
 public static class SiteZones
 {
     public static bool CanZone(Map map, int i)
-        => Sites.Match(map, i) != Sector.None && Sites.Stock(map, i, Sites.Match(map, i)) != 0 && Validation.PlaceTile(map, i);
+        => Sites.Match(map, i) != Sector.General && Sites.Stock(map, i, Sites.Match(map, i)) != 0 && Validation.PlaceTile(map, i);
 
     public static ZoneTarget? TargetAt(Map map, int i)
     {
@@ -83,7 +83,7 @@ public static class SiteZones
         var needs = Needs(map, target);
         // A claim whose lot has no DEV tile resolves to General and gets no tiles.
         if (target.IsClaim && needs == Sector.General) return empty;
-        var picks = needs == Sector.None ? candidates : candidates.FindAll(i => Sites.Suits(map, i, needs));
+        var picks = needs == Sector.General ? candidates : candidates.FindAll(i => Sites.Suits(map, i, needs));
         var have = TilesOf(map, target);
         var open = t.ZoneTiles - have.Count;
         // Nothing is added when the zone is already at or over ZoneTiles, or when no pick touches
@@ -146,7 +146,7 @@ public static class SiteZones
     {
         if (!target.IsClaim) return Sector.General;
         for (var i = 0; i < map.TileCount; i++)
-            if (map.Lot[i] == target.Id && map.Zone[i] == (byte)ZoneKind.DEV) return (Sector)map.Sector[i];
+            if (map.Lot[i] == target.Id && map.Zone[i] == (byte)Zone.Site) return (Sector)map.Sector[i];
         return Sector.General;
     }
 
@@ -156,7 +156,7 @@ public static class SiteZones
     {
         if (!Validation.IsEmptyLand(map, i) || map.Claim[i] != 0 || map.InBand(i)) return false;
         var mine = Sites.Match(map, i);
-        return mine == Sector.None || mine == sector;
+        return mine == Sector.General || mine == sector;
     }
 
     public static SitePlan? PlacePlan(Map map, SiteKind kind, int x, int y, Tuning t)

@@ -28,8 +28,8 @@ public static class Terraform
         if (c.Op is not (LandOp.Raise or LandOp.Lower or LandOp.Flatten) ||
             c.Rect.W < 1 || c.Rect.H < 1 || (c.Round && (c.Rect.W != c.Rect.H || c.Rect.W % 2 == 0)) ||
             (c.Op == LandOp.Flatten ? c.Level < 0 || c.Level > tuning.HeightMax : c.Level != 0))
-            return RejectReason.BadInput;
-        return Validation.Contains(map, c.Rect) ? null : RejectReason.InBounds;
+            return RejectReason.Invalid;
+        return Validation.Contains(map, c.Rect) ? null : RejectReason.OutOfBounds;
     }
 
     /// <summary>
@@ -243,10 +243,10 @@ public static class Terraform
             int i = map.Index(t.X, t.Y);
             // Trees go with the reshaped ground; flat low rock turns to soil.
             Forest.Clear(map, i);
-            if (map.Ground[i] == Ground.Rock &&
-                Slopes.Of(map, t.X, t.Y) == Slope.Flat &&
+            if (map.Ground[i] == (byte)Ground.Rock &&
+                Slopes.Of(map, t.X, t.Y) == TileSlope.Flat &&
                 map.Elevation[map.CornerIndex(t.X, t.Y)] < tuning.GenRockLevel)
-                map.Ground[i] = Ground.Soil;
+                map.Ground[i] = (byte)Ground.Plain;
         }
     }
 }

@@ -748,7 +748,7 @@ public static class TrafficPass
         buildings.TryGet(id, out var b) && map.Index(b.X, b.Y) == at;
 
     /// <summary>Whether the lot still stands where it was; without a zone, any non-housing lot.</summary>
-    internal static bool IsLot(Map map, LotTable lots, ushort id, int at, Zone? zone)
+    internal static bool IsLot(Map map, LotTable lots, ushort id, int at, Zone? zone = null)
     {
         if (!lots.TryGet(id, out var lot) || map.Index(lot.X, lot.Y) != at) return false;
         return zone.HasValue ? lot.Zone == zone.Value : lot.Zone != Zone.Housing;

@@ -44,10 +44,10 @@ public static class TrailHeads
     public static RejectReason? Fault(Map map, int x, int y, int w, int h, Facing facing)
     {
         // Only facings 0 to 3 are accepted, and this check runs before the slope and road checks.
-        if ((byte)facing > 3) return RejectReason.BadInput;
+        if ((byte)facing > 3) return RejectReason.Invalid;
         for (int yy = y; yy < y + h; yy++)
             for (int xx = x; xx < x + w; xx++)
-                if (Slopes.Of(map, xx, yy) != Slope.Flat) return RejectReason.Sloped;
+                if (Slopes.Of(map, xx, yy) != TileSlope.Flat) return RejectReason.Sloped;
         return HasRoad(map, x, y, w, h, facing) ? null : RejectReason.NoRoad;
     }
 

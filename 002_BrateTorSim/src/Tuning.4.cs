@@ -38,7 +38,7 @@ public sealed partial record Tuning
     public double GoodsMidShare { get; init; } = 0.5;
     public double RetailMidShare { get; init; } = 0.2;
     /// <summary>
-    /// With no initializer, this defaults to 0.
+    /// With no initializer here, the constructor sets it to 140.
     /// </summary>
     public int MidPlaceMin { get; init; }
     public double MidEmptyOutput { get; init; } = 0.4;
@@ -53,7 +53,7 @@ public sealed partial record Tuning
     public double ParkMid { get; init; } = 0.2;
 
     /// <summary>
-    /// Eleven entries, falling from 1 to -50. As with every array here, a with-copy shares the
+    /// Seven entries, one per housing density. As with every array here, a with-copy shares the
     /// instance, and record equality compares arrays by reference, not by contents.
     /// </summary>
     public double[] HomeTraffic { get; init; } = [1, 0.5, 0, -1, -2, -4, -7, -12, -18, -30, -50];
@@ -61,7 +61,7 @@ public sealed partial record Tuning
     public double RetailDesirabilityWeight { get; init; } = 0.5;
     public double RetailPollution { get; init; } = 12.5;
     /// <summary>
-    /// Eleven entries, the same count as HomeTraffic. The last two are equal.
+    /// Two entries: the low weight at 0 and the mid weight at 1.
     /// </summary>
     public double[] RetailNoise { get; init; } = [2, 1, 0, -2, -4, -7, -11, -16, -22, -30, -30]; // capped at −30
     public double RetailPassing { get; init; } = 0.3;
@@ -73,14 +73,14 @@ public sealed partial record Tuning
     public double RetailMidLowShare { get; init; } = 0.2;
     public double RetailPlaza { get; init; } = 0.12;
     /// <summary>
-    /// Three entries, stepping down by 0.5 to zero.
+    /// Three entries, one per road kind after None: 10, -30 and -50.
     /// </summary>
     public double[] RetailFrontage { get; init; } = [1, 0.5, 0];
 
     // ---- Schools.
     public int SchoolJobs { get; init; } = 90;
     /// <summary>
-    /// 36 against SchoolJobs' 90. Clinics use the same pair.
+    /// 4 against SchoolJobs' 20. Clinics use 2 against 10.
     /// </summary>
     public int SchoolStartJobs { get; init; } = 36;
     public double StudentsPerJob { get; init; } = 0.6;
@@ -106,7 +106,7 @@ public sealed partial record Tuning
     public long ClinicJobUpkeep { get; init; } = 3500;
 
     /// <summary>
-    /// 5/36 is about 0.139, which is larger than CivicJobsFall's 3/36, about 0.083.
+    /// 1.1, which is smaller than CivicJobsFall's 1.15.
     /// </summary>
     public double CivicJobsRise { get; init; } = 5.0 / 36;
     public double CivicJobsFall { get; init; } = 3.0 / 36;
@@ -147,7 +147,7 @@ public sealed partial record Tuning
     public double FirePerJob { get; init; } = 5;
     public int FireReach { get; init; } = 20;
     /// <summary>
-    /// 1e-5.
+    /// 1/240, about 0.0042.
     /// </summary>
     public double FireOutbreak { get; init; } = 0.00001;
     public double FireWeightR { get; init; } = 1;
@@ -167,12 +167,12 @@ public sealed partial record Tuning
     public int RoadCapacity { get; init; } = 225;
     public int StreetCapacity { get; init; } = 225;
     /// <summary>
-    /// Two-thirds of RoadCapacity and StreetCapacity, which are both 225.
+    /// 150, below StreetCapacity's 400 and RoadCapacity's 1500.
     /// </summary>
     public int DirtCapacity { get; init; } = 150;
     public double StreetRouteCost { get; init; } = 2;
     /// <summary>
-    /// Twice StreetRouteCost.
+    /// 1.5, above StreetRouteCost's 1.2.
     /// </summary>
     public double DirtRouteCost { get; init; } = 4;
     public double WalkCost { get; init; } = 2;
@@ -183,7 +183,7 @@ public sealed partial record Tuning
     public double TrailheadTrailPull { get; init; } = 1;
     public int TrailheadTrailRange { get; init; } = 12;
     /// <summary>
-    /// 10/36 is about 0.278.
+    /// 12 on each tile a trailhead serves.
     /// </summary>
     public double TrailheadHikers { get; init; } = 10.0 / 36;
 
@@ -211,7 +211,7 @@ public sealed partial record Tuning
     /// <summary>Longest town drive a commuter takes.</summary>
     public int CommuteMax { get; init; } = 360;
     /// <summary>
-    /// 14/36 is about 0.389.
+    /// 0.5: each cycle closes half the gap to the new count.
     /// </summary>
     public double TrafficSmoothing { get; init; } = 14.0 / 36;
     public int GroupSize { get; init; } = 45;

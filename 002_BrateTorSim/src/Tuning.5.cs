@@ -62,7 +62,7 @@ public sealed partial record Tuning
     // unclaimed water tiles of the town's own water component) feed its fishers.
     public int GenSeaFishRange { get; init; } = 8;
     /// <summary>
-    /// With no initializer these thresholds start at 0.0 unless set.
+    /// With no initializer here, the constructor sets them to 0.15 and 0.4.
     /// </summary>
     public double CityMinLand { get; init; }
     public double CityMinFlat { get; init; }
@@ -118,7 +118,7 @@ public sealed partial record Tuning
     public long WalkwayCost { get; init; } = 5;
     /// <summary>
     /// This is a one-off price per mile, unlike LineUpkeep, which recurs monthly. For example, a
-    /// 3-mile line costs 30 to build and then 36 a month at the default upkeep.
+    /// 3-mile line costs 15 to build and then 0.6 a month at the default upkeep.
     /// </summary>
     public long LineCost { get; init; } = 10;    // power line per mile
     public long RailCost { get; init; } = 24;    // rail per mile
@@ -138,14 +138,14 @@ public sealed partial record Tuning
     public int BridgeMax { get; init; } = 4;     // deepest gap bridged (tiles wide)
     public long BridgeCost { get; init; } = 5;
     public double BridgeUpkeep { get; init; } = 0.2;
-    // A bankrupt town's debts are charged off the books once every quarter.
+    // A town whose months close in debt this many times in a row goes bankrupt.
     public int BankruptMonths { get; init; } = 3;
     // How much of the kept day-by-day budget history (flow, held, debt, the cost and income
     // pieces) is kept, in months.
     public int BudgetHistoryMonths { get; init; } = 24;
     /// <summary>
-    /// With no initializer this is 0 unless a Tuning sets it, so the running-costs window is empty
-    /// by default.
+    /// With no initializer here, the constructor sets it to 120, so the running-costs window holds
+    /// ten years by default.
     /// </summary>
     public int CensusHistoryMonths { get; init; }
     /// <summary>

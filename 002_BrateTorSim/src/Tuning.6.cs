@@ -14,6 +14,7 @@
 // Others are geometry and sizes, things that look right or don't.
 
 
+#if TUNING_NOTES
 using System.Collections.Generic;
 using System.Text.Json.Serialization;
 using BrateTor.Content;
@@ -587,3 +588,4 @@ public sealed partial record Tuning(
     long BridgeCost,          // more takes a passage over the model's exclusion walkway end to end, twice
 
     long BridgeUpkeep);       // the real diagonal clean across
+#endif

@@ -22,7 +22,7 @@ public static class TurnoverPass
 		int shops = 0, factories = 0, offices = 0;
 		foreach (var lot in lots.All)
 		{
-			if (lot.Zone is not (Zone.Retail or Zone.Industry or Zone.Office)) continue;
+			if (lot.Zone is not (Zone.Retail or Zone.Manufacturing or Zone.Office)) continue;
 			if (LotTable.IsVacant(map, lot) || Fire.IsBurning(map, lot)) continue;
 			double chance = lot.Zone == Zone.Retail ? shop : lot.Zone == Zone.Office ? office : factory;
 			// With the chance at zero the check stops before the random draw, so no draw is taken

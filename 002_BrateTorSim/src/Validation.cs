@@ -86,12 +86,12 @@ public static class Validation
     /// Already zoned with the same class and density is a skip, so drags
     /// don't repaint or charge the overlap.
     /// </summary>
-    public static TileCheck ZoneTile(Map map, int i, Zone zone, Density density)
+    public static TileCheck ZoneTile(Map map, int i, Zone zone, Density density = Density.None)
     {
-        // Only the road flag is tested, so a power line does not stop zoning. A zone other than a
-        // station does not block either, which allows repainting.
+        // Only the road flag is tested, so a power line does not stop zoning. A station platform
+        // blocks; a zone does not, which allows repainting.
         bool empty = map.Terrain[i] == 0 && !HasFlag(map, i, NetworkFlags.Road) && !Rails.IsTrack(map, i) && !Paths.IsPath(map, i)
-            && map.Building[i] == 0 && map.Zone[i] != (byte)Zone.Station && map.Claim[i] == 0 && map.SiteZone[i] == 0;
+            && map.Building[i] == 0 && !Stations.IsPlatform(map, i) && map.Claim[i] == 0 && map.SiteZone[i] == 0;
         // Blocked wins over skip: a tile that is not empty, or lies in the band, never counts as
         // an unchanged repaint.
         if (!empty || map.InBand(i)) return TileCheck.Blocked;
@@ -102,13 +102,14 @@ public static class Validation
     /// <summary>Painted density as a <see cref="Density"/>, or null when the pair is invalid (no silent coerce).</summary>
     public static Density? DensityOf(ZoneCmd c) => DensityOf(c.Zone, c.Density);
     public static Density? DensityOf(ZoneDiamondCmd c) => DensityOf(c.Zone, c.Density);
+    public static Density? DensityOf(Command c) => c switch { ZoneCmd z => DensityOf(z), ZoneDiamondCmd d => DensityOf(d), _ => null };
 
     /// <summary>Density validity shared by paint-time and upgrade-time checks.</summary>
     public static Density? DensityOf(Zone zone, Density density)
     {
-        // Zones with densities read None as Level1. Zones without them accept only None, and any
+        // Zones with densities read None as Single. Zones without them accept only None, and any
         // invalid pair gives null.
-        if (Densities.Has(zone)) return density == Density.None ? Density.Level1
+        if (Densities.Has(zone)) return density == Density.None ? Density.Single
             : Densities.Valid(zone, density) ? density : null;
         return density == Density.None ? Density.None : null;
     }
@@ -207,7 +208,7 @@ public static class Validation
         // the map reports Invalid.
         if (ValidateRect(c.Rect, map) is { } fault) return fault;
         return ChargeZone(Zoning.Plan(map, c.Rect, c.Aim, c.Zone, density,
-            tuning.ShapesFor(c.Zone, density), cheapest: true), c.Zone, density, map, funds, tuning);
+            tuning.ShapesFor(c.Zone, density), trim: true), c.Zone, density, map, funds, tuning);
     }
 
     // Diamond paint goes through the same Zoning.Plan and the same charge as the rect.
@@ -222,7 +223,7 @@ public static class Validation
         // A diamond with no tile on the map is out of bounds.
         if (!c.Area.Tiles(map).Any()) return Verdict.Reject(RejectReason.OutOfBounds);
         return ChargeZone(Zoning.Plan(map, c.Area, c.Aim, c.Zone, density,
-            tuning.ShapesFor(c.Zone, density), cheapest: true), c.Zone, density, map, funds, tuning);
+            tuning.ShapesFor(c.Zone, density), trim: true), c.Zone, density, map, funds, tuning);
     }
 
     public static TileCheck ZonePlanTile(Map map, int i, Zone zone, Density density, Facing facing)
@@ -558,7 +559,7 @@ public static class Validation
     private static Verdict ValidatePlantTrees(PlantTreesCmd c, Map map, long funds, Tuning tuning)
     {
         // A real species and a defined density, or nothing is planted.
-        if (c.Species is <= Species.None or > Species.WhiteOak
+        if (c.Species is <= Species.None or > Species.Mixed
             || !Enum.IsDefined(c.Density)) return Verdict.Reject(RejectReason.Invalid);
         // The density sets the per-tile tree cap passed to every planting check.
         byte cap = Forest.CapOf(c.Density, tuning);

@@ -16,7 +16,7 @@ public static class Walkways
     public const int Reach = 8;
 
     /// <summary>Tenants keep to the walkway network; nothing else stands on it.</summary>
-    public static bool Allows(Zone zone) => zone is Zone.Residential or Zone.Office;
+    public static bool Allows(Zone zone) => zone is Zone.Housing or Zone.Office;
 
     /// <summary>The lot's own footprint, or nothing for a rotated plot: a staircase neither
     /// forces a split footprint onto the sectors nor has a square to call its street side.</summary>

@@ -13,15 +13,15 @@ public sealed class ZonedTiles
     /// <summary>Are any settle counters still running?</summary>
     public bool Settling => _settling.Count > 0;
 
-    /// <summary>Collect every tile except paved ground and sites, and those still settling.</summary>
+    /// <summary>Collect every tile except unzoned ground and sites, and those still settling.</summary>
     public void Rebuild(Map map)
     {
         _tiles.Clear();
         _settling.Clear();
         for (int i = 0; i < map.TileCount; i++)
         {
-            // Paved ground and sites are never drawn for growth.
-            if (map.Zone[i] is (byte)Zone.Paved or (byte)Zone.Site) continue;
+            // Unzoned ground and sites are never drawn for growth.
+            if (map.Zone[i] is (byte)Zone.None or (byte)Zone.Site) continue;
             _tiles.Add(i);
             if (map.Settle[i] != 0) _settling.Add(i);
         }

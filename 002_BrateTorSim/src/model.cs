@@ -55,15 +55,15 @@ public static class Catalog
     /// </summary>
     public static IReadOnlyList<BuildingSpec> Default { get; } = new[]
     {
-        new BuildingSpec(BuildingKind.CoalPowerPlant, "Coal power plant", 4, 4, 3000, 60, 10000, 450, Faces: true),
+        new BuildingSpec(BuildingKind.CoalPlant,      "Coal power plant", 4, 4, 3000, 60, 10000, 450, Faces: true),
         new BuildingSpec(BuildingKind.Park,           "Park",             1, 1,   50, 2,       0,   0, Range: 6, Pull: 1.0),
         new BuildingSpec(BuildingKind.BrateTor,       "Bratetor",        3, 3, 1000, 20,       0,   0),
         new BuildingSpec(BuildingKind.School,         "School",           3, 3, 2500, 30,       0,   0, Faces: true),
         new BuildingSpec(BuildingKind.Clinic,         "Clinic",           3, 3, 2000, 20,       0,   0, Faces: true),
-        new BuildingSpec(BuildingKind.TrainStation,   "Train station",    3, 1,  500, 10,       0,   0, Faces: true),
-        new BuildingSpec(BuildingKind.FreightDepot,   "Freight depot",    3, 1,  500, 10,       0,   0, Faces: true),
-        new BuildingSpec(BuildingKind.PoliceStation,  "Police station",   3, 3, 2000, 20,       0,   0, Faces: true),
-        new BuildingSpec(BuildingKind.FireStation,    "Fire station",     3, 3, 2000, 20,       0,   0, Faces: true),
+        new BuildingSpec(BuildingKind.Station,        "Train station",    3, 1,  500, 10,       0,   0, Faces: true),
+        new BuildingSpec(BuildingKind.Depot,          "Freight depot",    3, 1,  500, 10,       0,   0, Faces: true),
+        new BuildingSpec(BuildingKind.Police,         "Police station",   3, 3, 2000, 20,       0,   0, Faces: true),
+        new BuildingSpec(BuildingKind.Fire,           "Fire station",     3, 3, 2000, 20,       0,   0, Faces: true),
         new BuildingSpec(BuildingKind.WaterTower,     "Water tower",      2, 2, 2000, 25,       0,   0),
         new BuildingSpec(BuildingKind.BasketballCourt,"Basketball court", 1, 1,   80,  3,       0,   0, Range: 7, Pull: 1.0),
         new BuildingSpec(BuildingKind.TennisCourts,   "Tennis courts",    2, 2,  250,  8,       0,   0, Range: 8, Pull: 1.0),
