@@ -48,11 +48,14 @@ public enum EngineState : byte
     Back = 2,
 }
 
-/// <summary>How a border point leads out of the map.</summary>
+/// <summary>
+/// How a border point leads out of the map. HighwayToDistant is 0: the generated highway
+/// entries are the points of kind 0.
+/// </summary>
 public enum ExportKind : byte
 {
-    Highway = 0,
-    HighwayToDistant = 1,
+    HighwayToDistant = 0,
+    Highway = 1,
     Crossing = 2,
 }
 

@@ -174,6 +174,22 @@ public sealed class CommandTests
     }
 
     [Fact]
+    public void A_diamond_is_zoned_tile_by_tile_and_a_malformed_one_refused()
+    {
+        var city = Town();
+        var area = Diamond.FromCorners(new Tile(10, 10), new Tile(14, 10));
+        var tiles = area.Tiles(city.Map).ToList();
+
+        var cost = Accept(city, new ZoneDiamondCmd(area, Zone.Manufacturing));
+
+        Assert.Equal(tiles.Count * Densities.ZoneCost(Zone.Manufacturing, Density.Single, city.Tuning), cost);
+        Assert.All(tiles, t => Assert.Equal((byte)Zone.Manufacturing, city.Map.Zone[city.Map.Index(t.X, t.Y)]));
+        Reject(city, new ZoneDiamondCmd(area, Zone.Manufacturing, Aim: ZoneAim.NorthSouth), RejectReason.Invalid);
+        Reject(city, new ZoneDiamondCmd(new Diamond(5, 1, 0, 0), Zone.Manufacturing), RejectReason.Invalid);
+        Reject(city, new ZoneDiamondCmd(new Diamond(200, 210, 0, 2), Zone.Manufacturing), RejectReason.OutOfBounds);
+    }
+
+    [Fact]
     public void Zoning_skips_roads_and_water()
     {
         var city = Town();
@@ -373,10 +389,25 @@ public sealed class CommandTests
     }
 
     [Fact]
-    public void A_dev_fire_starts_on_a_lot_and_not_on_bare_land()
+    public void A_dev_fire_burns_a_built_lot_until_the_fires_are_stopped()
     {
         var city = Town();
         Reject(city, new DevStartFireCmd(5, 5), RejectReason.DevNoFireLot);
+        var lot = city.Lots.Plant(city.Map, Zone.Housing, new LotPlacement(5, 5, 1, 1, Facing.South), 0, Density.Single, HomeType.House);
+
+        Accept(city, new DevStartFireCmd(5, 5));
+
+        Assert.True(Fire.IsBurning(city.Map, lot));
+        Reject(city, new DevStartFireCmd(5, 5), RejectReason.DevNoFireLot);
+        Accept(city, new DevStopFiresCmd());
+        Assert.False(Fire.IsBurning(city.Map, lot));
+    }
+
+    [Fact]
+    public void Dev_commands_with_bad_input_are_refused()
+    {
+        var city = Town();
+
         Reject(city, new DevStartFireCmd(Side, 5), RejectReason.OutOfBounds);
         Reject(city, new DevSendNewsCmd(NewsKind.Debt, [1]), RejectReason.Invalid);
         Reject(city, new DevSendMailCmd("lottery"), RejectReason.Invalid);

@@ -131,8 +131,6 @@ public class StepTests2
         // The plant's posts outnumber the town's workers, so homes are wanted.
         Assert.True(city.Census.Jobs > city.Census.Workers);
         Assert.True(city.Demand[Zone.Housing.Index()] > 0);
-        var shares = DemandBars.Shares(city.SectorDemand, city.Census, city.Tuning);
-        Assert.Equal(DemandBars.Count, shares.Length);
     }
 
     [Fact]

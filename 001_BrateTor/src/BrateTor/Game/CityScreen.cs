@@ -62,7 +62,7 @@ public partial class CityScreen : Node
         _tools.Committed += _host.Enqueue;
         _tools.ToolChanged += tool =>
                                   // the Zone tool picks a kind in the rubric bar; the others place a street
-                                  _mapView.HideZot(tool == Tool.SiteZone ? Zot.Street : default);
+                                  _mapView.HideZot(tool == Tool.SiteZone ? Zot.NoClaim : default);
         AddChild(_tools);
 
         _host.Start();

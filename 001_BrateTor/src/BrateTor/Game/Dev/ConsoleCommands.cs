@@ -198,8 +198,8 @@ public static class ConsoleCommands
         var host = screen.Host;
         host.Enqueue(kind switch
         {
-            "debt" => new DevSendNewsCmd(NewsKind.Bankrupt, [-1250, tuning.BankruptMonths - 1]),
-            "fires" => new DevSendNewsCmd(NewsKind.FireDiscovered, [2, 1, 0, 1]),
+            "debt" => new DevSendNewsCmd(NewsKind.Debt, [-1250, tuning.BankruptMonths - 1]),
+            "fires" => new DevSendNewsCmd(NewsKind.Fires, [2, 1, 0, 1]),
             "crossings" => new DevSendNewsCmd(NewsKind.Crossings, [2, 1]),
             _ => new DevSendNewsCmd(NewsKind.Water, [3]),
         });
@@ -272,7 +272,7 @@ public static class ConsoleCommands
             return $"started skaters at the skatepark at ({building.X}, {building.Y}); run the game to see them move";
         }
         // Only skateparks are collected, since they are the only places with a spell to start.
-        var places = mirror.Buildings.Where(b => b.Kind == BuildingKind.Skatepark).Select(b => b.Id).ToList();
+        var places = mirror.Buildings.Where(b => b.Kind == BuildingKind.Skatepark).Select(b => (int)b.Id).ToList();
         if (places.Count == 0) return "no place in town has an activity to show";
         screen.MapView.Skaters.Start(places);
         return $"started skaters at {places.Count} {(places.Count == 1 ? "skatepark" : "skateparks")}; run the game to see them move";

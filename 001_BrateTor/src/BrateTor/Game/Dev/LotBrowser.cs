@@ -5,6 +5,7 @@ using Godot;
 using BrateTor.Game.Render;
 using BrateTor.Game.UI;
 using BrateTor.Sim;
+using Palette = BrateTor.Game.UI.Palette;
 
 namespace BrateTor.Game.Dev;
 
@@ -255,10 +256,10 @@ public partial class LotBrowser : Control
             return new Grid(variants, shapes.Select(s => $"{s.W}x{s.H}").ToArray(), cells);
         }
 
-        foreach (var type in new[] { HomeType.Cottage, HomeType.House, HomeType.Duplex, HomeType.Rowhouse, HomeType.WalkUp, HomeType.HighRise })
+        foreach (var type in new[] { HomeType.House, HomeType.Duplex, HomeType.Triplex, HomeType.Rowhouses, HomeType.WalkUp, HomeType.HighRise })
         {
             // Shapes narrower than the type's minimum width are left out.
-            var shapes = Densities.Shapes(Zone.Residential, Densities.DensityOf(type), t)
+            var shapes = Densities.Shapes(Zone.Housing, Densities.DensityOf(type), t)
                                   .Where(s => s.W >= Densities.MinWidth(type)).ToArray();
             var name = type switch
             {
@@ -266,28 +267,28 @@ public partial class LotBrowser : Control
                 HomeType.HighRise => "High-rise",
                 _ => type.ToString(),
             };
-            entries.Add(new Entry("Housing $", name, o => LotGrid(o, Zone.Residential, type, shapes), true, true));
+            entries.Add(new Entry("Housing $", name, o => LotGrid(o, Zone.Housing, type, shapes), true, true));
             // High-rise gets no $$ gallery.
             if (type != HomeType.HighRise)
-                entries.Add(new Entry("Housing $$", name, o => LotGrid(o, Zone.Residential, type, shapes, Wealth.High), true, true));
+                entries.Add(new Entry("Housing $$", name, o => LotGrid(o, Zone.Housing, type, shapes, Wealth.Mid), true, true));
         }
 
         // Each shop building on the lot shapes that can hold it, at the plainer wealth level that has any.
         foreach (var building in Enum.GetValues<ShopBuilding>())
         {
             var level = Wealth.Low;
-            var shapes = t.ShapesFor(Zone.Commercial)
+            var shapes = t.ShapesFor(Zone.Retail)
                           .Where(sh => LotModels.ShopBuildings(sh.W * 16f, sh.H * 16f, Wealth.Low).Contains(building)).ToArray();
             // No low-wealth shape holds this building, so high wealth is tried. With none there
             // either, the building gets no entry.
             if (shapes.Length == 0)
             {
-                level = Wealth.High;
-                shapes = t.ShapesFor(Zone.Commercial)
+                level = Wealth.Mid;
+                shapes = t.ShapesFor(Zone.Retail)
                           .Where(sh => LotModels.ShopBuildings(sh.W * 16f, sh.H * 16f, level).Contains(building)).ToArray();
             }
             if (shapes.Length != 0)
-                entries.Add(new Entry(level == Wealth.High ? "Retail $$" : "Retail $", Words(building.ToString()), o =>
+                entries.Add(new Entry(level == Wealth.Mid ? "Retail $$" : "Retail $", Words(building.ToString()), o =>
                 {
                     var lots = new Lot[variants.Length, shapes.Length];
                     for (var r = 0; r < variants.Length; r++)
@@ -297,7 +298,7 @@ public partial class LotBrowser : Control
                             var fits = LotModels.ShopBuildings(shapes[c].W * 16f, shapes[c].H * 16f, level);
                             // The lot variant that lands on this building, once per round of the fitting buildings.
                             var variant = r * fits.Count + fits.ToList().IndexOf(building);
-                            lots[r, c] = new Lot(1, Zone.Commercial, 0, 0, shapes[c].W, shapes[c].H, Facing.South, (byte)variant) { Level = level };
+                            lots[r, c] = new Lot(1, Zone.Retail, 0, 0, shapes[c].W, shapes[c].H, Facing.South, (byte)variant) { Level = level };
                         }
                     var cells = Arts(o, lots);
                     return new Grid(variants.Select(name => name.Replace("variant", "look")).ToArray(),
@@ -305,9 +306,9 @@ public partial class LotBrowser : Control
                 }, true, true));
         }
 
-        entries.Add(new Entry("Zoned", "Manufacturing", o => LotGrid(o, Zone.Industrial, default, t.ShapesFor(Zone.Industrial)), true, true));
+        entries.Add(new Entry("Zoned", "Manufacturing", o => LotGrid(o, Zone.Manufacturing, default, t.ShapesFor(Zone.Manufacturing)), true, true));
 
-        foreach (var density in new[] { Density.Low, Density.High })
+        foreach (var density in new[] { Density.Single, Density.WalkUp })
         {
             var type = Densities.OfficeType(density);
             entries.Add(new Entry("Zoned", "Office " + Densities.Name(Zone.Office, density),
@@ -326,23 +327,23 @@ public partial class LotBrowser : Control
             return new Grid([""], kinds.Select(kind => Words(kind.ToString())).ToArray(), cells);
         }, false, true));
 
-        entries.Add(Buildings("Civic", "Town", Kind(BuildingKind.BrateTor), Kind(BuildingKind.PostOffice)));
+        entries.Add(Buildings("Civic", "Town", Kind(BuildingKind.BrateTor), Kind(BuildingKind.MayorsHouse)));
         entries.Add(Buildings("Civic", "Services", Kind(BuildingKind.Police), Kind(BuildingKind.Fire), Kind(BuildingKind.School),
-                              Kind(BuildingKind.Clinic), Kind(BuildingKind.Library)));
-        entries.Add(Buildings("Civic", "Power", Kind(BuildingKind.PowerPlant)));
+                              Kind(BuildingKind.Clinic), Kind(BuildingKind.WaterTower)));
+        entries.Add(Buildings("Civic", "Power", Kind(BuildingKind.CoalPlant)));
         entries.Add(Buildings("Civic", "Rail", Kind(BuildingKind.Station), Kind(BuildingKind.Depot)));
         entries.Add(Buildings("Parks", "Park", Looks<ParkLook>(BuildingKind.Park)));
-        entries.Add(Buildings("Parks", "Medium park", Looks<MediumParkLook>(BuildingKind.MediumPark)));
-        entries.Add(Buildings("Parks", "Large park", Looks<LargeParkLook>(BuildingKind.LargePark)));
+        entries.Add(Buildings("Parks", "Medium park", Looks<MediumParkLook>(BuildingKind.ParkMedium)));
+        entries.Add(Buildings("Parks", "Large park", Looks<LargeParkLook>(BuildingKind.ParkLarge)));
         entries.Add(Buildings("Parks", "Trail head", Kind(BuildingKind.TrailHead)));
-        entries.Add(Buildings("Play", "Recreation", Kind(BuildingKind.Playground), Kind(BuildingKind.Pool),
+        entries.Add(Buildings("Play", "Recreation", Kind(BuildingKind.SplashPad), Kind(BuildingKind.CommunityPool),
                               Kind(BuildingKind.Skatepark), Kind(BuildingKind.DogPark)));
-        entries.Add(Buildings("Play", "Sports", Kind(BuildingKind.BallField), Kind(BuildingKind.Court), Kind(BuildingKind.Stadium)));
-        entries.Add(Buildings("Play", "Leisure", Kind(BuildingKind.Cinema), Kind(BuildingKind.Museum), Kind(BuildingKind.Theater),
-                              Kind(BuildingKind.Marina)));
+        entries.Add(Buildings("Play", "Sports", Kind(BuildingKind.BaseballField), Kind(BuildingKind.BasketballCourt), Kind(BuildingKind.FootballField), Kind(BuildingKind.SoccerPitch), Kind(BuildingKind.TennisCourts)));
+        entries.Add(Buildings("Play", "Leisure", Kind(BuildingKind.Gym), Kind(BuildingKind.Museum), Kind(BuildingKind.IceRink),
+                              Kind(BuildingKind.Plaza)));
 
         // Sizes down, three variants across.
-        foreach (var species in new[] { Species.Oak, Species.Pine, Species.Birch, Species.Maple, Species.Willow })
+        foreach (var species in new[] { Species.Oak, Species.Pine, Species.Birch, Species.Poplar, Species.Palm })
             entries.Add(new Entry("Trees", species.ToString(), o =>
             {
                 var art = StructureArt.For(o.Turn);

@@ -112,7 +112,7 @@ public sealed class Mirror
         // Linear scan in roster order; the first non-retired engine for the lot wins, even if a
         // later one also matches.
         foreach (var view in Engines)
-            if (view.Lot == lot && view.State != EngineState.Retired) return view;
+            if (view.Lot == lot && view.State != EngineState.Back) return view;
         return null;
     }
 

@@ -38,7 +38,7 @@ public partial class BorderSpots : Node2D
             for (int side = 0; side < 4; side++)
                 foreach (int spot in border.Edges[side].Spots)
                     if (Borders.CanOpen(map, side, spot, tuning))
-                        _spots.AddRange(Borders.PointAt(map, side, spot, ExportMode.Barrier).Stub());
+                        _spots.AddRange(Borders.PointAt(map, side, spot, ExportMode.Road).Stub());
         // The stubs of the export points that already exist.
         foreach (ExportPoint exit in map.ExportPoints) _stubs.AddRange(exit.Stub());
         QueueRedraw();

@@ -90,7 +90,7 @@ public partial class DragGhost : CanvasGroup
 
         HashSet<Tile> excluded = new();
         foreach (var (position, check) in tiles)
-            if (check is TileCheck.NotDraggable)
+            if (check is TileCheck.Skip)
                 excluded.Add(position);
 
         // Nothing changed since the last rebuild. Returning here avoids erasing and restoring the

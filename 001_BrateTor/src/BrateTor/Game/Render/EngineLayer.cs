@@ -126,6 +126,38 @@ public partial class EngineLayer : Node2D
 			if (!arrivals.Contains(e.View.Id)) e.Gone = true;
 	}
 
+	/// <summary>
+	/// Runs the layer's clock each frame: the shown tick follows the steered clock, every engine
+	/// moves to its place at that tick, fades in on arrival and out once gone, and its crew and
+	/// then its water come on while it stands working at the end of its route.
+	/// </summary>
+	public override void _Process(double delta)
+	{
+		Mirror m = _mirror;
+		if (m is null) return;
+		float dt = (float)Math.Min(delta, 0.1);
+		_clock += dt;
+		if (_rate > 0) _shownTick = (Now() - _start) * _rate - LagTicks;
+		var ended = new List<int>();
+		foreach (Engine e in _engines.Values)
+		{
+			e.Along = At(e, _shownTick);
+			e.Fade = Mathf.MoveToward(e.Fade, e.Gone ? 0 : 1, dt / FadeSeconds);
+			if (e.Gone && e.Fade <= 0) { ended.Add(e.View.Id); continue; }
+			e.Lot = e.View.Lot;
+			bool working = !e.Gone && e.View.State == EngineState.Working;
+			if (working && Place(m, e) is { } place) { e.WorkAt = place.At; e.WorkAhead = place.Ahead; }
+			e.Crew = Mathf.MoveToward(e.Crew, working ? 1 : 0, dt / CrewSeconds);
+			e.Water = Mathf.MoveToward(e.Water, working && e.Crew >= 1 ? 1 : 0, dt / WaterSeconds);
+		}
+		foreach (int id in ended) _engines.Remove(id);
+		if (_engines.Count > 0 || ended.Count > 0)
+		{
+			QueueRedraw();
+			Front.QueueRedraw();
+		}
+	}
+
 	/// <summary>The wall clock in seconds.</summary>
 	static double Now() => Time.GetTicksUsec() / 1e6;
 
@@ -201,7 +233,7 @@ public partial class EngineLayer : Node2D
 		if (n == 0) return null;
 		// Going back, the drawn route reverses, so the engine faces and lanes the
 		// way it drives (02 Streets and street generation).
-		bool back = e.View.State == EngineState.Returning;
+		bool back = e.View.State == EngineState.Back;
 		int Tile(int i) => route[back ? n - 1 - i : i];
 		// The added 0.5 makes each tile span from half a step before its index to half a step
 		// after it. Along 2.0 therefore lands in the middle of tile 2, with t = 0.5.
@@ -249,8 +281,8 @@ public partial class EngineLayer : Node2D
 		float alpha = e.Fade * mark;
 		DrawCircle(centre, 4.5f * world, new Color(1, 1, 1, alpha));
 		DrawCircle(centre, DotRadius * world, LightRed with { A = alpha });
-		// A destroyed engine shows only the dot; otherwise the rings widen and fade.
-		if (e.View.State == EngineState.Destroyed) return;
+		// An engine on its way back shows only the dot; otherwise the rings widen and fade.
+		if (e.View.State == EngineState.Back) return;
 		for (int phase = 0; phase < 2; phase++)
 		{
 			// The second ring runs a quarter cycle behind the first. Each ring grows from
@@ -282,7 +314,7 @@ public partial class EngineLayer : Node2D
 		_mesh.Box(at + ahead * 7.3f, ahead, 0.6f, Width, 0.4f, 1.4f, Faded(Bumper));
 		_mesh.Quad(_mesh.Corners(body, ahead, side, 10.5f, 2.2f, 5.3f), Faded(Ladder));
 		// The red lights alternate every quarter second, and stay dark on the way back.
-		bool lit = e.View.State != EngineState.Returning;
+		bool lit = e.View.State != EngineState.Back;
 		// Toggles every FlashSeconds. The two lights below always take opposite states.
 		bool flash = (int)(_clock / FlashSeconds) % 2 == 0;
 		Vector2 crown = cab + ahead * 0.2f;

@@ -117,7 +117,7 @@ public partial class GhostLayer : Node2D
             var outline = lot.Placement.Outline();
             if (sprite != null)
             {
-                Place(sprite, new Vector2(outline.CenterX, outline.CenterY) * 32, tint);
+                Place(sprite, new Vector2((float)outline.CenterX, (float)outline.CenterY) * 32, tint);
             }
         }
     }

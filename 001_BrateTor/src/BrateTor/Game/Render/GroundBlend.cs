@@ -1,5 +1,5 @@
 using Godot;
-using Sim;
+using BrateTor.Sim;
 
 namespace BrateTor.Game.Render;
 

@@ -31,33 +31,33 @@ public static class KeyPictures
             BuildingKind.School => LotModels.School(px, py),
             BuildingKind.MayorsHouse => LotModels.MayorsHouse(px, py),
 
-            BuildingKind.PowerPlant => LotModels.CoalPlant(px, py),
+            BuildingKind.CoalPlant => LotModels.CoalPlant(px, py),
             BuildingKind.Clinic => LotModels.Clinic(px, py),
             BuildingKind.Police => LotModels.Police(px, py),
-            BuildingKind.FireStation => LotModels.FireStation(px, py, 3),
+            BuildingKind.Fire => LotModels.FireStation(px, py, 3),
             BuildingKind.WaterTower => LotModels.WaterTower(px, py),
             BuildingKind.Station => LotModels.Station(px, py),
             BuildingKind.Depot => LotModels.Depot(px, py),
 
             BuildingKind.Gym => LotModels.Gym(px, py, 0),
-            BuildingKind.Rink => LotModels.Rink(px, py, 0),
-            BuildingKind.Court => LotModels.Court(px, py, 0),
-            BuildingKind.Tennis => LotModels.Tennis(px, py, 0),
-            BuildingKind.Ballfield => LotModels.Ballfield(px, py, 0),
+            BuildingKind.IceRink => LotModels.Rink(px, py, 0),
+            BuildingKind.BasketballCourt => LotModels.Court(px, py, 0),
+            BuildingKind.TennisCourts => LotModels.Tennis(px, py, 0),
+            BuildingKind.BaseballField => LotModels.Ballfield(px, py, 0),
             BuildingKind.Plaza => LotModels.Plaza(px, py),
-            BuildingKind.Soccer => LotModels.Soccer(px, py, 0),
-            BuildingKind.Football => LotModels.Football(px, py, 0),
+            BuildingKind.SoccerPitch => LotModels.Soccer(px, py, 0),
+            BuildingKind.FootballField => LotModels.Football(px, py, 0),
             BuildingKind.Skatepark => LotModels.Skatepark(px, py, 0),
-            BuildingKind.Pool => LotModels.Pool(px, py, 0),
+            BuildingKind.CommunityPool => LotModels.Pool(px, py, 0),
             BuildingKind.SplashPad => LotModels.SplashPad(px, py, 0),
             BuildingKind.TrailHead => LotModels.TrailHead(px, py, 4, 0, 0),
 
             _ => throw new ArgumentOutOfRangeException(nameof(kind), kind, "parks have their own pictures")
         };
         // the grounds are framed by their whole render
-        bool standing = kind is not (BuildingKind.Rink or BuildingKind.Court or BuildingKind.Tennis or
-            BuildingKind.Ballfield or BuildingKind.Plaza or BuildingKind.Soccer or BuildingKind.Football or
-            BuildingKind.Skatepark or BuildingKind.Pool or BuildingKind.SplashPad or BuildingKind.TrailHead);
+        bool standing = kind is not (BuildingKind.IceRink or BuildingKind.BasketballCourt or BuildingKind.TennisCourts or
+            BuildingKind.BaseballField or BuildingKind.Plaza or BuildingKind.SoccerPitch or BuildingKind.FootballField or
+            BuildingKind.Skatepark or BuildingKind.CommunityPool or BuildingKind.SplashPad or BuildingKind.TrailHead);
         // the school's own body
         if (kind == BuildingKind.School) return Framed(full, side, SchoolAlone, standing);
         // the BrateTor's own body
@@ -77,7 +77,7 @@ public static class KeyPictures
     {
         // A site is drawn on a square of SiteSize tiles.
         float px = Tuning.Default.SiteSize * Tile / 2f;
-        return Framed(LotModels.SiteBuilding(kind, px, px, Ground.Grass), side);
+        return Framed(LotModels.SiteBuilding(kind, px, px, Ground.Plain), side);
     }
 
     // a lot's picture from the front yaw, in the posture its state draws it in: frontage is the row along the street
@@ -94,25 +94,25 @@ public static class KeyPictures
     {
         (HomeType type, int tw, int th, int variant)? pick = zone switch
         {
-            Zone.Residential when density == Density.Small => (HomeType.House, 1, 2, 0),
-            Zone.Residential when density == Density.Family => (HomeType.Terrace, 2, 2, 1),
-            Zone.Residential when density == Density.Grand => (HomeType.ApartmentBlock, 2, 2, 0),
-            Zone.Residential when density == Density.Tower => (HomeType.Tower, 2, 2, 0),
+            Zone.Housing when density == Density.Single => (HomeType.House, 1, 2, 0),
+            Zone.Housing when density == Density.Multi => (HomeType.Rowhouses, 2, 2, 1),
+            Zone.Housing when density == Density.WalkUp => (HomeType.WalkUp, 2, 2, 0),
+            Zone.Housing when density == Density.Tower => (HomeType.HighRise, 2, 2, 0),
 
-            Zone.Orchards when density == Density.Small => (HomeType.None, 1, 1, 0),
+            Zone.Extraction when density == Density.Single => (HomeType.None, 1, 1, 0),
 
-            Zone.Commerce when density == Density.Small => (HomeType.None, 2, 2, 0),
-            Zone.Commerce when density == Density.Family => (HomeType.None, 2, 3, 0),
-            Zone.Commerce when density == Density.Grand => (HomeType.None, 3, 3, 0),
+            Zone.Retail when density == Density.Single => (HomeType.None, 2, 2, 0),
+            Zone.Retail when density == Density.Multi => (HomeType.None, 2, 3, 0),
+            Zone.Retail when density == Density.WalkUp => (HomeType.None, 3, 3, 0),
 
-            Zone.Warehouse when density == Density.Small => (HomeType.Yard, 2, 2, 0),
-            Zone.Warehouse when density == Density.Family => (HomeType.Stack, 2, 2, 0),
+            Zone.Manufacturing when density == Density.Single => (HomeType.None, 2, 2, 0),
+            Zone.Manufacturing when density == Density.Multi => (HomeType.None, 2, 2, 0),
 
             _ => null
         };
         // The frontage is the lot's width in tiles, so the street row runs along tw.
         return pick is { } p ? OfLot(zone, p.type, p.tw * Tile / 2f, p.th * Tile / 2f, p.variant,
-            LotState.InUse, Ground.Grass, p.tw, side) : null;
+            LotState.InUse, Ground.Plain, p.tw, side) : null;
     }
 
     // the bulldozer's portrait
@@ -125,7 +125,7 @@ public static class KeyPictures
     public static Picture Trees(Species species, int side = Side)
     {
         var model = new Model();
-        var trees = species == Species.Broad ? new[] { (Species.Pitch, 9f, 9f), (Species.Funnel, -9f, 3f), (Species.Bonsai, 10f, -6f), (Species.Weeping, -6f, -10f) }
+        var trees = species == Species.Mixed ? new[] { (Species.Pine, 9f, 9f), (Species.Poplar, -9f, 3f), (Species.Oak, 10f, -6f), (Species.Birch, -6f, -10f) }
             : new[] { (species, -11f, 8f), (species, 12f, 4f), (species, 0f, -11f) };
         // The variant is always in 0 to 3, because of the mask. For x = 9 and z = 9 it is 18 & 3 =
         // 2. For x = -9 and z = 3 it is -6 & 3 = 2.

@@ -122,9 +122,9 @@ public sealed class LotArt
 		return new Key(lot.Zone, lot.Type,
 			(int)Math.Round(o.HalfAlong * 1000), (int)Math.Round(o.HalfBack * 1000),
 			lot.Variant, state, ground, orientation,
-			lot.Zone == Zone.Residential ? lot.Placement.Frontage : 0,
-			lot.Zone == Zone.Dirt ? site : default, roadCorners,
-			lot.Zone is Zone.Residential or Zone.HighRise ? lot.Level : default);
+			lot.Zone == Zone.Housing ? lot.Placement.Frontage : 0,
+			lot.Zone == Zone.Site ? site : default, roadCorners,
+			lot.Zone is Zone.Housing or Zone.Retail ? lot.Level : default);
 	}
 
 	private static ModelRenderer.Result Draw(Key key, ModelPart part)
@@ -133,7 +133,7 @@ public sealed class LotArt
 		// Sizes in the key are thousandths: 1500 * 0.032 = 48 px.
 		var a = key.HalfAlong * pxPerUnit;
 		var b = key.HalfBack * pxPerUnit;
-		var model = key.Zone == Zone.Dirt
+		var model = key.Zone == Zone.Site
 			? LotModels.SiteBuilding(key.Site, a, b, key.Ground)
 			: LotModels.Build(key.Zone, key.Type, a, b, key.Variant, key.State, key.Ground, key.Frontage, key.Level);
 		for (var i = 0; i < 4; i++)

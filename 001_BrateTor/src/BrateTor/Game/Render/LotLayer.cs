@@ -93,8 +93,8 @@ public partial class LotLayer : Node2D
     // [impl clm.view.site-description]
     private static Color ClaimEdgeColor(SiteKind kind) => kind switch
     {
-        SiteKind.Sand => new Color(0.76f, 0.69f, 0.55f),
-        SiteKind.Cabin => new Color(0.91f, 0.35f, 0.11f),
+        SiteKind.MineHead => new Color(0.76f, 0.69f, 0.55f),
+        SiteKind.LumberCamp => new Color(0.91f, 0.35f, 0.11f),
         _ => new Color(0.82f, 0.70f, 0.23f),
     };
 
@@ -163,8 +163,8 @@ public partial class LotLayer : Node2D
     public static int Tier(Lot lot)
     {
         // Any zone other than Zoning is always tier 3. Unlisted home types also fall to 3.
-        if (lot.Zone != Zone.Zoning) return 3;
-        return lot.Type switch { HomeType.Light => 1, HomeType.Medium or HomeType.Heavy or HomeType.Semidetached => 2, _ => 3 };
+        if (lot.Zone != Zone.Housing) return 3;
+        return lot.Type switch { HomeType.House => 1, HomeType.Duplex or HomeType.Triplex or HomeType.Rowhouses => 2, _ => 3 };
     }
 
     // The building's block keeps its zone's tint, darker per tier and a little lighter

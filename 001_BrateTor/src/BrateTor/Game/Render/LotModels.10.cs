@@ -1,5 +1,5 @@
 using System.Numerics;
-using BrateTor.Game.Sim;
+using BrateTor.Sim;
 
 namespace BrateTor.Game.Render;
 

@@ -20,14 +20,14 @@ public static partial class LotModels
         }
         var arch = new Vector3[11];
         for (int k = 0; k <= 10; k++) arch[k] = Pt((x0 + x1) / 2f, k);
-        m.Poly(face, [.. arch.Select(p => abs(p, y0))]);
+        m.Poly(face, [.. arch.Select(p => WithY(p, y0))]);
         // The reversed order makes the two end faces wind opposite ways.
-        m.Poly(face, [.. Enumerable.Reverse(arch).Select(p => abs(p, y1))]);
-        for (int k = 0; k < 10; k++) m.Poly(roof, [abs(arch[k], y0), abs(arch[k], y1), abs(arch[k + 1], y1), abs(arch[k + 1], y0)]);
+        m.Poly(face, [.. Enumerable.Reverse(arch).Select(p => WithY(p, y1))]);
+        for (int k = 0; k < 10; k++) m.Poly(roof, [WithY(arch[k], y0), WithY(arch[k], y1), WithY(arch[k + 1], y1), WithY(arch[k + 1], y0)]);
         // A white band 0.4 deep stands in front of the y0 face along the curve.
         for (int k = 0; k < 10; k++)
             m.Poly(Materials.Flat(SignWhite.Tone(.9f)),
-                [abs(arch[k], y0 - .4f), abs(arch[k], y0), abs(arch[k + 1], y0), abs(arch[k + 1], y0 - .4f)]);
+                [WithY(arch[k], y0 - .4f), WithY(arch[k], y0), WithY(arch[k + 1], y0), WithY(arch[k + 1], y0 - .4f)]);
         // The collision solid is only 0.6 of the rise tall.
         m.Solids.Add(new Model.Solid(x0, x1, y0, y1, z, z + rise * .6f));
     }

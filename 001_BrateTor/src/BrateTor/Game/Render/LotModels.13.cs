@@ -125,12 +125,16 @@ public static partial class LotModels
         float X(float px) => px * hx / 16.0f;
         float Y(float py) => py * hy / 16.0f;
         var m = new Model();
-        var site = new Site(hx, hy, 0, false, Ground.Land, 1);
+        var site = new Site(hx, hy, 0, false, Ground.Plain, 1);
         Yard(m, site, Materials.Grass(Palette.Lawn, 0));
         var inkstone = Rgb.Hex(0x8F8D88);
         m.Ground(X(-48.0f), Y(-34.0f), X(48.0f), Y(-29.0f), Materials.Paving(Palette.Walk, 5.0f), 0.4f);
         m.Ground(X(RailX0), Y(-29.0f), X(-6.0f), Y(RailX0), Materials.Paving(Palette.Walk, 4.0f), 0.4f);
         Material stoneMat = Materials.Concrete(PoliceStone, ParkingAisle);
+        // The station's walls: concrete with a row of windows on each floor and a blue band under
+        // the parapet.
+        Material windows = Materials.Windows(stoneMat, 21.0f, PoliceBlue.Tone(0.8f));
+        Rgb WallFace(float u, float v) => v >= 21.0f && v < 23.5f ? PoliceBlue : windows(u, v);
         Material blueMat = new(WallFace);
         float baseX0 = X(-44.0f), baseX1 = X(14.0f), baseY0 = Y(-18.0f), baseY1 = Y(22.0f);
         m.Box(baseX0, baseY0, baseX1, baseY1, 0.0f, 25.0f, blueMat, null, true);
@@ -139,6 +143,8 @@ public static partial class LotModels
         m.Box(X(-34.0f), Y(4.0f), X(-24.0f), Y(12.0f), 25.6f, 29.0f, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(0x8E9092)), true);
         float wallX0 = X(-24.0f), wallX1 = X(-4.0f), wallY = Y(-25.0f);
         Material glass = Materials.Curtain(19.0f, PoliceBlue.Tone(0.8f));
+        // The glass front stands on a stone sill and is capped by a stone band.
+        Rgb GlassFace(float u, float v) => v < 1.0f || v >= 17.5f ? PoliceStone.Tone(0.9f) : glass(u, v);
         Material sideGlass = new(GlassFace);
         m.Box(wallX0, wallY, wallX1, baseY0, 0.0f, 19.0f, new[] { sideGlass, sideGlass, sideGlass, sideGlass }, Materials.Flat(PoliceStone.Tone(0.9f)), true);
         m.Box(wallX0 - 1.5f, wallY - 2.5f, wallX1 + 1.5f, wallY, 0.0f, 0.8f, Materials.Stucco(Palette.Stone), Materials.Stucco(Palette.Stone), false);
@@ -241,7 +247,7 @@ public static partial class LotModels
         float X(float px) => px * hx / 16.0f;
         float Y(float px) => px * hy / 16.0f;
         var m = new Model();
-        Yard(m, new Site(hx, hy, 0, false, Ground.Land, 1), ParkLawn(lawn));
+        Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), ParkLawn(lawn));
         float x0 = X(RailY), x1 = X(14.0f), y0 = Y(-8.0f), y1 = Y(8.0f);
         m.Ground(x0, y0, x1, y1, Materials.Asphalt(CourtAsphalt, 0.0f, ParkingAisle), SkatePadZ);
         m.Ground(x0, Y(-2.5f), X(-8.5f), Y(2.5f), Materials.Flat(CourtPaint), BowlFloor);
@@ -285,7 +291,7 @@ public static partial class LotModels
         float X(float px) => px * hx / ParkTile;
         float Y(float px) => px * hy / ParkTile;
         var m = new Model();
-        Yard(m, new Site(hx, hy, 0, false, Ground.Land, 1), ParkLawn(lawn));
+        Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), ParkLawn(lawn));
         float x0 = X(29.0f), y0 = Y(29.0f);
         m.Ground(-x0, -y0, x0, y0, Materials.Flat(TennisSurround), SkatePadZ);
         foreach (float cx in new[] { X(-13.5f), X(13.5f) })
@@ -323,6 +329,8 @@ public static partial class LotModels
 
     // Chain-link round a rectangle, posted about every eight metres. gate leaves a gap of that
     // half-width in the middle of the south side.
+    // The wire mesh between the posts has an upright wire about every this many metres.
+    private const float Panels = 1.5f;
     private static void ChainFence(Model m, float x0, float y0, float x1, float y1, float gate)
     {
         using var _ = m.Piece();
@@ -369,7 +377,7 @@ public static partial class LotModels
         float X(float px) => px * hx / 16.0f;
         float Y(float py) => py * hy / 16.0f;
         var m = new Model();
-        Yard(m, new Site(hx, hy, 0, false, Ground.Land, 1), ParkLawn(lawn));
+        Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), ParkLawn(lawn));
         // Home plate sits at (0, feetX), and feetY is the base-path length. The two are scaled by
         // opposite axes.
         float feetX = Y(-37.0f), feetY = X(19.0f);
@@ -408,6 +416,8 @@ public static partial class LotModels
                 new Vector2(c * foul + hw * side, end - hw), new Vector2(c * foul - hw * side, end + hw));
         }
         Material mown = ParkLawn(lawn);
+        // The outfield grass, mown in stripes four wide.
+        Rgb TrackFace(float u, float v) => mown(u, v).Tone(MathF.Floor(v / 4.0f) % 2 == 0 ? 1.0f : 0.93f);
         Material runMat = new(TrackFace);
         var running = new List<Vector2>() { new(0.0f, feetX) };
         // This adds 17 arc points after home at index 0, so running holds 18 entries.
@@ -471,7 +481,7 @@ public static partial class LotModels
         float X(float px) => px * hx / 32.0f;
         float Y(float px) => px * hy / 32.0f;
         var m = new Model();
-        Yard(m, new Site(hx, hy, 0, false, Ground.Land, 1), Materials.Paving(PlazaStone, 8.0f));
+        Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), Materials.Paving(PlazaStone, 8.0f));
         m.Cylinder(0.0f, 0.0f, X(13.0f), 0.0f, BowlFloor, Materials.Paving(PlazaStone.Tone(0.88f), 4.0f), Materials.Paving(PlazaStone.Tone(0.88f), 4.0f), 24, false);
         // Each tier starts at the height where the one below ends, so the cylinders stack. Segment
         // counts fall as the radius shrinks.

@@ -38,7 +38,7 @@ public static partial class LotModels
     static void Line(Model m, float x0, float y0, float x1, float y1)
     {
         // Raised a little off the grass it's painted over, so it never z-fights.
-        m.Ground(x0, y0, x1, y1, Materials.Flat(Chalk), height: 0.4f);
+        m.Ground(x0, y0, x1, y1, Materials.Flat(Chalk), z: 0.4f);
     }
 
     static void Outline(Model m, float x0, float y0, float x1, float y1, float width)
@@ -71,7 +71,7 @@ public static partial class LotModels
     public static Model School(float hx, float hy)
     {
         var m = new Model();
-        Yard(m, new Site(hx, hy, 0, false, Ground.Grass, 1), Materials.Grass(Palette.Lawn));
+        Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), Materials.Grass(Palette.Lawn));
         // The plan runs from -48 to 48 on each axis, so plan 48 lands on the lot's half size: with
         // hx = 24, X(42) is 21.
         BrickSchool(m, px => px * hx / 48f, py => py * hy / 48f);
@@ -104,7 +104,7 @@ public static partial class LotModels
         float yw = Y(2), yp = Y(22);
         // The facade is sized to the box, so its trim band falls in the top 2.5 of the 26-high
         // wall.
-        m.Box(x1, yw, x0, yp, 0, 26, Facade(x0 - x1, 26), limits: true);
+        m.Box(x1, yw, x0, yp, 0, 26, Facade(x0 - x1, 26), casts: true);
         m.Hip(x1, yw, x0, yp, 26, 11, roofMat, overhang: 2);
 
         // Two lower wings in front of the main block, each under its own hip roof.
@@ -113,21 +113,21 @@ public static partial class LotModels
             float a = X(wx0), b = X(wx1);
             float wy = Y(-26);
             // Each wing runs 4 past the main block's front wall at yw, overlapping it.
-            m.Box(a, wy, b, yw + 4, 0, 15.5f, Facade(b - a, 15.5f), limits: true);
+            m.Box(a, wy, b, yw + 4, 0, 15.5f, Facade(b - a, 15.5f), casts: true);
             m.Hip(a, wy, b, yw + 4, 15.5f, 7, roofMat, overhang: 2);
         }
 
         // The paved lots south of the school: asphalt, with walks between.
         var asphalt = Materials.Asphalt(Palette.Tarmac, 0, ParkingAisle);
-        m.Ground(X(PadY0), Y(-48), X(RailY), Y(-4), asphalt, height: SkatePadZ);
-        m.Ground(X(14), Y(-48), X(24), Y(-4), asphalt, height: SkatePadZ);
-        m.Ground(X(PadY0), Y(RailY), X(24), Y(-4), asphalt, height: SkatePadZ);
+        m.Ground(X(PadY0), Y(-48), X(RailY), Y(-4), asphalt, z: SkatePadZ);
+        m.Ground(X(14), Y(-48), X(24), Y(-4), asphalt, z: SkatePadZ);
+        m.Ground(X(PadY0), Y(RailY), X(24), Y(-4), asphalt, z: SkatePadZ);
         m.Ground(X(BenchY), Y(-48), X(PadY0),
-                 yw, Materials.Paving(Palette.Walk, 5), height: 0.4f);
+                 yw, Materials.Paving(Palette.Walk, 5), z: 0.4f);
         m.Ground(X(24), Y(-48), X(28),
-                 yw, Materials.Paving(Palette.Walk, 5), height: 0.4f);
+                 yw, Materials.Paving(Palette.Walk, 5), z: 0.4f);
         m.Ground(X(PadY0), Y(-4), X(24),
-                 yw, Materials.Paving(Palette.Walk, 5), height: 0.4f);
+                 yw, Materials.Paving(Palette.Walk, 5), z: 0.4f);
 
         // The school bus, parked in the lot.
         Bus(m, X(-19), Y(-33.5f));
@@ -138,9 +138,9 @@ public static partial class LotModels
 
         // A row of shrubs across the yard.
         for (float px = -10; px <= 10; px += 4)
-            m.Shrub(X(px), Y(-16.5f), reach: 1.8f, seed: (int)px + 40);
+            m.Shrub(X(px), Y(-16.5f), r: 1.8f, seed: (int)px + 40);
 
-        m.Tree(X(-6), Y(-30), height: 5, spread: 8, seed: 17);
+        m.Tree(X(-6), Y(-30), r: 5, h: 8, seed: 17);
 
         // The entrance hall in front of the main block: an arched doorway,
         // a board above it, and a round window in the gable.
@@ -156,23 +156,23 @@ public static partial class LotModels
         facade = Materials.Patch(facade, 0, width, 25.5f, 28, Materials.Flat(trim));
         // The four faces take the front first, then alternate the depth and width of the hall.
         m.Box(west, south, east, yw + 1, 0, 28,
-            new[] { facade, Facade(yw - south, 26), Facade(width, 26), Facade(yw - south, 26) }, limits: true);
+            new[] { facade, Facade(yw - south, 26), Facade(width, 26), Facade(yw - south, 26) }, casts: true);
         m.Gable(west, south, east, yw + 6, 28, 9,
             roofMat,
             Materials.Disc(Materials.Flat(trim), width / 2, 4, 2, Rgb.Hex(0x3C5A6A)),
-            limits: false, overhang: 1.2f);
+            alongX: false, overhang: 1.2f);
 
         // The tower over the middle of the main block, with an arched opening
         // in each face of its top storey.
         float yexhaust = (yw + yp) / 2;
         // The tower's x extents and its size are not passed through X or Y, so they stay the same
         // on any lot. Only its y centre, midway through the main block, follows the plan.
-        m.Box(-4.5f, yexhaust - 4.5f, 4.5f, yexhaust + 4.5f, 32, 40, Materials.Flat(trim), Materials.Flat(trim), limits: true);
+        m.Box(-4.5f, yexhaust - 4.5f, 4.5f, yexhaust + 4.5f, 32, 40, Materials.Flat(trim), Materials.Flat(trim), casts: true);
         // The arch is centred at u = 4, the middle of the 8-wide face.
         var skirt = Materials.Arch(Materials.Flat(trim), 4, 1, 2.4f, 6,
             new Material((u, v) => v < 4 && MathF.Abs(u - 2.4f) < 1.2f && v > 1 ? Rgb.Hex(0x7A6A3A) : Rgb.Hex(0x23262A)));
         // The top storey is inset 0.5 on each side of the 9-wide storey below it.
-        m.Box(-4, yexhaust - 4, 4, yexhaust + 4, 40, 48, skirt, limits: true);
+        m.Box(-4, yexhaust - 4, 4, yexhaust + 4, 40, 48, skirt, casts: true);
         // The cornice and the roof over the tower.
         m.Box(-5.1f, yexhaust - 5.1f, 5.1f, yexhaust + 5.1f, 48, 49.2f, Materials.Flat(trim), Materials.Flat(trim));
         // The roof starts at 49.2, the top of the cornice, which juts 1.1 past the storey under
@@ -183,19 +183,19 @@ public static partial class LotModels
         float internalX0 = X(-18), internalX1 = X(18);
         float internalY0 = Y(44);
         var high = Materials.HighWindows(Materials.Brick(brick), 20, false, 6, 10, 7);
-        m.Box(internalX0, yp, internalX1, internalY0, 0, 20, high, limits: true);
+        m.Box(internalX0, yp, internalX1, internalY0, 0, 20, high, casts: true);
         m.Gable(internalX0, yp, internalX1, internalY0, 20, 7, roofMat, Materials.Brick(brick), false, 1.5f);
 
         // Shrubs along the front of the wings.
         foreach (float fx in new float[] { -39, -35, -31, 31, 35, 39 })
         {
             // The seed is the plan x, so each of the six shrubs differs.
-            m.Shrub(X(fx), Y(-28.5f), reach: 2, seed: (int)fx);
+            m.Shrub(X(fx), Y(-28.5f), r: 2, seed: (int)fx);
         }
 
         // Trees at the corners of the lot and beside the extension.
         foreach (var (gx, gy) in new[] { (-44f, -42f), (44f, -42f), (-36f, 32f), (-26f, 42f), (36f, 32f), (26f, 42f), (-44f, 44f), (44f, 44f) })
-            m.Tree(X(gx), Y(gy), height: 6, spread: 9, seed: (int)(gx * 3 + gy));
+            m.Tree(X(gx), Y(gy), r: 6, h: 9, seed: (int)(gx * 3 + gy));
     }
 
     static void Flagpole(Model m, float x, float y, float top)
@@ -212,7 +212,7 @@ public static partial class LotModels
             {
                 new Vector3(x - 11, y, top - 8.5f), new Vector3(x, y, top - 8.5f),
                 new Vector3(x, y, top), new Vector3(x - 11, y, top)
-            }, banner, twoSided: true));
+            }, banner, TwoSided: true));
     }
 
     static void Bus(Model m, float x, float y)
@@ -228,7 +228,7 @@ public static partial class LotModels
         });
         // The body ends where the hood begins, at y + PipeWall.
         m.Box(x - 3.2f, y - 13, x + 3.2f, y + PipeWall, 0.6f, 9.5f,
-            side, Materials.Flat(BusRoof), limits: true);
+            side, Materials.Flat(BusRoof), casts: true);
         // The hood and bumper, lower than the body and the same yellow.
         m.Box(x - 3, y + PipeWall, x + 3, y + 14, 0.6f, 6,
             Materials.Flat(BusYellow), Materials.Flat(BusYellow.Tone(1.05f)));
@@ -248,8 +248,8 @@ public static partial class LotModels
             m.Poly(red, new Vector3(x + 3 - 0.4f, ay, 0), new Vector3(x + 3 + 0.4f, ay, 0),
                 new Vector3(x + 0.4f, ay, 11), new Vector3(x - 0.4f, ay, 11));
             // These must follow both Poly calls, so that ^1 and ^2 are the two legs just added.
-            var prev1 = m.Faces[^1]; prev1.TwoSided = true; m.Faces[^1] = prev1;
-            var prev2 = m.Faces[^2]; prev2.TwoSided = true; m.Faces[^2] = prev2;
+            m.Faces[^1] = m.Faces[^1] with { TwoSided = true };
+            m.Faces[^2] = m.Faces[^2] with { TwoSided = true };
         }
         // The crossbar between the tops.
         m.Box(x - 0.4f, y0, x + 0.4f, y1, 10.2f, 11, Materials.Flat(PlayBlue));
@@ -353,7 +353,7 @@ public static partial class LotModels
         {
             int j = (i + 1) % 4;
             // Only the four long sides are built; the ends stay open.
-            m.Faces.Add(new Model.Face([a0[i], a0[j], a1[j], a1[i]], material, twoSided: true));
+            m.Faces.Add(new Model.Face([a0[i], a0[j], a1[j], a1[i]], material, TwoSided: true));
         }
     }
 
@@ -363,7 +363,7 @@ public static partial class LotModels
         var site = new Site(hx, hy, 0, false, ground, 1);
         switch (kind)
         {
-            case SiteKind.Farm: Farmhouse(m, site); break;
+            case SiteKind.Farmhouse: Farmhouse(m, site); break;
             case SiteKind.LumberCamp: LumberCamp(m, site); break;
             // Any kind but Farm and LumberCamp gets the mine head.
             default: MineHead(m, site); break;
@@ -381,16 +381,16 @@ public static partial class LotModels
         var torn = Speckle(Rgb.Hex(0xB5A988), 40, 2, 0.14f);
         Yard(m, s, Lawn(s));
         // The drive starts 0.4 past the lot's south edge.
-        m.Ground(3, -s.Hy - 0.4f, 12, 2, torn, height: 0.4f);
+        m.Ground(3, -s.Hy - 0.4f, 12, 2, torn, z: 0.4f);
         // The farmyard between the house, the barn and the tractor.
-        m.Ground(-6, -6, 30, 6, torn, height: 0.4f);
+        m.Ground(-6, -6, 30, 6, torn, z: 0.4f);
 
         // Clapboard walls with windows, the front door on the first wall.
         var siding = Materials.Siding(white);
         var pane = Materials.Windows(siding, 14, Rgb.Hex(0x4D5A63), false, 14, 4.5f, 6, 7, 3.6f, 0);
         var front = Materials.Patch(pane, 9, 13, 0, 8.5f, Materials.Door(Rgb.Hex(0x7A2F2A)));
-        m.Box(BenchY, PadY0, -6, -8, 0, 14, new[] { front, pane, pane, pane }, limits: true);
-        m.Gable(BenchY, PadY0, -6, -8, 14, 9, Materials.Shingles(roof), Materials.Siding(white), limits: true, overhang: 2);
+        m.Box(BenchY, PadY0, -6, -8, 0, 14, new[] { front, pane, pane, pane }, casts: true);
+        m.Gable(BenchY, PadY0, -6, -8, 14, 9, Materials.Shingles(roof), Materials.Siding(white), alongX: true, overhang: 2);
         // The brick chimney.
         m.Box(PadY0, -18, -21, -15, 16, 26, Materials.Brick(Rgb.Hex(0x8A4F3C)), Materials.Flat(Palette.Soot));
         // The porch: its deck, three posts and a shingled lean-to roof.
@@ -424,14 +424,14 @@ public static partial class LotModels
         });
         var barnFront = Materials.Patch(corners, 8, 22, 0, 13, door);
         var barnSide = Materials.Windows(boards, 18, trim, false, 18, 8, 4, 8, 3, 0);
-        m.Box(-1, 6, 29, 31, 0, 18, new[] { barnFront, barnSide, boards, barnSide }, limits: true);
+        m.Box(-1, 6, 29, 31, 0, 18, new[] { barnFront, barnSide, boards, barnSide }, casts: true);
         var hayBoards = Boarded(Rgb.Hex(0x4A2A22), 3.5f);
         // A frame 0.7 wide on both sides and above 6.3 of the 6-by-7 hayloft door.
         var hayDoor = new Material((u, v) => u < 0.7f || u > 5.3f || v > 6.3f ? trim : hayBoards.Invoke(u, v));
         // Centred on the 30-wide gable end at 15.
         var gableEnd = Materials.Patch(boards, 12, 18, 0, 7, hayDoor);
         // The ridge is at 31, the 18 wall plus the 13 rise, which is where the cupola sits.
-        m.Gable(-1, 6, 29, 31, 18, 13, Materials.Corrugated(Rgb.Hex(0x7F8B8C)), gableEnd, limits: false, overhang: 2);
+        m.Gable(-1, 6, 29, 31, 18, 13, Materials.Corrugated(Rgb.Hex(0x7F8B8C)), gableEnd, alongX: false, overhang: 2);
         // The cupola on the ridge.
         m.Box(12.5f, 18.5f, 16.5f, 22.5f, 31, 34, Materials.Flat(trim), Materials.Flat(Rgb.Hex(0x7F8B8C)));
 
@@ -458,9 +458,9 @@ public static partial class LotModels
         m.Cylinder(22.7f, 1.5f, RailTop, 0, 3.4f, Materials.Flat(Palette.Soot), null, 8, false);
 
         // A tree west of the house and two shrubs by its east wall.
-        m.Tree(-29, -3, height: 6, spread: 10, seed: 3);
-        m.Shrub(-3, -21, reach: 2.2f, seed: 5);
-        m.Shrub(-3, -12, reach: 2.2f, seed: 6);
+        m.Tree(-29, -3, r: 6, h: 10, seed: 3);
+        m.Shrub(-3, -21, r: 2.2f, seed: 5);
+        m.Shrub(-3, -12, r: 2.2f, seed: 6);
     }
 
     /// <summary>The lumber camp: a log cabin with a stovepipe, an open saw
@@ -480,11 +480,11 @@ public static partial class LotModels
         var west = Materials.Windows(side, 10, Rgb.Hex(0xC9B48A), false, 10, 3, 4.5f, 8, 3.5f, 0);
         // The door goes on the first face, which is 20 wide, from 8.5 to 12.5.
         var end = Materials.Patch(west, 8.5f, 12.5f, 0, 7.5f, Materials.Door(Rgb.Hex(0x3F5A3A)));
-        m.Box(-29, BenchY, -9, -13, 0, 10, new[] { end, west, west, west }, limits: true);
+        m.Box(-29, BenchY, -9, -13, 0, 10, new[] { end, west, west, west }, casts: true);
         m.Gable(-29, BenchY, -9, -13, 10, 8,
             Materials.Shingles(Rgb.Hex(0x4F5F48)),
             side,
-            limits: true, overhang: 2);
+            alongX: true, overhang: 2);
         // The stovepipe through the roof.
         m.Cylinder(-14, -19, 1, 13, 24, Materials.Flat(Palette.Soot), Materials.Flat(Palette.Dark), 6, false);
 
@@ -507,7 +507,7 @@ public static partial class LotModels
         m.Gable(-8, 8, 30, 30, 14, 7,
             Materials.Corrugated(Rgb.Hex(0x8A5F45)),
             Materials.Flat(Rgb.Hex(0x866647)),
-            limits: true, overhang: 2);
+            alongX: true, overhang: 2);
         m.Dome(-20, 18, 9, 0, 8,
             Speckle(Rgb.Hex(0xD2B47C), 52, 1.5f, 0.12f), 12, 24);
 
@@ -520,9 +520,9 @@ public static partial class LotModels
         // Rings on the first and third faces and bark on the others, so cut ends show at both ends
         // of each pile.
         m.Box(0, -29, 13, -9, 0, 7, new[] { rings, seasoned, rings, seasoned },
-            seasoned, limits: true);
+            seasoned, casts: true);
         m.Box(16, -29, 30, -11, 0, 10,
-            new[] { rings, seasoned, rings, seasoned }, seasoned, limits: true);
+            new[] { rings, seasoned, rings, seasoned }, seasoned, casts: true);
         // 3.4 high, one log diameter.
         m.Box(4, 0, 22, 4, 0, 3.4f, seasoned, seasoned);
     }

@@ -152,8 +152,8 @@ public static partial class LotModels
         // colour is never drawn.
         var (spot, beams, lift, thick, shaft, top, rail) = kind switch
         {
-            SiteKind.Park => (8f, new[] { 2.8f, 5.2f }, 6.5f, 1.3f, Rgb.Hex(0x8D7A5E), Rgb.Hex(0xC2B08C), (Rgb?)null),
-            SiteKind.Headframe => (16f, new float[] { }, 10f, 2f, Rgb.Hex(0xCFC4A8), Rgb.Hex(0), Rgb.Hex(0xE8591C)),
+            SiteKind.Farmhouse => (8f, new[] { 2.8f, 5.2f }, 6.5f, 1.3f, Rgb.Hex(0x8D7A5E), Rgb.Hex(0xC2B08C), (Rgb?)null),
+            SiteKind.MineHead => (16f, new float[] { }, 10f, 2f, Rgb.Hex(0xCFC4A8), Rgb.Hex(0), Rgb.Hex(0xE8591C)),
             _ => (10.67f, new[] { 3.8f }, 4.8f, 1.3f, Rgb.Hex(0x53575C), Rgb.Hex(0xD0B23A), (Rgb?)null),
         };
         float half = thick / 2f;

@@ -14,7 +14,7 @@ public static partial class LotModels
     /// <summary>A wedge run-up of the given rise, laid along x or y, with closed
     /// sides.</summary>
     private static void Wedge(Model m, float x0, float y0, float x1, float y1,
-        float rise, Material material, bool alongX, int upward, float z0 = SkatePadZ)
+        float rise, Material material, bool alongX = true, int upward = 1, float z0 = SkatePadZ)
     {
         static Vector3 P(float x, float y, float z) => new(x, y, z);
         using var _ = m.Piece();
@@ -171,6 +171,51 @@ public static partial class LotModels
     }
 
     // --- Leisure pools ------------------------------------------------------
+
+    /// <summary>
+    /// A splash pad: a round deck of wet paving on the park lawn with a shallow blue pad in the
+    /// middle, a ring of spray posts and a tall jet in the centre, benches on two sides, a
+    /// shade canopy and trees at the corners.
+    /// </summary>
+    public static Model SplashPad(float hx, float hy, int lawn = 0)
+    {
+        float X(float px) => px * hx / 32f;
+        float Y(float px) => px * hy / 32f;
+        var m = new Model();
+        Yard(m, new Site(hx, hy, 0, false, default, 1), ParkLawn(lawn));
+        float r = MathF.Min(X(22f), Y(22f));
+        m.Cylinder(0f, 0f, r, 0f, .3f, Materials.Flat(PoolDeck.Tone(.9f)), Materials.Paving(PoolDeck, 4f), 20, false);
+        // The pad is ringed in two blues, so it reads as wet even without the spray.
+        var pad = new Material((u, v) => SplashBlue.Tone(.94f + .1f * MathF.Sin(u * .8f + MathF.Sin(v * .6f) * 1.4f)));
+        m.Cylinder(0f, 0f, r * .62f, .3f, .4f, Materials.Flat(SplashBlue.Tone(.8f)), pad, 16, false);
+        var spray = Materials.Flat(SprayWater);
+        // Six spray posts on a ring, each with a plume above it.
+        for (var k = 0; k < 6; k++)
+        {
+            var at = Spoke(k * 4) * r * .45f;
+            using (m.Piece())
+            {
+                m.Cylinder(at.X, at.Y, .5f, .4f, 2f, Materials.Flat(PlayBlue), Materials.Flat(PlayRed), 6, false);
+                m.Cylinder(at.X, at.Y, .8f, 2f, 4.5f, spray, spray, 6, false);
+            }
+        }
+        using (m.Piece())
+        {
+            m.Cylinder(0f, 0f, .7f, .4f, 3f, Materials.Flat(PlayRed), null, 8, false);
+            m.Cylinder(0f, 0f, 1.1f, 3f, 8f, spray, spray, 8, false);
+        }
+        Bench(m, X(-26f), Y(-4f), false);
+        Bench(m, X(26f), Y(-4f), false);
+        using (m.Piece())
+        {
+            // The canopy stands on one post behind the pad.
+            m.Box(X(-.4f), Y(27f) - .4f, X(.4f), Y(27f) + .4f, 0f, 7f, Materials.Flat(Palette.Dark), null, false);
+            m.Cylinder(0f, Y(27f), 4f, 7f, 7.6f, Materials.Flat(PlayBlue.Tone(.85f)), Materials.Flat(PlayBlue), 8, true);
+        }
+        m.Tree(X(-29f), Y(29f), 4f, 5.5f, 95);
+        m.Tree(X(29f), Y(-29f), 3.5f, 5f, 97);
+        return m;
+    }
 
     public static Model Pool(float hx, float hy, int lawn = 0)
     {

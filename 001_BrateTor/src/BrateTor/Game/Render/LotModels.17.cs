@@ -49,8 +49,8 @@ public static partial class LotModels
             facade = Materials.Patch(facade, x, x + bayHalf, 0f, 9.5f, serviced[i] ? BayInside : RollUp(s.Vacant));
         }
 
-        m.Box(x0, closet, x1, stall, 0f, ParkingAisle, [facade, body, ShopBack(wall, across, s.Vacant), body], walled: true);
-        m.Gable(x0, closet, x1, stall, ParkingAisle, Math.Min(4f, (stall - closet) * 0.25f), Materials.Corrugated(brand.Tone(0.85f)), body, walled: true, 1f);
+        m.Box(x0, closet, x1, stall, 0f, ParkingAisle, [facade, body, ShopBack(wall, across, s.Vacant), body], casts: true);
+        m.Gable(x0, closet, x1, stall, ParkingAisle, Math.Min(4f, (stall - closet) * 0.25f), Materials.Corrugated(brand.Tone(0.85f)), body, alongX: true, 1f);
         float row = closet - 5.5f - 1f;
 
         // Cars are drawn only when their front edge at row - 5 stays at least 1 inside the lot's
@@ -98,7 +98,7 @@ public static partial class LotModels
             float px = -s.Hx + 2.5f;
             float py = -s.Hy + 2.5f;
             float halfX = Math.Min(5.5f, s.Hx * SkatePadZ);
-            m.Box(px - 0.7f, py - 0.7f, px + 0.7f, py + 0.7f, 0f, 20f, Materials.Flat(Rgb.Hex(0x5e6063)), walled: false);
+            m.Box(px - 0.7f, py - 0.7f, px + 0.7f, py + 0.7f, 0f, 20f, Materials.Flat(Rgb.Hex(0x5e6063)), casts: false);
             m.Box(px - halfX, py - 1f, px + halfX, py + 1f, 20f, 27f, Board(brand, Rgb.Hex(0x2a2826), 7f, s.Vacant, s.Variant + 23), Materials.Flat(s.Vacant ? Rgb.Hex(0x8f8a7e) : brand));
         }
     }
@@ -135,7 +135,7 @@ public static partial class LotModels
             foreach (float z in (float[])[0.4f, 3.4f])
             {
                 // Bases at 0.4 and 3.4 rest on top of the 0.4-thick shelves at 0 and 3.
-                m.Cylinder(x, y, 1.1f, z, z + 2.2f, rubber, Materials.Flat(Rgb.Hex(0x3a3a3a)), edges: false);
+                m.Cylinder(x, y, 1.1f, z, z + 2.2f, rubber, Materials.Flat(Rgb.Hex(0x3a3a3a)), casts: false);
             }
         }
     }
@@ -237,9 +237,9 @@ public static partial class LotModels
             m.Box(cx + 2.8f, cy - 0.4f, cx + 3.4f, cy + 0.4f, 0f, 6.5f, pillar);
             m.Box(cx - 2.8f, cy - SkatePadZ, cx + 2.8f, cy + SkatePadZ, 2.2f, 5.8f,
                 [Materials.Flat(TrailMap), pillar, pillar, pillar],
-                cap: pillar, walled: true);
+                top: pillar, casts: true);
             m.Gable(cx - 3.8f, cy - 1.6f, cx + 3.8f, cy + 1.6f, 6.5f, 1.5f,
-                Materials.Shingles(KioskRoof), pillar, walled: true, 0.4f);
+                Materials.Shingles(KioskRoof), pillar, alongX: true, 0.4f);
         }
 
         using (m.Piece())
@@ -253,7 +253,7 @@ public static partial class LotModels
 
         // Green bin and a bench.
         m.Cylinder(wx(10f), wy(3f), 0.9f, 0f, 2.2f, Materials.Flat(Rgb.Hex(0x3f5a3a)),
-            Materials.Flat(Rgb.Hex(0x2f4a2a)), 10, edges: true);
+            Materials.Flat(Rgb.Hex(0x2f4a2a)), 10, casts: true);
         Bench(m, wx(-9f), wy(15f), false);
         // The seeds are fixed, so every trailhead gets the same trees whatever its variant.
         m.Tree(wx(-11f), wy(26f), 5.5f, 8f, 101);
@@ -314,7 +314,7 @@ public static partial class LotModels
         {
             foreach (float y in (float[])[-leg, leg])
             {
-                m.Box(x - 0.9f, y - 0.9f, x + 0.9f, y + 0.9f, 0f, 34f, Materials.Flat(TowerSteel), walled: true);
+                m.Box(x - 0.9f, y - 0.9f, x + 0.9f, y + 0.9f, 0f, 34f, Materials.Flat(TowerSteel), casts: true);
             }
         }
 
@@ -328,7 +328,7 @@ public static partial class LotModels
         m.Cylinder(0f, 0f, 2.2f, 0f, 34f, Materials.Flat(TowerSteel), null, 8, true);
 
         // Pump house.
-        m.Box(wx(4f), wy(-20f), wx(18f), wy(-8f), 0f, 7f, Materials.Flat(Palette.Stone), Materials.Flat(TowerSteel.Tone(0.8f)), walled: true);
+        m.Box(wx(4f), wy(-20f), wx(18f), wy(-8f), 0f, 7f, Materials.Flat(Palette.Stone), Materials.Flat(TowerSteel.Tone(0.8f)), casts: true);
 
         // Tank on its balcony ring.
         float tank = wx(16f);

@@ -1,6 +1,5 @@
 using System.Numerics;
 using BrateTor.Sim;
-using static BrateTor.Game.Render.LotParts;
 
 namespace BrateTor.Game.Render;
 
@@ -171,29 +170,29 @@ public static partial class LotModels
     /// Coordinates are authored on a reference where 48 stands for the full half extent; with hx =
     /// 24, px = 12 becomes 6.
     /// </summary>
-    private static float ScaleX(float px, ref LotModels.li scope)
+    internal static float ScaleX(float px, float hx)
     {
-        return px * scope.hx / 48f;
+        return px * hx / 48f;
     }
-    private static float ScaleY(float px, ref LotModels.li scope)
+    internal static float ScaleY(float px, float hy)
     {
-        return px * scope.hy / 48f;
+        return px * hy / 48f;
     }
     /// <summary>
     /// X and Y scale separately, so on a lot that isn't square the layout stretches rather than
     /// keeping its proportions.
     /// </summary>
-    private static Vector2 ScalePoint(float x, float y, ref LotModels.li scope)
+    private static Vector2 ScalePoint(float x, float y, float hx, float hy)
     {
-        return new Vector2(ScaleX(x, ref scope), ScaleY(y, ref scope));
+        return new Vector2(ScaleX(x, hx), ScaleY(y, hy));
     }
     /// <summary>
     /// Opening receives only hx, and its Y is then multiplied by hy / hx, so with hx = 20 and hy =
     /// 30 the Y grows by 1.5. An hx of zero makes the result non-finite.
     /// </summary>
-    private static Vector2 OpeningOnSide(int side, ref LotModels.li scope)
+    private static Vector2 OpeningOnSide(int side, float hx, float hy)
     {
-        return Opening(3, side, scope.hx) * new Vector2(1f, scope.hy / scope.hx);
+        return Opening(3, side, hx) * new Vector2(1f, hy / hx);
     }
 
     /// <summary>The point with its Y replaced.</summary>
@@ -203,7 +202,7 @@ public static partial class LotModels
     }
 
     /// <summary>A thin upright post centred on (x, y), standing from 0 to 6 in the wire material.</summary>
-    private static void Post(float x, float y, ref LotModels.mc scope)
+    private static void Post(float x, float y, (Model m, Material wire) scope)
     {
         // The post is 2 × SkatePadZ wide on both axes. Its top at 6 lines up with the top of the
         // rails.
@@ -211,7 +210,7 @@ public static partial class LotModels
     }
 
     /// <summary>A thin rail at height 5.6 to 6 along a constant-y line, from x = <paramref name="from"/> to <paramref name="to"/>.</summary>
-    private static void RailAlongX(float from, float to, float y, ref LotModels.mc scope)
+    private static void RailAlongX(float from, float to, float y, (Model m, Material wire) scope)
     {
         // The rail is 0.3 thick and fills 5.6 to 6, so it sits flush with the top of the posts
         // from Post.
@@ -219,13 +218,13 @@ public static partial class LotModels
     }
 
     /// <summary>The constant-x counterpart of <see cref="RailAlongX"/>.</summary>
-    private static void RailAlongY(float from, float to, float x, ref LotModels.mc scope)
+    private static void RailAlongY(float from, float to, float x, (Model m, Material wire) scope)
     {
         scope.m.Box(x - 0.15f, from, x + 0.15f, to, 5.6f, 6f, scope.wire, null, false);
     }
 
     /// <summary>Whether (x, y) lies within one unit of the stored point on both axes.</summary>
-    private static bool IsNear(float x, float y, ref LotModels.mk scope)
+    private static bool IsNear(float x, float y, (float a, float b) scope)
     {
         // The test is a square, not a circle, and it is strict: a point exactly one unit off on
         // either axis does not count as near.
@@ -243,7 +242,7 @@ public static partial class LotModels
     // ───────────────────────────────────────────────────────────────────────
 
     /// <summary>A lot's half extents, look variant, occupancy, ground and frontage.</summary>
-    private readonly record struct Site(float Hx, float Hy, int Variant, bool Vacant,
+    private record struct Site(float Hx, float Hy, int Variant, bool Vacant,
         Ground Ground = default, int Frontage = 1)
     {
         /// <summary>
@@ -256,7 +255,7 @@ public static partial class LotModels
     }
 
     /// <summary>One shopfront's face and its fittings.</summary>
-    private readonly record struct ShopLook(Rgb Wall, Rgb Cloth, Rgb Stripe, Rgb Board, Rgb Letters, Rgb Door, Rgb[] Display, float Glass);
+    private record struct ShopLook(Rgb Wall, Rgb Cloth, Rgb Stripe, Rgb Board, Rgb Letters, Rgb Door, Rgb[] Display, float Glass);
 
     private sealed partial class FacadeKit
     {

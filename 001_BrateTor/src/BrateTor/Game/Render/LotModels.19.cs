@@ -1,5 +1,5 @@
 using Godot;
-using Sim;
+using BrateTor.Sim;
 namespace BrateTor.Game.Render;
 
 public static partial class LotModels
@@ -18,7 +18,7 @@ public static partial class LotModels
 
     enum MansionForm { Mansion, Colonial, Court, Modern }
 
-    private sealed partial class kk
+    private sealed partial class FacadeKit
     {
         internal Rgb WindowRow(float u, float v)
         {

@@ -31,7 +31,7 @@ public static partial class LotModels
     static bool UpTo(float hx, float hy, float area) => hx * hy <= area + 1f;
 
     /// <summary>Merchants built for the district's wealth.</summary>
-    public static IReadOnlyList<ShopBuilding> ShopBuildings(float hx, float hy, Wealth level = Wealth.Modest)
+    public static IReadOnlyList<ShopBuilding> ShopBuildings(float hx, float hy, Wealth level = Wealth.Low)
     {
         // Only Mid has its own pools, and every other wealth level uses the modest pools. Sizes
         // are tested smallest first, so the order of the checks matters.
@@ -47,7 +47,7 @@ public static partial class LotModels
     }
 
     /// <summary>The merchant and storey a variant index builds.</summary>
-    public static (ShopBuilding Kind, int Variant) ShopOf(float hx, float hy, int variant, Wealth level = Wealth.Modest)
+    public static (ShopBuilding Kind, int Variant) ShopOf(float hx, float hy, int variant, Wealth level = Wealth.Low)
     {
         var pool = ShopBuildings(hx, hy, level);
         // The variant is split into a kind and a storey: the remainder picks the merchant and the
@@ -58,9 +58,9 @@ public static partial class LotModels
     }
 
     /// <summary>The inspector's name key for a built lot.</summary>
-    public static string NameKey(Zone zone, HomeType type, float hx, float hy, int variant, Wealth level = Wealth.Modest) => zone switch
+    public static string NameKey(Zone zone, HomeType type, float hx, float hy, int variant, Wealth level = Wealth.Low) => zone switch
     {
-        Zone.Residential => type switch
+        Zone.Housing => type switch
         {
             HomeType.Duplex => "inspect.lot.duplex",
             HomeType.Triplex => "inspect.lot.triplex",
@@ -69,38 +69,38 @@ public static partial class LotModels
             HomeType.HighRise => "inspect.lot.high_rise",
             _ => "inspect.lot.house",
         },
-        Zone.Commercial => ShopOf(hx, hy, variant, level) switch
+        Zone.Retail => ShopOf(hx, hy, variant, level) switch
         {
-            (ShopKind.CafeOrDiner, var v) => IsDiner(v) ? "inspect.lot.diner" : "inspect.lot.cafe",
-            (ShopKind.CornerShop, _) => "inspect.lot.corner_shop",
-            (ShopKind.ShopRow, _) => "inspect.lot.shop_row",
-            (ShopKind.StripMall, _) => "inspect.lot.strip_mall",
-            (ShopKind.GasStation, _) => "inspect.lot.gas_station",
-            (ShopKind.GasConvenience, _) => "inspect.lot.gas_convenience",
-            (ShopKind.FastFood, _) => "inspect.lot.fast_food",
-            (ShopKind.Restaurant, _) => "inspect.lot.restaurant",
-            (ShopKind.Pharmacy, _) => "inspect.lot.pharmacy",
-            (ShopKind.AutoService, _) => "inspect.lot.auto_service",
-            (ShopKind.Grocery, _) => "inspect.lot.grocery",
-            (ShopKind.CarDealership, _) => "inspect.lot.car_dealership",
-            (ShopKind.GardenCenter, _) => "inspect.lot.garden_center",
-            (ShopKind.Boutique, _) => "inspect.lot.boutique",
-            (ShopKind.Bistro, _) => "inspect.lot.bistro",
-            (ShopKind.Arcade, _) => "inspect.lot.arcade",
-            (ShopKind.MarketHall, _) => "inspect.lot.market_hall",
-            (ShopKind.LifestyleCenter, _) => "inspect.lot.lifestyle_center",
-            (ShopKind.FineGrocer, _) => "inspect.lot.fine_grocer",
+            (ShopBuilding.CafeOrDiner, var v) => IsDiner(v) ? "inspect.lot.diner" : "inspect.lot.cafe",
+            (ShopBuilding.CornerShop, _) => "inspect.lot.corner_shop",
+            (ShopBuilding.ShopRow, _) => "inspect.lot.shop_row",
+            (ShopBuilding.StripMall, _) => "inspect.lot.strip_mall",
+            (ShopBuilding.GasStation, _) => "inspect.lot.gas_station",
+            (ShopBuilding.GasConvenience, _) => "inspect.lot.gas_convenience",
+            (ShopBuilding.FastFood, _) => "inspect.lot.fast_food",
+            (ShopBuilding.Restaurant, _) => "inspect.lot.restaurant",
+            (ShopBuilding.Pharmacy, _) => "inspect.lot.pharmacy",
+            (ShopBuilding.AutoService, _) => "inspect.lot.auto_service",
+            (ShopBuilding.Grocery, _) => "inspect.lot.grocery",
+            (ShopBuilding.CarDealership, _) => "inspect.lot.car_dealership",
+            (ShopBuilding.GardenCenter, _) => "inspect.lot.garden_center",
+            (ShopBuilding.Boutique, _) => "inspect.lot.boutique",
+            (ShopBuilding.Bistro, _) => "inspect.lot.bistro",
+            (ShopBuilding.Arcade, _) => "inspect.lot.arcade",
+            (ShopBuilding.MarketHall, _) => "inspect.lot.market_hall",
+            (ShopBuilding.LifestyleCenter, _) => "inspect.lot.lifestyle_center",
+            (ShopBuilding.FineGrocer, _) => "inspect.lot.fine_grocer",
             _ => "inspect.lot.department_store",
         },
         Zone.Office => type == HomeType.OfficePark ? "inspect.lot.office_park" : "inspect.lot.office_walk_up",
-        Zone.Industrial when UpTo(hx, hy, WorkshopArea) => "inspect.lot.workshop",
-        Zone.Industrial when UpTo(hx, hy, 1536f) => "inspect.lot.factory",
+        Zone.Manufacturing when UpTo(hx, hy, WorkshopArea) => "inspect.lot.workshop",
+        Zone.Manufacturing when UpTo(hx, hy, 1536f) => "inspect.lot.factory",
         _ => "inspect.lot.heavy_works",
     };
 
     public static Model Build(Zone zone, HomeType type, float hx, float hy, int variant,
-                              LotState state, Ground ground = Ground.Open, int frontage = 1,
-                              Wealth level = Wealth.Modest)
+                              LotState state, Ground ground = Ground.Plain, int frontage = 1,
+                              Wealth level = Wealth.Low)
     {
         var vacant = state == LotState.Vacant;
         var s = new Site(hx, hy, variant, vacant, ground, frontage);
@@ -113,17 +113,17 @@ public static partial class LotModels
         {
             // HighRise is excluded so a mid-wealth high-rise falls through to the next case and
             // builds the plain Tower.
-            case Zone.Residential when level == Wealth.Mid && type != HomeType.HighRise:
+            case Zone.Housing when level == Wealth.Mid && type != HomeType.HighRise:
                 switch (type) { case HomeType.WalkUp: FineWalkUp(m, s); break;
                                 case HomeType.Duplex: Townhomes(m, s, 2); break; case HomeType.Triplex: Townhomes(m, s, 3); break;
                                 case HomeType.Rowhouses: Townhouses(m, s); break; default: Manor(m, s); break; }
                 break;
-            case Zone.Residential:
+            case Zone.Housing:
                 switch (type) { case HomeType.Duplex: Flats(m, s, 2); break; case HomeType.Triplex: Flats(m, s, 3); break;
                                 case HomeType.Rowhouses: Rows(m, s); break; case HomeType.WalkUp: WalkUp(m, s); break;
                                 case HomeType.HighRise: Tower(m, s); break; default: House(m, s); break; }
                 break;
-            case Zone.Commercial:
+            case Zone.Retail:
                 // Uses the same ShopOf split as NameKey, so the inspector's name matches the shop
                 // that is built.
                 var (kind, storey) = ShopOf(hx, hy, variant, level);
@@ -135,8 +135,8 @@ public static partial class LotModels
             case Zone.Office: Office(m, s, false); break;
             // These industrial thresholds and their order repeat NameKey's. Change both together
             // or the inspector names a different building than the one built.
-            case Zone.Industrial when UpTo(hx, hy, WorkshopArea): Workshop(m, s); break;
-            case Zone.Industrial when UpTo(hx, hy, 1536f): Factory(m, s); break;
+            case Zone.Manufacturing when UpTo(hx, hy, WorkshopArea): Workshop(m, s); break;
+            case Zone.Manufacturing when UpTo(hx, hy, 1536f): Factory(m, s); break;
             // Also catches any zone value not listed above.
             default: Works(m, s); break;
         }

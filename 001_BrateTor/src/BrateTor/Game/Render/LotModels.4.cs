@@ -2,9 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Linq;
 using System.Numerics;
-using BrateTor.Game.Data;
-using BrateTor.Game.Sim;
-using BrateTor.Game.State;
+using BrateTor.Sim;
 
 namespace BrateTor.Game.Render;
 

@@ -241,7 +241,7 @@ public static partial class LotModels
     /// is deep enough, and up to <paramref name="most"/> parked cars. Stalls listed in
     /// <paramref name="held"/> stay empty in the first row.
     /// </summary>
-    private static void Parking(Model m, Site s, float y0, float y1, int most, int[] held = null)
+    private static void Parking(Model m, Site s, float y0, float y1, int most = int.MaxValue, int[] held = null)
     {
         float size = y1 - y0;
         // A band shallower than one aisle less 1 gets no lot at all.

@@ -33,16 +33,16 @@ public static partial class LotModels
         // The door patch spans innerX ± 4, the middle of a face 2·innerX wide, and is the first
         // face material in the box below.
         Material w = Materials.Patch(west, innerX - 4f, innerX + 4f, 0f, 9.5f, parked);
-        m.Box(-innerX, innerY0, innerX, innerY1, 0f, storey, [w, west, west, west], drum: true);
+        m.Box(-innerX, innerY0, innerX, innerY1, 0f, storey, [w, west, west, west], casts: true);
         m.Parapet(-innerX, innerY0, innerX, innerY1, storey, wall.Tone(0.86f), Materials.Gravel(Rgb.Hex(9407359)), 2.5f);
         float innerYM = (innerY0 + innerY1) / 2f;
         float innerYR = (innerY1 - innerY0) / 2f;
         // Roof plant.
         m.Box(-innerX * 0.4f, innerYM - innerYR * 0.5f, innerX * 0.1f, innerYM + innerYR * 0.1f,
-              storey + 0.5f, storey + 6f, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), drum: true);
+              storey + 0.5f, storey + 6f, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), casts: true);
         if (innerX >= PierAcross)
             m.Box(innerX * BowlFloor, innerYM - innerYR * 0.5f, innerX * 0.65f, innerYM - innerYR * 0.1f,
-                  storey + 0.5f, storey + 4f, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), drum: true);
+                  storey + 0.5f, storey + 4f, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), casts: true);
         if (aisle)
         {
             m.Ground(-s.Hx, innerY1 + 1f, s.Hx, s.Hy, Materials.Asphalt(Palette.Tarmac, 7f, 19f), BowlFloor);
@@ -91,11 +91,11 @@ public static partial class LotModels
             Material skirt = new Material((u, v) => v < ParkingAisle ? glazed(u, v) : panels(u, v));
             Material fill = s.Vacant ? Materials.Flat(Rgb.Hex(7232062)) : Materials.Door(Rgb.Hex(2899273));
             Material sw = Materials.Patch(skirt, setX - storey * 1.2f, setX + storey * 1.2f, 0f, 11f, fill);
-            m.Box(-setX, skY0, setX, skY1, 0f, baseH, [sw, skirt, skirt, skirt], drum: true);
+            m.Box(-setX, skY0, setX, skY1, 0f, baseH, [sw, skirt, skirt, skirt], casts: true);
             m.Parapet(-setX, skY0, setX, skY1, baseH, panelWall.Tone(0.9f), Materials.Gravel(Rgb.Hex(9999498)), 2f);
         }
         Material fullGlass = Materials.Curtain(tower + storey * 8f, frame, glassLow, glassHigh, 8f, 8f);
-        m.Box(-halfX, skM - halfY, halfX, skM + halfY, baseH, baseH + tower, fullGlass, drum: true);
+        m.Box(-halfX, skM - halfY, halfX, skM + halfY, baseH, baseH + tower, fullGlass, casts: true);
         m.Parapet(-halfX, skM - halfY, halfX, skM + halfY, baseH + tower, frame.Tone(1.15f), Materials.Gravel(Rgb.Hex(8354933)));
         // Setback above: a narrower glazed block.
         float topY = baseH + tower;
@@ -104,17 +104,17 @@ public static partial class LotModels
         if (halfX >= 14f && halfY >= 14f)
         {
             float setC = halfX * 0.58f, setD = halfY * 0.58f;
-            m.Box(-setC, skM - setD, setC, skM + setD, topY, topY + storey * 3, Materials.Curtain(tower + storey * 12f, frame, glassLow, glassHigh, 8f, 8f), drum: true);
+            m.Box(-setC, skM - setD, setC, skM + setD, topY, topY + storey * 3, Materials.Curtain(tower + storey * 12f, frame, glassLow, glassHigh, 8f, 8f), casts: true);
             m.Parapet(-setC, skM - setD, setC, skM + setD, topY + storey * 3, frame.Tone(1.15f), Materials.Gravel(Rgb.Hex(8354933)), 1.5f);
             // topY is raised so the mast sits on whichever block is highest.
             topY += storey * 3;
         }
         // The aerial: a dark mast on the roof.
-        m.Box(-0.8f, skM - 0.8f, 0.8f, skM + 0.8f, topY, topY + storey * 3.8f, Materials.Flat(Rgb.Hex(4935509)), drum: false);
+        m.Box(-0.8f, skM - 0.8f, 0.8f, skM + 0.8f, topY, topY + storey * 3.8f, Materials.Flat(Rgb.Hex(4935509)), casts: false);
         if (terrace)
         {                                                       // a low planter behind the kerb
             m.Box(-8f, -s.Hy + 3f, 8f, -s.Hy + 6f, 0f, 3f,
-                  Materials.Concrete(Rgb.Hex(10855323), 16f), Materials.Grass(Rgb.Hex(5210176), 6), drum: false);
+                  Materials.Concrete(Rgb.Hex(10855323), 16f), Materials.Grass(Rgb.Hex(5210176), 6), casts: false);
             if (!s.Vacant)
             {   // a tree at each corner of the lot
                 // Seeds come to 17, 23, 19 and 25 plus Variant, so the four corner trees never
@@ -145,7 +145,7 @@ public static partial class LotModels
             northSouth = Materials.Patch(northSouth, x, x + 14f, 0f, 11f,
                 Materials.Corrugated(s.Vacant ? Rgb.Hex(8021320) : Rgb.Hex(13218407)));
         northSouth = Materials.Patch(northSouth, 2 * px - 6f, 2 * px - 1f, 0f, 8f, Materials.Flat(Rgb.Hex(4079427)));
-        m.Box(-px, ey0, px, ey1, 0f, bayTop, [northSouth, eave, eave, eave], drum: true);
+        m.Box(-px, ey0, px, ey1, 0f, bayTop, [northSouth, eave, eave, eave], casts: true);
         // Sawtooth roof: a sloped corrugated face and a glazed upright per bay.
         int bays = Math.Max(2, (int)MathF.Round(2f * px / BayTop));
         float bayW = 2f * px / bays;
@@ -160,11 +160,11 @@ public static partial class LotModels
             m.Poly(corrugated, new Vector3(x0, ey1, bayTop), new Vector3(x0, ey0, bayTop),
                    new Vector3(x1, ey0, bayTop + 7f), new Vector3(x1, ey1, bayTop + 7f));
             m.Faces.Add(new Model.Face([new(x1, ey0, bayTop), new(x1, ey1, bayTop),
-                new(x1, ey1, bayTop + 7f), new(x1, ey0, bayTop + 7f)], glazing, solid: true));
+                new(x1, ey1, bayTop + 7f), new(x1, ey0, bayTop + 7f)], glazing, TwoSided: true));
             m.Faces.Add(new Model.Face([new(x0, ey0, bayTop), new(x1, ey0, bayTop),
-                new(x1, ey0, bayTop + 7f)], eave, solid: true));      // gable ends
+                new(x1, ey0, bayTop + 7f)], eave, TwoSided: true));      // gable ends
             m.Faces.Add(new Model.Face([new(x1, ey1, bayTop), new(x0, ey1, bayTop),
-                new(x1, ey1, bayTop + 7f)], eave, solid: true));
+                new(x1, ey1, bayTop + 7f)], eave, TwoSided: true));
         }
         m.Solids.Add(new Model.Solid(-px, px, ey0, ey1, bayTop, bayTop + 4f));
         // ey0 + Hy is the apron depth, min(26, 0.8·Hy). It drops below 16 once Hy < 20, so shallow
@@ -176,10 +176,10 @@ public static partial class LotModels
         {
             // A few bollards on the apron.
             foreach ((int vx, int vy) in new[] { (-3, 6), (1, 4), (0, 9) })
-                m.Cylinder(vx, -s.Hy + vy, 1.8f, 0f, 5f, Materials.Flat(Rgb.Hex(3760266)), Materials.Flat(Rgb.Hex(2903152)), 8, drum: false);
+                m.Cylinder(vx, -s.Hy + vy, 1.8f, 0f, 5f, Materials.Flat(Rgb.Hex(3760266)), Materials.Flat(Rgb.Hex(2903152)), 8, casts: false);
             // A raised pad in the apron corner.
             m.Box(s.Hx - PierAcross, -s.Hy + 6f, s.Hx - PipeWall, ey0 - 3f, SkatePadZ, 6f,
-                  Materials.Flat(Rgb.Hex(14077366)), Materials.Flat(Rgb.Hex(14866884)), drum: false);
+                  Materials.Flat(Rgb.Hex(14077366)), Materials.Flat(Rgb.Hex(14866884)), casts: false);
         }
     }
 
@@ -199,25 +199,25 @@ public static partial class LotModels
         for (float x = PipeWall; x + PipeWall <= 2 * px - 4f; x += 20f)        // loading doors along the front
             loose = Materials.Patch(loose, x, x + PipeWall, 0f, ParkingAisle,
                 Materials.Corrugated(s.Vacant ? Rgb.Hex(8021320) : Rgb.Hex(12105387)));
-        m.Box(-px, ey0, px, ey1, 0f, 26f, [loose, flank, flank, flank], drum: true);
+        m.Box(-px, ey0, px, ey1, 0f, 26f, [loose, flank, flank, flank], casts: true);
         // Bays are about 38 deep, with at least one. Their roof colours alternate.
         int factoryBays = Math.Max(1, (int)MathF.Round((ey1 - ey0) / 38f));
         float bay = (ey1 - ey0) / factoryBays;
         for (int i = 0; i < factoryBays; i++)
             m.Gable(-px, ey0 + i * bay, px, ey0 + (i + 1) * bay, 26f, 9f,
-                    Materials.Corrugated(Rgb.Hex(i % 2 == 0 ? 7238776 : 7830912)), northSouth, drum: true);
+                    Materials.Corrugated(Rgb.Hex(i % 2 == 0 ? 7238776 : 7830912)), northSouth, alongX: true);
         // Variant parity picks which side the stacks stand on.
         int stack = s.Variant % 2 == 0 ? -1 : 1;
         float va = ey1 - Math.Min(14f, (ey1 - ey0) * 0.3f);
         // The stack starts at 26, the wall top, so it rises from the roof.
-        m.Cylinder(stack * px * 0.55f, va, 4f, 26f, 68f, Materials.Brick(wall.Tone(0.82f)), Materials.Flat(Palette.Soot), 12, drum: true);
+        m.Cylinder(stack * px * 0.55f, va, 4f, 26f, 68f, Materials.Brick(wall.Tone(0.82f)), Materials.Flat(Palette.Soot), 12, casts: true);
         // Each vent must repeat its stack's x, y, top height and radius, so keep it in step with
         // the cylinder above.
         m.Vents.Add((new Vector3(stack * px * 0.55f, va, 68f), 4f));
         // A second, shorter stack is only added when the hall half-width is at least 24.
         if (px >= 24f)
         {
-            m.Cylinder(stack * px * 0.2f, va, 3.2f, 26f, 56f, Materials.Brick(wall.Tone(0.82f)), Materials.Flat(Palette.Soot), 12, drum: true);
+            m.Cylinder(stack * px * 0.2f, va, 3.2f, 26f, 56f, Materials.Brick(wall.Tone(0.82f)), Materials.Flat(Palette.Soot), 12, casts: true);
             m.Vents.Add((new Vector3(stack * px * 0.2f, va, 56f), 3.2f));
         }
         if (!s.Vacant)
@@ -264,7 +264,7 @@ public static partial class LotModels
         Material plinthD = Materials.Concrete(Rgb.Hex(9078912), 16f);
         Material shedD = Materials.HighWindows(corrugated, 36f, s.Vacant, 6f, 5f, 4f);
         Material work = new Material((u, v) => v < 4f ? plinthD(u, v) : shedD(u, v));
-        m.Box(x0p, y0p, x1p, y1p, 0f, 36f, work, drum: true);
+        m.Box(x0p, y0p, x1p, y1p, 0f, 36f, work, casts: true);
         m.Parapet(x0p, y0p, x1p, y1p, 36f, Rgb.Hex(7173756), Materials.Gravel(Rgb.Hex(9999498)));
         // The roof monitor, only on a big enough shed.
         float ridgeX0 = x0p + (x1p - x0p) * 0.1f, imonX1 = x0p + (x1p - x0p) * 0.6f;
@@ -273,7 +273,7 @@ public static partial class LotModels
         if (x1p - x0p >= 50f && y1p - y0p >= 44f)
         {
             m.Box(ridgeX0, ridgeY0, imonX1, ridgeY1, 36f, 54f,
-                  Materials.Corrugated(Rgb.Hex(9279389)), drum: true);
+                  Materials.Corrugated(Rgb.Hex(9279389)), casts: true);
             m.Gable(ridgeX0, ridgeY0, imonX1, ridgeY1, 54f, 7f,
                     Materials.Corrugated(Rgb.Hex(7830912)), Materials.Corrugated(Rgb.Hex(9279389)), false, 1f);
         }
@@ -282,7 +282,7 @@ public static partial class LotModels
         float imonW = x0p + (x1p - x0p) * 0.72f;
         m.Box(imonW, y0p + (y1p - y0p) * 0.15f, imonW + Math.Min(14f, (x1p - x0p) * 0.2f),
               y0p + (y1p - y0p) * 0.32f, 36f, 42f,
-              Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), drum: true);   // the ventilator
+              Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), casts: true);   // the ventilator
         Rgb smokeRed = Rgb.Hex(11117978);
         // && binds tighter than ||, so the red bands cover heights 40 to 46 and 52 to 60, and
         // everything else takes the passed colour.
@@ -291,15 +291,15 @@ public static partial class LotModels
         {
             // Beside the shed the stacks rise from the ground. Otherwise the single stack starts
             // at the roof, height 36.
-            m.Cylinder(s.Hx - 18f, s.Hy * 0.15f, 5.5f, 0f, 90f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, drum: true);
-            m.Cylinder(s.Hx - 18f, -s.Hy * 0.15f, 4.5f, 0f, 74f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, drum: true);
+            m.Cylinder(s.Hx - 18f, s.Hy * 0.15f, 5.5f, 0f, 90f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, casts: true);
+            m.Cylinder(s.Hx - 18f, -s.Hy * 0.15f, 4.5f, 0f, 74f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, casts: true);
             m.Vents.Add((new Vector3(s.Hx - 18f, s.Hy * 0.15f, 90f), 5.5f));
             m.Vents.Add((new Vector3(s.Hx - 18f, -s.Hy * 0.15f, 74f), 4.5f));
         }
         else
         {
             float stackX = x1p - (x1p - x0p) * 0.14f;
-            m.Cylinder(stackX, y1p - (y1p - y0p) * 0.18f, 4f, 36f, 76f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, drum: true);
+            m.Cylinder(stackX, y1p - (y1p - y0p) * 0.18f, 4f, 36f, 76f, banded(smokeRed), Materials.Flat(Palette.Soot), 14, casts: true);
             m.Vents.Add((new Vector3(stackX, y1p - (y1p - y0p) * 0.18f, 76f), 4f));
         }
         if (bunched)
@@ -308,12 +308,12 @@ public static partial class LotModels
             // pipe runs and a line of posts.
             for (float rx = x0p + PierAcross; rx <= s.Hx - PipeWall; rx += 20f)
                 m.Cylinder(rx, s.Hy - 34f, 9.5f, 0f, 46f,
-                           Materials.Corrugated(Rgb.Hex(12960955)), Materials.Flat(Rgb.Hex(10987166)), 14, drum: true);
+                           Materials.Corrugated(Rgb.Hex(12960955)), Materials.Flat(Rgb.Hex(10987166)), 14, casts: true);
             for (int lane = 0; lane < 2; lane++)
                 m.Box(x0p + 6f, y1p + 2f + 8f * lane, s.Hx - 16f, y1p + 4f + 8f * lane, 16f, PierAcross,
-                      Materials.Flat(Rgb.Hex(8541770)), Materials.Flat(Rgb.Hex(10119770)), drum: false);
+                      Materials.Flat(Rgb.Hex(8541770)), Materials.Flat(Rgb.Hex(10119770)), casts: false);
             for (float rx = x0p + ParkingAisle; rx <= s.Hx - 20f; rx += 26f)
-                m.Box(rx, y1p, rx + 1.5f, y1p + ParkingAisle, 0f, PierAcross, Materials.Flat(Rgb.Hex(4869200)), drum: false);
+                m.Box(rx, y1p, rx + 1.5f, y1p + ParkingAisle, 0f, PierAcross, Materials.Flat(Rgb.Hex(4869200)), casts: false);
         }
         if (!s.Vacant && inner >= 26f)
         {
@@ -349,14 +349,14 @@ public static partial class LotModels
         // The belt climbs from 8 to 44 and ends at Y(−0.1), the line where the boiler house back
         // and the hall front meet.
         m.Faces.Add(new Model.Face([new(beltX0, beltY0, 8f), new(beltX1, beltY0, 8f),
-            new(beltX1, beltY1, 44f), new(beltX0, beltY1, 44f)], belt, solid: true));
+            new(beltX1, beltY1, 44f), new(beltX0, beltY1, 44f)], belt, TwoSided: true));
         // The t values 0.25, 0.5 and 0.75 are exact in binary, so there are always three trestles.
         // Their tops, 8 + 36·t (17, 26 and 35), meet the belt underside at that point along its
         // rise.
         for (float t = 0.25f; t < 1f; t += 0.25f)
         {
             float y = beltY0 + (beltY1 - beltY0) * t;
-            m.Box(beltX0 + 1.8f, y - 0.7f, beltX0 + 3.2f, y + 0.7f, 0f, 8f + 36f * t, Materials.Flat(Rgb.Hex(4079684)), drum: false);
+            m.Box(beltX0 + 1.8f, y - 0.7f, beltX0 + 3.2f, y + 0.7f, 0f, 8f + 36f * t, Materials.Flat(Rgb.Hex(4079684)), casts: false);
         }
         // The boiler house.
         Material shed = Materials.Corrugated(Rgb.Hex(9279392));
@@ -366,7 +366,7 @@ public static partial class LotModels
         float shedY0 = Y(-0.62f);
         float shedY1 = Y(-0.1f);
         Material shedFront = Materials.Patch(shedWindows, 4f, PierAcross, 0f, 13f, Materials.Corrugated(Rgb.Hex(12105387)));
-        m.Box(shedX0, shedY0, shedX1, shedY1, 0f, 24f, [shedFront, shedWindows, shedWindows, shedWindows], drum: true);
+        m.Box(shedX0, shedY0, shedX1, shedY1, 0f, 24f, [shedFront, shedWindows, shedWindows, shedWindows], casts: true);
         m.Gable(shedX0, shedY0, shedX1, shedY1, 24f, 7f, Materials.Corrugated(Rgb.Hex(7238776)), shed, true, 1f);
         // The concrete hall with its roof plant.
         Rgb hallWall = Rgb.Hex(7301732);
@@ -375,13 +375,13 @@ public static partial class LotModels
         float hallX1 = X(0.2f);
         float hallY0 = Y(-0.1f);
         float hallY1 = Y(0.5f);
-        m.Box(hallX0, hallY0, hallX1, hallY1, 0f, BuildingHeight, hall, drum: true);
+        m.Box(hallX0, hallY0, hallX1, hallY1, 0f, BuildingHeight, hall, casts: true);
         m.Parapet(hallX0, hallY0, hallX1, hallY1, BuildingHeight, hallWall.Tone(0.86f), Materials.Gravel(Rgb.Hex(8354933)));
         m.Box(X(-0.3f), Y(0.05f), X(-0.05f), Y(0.3f), BuildingHeight, 67f,
-              Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), drum: true);
+              Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(9014157)), casts: true);
         // The two stacks.
-        m.Cylinder(X(-0.68f), Y(0.62f), 5.5f, 0f, 104f, Banded(104f), Materials.Flat(Palette.Soot), 14, drum: true);
-        m.Cylinder(X(-0.36f), Y(0.76f), 5f, 0f, 92f, Banded(92f), Materials.Flat(Palette.Soot), 14, drum: true);
+        m.Cylinder(X(-0.68f), Y(0.62f), 5.5f, 0f, 104f, Banded(104f), Materials.Flat(Palette.Soot), 14, casts: true);
+        m.Cylinder(X(-0.36f), Y(0.76f), 5f, 0f, 92f, Banded(92f), Materials.Flat(Palette.Soot), 14, casts: true);
         // Vent entries repeat each stack's position, top height and radius; change them together.
         m.Vents.Add((new Vector3(X(-0.68f), Y(0.62f), 104f), 5.5f));
         m.Vents.Add((new Vector3(X(-0.36f), Y(0.76f), 92f), 5f));
@@ -392,25 +392,25 @@ public static partial class LotModels
         Material silo = Materials.Corrugated(Rgb.Hex(7172726));
         // Silo radius follows the shorter half-extent, so it still fits a narrow lot.
         foreach (float fy in new[] { 0.84f, 0.56f, 0.28f })
-            m.Cylinder(X(0.76f), Y(fy), Math.Min(hx, hy) * 0.13f, 0f, 40f, silo, Materials.Flat(Rgb.Hex(5461851)), 14, drum: true);
+            m.Cylinder(X(0.76f), Y(fy), Math.Min(hx, hy) * 0.13f, 0f, 40f, silo, Materials.Flat(Rgb.Hex(5461851)), 14, casts: true);
         // The bunker on its legs.
         Material bunker = Materials.Corrugated(Rgb.Hex(8157812));
-        m.Box(X(0.26f), Y(0.06f), X(0.54f), Y(0.56f), 8f, 34f, bunker, Materials.Flat(Rgb.Hex(6973538)), drum: true);
+        m.Box(X(0.26f), Y(0.06f), X(0.54f), Y(0.56f), 8f, 34f, bunker, Materials.Flat(Rgb.Hex(6973538)), casts: true);
         // Legs go at fy = 0.14, 0.30 and 0.46, each 0.1 deep, inside the bunker's 0.06–0.56 span.
         // They stop at height 8, where the bunker starts.
         for (float fy = 0.14f; fy < 0.5f; fy += 0.16f)
-            m.Box(X(0.3f), Y(fy), X(0.5f), Y(fy + 0.1f), 0f, 8f, Materials.Flat(Rgb.Hex(5591886)), drum: false);
+            m.Box(X(0.3f), Y(fy), X(0.5f), Y(fy + 0.1f), 0f, 8f, Materials.Flat(Rgb.Hex(5591886)), casts: false);
         // A raised bridge between the stacks and the bunker.
         m.Box(X(-0.68f), Y(0.56f), X(0.4f), Y(0.68f), 26f, 32f,
-              Materials.Flat(Rgb.Hex(6053731)), Materials.Flat(Rgb.Hex(7106419)), drum: false);
+              Materials.Flat(Rgb.Hex(6053731)), Materials.Flat(Rgb.Hex(7106419)), casts: false);
         // A paved yard with four small units, each with a post.
         m.Ground(X(0.46f), Y(-0.92f), X(0.92f), Y(-0.56f), Materials.Paving(Rgb.Hex(9999498), 7f), SkatePadZ);
         foreach ((float fx, float fy) in new[] { (0.52f, -0.84f), (0.72f, -0.84f), (0.52f, -0.68f), (0.72f, -0.68f) })
         {
             // The post sits inside each 7 × 5 unit and rises from its roof at 6 to 15.
             m.Box(X(fx), Y(fy), X(fx) + 7f, Y(fy) + 5f, SkatePadZ, 6f,
-                  Materials.Corrugated(Rgb.Hex(8161932)), Materials.Flat(Rgb.Hex(9674914)), drum: false);
-            m.Box(X(fx) + 3f, Y(fy) + 2f, X(fx) + 4f, Y(fy) + 3f, 6f, 15f, Materials.Flat(Rgb.Hex(4079684)), drum: false);
+                  Materials.Corrugated(Rgb.Hex(8161932)), Materials.Flat(Rgb.Hex(9674914)), casts: false);
+            m.Box(X(fx) + 3f, Y(fy) + 2f, X(fx) + 4f, Y(fy) + 3f, 6f, 15f, Materials.Flat(Rgb.Hex(4079684)), casts: false);
         }
         return m;
     }

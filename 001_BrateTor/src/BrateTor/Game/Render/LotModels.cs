@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using System.Numerics;
 using BrateTor.Sim;
-using static BrateTor.Game.Render.GroundModels;
 
 namespace BrateTor.Game.Render;
 
@@ -149,7 +148,7 @@ public static partial class LotModels
         Vector2 Open(int side) => Opening(2, side, hx) * new Vector2(1f, hy / hx);
 
         var model = new Model();
-        Yard(model, new Site(hx, hy, (int)look, false, Ground.Lawn, 1), ParkLawn(lawn));
+        Yard(model, new Site(hx, hy, (int)look, false, Ground.Plain, 1), ParkLawn(lawn));
         Material path = Materials.Grass(ParkPath, 3);
         switch (look)
         {
@@ -256,7 +255,7 @@ public static partial class LotModels
         Vector2 Open(int side) => Opening(3, side, hx) * new Vector2(1f, hy / hx);
 
         var model = new Model();
-        Yard(model, new Site(hx, hy, (int)look, false, Ground.Lawn, 1), ParkLawn(lawn));
+        Yard(model, new Site(hx, hy, (int)look, false, Ground.Plain, 1), ParkLawn(lawn));
         Material path = Materials.Grass(ParkPath, 3);
         switch (look)
         {

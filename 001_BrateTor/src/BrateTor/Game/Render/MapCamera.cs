@@ -1,5 +1,5 @@
 using Godot;
-using Sim;
+using BrateTor.Sim;
 using System;
 namespace BrateTor.Game.Render;
 

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Godot;
 using BrateTor.Game.Host;
 using System.Linq;
-using BrateTor.Game.Assets;
 using BrateTor.Sim;
 
 
@@ -629,7 +628,7 @@ public partial class MapView : Node2D
             if (code == Zot.None) continue;
             var o = l.Placement.Outline();
             // The lot outline's centre is in tiles, so it is scaled by 32 to pixels.
-            pins.Add(((new Vector2(o.CenterX, o.CenterY)) * 32f, code));
+            pins.Add(((new Vector2((float)o.CenterX, (float)o.CenterY)) * 32f, code));
         }
         // A plant pins its own tile's centre.
         foreach (var b in m.Buildings)
@@ -708,7 +707,7 @@ public partial class MapView : Node2D
         int i = coords.Y * m.Width + coords.X;
 
         // A deposit's remaining reserve goes to the blend with the tile.
-        byte reserved = m.Resource[i] == (byte)Sim.Resource.MineralDeposit && m.Reserve[i] > 0 ? m.ReserveCap[i] : (byte)0;
+        byte reserved = m.Resource[i] == (byte)Sim.Resource.Deposits && m.Reserve[i] > 0 ? m.ReserveCap[i] : (byte)0;
         _blend.Set(coords.X, coords.Y, m.Width, m.Height, tile, reserved);
     }
 
@@ -723,7 +722,7 @@ public partial class MapView : Node2D
         if (ClaimedLandTile(i) is var face && face is not null)
             return face.Value;
 
-        bool treasure = m.Reserve[i] > 0 && m.Resource[i] == (byte)Sim.Resource.FertileSoil;
+        bool treasure = m.Reserve[i] > 0 && m.Resource[i] == (byte)Sim.Resource.Fertile;
         // A tile under a lot is always drawn flat, with fertile soil only while a fertile reserve
         // remains.
         if (m.Lot[i] != 0)
@@ -731,14 +730,14 @@ public partial class MapView : Node2D
 
         uint n = TileAtlas.Hash(i % m.Width, i / m.Width);
 
-        // Ranger stations and timber yards show as forest only in the top-down view. Isometric
+        // Grown and young stands show as forest only in the top-down view. Isometric
         // tiles fall through to the plain ground.
-        if (Mode == MapViewMode.TopDown && Sim.SiteLooks.Forest(m.Map, i) is Sim.ForestLook.RangerStation or Sim.ForestLook.TimberYard)
-            return TileAtlas.Forest((Sim.Species)m.Map.TreeKind[i], Sim.SiteLooks.Forest(m.Map, i) == Sim.ForestLook.TimberYard);
+        if (Mode == MapViewMode.TopDown && Sim.SiteLooks.Forest(m.Map, i) is Sim.ForestLook.Full or Sim.ForestLook.Young)
+            return TileAtlas.Forest((Sim.Species)m.Map.TreeKind[i], Sim.SiteLooks.Forest(m.Map, i) == Sim.ForestLook.Young);
 
         // Otherwise the plain ground, or fertile soil where a reserve of it remains.
         return m.Reserve[i] == 0 ? TileAtlas.GroundTile((Sim.Ground)m.Ground[i], n)
-            : m.Resource[i] == (byte)Sim.Resource.FertileSoil ? TileAtlas.Fertile(n) : TileAtlas.GroundTile((Sim.Ground)m.Ground[i], n);
+            : m.Resource[i] == (byte)Sim.Resource.Fertile ? TileAtlas.Fertile(n) : TileAtlas.GroundTile((Sim.Ground)m.Ground[i], n);
     }
 
     /// <summary>What a claimed tile wears: a camp's cut, a pit or a field — null where no site shows on it.</summary>
@@ -748,9 +747,9 @@ public partial class MapView : Node2D
         int x = i % m.Width, y = i / m.Width;
         uint n = TileAtlas.Hash(x, y);
 
-        if (Sim.SiteLooks.Forest(m.Map, i) is Sim.ForestLook.Felling or Sim.ForestLook.WorkForContract or Sim.ForestLook.Stumps)
+        if (Sim.SiteLooks.Forest(m.Map, i) is Sim.ForestLook.Felled or Sim.ForestLook.Cleared or Sim.ForestLook.Thinned)
             return TileAtlas.CampCut(n);
-        if (Sim.SiteLooks.Forest(m.Map, i) == Sim.ForestLook.FallingTimber && m.Map.Claim[i] != 0)
+        if (Sim.SiteLooks.Forest(m.Map, i) == Sim.ForestLook.Saplings && m.Map.Claim[i] != 0)
             return TileAtlas.CampRegrow(n);
 
         // A dug tile stays a pit after the work ends.
@@ -761,9 +760,9 @@ public partial class MapView : Node2D
         bool crew = Sim.SiteLooks.Worked(m.Map, i);
         switch (Sim.Sites.SectorOf(m.Map, l))
         {
-            case Sim.Sector.Mine:
+            case Sim.Sector.Mining:
                 return crew ? TileAtlas.Pit(Sim.SiteLooks.PitDepth(m.Map, x, y), Sim.SiteLooks.PitEdges(m.Map, x, y)) : TileAtlas.MineFallow(n);
-            case Sim.Sector.Farm:
+            case Sim.Sector.Farming:
                 // The Id / 4 % 2 test flips every four lot ids: ids 0–3 give true, and ids 4–7
                 // give false.
                 return crew ? TileAtlas.Crop(Sim.SiteLooks.Crop(l.Id), l.Id / 4 % 2 == 0, n) : TileAtlas.FarmFallow(n);
@@ -859,8 +858,8 @@ public partial class MapView : Node2D
         if (cell is { } c) _roads.SetCell(at, 0, c);
         else _roads.EraseCell(at);
 
-        if (flags.HasFlag(NetworkFlags.PowerLink))
-            _powerLines.SetCell(at, 0, TileAtlas.PowerLine(Mask(x, y, NetworkFlags.PowerLink)));
+        if (flags.HasFlag(NetworkFlags.PowerLine))
+            _powerLines.SetCell(at, 0, TileAtlas.PowerLine(Mask(x, y, NetworkFlags.PowerLine)));
         else _powerLines.EraseCell(at);
     }
 
@@ -872,11 +871,11 @@ public partial class MapView : Node2D
     {
         var flags = (NetworkFlags)map.Network[map.Index(x, y)];
 
-        // Shopping is checked before dirt, so a cell flagged both draws as a street. A cell with
+        // Street is checked before dirt, so a cell flagged both draws as a street. A cell with
         // any diagonal link gets no tile here.
         return flags.HasFlag(NetworkFlags.Road) && !HasDiagonal(map, x, y)
-            ? flags.HasFlag(NetworkFlags.Shopping) ? StreetTile(map, x, y)
-                : flags.HasFlag(NetworkFlags.DirtWall) ? DirtTile(map, x, y)
+            ? flags.HasFlag(NetworkFlags.Street) ? StreetTile(map, x, y)
+                : flags.HasFlag(NetworkFlags.Dirt) ? DirtTile(map, x, y)
                 : RoadTile(map, x, y)
             : null;
     }
@@ -924,7 +923,7 @@ public partial class MapView : Node2D
         for (int d = 0; d < 4; d++, twos *= 3)
         {
             // An off-map direction counts as a plain road link, worth 1 in its digit.
-            if (d * 2 == Sim.Borders.OffMap(map, x, y, ExportMode.None)) mask += twos;
+            if (d * 2 == Sim.Borders.OffMap(map, x, y, ExportMode.Road)) mask += twos;
             else if (Sim.Roads.Linked(map, x, y, d * 2))
                 mask += twos * (Sim.Roads.IsStreet(map, x + Sim.Roads.Dx[d * 2], y + Sim.Roads.Dy[d * 2])
                      || Sim.Roads.IsDirt(map, x + Sim.Roads.Dx[d * 2], y + Sim.Roads.Dy[d * 2]) ? 2 : 1);
@@ -1029,7 +1028,7 @@ public partial class MapView : Node2D
         if (Recreation.HasFront(b.Kind)) node.AddChild(FrontStrip(node.Size, b.Facing));
 
         // A place reads as ground, not as a building.
-        ((Recreation.IsPlace(b.Kind) ? _parks : _buildings).AddChild(node));
+        (Recreation.IsPlace(b.Kind) ? _parks : _buildings).AddChild(node);
         return node;
     }
 
@@ -1040,16 +1039,16 @@ public partial class MapView : Node2D
     {
         BuildingKind.CoalPlant => CoalPlantColor,
         BuildingKind.Depot => DepotColor,
-        BuildingKind.McDonayAcademyOffice or BuildingKind.BurnsBlasterRangeOffice => BrateTorColor,
+        BuildingKind.BrateTor or BuildingKind.MayorsHouse => BrateTorColor,
         BuildingKind.School => SchoolColor,
         BuildingKind.Clinic => ClinicColor,
         BuildingKind.Station => StationColor,
-        BuildingKind.PoliceStation => PoliceColor,
-        BuildingKind.FireStation => FireColor,
+        BuildingKind.Police => PoliceColor,
+        BuildingKind.Fire => FireColor,
         BuildingKind.WaterTower => WaterTowerColor,
-        BuildingKind.GildedPlaza or BuildingKind.GlacialPlaza or BuildingKind.TheFountain => PlazaColor,
-        BuildingKind.AluminopolisRadium or BuildingKind.CangrejolMothBath => PoolColor,
-        BuildingKind.PopUpCommunityCenter1 or BuildingKind.PopUpCommunityCenter2 => RecHallColor,
+        BuildingKind.Plaza or BuildingKind.Triangle => PlazaColor,
+        BuildingKind.CommunityPool or BuildingKind.SplashPad => PoolColor,
+        BuildingKind.Gym or BuildingKind.IceRink => RecHallColor,
         _ => ParkColor,
     };
 

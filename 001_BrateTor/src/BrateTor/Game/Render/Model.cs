@@ -286,6 +286,34 @@ public sealed class Model
     }
 
     /// <summary>
+    /// A see-through wire fence on a straight run from (x0, y0) to (x1, y1), standing from
+    /// <paramref name="z"/> to z + <paramref name="height"/>: an upright wire every
+    /// <paramref name="panel"/> or so along the run, and wires along it at the foot, the middle and
+    /// the top. Each wire is a thin two-sided strip, so what stands behind the fence shows between them.
+    /// </summary>
+    public void Fence(float x0, float y0, float x1, float y1, float z, float panel, float height, Material material)
+    {
+        var from = new Vector2(x0, y0);
+        var run = new Vector2(x1 - x0, y1 - y0);
+        float length = run.Length();
+        if (length < 1e-4f) return;
+        var half = run / length * 0.06f;
+        // Whole panels: the run splits into the nearest whole number of them, so wires stand at both ends.
+        int count = Math.Max(1, (int)MathF.Round(length / panel));
+        for (int i = 0; i <= count; i++)
+        {
+            var at = from + run * i / count;
+            Faces.Add(new Face([new(at - half, z), new(at + half, z), new(at + half, z + height), new(at - half, z + height)],
+                material, TwoSided: true, Piece: _piece));
+        }
+        foreach (float wire in new[] { z, z + (height / 2), z + height - 0.12f })
+        {
+            Faces.Add(new Face([new(x0, y0, wire), new(x1, y1, wire), new(x1, y1, wire + 0.12f), new(x0, y0, wire + 0.12f)],
+                material, TwoSided: true, Piece: _piece));
+        }
+    }
+
+    /// <summary>
     /// A faceted cylinder, roughly circular in plan.
     /// </summary>
     public void Cylinder(float x, float y, float r, float z0, float z1,

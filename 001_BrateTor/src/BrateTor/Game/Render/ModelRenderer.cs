@@ -42,7 +42,7 @@ public static class ModelRenderer
     /// screen px (x, y) with the vent's height scaled to screen units.</summary>
     public readonly record struct Result(
         byte[] Pixels, int Width, int Height, int OffsetX, int OffsetY,
-        (float X, float Y, float Z)[]? Vents = null);
+        (float X, float Y, float Radius)[]? Vents = null);
 
     /// <param name="yawDegrees">Rotation about the vertical axis. World is Z-up.</param>
     public static Result Render(Model model, float yawDegrees, ModelPart part = ModelPart.All)

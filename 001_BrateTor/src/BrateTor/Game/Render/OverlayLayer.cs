@@ -123,6 +123,24 @@ public partial class OverlayLayer : MeshInstance2D
         return TopoStops[a].Lerp(TopoStops[a + 1], t - a);
     }
 
+    /// <summary>
+    /// The topography legend's ramp, low ground to high: each height's colour as the map shows
+    /// it, laid at TopoAlpha over plain ground, so the ramp matches the rough swatch beside it.
+    /// </summary>
+    static byte[] TopoLegendLut()
+    {
+        var lut = new byte[256 * 4];
+        for (int v = 0; v < 256; v++)
+        {
+            Color c = PlainGround.Lerp(TopoColor(v / 255f), TopoAlpha);
+            lut[v * 4] = (byte)c.R8;
+            lut[v * 4 + 1] = (byte)c.G8;
+            lut[v * 4 + 2] = (byte)c.B8;
+            lut[v * 4 + 3] = 255;
+        }
+        return lut;
+    }
+
     public void SetJobsLevel(Wealth level)
     {
         _jobsLevel = level;
@@ -258,7 +276,7 @@ public partial class OverlayLayer : MeshInstance2D
             topoHigh = 0;
             for (int i = 0; i < total; i++)
             {
-                if (m.Terrain[i] != (byte)TileTerrain.Land) continue;
+                if (m.Terrain[i] != (byte)Terrain.Land) continue;
                 // Tiles are row-major: x = i % Width, y = i / Width.
                 var (a, b, c, d) = Slopes.CornerLevels(m.Map, i % m.Width, i / m.Width);
                 topoLow = Math.Min(topoLow, Math.Min(Math.Min(a, b), Math.Min(c, d)));
@@ -284,7 +302,7 @@ public partial class OverlayLayer : MeshInstance2D
                     // where it gets by on wells.
                     Put(p, m.Building[i] != 0
                         ? (m.BuildingAt(i) is Building building && WaterPass.IsTower(building) ? WateredColor : Clear)
-                        : m.Lot[i] != 0 && m.Zone[i] != (byte)Z.Water
+                        : m.Lot[i] != 0 && m.Zone[i] != (byte)Z.Site
                             ? (m.Watered[i] == 0
                                 ? (m.LotAt(i) is Lot lot && !WaterPass.OnWells(m.Map, lot) ? DryColor : WellColor)
                                 : WateredColor)
@@ -325,7 +343,7 @@ public partial class OverlayLayer : MeshInstance2D
                 case Overlay.LandValue:
                     // Every land tile is drawn, value 0 included; water and other terrain stay
                     // blank.
-                    if (m.Terrain[i] != (byte)TileTerrain.Land) Put(p, Clear);
+                    if (m.Terrain[i] != (byte)Terrain.Land) Put(p, Clear);
                     else Array.Copy(LandValueLut, m.LandValue[i] * 4, _pixels, p, 4);
                     break;
                 case Overlay.Traffic:
@@ -348,7 +366,7 @@ public partial class OverlayLayer : MeshInstance2D
                         or DesirabilityView.RetailMid;
                     // Residential views draw on residential zones and commercial views on
                     // commercial zones; bare tiles are drawn in both.
-                    if (m.Zone[i] == (byte)(retail ? Z.Commercial : Z.Residential)
+                    if (m.Zone[i] == (byte)(retail ? Z.Retail : Z.Housing)
                         || DesirabilityPass.IsBare(m.Map, i))
                         Array.Copy(DesirabilityLut, DesirabilityOf(m, i) * 4, _pixels, p, 4);
                     else Put(p, Clear);
@@ -371,16 +389,16 @@ public partial class OverlayLayer : MeshInstance2D
                 case Overlay.Density:
                     // Where something is built, how dense it is; a shop's levels skip
                     // the second colour.
-                    Put(p, m.Zone[i] == (byte)Z.Residential && m.Built[i] <= 6
+                    Put(p, m.Zone[i] == (byte)Z.Housing && m.Built[i] <= 6
                         ? DensityColors[(int)m.Built[i]]
-                        : m.Zone[i] == (byte)Z.Shop && m.Built[i] is > 0 and <= 5
+                        : m.Zone[i] == (byte)Z.Retail && m.Built[i] is > 0 and <= 5
                             ? DensityColors[m.Built[i] == 1 ? 1 : m.Built[i] + 1]
                             : Clear);
                     break;
                 case Overlay.Topography:
                     // Land is coloured by its height within the land's own range;
                     // rough ground is darkened.
-                    if (m.Terrain[i] != (byte)TileTerrain.Land) Put(p, Clear);
+                    if (m.Terrain[i] != (byte)Terrain.Land) Put(p, Clear);
                     else
                     {
                         int ox = i % m.Width, oy = i / m.Width;
@@ -413,7 +431,7 @@ public partial class OverlayLayer : MeshInstance2D
                 // Home facts are keyed by the lot's origin tile. Happiness 0 to 100 maps to 0 to
                 // 255 (for example 50 gives 127), and the clamp holds out-of-range values to the
                 // ends.
-                if (l.Zone != Z.Residential || !m.Facts.Homes.TryGetValue(m.Index(l.X, l.Y), out HomeFacts facts))
+                if (l.Zone != Z.Housing || !m.Facts.Homes.TryGetValue(m.Index(l.X, l.Y), out HomeFacts facts))
                     continue;
                 foreach (Tile t in l.Tiles())
                     Array.Copy(HappinessLut, Math.Clamp(facts.Happiness * 255 / 100, 0, 255) * 4,
@@ -426,24 +444,24 @@ public partial class OverlayLayer : MeshInstance2D
         {
             foreach (Lot l in m.Lots.All)
             {
-                if (l.Zone == Z.Residential
+                if (l.Zone == Z.Housing
                     && m.Facts.Homes.TryGetValue(m.Index(l.X, l.Y), out HomeFacts facts))
                 {
                     // Only Poor and WellOff households count. With 3 well off out of 4, the shade
                     // is 191. A home with none of these stays clear, since the shop check below
                     // does not match it.
-                    int people = facts.Count(Wealth.Poor) + facts.Count(Wealth.WellOff);
+                    int people = facts.Count(Wealth.Low) + facts.Count(Wealth.Mid);
                     if (people > 0)
                     {
-                        int shade = (int)Math.Round(255.0 * facts.Count(Wealth.WellOff) / people);
+                        int shade = (int)Math.Round(255.0 * facts.Count(Wealth.Mid) / people);
                         foreach (Tile t in l.Tiles()) Array.Copy(WealthLut, shade * 4, _pixels, m.Index(t.X, t.Y) * 4, 4);
                         continue;
                     }
                 }
                 // A shop's level is its own.
-                if (l.Zone == Z.Commercial)
+                if (l.Zone == Z.Retail)
                     foreach (Tile t in l.Tiles())
-                        Array.Copy(WealthLut, (l.Level == Wealth.WellOff ? 255 : 0) * 4, _pixels, m.Index(t.X, t.Y) * 4, 4);
+                        Array.Copy(WealthLut, (l.Level == Wealth.Mid ? 255 : 0) * 4, _pixels, m.Index(t.X, t.Y) * 4, 4);
             }
         }
         // Each home is shaded by its trip to school, each school by how full it is.
@@ -454,7 +472,7 @@ public partial class OverlayLayer : MeshInstance2D
             {
                 // Only homes with students are shaded for school, while healthcare shades every
                 // home with facts.
-                if (l.Zone == Z.Residential
+                if (l.Zone == Z.Housing
                     && m.Facts.Homes.TryGetValue(m.Index(l.X, l.Y), out HomeFacts facts)
                     && facts.Students > 0)
                     ShadeTrip(m, l, facts.Schooled, facts.SchoolTiles, m.Tuning.SchoolReach);
@@ -470,7 +488,7 @@ public partial class OverlayLayer : MeshInstance2D
         {
             foreach (Lot l in m.Lots.All)
             {
-                if (l.Zone == Z.Residential
+                if (l.Zone == Z.Housing
                     && m.Facts.Homes.TryGetValue(m.Index(l.X, l.Y), out HomeFacts facts))
                     ShadeTrip(m, l, facts.Treated, facts.ClinicTiles, m.Tuning.ClinicReach);
             }
@@ -710,7 +728,7 @@ public partial class OverlayLayer : MeshInstance2D
             (PlainGround.Lerp(TopoColor(0.5f).Darkened(RoughDarken), TopoAlpha), "panels.legend.topography.rough")),
         Overlay.Density => new OverlayLegend(Array.Empty<LegendRamp>(),
             Enumerable.Range(1, 6)
-                .Select(d => new LegendSwatch(DensityColors[d], Names.Density(Z.Residential, (Density)d)))
+                .Select(d => new LegendSwatch(DensityColors[d], Names.Density(Z.Housing, (Density)d)))
                 .ToArray()),
         Overlay.Wealth => new OverlayLegend(new[]
             {

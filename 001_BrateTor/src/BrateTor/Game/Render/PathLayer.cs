@@ -146,7 +146,7 @@ public partial class PathLayer : Node2D
         foreach (Building b in buildings)
         {
             // Trail spots beside the trail head open toward it.
-            if (b.Kind == BuildingKind.SkatePark)
+            if (b.Kind == BuildingKind.Skatepark)
             {
                 (_, Tile head) = TrailHeads.Tiles(b.X, b.Y, b.W, b.H, b.Facing);
                 foreach (Tile t in TrailHeads.TrailSpots(b.X, b.Y, b.W, b.H, b.Facing))

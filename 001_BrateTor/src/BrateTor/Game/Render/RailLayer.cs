@@ -140,6 +140,39 @@ public partial class RailLayer : Node2D
             return ImageTexture.CreateFromImage(img);
         });
 
+    // Every bed first, then every top, so no tile's ballast covers a neighbour's rails. The
+    // ghost, when there is one, draws only its own tiles on its own map.
+    public override void _Draw()
+    {
+        Map map;
+        IEnumerable<int> tiles;
+        IReadOnlyList<Building> buildings;
+        if (_ghostMap is not null)
+        {
+            map = _ghostMap;
+            tiles = _ghostTiles;
+            buildings = _ghostBuildings;
+        }
+        else if (_mirror is not null)
+        {
+            map = _mirror.Map;
+            tiles = System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, map.TileCount), i => !_skip.Contains(i));
+            buildings = _mirror.Buildings;
+        }
+        else return;
+        var keys = new List<(Vector2 Corner, TrackArt.Key Key)>();
+        foreach (int i in tiles)
+        {
+            if (!Rails.IsTrack(map, i)) continue;
+            int x = i % map.Width, y = i / map.Width;
+            // The 48-pixel picture overhangs its 32-pixel tile by 8 on every side.
+            keys.Add((new Vector2(x, y) * TileAtlas.PixelsPerCell - new Vector2(8, 8), KeyOf(map, x, y, _gates, buildings)));
+        }
+        foreach (var pass in new[] { TrackArt.Pass.Bed, TrackArt.Pass.Top })
+            foreach (var (corner, key) in keys)
+                DrawTexture(Texture(key, pass), corner);
+    }
+
     // Builds both passes of every track texture the map needs up front, so the first
     // frame does not build them all.
     public void Warm(Host.Mirror m)

@@ -115,9 +115,9 @@ public partial class RouteLayer : Node2D
         // The outline is in tile units and is scaled to pixels below; the first corner is repeated
         // to close the loop.
         var o = lot.Placement.Outline();
-        var center = new Vector2(o.CenterX, o.CenterY);
-        var along = new Vector2(o.AlongX, o.AlongY) * o.HalfAlong;
-        var back = new Vector2(o.BackX, o.BackY) * o.HalfBack;
+        var center = new Vector2((float)o.CenterX, (float)o.CenterY);
+        var along = new Vector2((float)o.AlongX, (float)o.AlongY) * (float)o.HalfAlong;
+        var back = new Vector2((float)o.BackX, (float)o.BackY) * (float)o.HalfBack;
         var tile = 32f;
         Vector2[] corners =
         {
@@ -160,6 +160,6 @@ public partial class RouteLayer : Node2D
     public static Vector2 Center(Lot lot)
     {
         var o = lot.Placement.Outline();
-        return new Vector2(o.CenterX, o.CenterY) * 32f;
+        return new Vector2((float)o.CenterX, (float)o.CenterY) * 32f;
     }
 }

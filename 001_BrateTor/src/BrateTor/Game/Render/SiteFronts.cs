@@ -29,10 +29,10 @@ public partial class SiteFronts : Node2D
         Map map = mirror.Map;
         var fronts = new List<(Rect, Facing)>();
         foreach (Lot l in mirror.Lots.All)
-            if (l.Zone == Zone.Garden && !l.Placement.IsDiagonal && !RoadAccessPass.FacesRoad(map, l))
+            if (l.Zone == Zone.Site && !l.Placement.IsDiagonal && !RoadAccessPass.FacesRoad(map, l))
                 fronts.Add((new Rect(l.X, l.Y, l.W, l.H), l.Facing));
         foreach (Building b in mirror.Buildings)
-            if (Catalog.Faces(b.Kind) && !(b.Kind == BuildingKind.Trail
+            if (Catalog.Faces(b.Kind) && !(b.Kind == BuildingKind.TrailHead
                     ? TrailHeads.HasRoad(map, b)
                     : Plants.SideRoads(map, b).Any()))
                 fronts.Add((b.Footprint, b.Facing));

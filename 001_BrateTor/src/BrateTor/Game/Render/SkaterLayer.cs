@@ -132,7 +132,7 @@ public partial class SkaterLayer : Node2D
         // A long frame counts as a tenth of a second at most, so a hitch doesn't jump the park
         // forward. The faster speeds run the park at the same rate as normal; any other speed
         // leaves it still.
-        if (m.Speed is Speed.Normal or Speed.Fast or Speed.Faster) _clock += Math.Min(delta, 0.1);
+        if (m.Speed is Speed.X1 or Speed.X2 or Speed.X3) _clock += Math.Min(delta, 0.1);
         // At zoom 1.25 this is .5.
         float alpha = Mathf.Clamp((_zoom - MinZoom) / (FullZoom - MinZoom), 0, 1);
         Modulate = new Color(1, 1, 1, alpha);

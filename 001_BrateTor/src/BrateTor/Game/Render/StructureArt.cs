@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using BrateTor.Sim;
@@ -37,6 +38,19 @@ public sealed class StructureArt
         // result. The atlas is turned for this art's camera turn.
         _trees = new Lazy<TreeSprite[]>(DrawTreeAtlas);
     }
+    /// <summary>
+    /// The art for a view turn (0 to 3), made on first use and kept, so every layer and screen
+    /// drawing that turn shares one set of sprites.
+    /// </summary>
+    public static StructureArt For(int turn)
+    {
+        var art = Turns[turn];
+        if (art is not null) return art;
+        // Two threads asking at once may both make one; the first stored is what both get.
+        Interlocked.CompareExchange(ref Turns[turn], new StructureArt(Iso.Turns[turn], LotArt.Shared), null);
+        return Turns[turn];
+    }
+
     /// <summary>A lot, as the lot art draws it for the camera's turn.</summary>
     public StructureSprite Lot(Lot lot, LotState state, Ground ground, SiteKind site, int roadCorners)
         => _lotArt.Get(lot, state, ground, site, roadCorners, _iso.Turn);
@@ -113,7 +127,7 @@ public sealed class StructureArt
 
         // A fire station takes the look it's handed, three if none; a trailhead opens toward
         // what the map has around it.
-        b.Kind == BuildingKind.FireStation ? Math.Clamp(home ?? 3, 0, 3) :
+        b.Kind == BuildingKind.Fire ? Math.Clamp(home ?? 3, 0, 3) :
         b.Kind == BuildingKind.TrailHead ? map == null ? 4 :
             LotModels.TrailHeadOpenings(map, b) : b.Look,
         Recreation.OnLawn(b.Kind)
@@ -132,29 +146,29 @@ public sealed class StructureArt
         BuildingKind.Clinic => DrawModel(LotModels.Clinic(b.W * 32 / 2f, b.H * 32 / 2f), b.Facing),
         BuildingKind.Police => DrawModel(LotModels.Police(b.W * 32 / 2f, b.H * 32 / 2f), b.Facing),
         BuildingKind.WaterTower => DrawModel(LotModels.WaterTower(b.W * 32 / 2f, b.H * 32 / 2f), b.Facing),
-        BuildingKind.FireStation => DrawModel(LotModels.FireStation(b.W * 32 / 2f, b.H * 32 / 2f, look), b.Facing),
-        BuildingKind.TrainStation => DrawModel((Stations.EastWest(b.Facing) ? LotModels.Station(b.W * 32 / 2f, b.H * 32 / 2f) : LotModels.Station(b.H * 32 / 2f, b.W * 32 / 2f)), b.Facing),
-        BuildingKind.BusDepot => DrawModel((Stations.EastWest(b.Facing) ? LotModels.Depot(b.W * 32 / 2f, b.H * 32 / 2f) : LotModels.Depot(b.H * 32 / 2f, b.W * 32 / 2f)), b.Facing),
+        BuildingKind.Fire => DrawModel(LotModels.FireStation(b.W * 32 / 2f, b.H * 32 / 2f, look), b.Facing),
+        BuildingKind.Station => DrawModel((Stations.EastWest(b.Facing) ? LotModels.Station(b.W * 32 / 2f, b.H * 32 / 2f) : LotModels.Station(b.H * 32 / 2f, b.W * 32 / 2f)), b.Facing),
+        BuildingKind.Depot => DrawModel((Stations.EastWest(b.Facing) ? LotModels.Depot(b.W * 32 / 2f, b.H * 32 / 2f) : LotModels.Depot(b.H * 32 / 2f, b.W * 32 / 2f)), b.Facing),
         // The prefab blocks: a court, a tennis court, a ball diamond, each on the yard it
         // rests in.
         BuildingKind.BasketballCourt => (DrawGround(LotModels.Court(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.TennisCourt => (DrawGround(LotModels.Tennis(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.Baseball => (DrawGround(LotModels.Ballfield(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.TennisCourts => (DrawGround(LotModels.Tennis(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.BaseballField => (DrawGround(LotModels.Ballfield(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
 
         // The square, the splash pad and the parks are drawn the one way, whatever way
         // they face.
         BuildingKind.Plaza => (DrawGround(LotModels.Plaza(b.W * 32 / 2f, b.H * 32 / 2f), default)),
 
-        BuildingKind.Soccer => (DrawGround(LotModels.Soccer(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.Football => (DrawGround(LotModels.Football(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.SoccerPitch => (DrawGround(LotModels.Soccer(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.FootballField => (DrawGround(LotModels.Football(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
         BuildingKind.Skatepark => (DrawGround(LotModels.Skatepark(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.Rink => (DrawGround(LotModels.Rink(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.RecreationCentre => (DrawGround(LotModels.Gym(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
-        BuildingKind.Pool => (DrawGround(LotModels.Pool(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.IceRink => (DrawGround(LotModels.Rink(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.Gym => (DrawGround(LotModels.Gym(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
+        BuildingKind.CommunityPool => (DrawGround(LotModels.Pool(b.W * 32 / 2f, b.H * 32 / 2f, lawn), b.Facing)),
         BuildingKind.SplashPad => (DrawGround(LotModels.SplashPad(b.W * 32 / 2f, b.H * 32 / 2f, lawn), default)),
         BuildingKind.TrailHead => (DrawGround(Stations.EastWest(b.Facing) ? LotModels.TrailHead(b.W * 32 / 2f, b.H * 32 / 2f, look, lawn, lawn) : LotModels.TrailHead(b.H * 32 / 2f, b.W * 32 / 2f, look, lawn, lawn), b.Facing)),
-        BuildingKind.MediumPark => (DrawGround(LotModels.MediumPark(b.W * 32 / 2f, b.H * 32 / 2f, (MediumParkLook)b.Look, lawn), default)),
-        BuildingKind.GreatPark => (DrawGround(LotModels.LargePark(b.W * 32 / 2f, b.H * 32 / 2f, (LargeParkLook)b.Look, lawn), default)),
+        BuildingKind.ParkMedium => (DrawGround(LotModels.MediumPark(b.W * 32 / 2f, b.H * 32 / 2f, (MediumParkLook)b.Look, lawn), default)),
+        BuildingKind.ParkLarge => (DrawGround(LotModels.LargePark(b.W * 32 / 2f, b.H * 32 / 2f, (LargeParkLook)b.Look, lawn), default)),
         _ => (DrawGround(LotModels.Park(b.W * 32 / 2f, b.H * 32 / 2f, (ParkLook)b.Look, lawn), default)),
     };
 
@@ -270,7 +284,7 @@ public sealed class StructureArt
     /// </summary>
     public StructureSprite CutTimber(int x, int y, ForestLook look) => look switch
     {
-        ForestLook.Stumps => Piece("stumps", Clump(x, y), () => LotModels.Stumps(Clump(x, y))),
+        ForestLook.Thinned => Piece("stumps", Clump(x, y), () => LotModels.Stumps(Clump(x, y))),
         ForestLook.Felled => Piece("felled", Clump(x, y), () => LotModels.Felled(Clump(x, y))),
         ForestLook.Cleared => Piece("cleared", Clump(x, y), () => LotModels.Cleared(Clump(x, y))),
         _ => null,

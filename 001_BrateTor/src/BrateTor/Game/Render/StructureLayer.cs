@@ -771,7 +771,7 @@ public partial class StructureLayer : Node2D
                 {
                     var outline = lot.Placement.Outline();
                     // Tiles are 32 pixels on the flat map.
-                    var flat = new Vector2(outline.CenterX, outline.CenterY) * 32f;
+                    var flat = new Vector2((float)outline.CenterX, (float)outline.CenterY) * 32f;
                     var sprite = art.Lot(lot, StateAt(m, home), m.GroundUnder(lot), SiteAt(m, lot), LotArt.RoadCorners(m.Map, lot));
                     // A burning lot is tinted and gets flames over its roof instead of smoke from its vents.
                     bool onFire = m.Burning[home] != 0;
@@ -881,7 +881,7 @@ public partial class StructureLayer : Node2D
         var cut = art.CutTimber(x, y, forest);
         if (cut != null)
             DrawOn(cut, center);
-        if (forest is not (ForestLook.None or ForestLook.Stumps))
+        if (forest is not ForestLook.None)
             foreach (var tree in TreesOn(m, art, i, forest))
                 DrawTree(tree);
         // Spoil goes only on the rim, depth 1, and on one rim tile in SpoilEvery by hash.

@@ -15,6 +15,9 @@ public static partial class TileAtlas
 	/// </summary>
 	public const int TileSize = 32;
 
+	/// <summary>The pixels a map cell spans in the flat frame the layers draw in: one tile.</summary>
+	public const int PixelsPerCell = TileSize;
+
 	/// <summary>The terrain atlas every tile comes from.</summary>
 	public const int SourceId = 0;
 	/// <summary>
@@ -150,7 +153,7 @@ public static partial class TileAtlas
 	/// Inverse of BareGround: tile (5, 25) is index 21, so ground 7, variant 0; anything past the
 	/// 24 drawn tiles gives null.
 	/// </summary>
-	public static (int, int)? BareGroundOf(Vector2I tile)
+	public static (int kind, int look)? BareGroundOf(Vector2I tile)
 	{
 		if (tile.Y < BareGroundRow) return null;
 		var index = (tile.Y - BareGroundRow) * Columns + tile.X;
@@ -169,6 +172,13 @@ public static partial class TileAtlas
 	public static int? WaterDepthOf(Vector2I tile) => tile.Y == WaterRow ? tile.X + 1 : null;
 
 	/// <summary>
+	/// The water's surface colour at a depth, as the ground shader shades it: shallow at depth
+	/// 0.5 and below, deep at 7.5 and beyond.
+	/// </summary>
+	public static Color WaterShade(int depth) =>
+		ShallowColor.Lerp(DeepColor, Mathf.Clamp((depth - 0.5f) / 7f, 0f, 1f));
+
+	/// <summary>
 	/// Depth 8 is pure BedColor; depth 4 is halfway there.
 	/// </summary>
 	public static Color WaterBed(int depth) =>
@@ -181,7 +191,7 @@ public static partial class TileAtlas
 	public static Vector2I ZoneTile(Zone zone, int tier, Density density) =>
 		zone == Zone.Site
 			? new Vector2I(tier, 5)
-			: zone != Zone.Residential || tier != 0 || density == Density.None
+			: zone != Zone.Housing || tier != 0 || density == Density.None
 				? new Vector2I(zone.Index() * 4 + tier, 1)
 				: new Vector2I((int)density - 1, 4);
 
@@ -316,14 +326,14 @@ public static partial class TileAtlas
 		for (var index = 0; index < FlatColors.Length; index++)
 			Fill(image, Flat(index), new Rect2I(0, 0, TileSize, TileSize), FlatColors[index], tiles);
 
-		foreach (var zone in new[] { Zone.Residential, Zone.Solar, Zone.Wind, Zone.Water, Zone.Site })
+		foreach (var zone in new[] { Zone.Housing, Zone.Retail, Zone.Manufacturing, Zone.Office, Zone.Site })
 			for (var stage = 0; stage <= 3; stage++)
 				DrawZone(image, ZoneTile(zone, stage, Density.None), zone, stage, tiles);
 
-		for (var density = Density.Tiny; density <= Density.Skyscraper; density++)
+		for (var density = Density.Single; density <= Density.Tower; density++)
 			DrawEmptyHousing(image, density, tiles);
 
-		for (var facing = Facing.NorthSouth; (int)facing < 8; facing++)
+		for (var facing = Facing.North; (int)facing < 8; facing++)
 			DrawZoneArrow(image, facing, tiles);
 
 		for (var mask = 0; mask < 16; mask++)
@@ -419,7 +429,7 @@ public static partial class TileAtlas
 		};
 
 		var bump = new[] { (8, 9, 7), (23, 6, 6), (11, 24, 6), (25, 22, 7) };
-		for (var species = Species.Pine; species <= Species.Acacia; species++)
+		for (var species = Species.Pine; species <= Species.Mixed; species++)
 			foreach (var young in new[] { true, false })
 			{
 				var tile = Forest(species, young);
@@ -427,8 +437,8 @@ public static partial class TileAtlas
 				var origin = tile * TileSize;
 				for (var bi = 0; bi < bump.Length; bi++)
 				{
-					// Acacia takes a different leaf colour per bump; other species use one.
-					var color = species == Species.Acacia ? leaf[bi] : leaf[(int)species - 1];
+					// A mixed stand takes a different leaf colour per bump; other species use one.
+					var color = species == Species.Mixed ? leaf[bi] : leaf[(int)species - 1];
 					// Young trees are mixed 35% toward a fixed colour and drawn 2 pixels smaller
 					// in radius.
 					if (young) color = color.Mix(Rgb.Hex(0x8cc25a), 0.35f);
@@ -503,8 +513,8 @@ public static partial class TileAtlas
 
 	private static void DrawEmptyHousing(Image image, Density density, List<Vector2I> tiles)
 	{
-		var tile = ZoneTile(Zone.Residential, 0, density);
-		var color = ZoneColors[Zone.Residential.Index()];
+		var tile = ZoneTile(Zone.Housing, 0, density);
+		var color = ZoneColors[Zone.Housing.Index()];
 		DrawOutline(image, tile, color, tiles);
 		foreach (var dot in DensityDots(density))
 			Fill(image, tile, dot, color with { A = 0.8f }, tiles);

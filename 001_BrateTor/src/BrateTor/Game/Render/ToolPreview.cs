@@ -52,7 +52,7 @@ public partial class ToolPreview : Node2D
     {
         // A zoning brush keeps the OK alpha, so the zone colour tints the terrain without hiding
         // it.
-        _ok = (zone is Zone.Road or Zone.Reserve or Zone.Residential or Zone.Commercial or Zone.Industrial) ? TileAtlas.ColorOf(zone) with { A = OkColor.A } : OkColor;
+        _ok = (zone is Zone.Office or Zone.Site or Zone.Housing or Zone.Retail or Zone.Manufacturing) ? TileAtlas.ColorOf(zone) with { A = OkColor.A } : OkColor;
         Ghost.Show(ghost);
         DragGhost.Show(drag, tiles, !ok);
         _tiles = tiles; _graded = graded ?? Array.Empty<Tile>(); _reach = reach; _outline = outline; _dots = dots; _front = front; _arrows = arrows ?? Array.Empty<ZoneArrow>(); _label.Text = label;
@@ -179,13 +179,13 @@ public partial class ToolPreview : Node2D
         Vector2 mid = (low + high) / 2f, half = (high - low) / 2f;
         (Vector2 dir, Vector2 across, float runHalf, float width) = front switch
         {
-            Facing.Up => (Vector2.Up, Vector2.Right, half.Y, half.X),
-            Facing.Right => (Vector2.Right, Vector2.Down, half.X, half.Y),
-            Facing.Left => (Vector2.Left, Vector2.Down, half.X, half.Y),
+            Facing.North => (Vector2.Up, Vector2.Right, half.Y, half.X),
+            Facing.East => (Vector2.Right, Vector2.Down, half.X, half.Y),
+            Facing.West => (Vector2.Left, Vector2.Down, half.X, half.Y),
             _ => (Vector2.Down, Vector2.Right, half.Y, half.X),
         };
         // This point lies at the middle of the box's edge on the facing side. Any facing other
-        // than Up, Right or Left is drawn as Down.
+        // than North, East or West is drawn as South.
         Vector2 point = mid + dir * runHalf;
         canvas.DrawLine(point - across * width, point + across * width, FrontColor, 3f);
         float r = ts * 0.45f;

@@ -154,7 +154,7 @@ public partial class TrafficLayer : Node2D
         float dt = (float)Math.Min(delta, 0.1);
         UpdateView(mirror);
         // When the speed is none of these, cars hold still, but fading and spawning go on.
-        bool run = mirror.Speed is Speed.Slow or Speed.Normal or Speed.Fast;
+        bool run = mirror.Speed is Speed.X1 or Speed.X2 or Speed.X3;
 
         // Bucket before Drive reads the buckets, and again before Spawn, since
         // Fade removes cars and shifts their indices.

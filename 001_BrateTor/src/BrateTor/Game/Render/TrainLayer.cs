@@ -297,7 +297,7 @@ public partial class TrainLayer : Node2D
         float dt = (float)Math.Min(delta, 0.1);
         _clock += dt;
         // While paused, trains hold still, but fades and barriers keep animating.
-        bool moving = m.Speed is Speed.Slow or Speed.Normal or Speed.Fast;
+        bool moving = m.Speed is Speed.X1 or Speed.X2 or Speed.X3;
         if (moving)
             foreach (var t in _trains) Run(t, dt);
         var animating = false;
@@ -541,6 +541,54 @@ public partial class TrainLayer : Node2D
             }
         }
         _mesh.Flush(GetCanvasItem());
+    }
+
+    /// <summary>
+    /// One car of a set, <paramref name="sit"/> long, heading along <paramref name="dir"/>: its
+    /// shadow, its frame and its body. Kind 0, the running end, is the locomotive, with its cab
+    /// and yellow nose at the front; kind 1 is the brake van with its lookout; the cars between
+    /// are pale riders with a blue stripe under a row of windows, or wagons in a paint picked by
+    /// the set's seed.
+    /// </summary>
+    void DrawCar(Train train, Vector2 center, Vector2 dir, float sit, int kind, float alpha)
+    {
+        var mesh = _mesh!;
+        var side = new Vector2(-dir.Y, dir.X);
+        Color Faded(Color c) => c with { A = c.A * alpha };
+        mesh.Quad(mesh.Corners(center, dir, side, sit + 1, Width + 1), Faded(Shadow));
+        mesh.Box(center, dir, sit - 0.4f, Width - 0.8f, 0.2f, 1.2f, Faded(Frame));
+        switch (kind)
+        {
+            case 0:
+                mesh.Box(center - dir * 1.5f, dir, sit - 3.5f, Width, 1.2f, 5.2f, Faded(LocoPaint), Faded(Roof));
+                mesh.Box(center + dir * (sit / 2 - 2.5f), dir, 3f, Width, 1.2f, 6f, Faded(Glass), Faded(LocoPaint));
+                mesh.Box(center + dir * (sit / 2 - 0.5f), dir, 1f, Width, 1.2f, 3.4f, Faded(Nose));
+                break;
+            case 1:
+                mesh.Box(center, dir, sit - 1f, Width, 1.2f, 5f, Faded(VehicleMesh.Shade(LocoPaint, 0.7f)), Faded(Roof));
+                mesh.Box(center, dir, 4f, Width - 2f, 5f, 6.4f, Faded(Glass), Faded(Roof));
+                break;
+            default:
+                if (train.Run.Freight)
+                {
+                    var paint = WagonPaints[(train.Seed + kind) % WagonPaints.Length];
+                    mesh.Box(center, dir, sit - 0.5f, Width, 1.2f, 4.6f, Faded(paint));
+                    break;
+                }
+                mesh.Box(center, dir, sit - 0.5f, Width, 1.2f, 5.6f, Faded(RiderPaint), Faded(Roof));
+                var along = dir * (sit / 2 - 1.5f);
+                if (mesh.Raised)
+                {
+                    // The windows and stripe go on the side facing the camera, the lower one on screen.
+                    var near = mesh.OnGround(center + side).Y > mesh.OnGround(center - side).Y ? side : -side;
+                    var wall = center + near * (Width / 2);
+                    mesh.Bar(mesh.Up(wall - along, 4.1f), mesh.Up(wall + along, 4.1f), 1.2f, Faded(Glass));
+                    mesh.Bar(mesh.Up(wall - along, 2.6f), mesh.Up(wall + along, 2.6f), 0.8f, Faded(RiderStripe));
+                }
+                else
+                    mesh.Bar(mesh.Up(center - along, 5.6f), mesh.Up(center + along, 5.6f), 1f, Faded(RiderStripe));
+                break;
+        }
     }
 
     void DrawGate(Mirror m, Gate g)

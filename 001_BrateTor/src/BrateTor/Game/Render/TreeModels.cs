@@ -321,6 +321,36 @@ public static class TreeModels
         return list;
     }
 
+    /// <summary>
+    /// Fills <paramref name="into"/> with the trees standing on map tile <paramref name="i"/>. The
+    /// tile's cap sets how many slots hold a tree, up to <see cref="Slots"/> at the densest; its
+    /// growth (Trees against TreeCap) raises them in turn, slot 0 first and the last starting at
+    /// <see cref="LastStart"/> of the way, each through the four sizes. A mixed stand picks a
+    /// species per slot; the same tile and slot always give the same tree.
+    /// </summary>
+    public static void On(Map map, int i, List<Standing> into)
+    {
+        into.Clear();
+        var kind = (Species)map.TreeKind[i];
+        int cap = map.TreeCap[i];
+        if (kind == Species.None || cap == 0) return;
+        int tx = i % map.Width, ty = i / map.Width;
+        int count = Math.Clamp((int)MathF.Round(Slots * cap / 255f), 1, Slots);
+        float grown = Math.Clamp(map.Trees[i] / (float)cap, 0f, 1f);
+        for (int slot = 0; slot < count; slot++)
+        {
+            float start = count == 1 ? 0 : LastStart * slot / (count - 1);
+            float size = (grown - start) / (1 - start);
+            if (size <= 0) continue;
+            int sizeIndex = Math.Clamp((int)MathF.Ceiling(size * Sizes.Length) - 1, 0, Sizes.Length - 1);
+            int variant = Math.Min(Variants - 1, (int)(Materials.Noise(tx * 3 + slot, ty * 11 - slot, 9) * Variants));
+            var species = kind == Species.Mixed
+                ? MixedSpecies[Math.Min(MixedSpecies.Length - 1, (int)(Materials.Noise(tx * 13 - slot, ty * 7 + slot, 10) * MixedSpecies.Length))]
+                : kind;
+            into.Add(new Standing(Spot(tx, ty, slot), species, sizeIndex, variant));
+        }
+    }
+
     /// <summary>Where a tile's trees stand, slot by slot 0..<see cref="Slots"/>. Slot 0 sits at the
     /// tile's centre; the rest ring it 6 to 13 m out at golden-angle steps, each nudged a little.
     /// The same tile and slot always give the same spot. (x, y) in map meters.</summary>

@@ -55,7 +55,7 @@ public sealed class VehicleMesh
     /// <summary>Corners of an ahead x right box at `height`: front-right, front-left, back-left,
     /// back-right.</summary>
     public Vector2[] Corners(Vector2 middle, Vector2 ahead, Vector2 right,
-        float length, float width, float height)
+        float length, float width, float height = 0f)
     {
         // Halved, so length and width are full sizes.
         var along = ahead * length / 2;

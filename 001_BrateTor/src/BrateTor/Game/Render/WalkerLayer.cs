@@ -104,7 +104,7 @@ public partial class WalkerLayer : Node2D
         float dt = (float)Math.Min(delta, 0.1);
         UpdateView(m);
         // Paused keeps whoever is out: one step is long enough to look away in.
-        if (m.Speed is Speed.x1 or Speed.x2 or Speed.x4)
+        if (m.Speed is Speed.X1 or Speed.X2 or Speed.X3)
             Walk(m, dt);
         Fade(dt);
         Spawn(m, dt);
@@ -253,7 +253,7 @@ public partial class WalkerLayer : Node2D
             float busy = 0.2f;
             // Off-map neighbours get only the base weight. Stepping toward one ends the walk at
             // the edge.
-            if (m.InBounds(nx, ny)) busy += Math.Min(m.Map.Foot[m.Index(nx, ny)], 40) / 4f;
+            if (m.InBounds(nx, ny)) busy += Math.Min((int)m.Map.Foot[m.Index(nx, ny)], 40) / 4f;
             // Ahead carries it; a slight swerve off it is rare.
             if (d == dir) busy *= 2f;
             else if (dir >= 0 && Math.Abs((d - dir + 12) % 8 - 4) == 1) busy *= 0.1f;

@@ -12,7 +12,7 @@ namespace BrateTor.Game.UI;
 public partial class BudgetWindow : PanelContainer
 {
     // The taxed zones, in their order on the page and in their index into TaxRates.
-    private static readonly Zone[] Zones = { Zone.Housing, Zone.Retail, Zone.Production };
+    private static readonly Zone[] Zones = { Zone.Housing, Zone.Retail, Zone.Manufacturing };
 
     // The rows of the trade table, in the order of Trade's per-industry figures.
     private static readonly string[] TradeKeys =
@@ -315,7 +315,7 @@ public partial class BudgetWindow : PanelContainer
 
     // The month a budget covers: the one containing the tick just before the budget's own.
     private static string Month(MonthlyBudget b) => Names.MonthAndYear(GameDate.FromTick(b.Tick - 1));
-    private static string Money(long v) => Game.Tools.Money(v);
+    private static string Money(long v) => Names.Money(v);
     // A quantity rounded to a whole number, for the trade and turnover rows.
     private static string Number(double n) => TextFormat.Show(Whole(n), Strings.Culture);
     /// <summary>

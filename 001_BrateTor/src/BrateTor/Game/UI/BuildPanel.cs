@@ -290,6 +290,14 @@ public partial class BuildPanel : PanelContainer
         Open();
     }
 
+    /// <summary>Opens to choose what slot <paramref name="slot"/> of hotbar set <paramref name="set"/> holds,
+    /// from the settings, where no tool is in hand to reuse.</summary>
+    public void Open(int set, int slot)
+    {
+        var title = Strings.Get("tools.build.assign", ("set", ((set + 1) % 10).ToString()), ("slot", slot + 1));
+        OpenToAssign(slot, title, null, Hotbar.SetSlots(set)[slot] != null);
+    }
+
     private void Open()
     {
         // The search is reset on every open, so a filter from the last time never carries over.

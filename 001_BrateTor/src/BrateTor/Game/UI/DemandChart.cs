@@ -32,7 +32,7 @@ public partial class DemandChart : Control
 
     // ===== State =====
     // Filled by SetDemand, in slot order housing, retail, office, production.
-    private static readonly Zone[] SlotZones = [Zone.Housing, Zone.Retail, Zone.Office, Zone.Production];
+    private static readonly Zone[] SlotZones = [Zone.Housing, Zone.Retail, Zone.Office, Zone.Manufacturing];
     /// <summary>
     /// Bars per group, in slot order. Each entry must match how many levels Levels returns for that
     /// zone, and must not exceed the three entries in LevelShade.
@@ -162,7 +162,7 @@ public partial class DemandChart : Control
                 // The shortfall reason is shown only while there is positive mid demand to
                 // explain.
                 if (mid > 0 && c.MidShort != MidShort.None)
-                    lines.Add(Strings.Get(c.MidShort == MidShort.WithoutClinic
+                    lines.Add(Strings.Get(c.MidShort == MidShort.NoClinic
                         ? "panels.demand.mid_no_clinic" : "panels.demand.mid_low"));
                 // Homes whose land has no work within commuting reach are reported beside the bars.
                 if (m.Facts.HomeLand.FarTiles > 0)

@@ -4,6 +4,7 @@ using BrateTor.Game.Host;
 using BrateTor.Game.Render;
 using BrateTor.Sim;
 using static BrateTor.Game.UI.Tools;
+using static Godot.Control;
 
 namespace BrateTor.Game.UI;
 

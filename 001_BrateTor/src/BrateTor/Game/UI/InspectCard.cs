@@ -13,7 +13,7 @@ public static class InspectCard
 	// Pictures are cached by what they show, so equal lots and buildings share one texture.
 	private static readonly Dictionary<LotKey, ImageTexture> LotPictures = new();
 	/// <summary>
-	/// Building entries always use SiteKind.None. School-site entries use the default kind and
+	/// Building entries always use the first site kind. Site entries use building kind None and
 	/// setting zero, keyed by their site kind.
 	/// </summary>
 	private static readonly Dictionary<(BuildingKind, int, SiteKind), ImageTexture> BuildingPictures = new();
@@ -81,7 +81,7 @@ public static class InspectCard
 		HBoxContainer line = new() { MouseFilter = Control.MouseFilterEnum.Ignore };
 		line.AddThemeConstantOverride("separation", 6);
 		Panel chip = new() { CustomMinimumSize = new Vector2(8, 8), SizeFlagsVertical = Control.SizeFlags.ShrinkCenter, MouseFilter = Control.MouseFilterEnum.Ignore };
-		chip.AddThemeStyleboxOverride("panel", Palette.Box(row, cornerRadius: 4));
+		chip.AddThemeStyleboxOverride("panel", Palette.Box(row, radius: 4));
 		line.AddChild(chip);
 		line.AddChild(Line(status.Label, Strong, FactSize, row));
 		return line;
@@ -147,8 +147,8 @@ public static class InspectCard
 			// Buildings other than parks share setting zero, so each such kind has one picture.
 			int setting = size is { } s ? Tools.ParkSetting(s, b.Look) : 0;
 			// A failed draw caches null, so that kind is not drawn again and always returns null.
-			if (!BuildingPictures.TryGetValue((b.Kind, setting, SiteKind.None), out ImageTexture built))
-				BuildingPictures[(b.Kind, setting, SiteKind.None)] = built = size is not null
+			if (!BuildingPictures.TryGetValue((b.Kind, setting, default(SiteKind)), out ImageTexture built))
+				BuildingPictures[(b.Kind, setting, default(SiteKind))] = built = size is not null
 				? ToolIcons.PictureAt(Tool.Park, setting, side)
 				: Texture(Try(() => KeyPictures.Of(b.Kind, side)));
 			return built;
@@ -159,7 +159,7 @@ public static class InspectCard
 		int tile = m.Index(lot.X, lot.Y);
 		LotState state = StructureLayer.StateAt(m, tile);
 
-		if (lot.Zone is Zone.SchoolSite)
+		if (lot.Zone is Zone.Site)
 		{
 			SiteKind kind = Sites.KindOf(Sites.SectorOf(m.Map, lot));
 			if (!BuildingPictures.TryGetValue((0, 0, kind), out ImageTexture built))
@@ -172,8 +172,8 @@ public static class InspectCard
 		float halfDepth = (float)o.HalfBack * 32f;
 		Ground ground = m.GroundUnder(lot);
 		// Only residential lots split the cache by frontage. Other zones use zero.
-		int frontage = lot.Zone is Zone.Residential ? lot.Placement.Frontage : 0;
-		Wealth level = lot.Zone is Zone.Residential or Zone.Office ? lot.Level : Wealth.Low;
+		int frontage = lot.Zone is Zone.Housing ? lot.Placement.Frontage : 0;
+		Wealth level = lot.Zone is Zone.Housing or Zone.Office ? lot.Level : Wealth.Low;
 		// Half extents are rounded to tenths. For example, 12.31 and 12.34 both key as 123, and
 		// they share the picture drawn at the first size seen.
 		LotKey key = new(lot.Zone, lot.Type, (int)System.Math.Round(halfHeight * 10), (int)System.Math.Round(halfDepth * 10),

@@ -22,7 +22,7 @@ namespace BrateTor.Game.UI
             // Only the three road kinds and the power line are kept. All later road and power
             // checks rely on this mask.
             NetworkFlags network = (NetworkFlags)m.Network[i]
-                & (NetworkFlags.Road2Lane | NetworkFlags.StreetRoad | NetworkFlags.DirtRoad | NetworkFlags.PowerLine);
+                & (NetworkFlags.Road | NetworkFlags.Street | NetworkFlags.Dirt | NetworkFlags.PowerLine);
             Lot lot = m.LotAt(i);
             // A tile with no lot of its own may still be claimed by one. A claim of 0 means
             // unclaimed. If a claim names a lot id that no longer resolves, lot stays null.
@@ -56,7 +56,7 @@ namespace BrateTor.Game.UI
                 OfLot(v, m, i, lot, debug);
             }
             else if (Bridges.IsDeck(m.Map, i)
-                || (network & (NetworkFlags.Road2Lane | NetworkFlags.StreetRoad | NetworkFlags.DirtRoad)) != 0
+                || (network & (NetworkFlags.Road | NetworkFlags.Street | NetworkFlags.Dirt)) != 0
                 || Rails.IsTrack(m.Map, i) || Paths.IsPath(m.Map, i))
             {
                 OfWay(v, m, t, i, network);
@@ -80,7 +80,7 @@ namespace BrateTor.Game.UI
         {
             if (m.EngineFor(lot.Id) is { } engine)
             {
-                return engine.State == EngineState.ToScene
+                return engine.State == EngineState.Working
                     ? (Strings.Get("inspect.status.engine_working"), Tone.Warn)
                     : (Strings.Get("inspect.status.engine_coming"), Tone.Warn);
             }
@@ -94,8 +94,8 @@ namespace BrateTor.Game.UI
         /// </summary>
         private static string ZoneName(Zone zone) => Strings.Get(zone switch
         {
-            Zone.Residential => "common.zone.housing",
-            Zone.Commercial => "common.zone.retail",
+            Zone.Housing => "common.zone.housing",
+            Zone.Retail => "common.zone.retail",
             Zone.Office => "common.zone.office",
             _ => "common.zone.production",
         });
@@ -194,9 +194,9 @@ namespace BrateTor.Game.UI
             // not the hovered one.
             int center = m.Index(lot.X, lot.Y);
             LotState state = StructureLayer.StateAt(m, center);
-            // Extraction lots take the site layout and skip the title, vacancy and business rows
+            // Site lots take the site layout and skip the title, vacancy and business rows
             // below.
-            if (lot.Zone == Zone.Extract)
+            if (lot.Zone == Zone.Site)
             {
                 OfSite(v, m, i, lot, state);
                 return;
@@ -204,8 +204,8 @@ namespace BrateTor.Game.UI
             LotOutline outline = lot.Placement.Outline();
             // Half-extents are scaled by 32 before the model lookup, so a half-extent of 1.5 gives
             // 48.
-            float width = outline.HalfAlong * 32f;
-            float depth = outline.HalfBack * 32f;
+            float width = (float)outline.HalfAlong * 32f;
+            float depth = (float)outline.HalfBack * 32f;
             Density density = (Density)m.Built[center];
             v.Title = Title(Strings.Get(LotModels.NameKey(lot.Zone, lot.Type, width, depth, lot.Variant, lot.Level)));
             v.Setting = Strings.Get("inspect.setting.lot", ("zone", ZoneName(lot.Zone)), ("density", Names.Density(lot.Zone, density)));
@@ -234,7 +234,7 @@ namespace BrateTor.Game.UI
             }
             Problems(v, m, lot);
             LotCommute commute = m.Commutes.GetValueOrDefault(center);
-            if (lot.Zone == Zone.Residential)
+            if (lot.Zone == Zone.Housing)
             {
                 OfHome(v, m, i, lot, commute, debug);
             }
@@ -246,11 +246,61 @@ namespace BrateTor.Game.UI
             // same lot.
             v.Groups.Add(Area(m, i, lot.Zone, debug));
         }
+        /// <summary>
+        /// The home's outlook heads the status lines. Its households' happiness, wealth, schooling
+        /// and the shops, school and clinic in reach show once the town has facts for them.
+        /// </summary>
+        private static void OfHome(InspectView v, Mirror m, int i, Lot lot, LotCommute commute, bool debug)
+        {
+            Tuning t = m.Tuning;
+            int rate = m.TaxRates[ZoneExtensions.Index(Zone.Housing)];
+            // The outlook is taken at the hovered tile with the lot's own commute. Add keeps a line
+            // Problems already gave from showing twice.
+            if (HomeStatus(HomeView.Outlook(m.Map, m.Lots, i, commute, m.Tick, rate, m.Development, t, m.Facts.HomeLand), m, lot, commute) is { } outlook)
+            {
+                Add(v, outlook.Item1, outlook.Item2);
+            }
+            Fact households = Row("inspect.row.households", Of(m.Lots.HouseholdsOn(lot.Id).Count, OccupancyPass.Homes(m.Map, lot, t)));
+            List<Fact> rows = new List<Fact>
+            {
+                households,
+                SubRow("inspect.row.residents", Number(TrafficPass.Residents(m.Map, lot))),
+                SubRow("inspect.row.employed", Number(commute.Workers)),
+            };
+            v.Summary.Add(households);
+            // Facts are kept only for homes with households, so an empty home stops here.
+            if (m.Facts.Homes.TryGetValue(m.Index(lot.X, lot.Y), out HomeFacts home) && home.Households.Length > 0)
+            {
+                // The least happy household warns, though the row shows the average.
+                Fact happiness = Row("inspect.row.happiness", debug ? Number(home.Happiness) : Happiness(home.Happiness),
+                    home.Lowest < t.UnhappyBelow ? Tone.Warn : Tone.Plain);
+                rows.Add(happiness);
+                v.Summary.Add(happiness);
+                rows.Add(Row("inspect.row.wealth", Levels(home)));
+                if (Education(home, t) is { } education)
+                {
+                    rows.Add(Row("inspect.row.education", education));
+                }
+                if (home.Students > 0)
+                {
+                    rows.Add(Row("inspect.row.students", Number(home.Students)));
+                }
+                string none = Strings.Get("inspect.value.none");
+                rows.Add(Nearby("inspect.row.shops", home.Served, home.ShopTiles, home.Service, none));
+                rows.Add(Nearby("inspect.row.school", home.Schooled, home.SchoolTiles, home.SchoolService, none));
+                rows.Add(Nearby("inspect.row.clinic", home.Treated, home.ClinicTiles, home.Health, none));
+            }
+            if (Commute(commute) is { } fact)
+            {
+                rows.Add(fact);
+            }
+            v.Groups.Add(new FactGroup(Strings.Get("inspect.group.home"), rows));
+        }
         private static string NoPower(Mirror m, Lot lot)
         {
             // The whole power grid is rebuilt on every call. This distinguishes a lot that is
             // connected but unpowered from one that is off the grid.
-            Grid grid = PowerPass.Grid(m.Map, m.Buildings, m.Tuning);
+            bool[] grid = PowerPass.Grid(m.Map, m.Buildings, m.Tuning);
             return PowerPass.OnGrid(m.Map, grid, lot)
                 ? Strings.Get("inspect.status.no_power")
                 : Strings.Get("inspect.status.off_grid");
@@ -271,7 +321,7 @@ namespace BrateTor.Game.UI
             }
             // Water is required only for residential lots whose built value at the anchor exceeds
             // 1, and only when the water rules are on.
-            if (m.Tuning.WaterRules && lot.Zone == Zone.Residential
+            if (m.Tuning.WaterRules && lot.Zone == Zone.Housing
                 && m.Built[m.Index(lot.X, lot.Y)] > 1 && !WaterPass.Watered(m.Map, lot))
             {
                 Add(v, Strings.Get("inspect.status.no_water"), Tone.Bad);
@@ -334,7 +384,7 @@ namespace BrateTor.Game.UI
             }
             // Output is shown only for occupied, staffed industry. A null share, meaning nothing
             // above half a percent, omits the row.
-            if (lot.Zone == Zone.Industrial && !LotTable.IsVacant(m.Map, lot) && commute.Workers > 0)
+            if (lot.Zone == Zone.Manufacturing && !LotTable.IsVacant(m.Map, lot) && commute.Workers > 0)
             {
                 if (OutputShare(m.Facts.Trade, Sectors.DemandOf(m.Map, lot)) is { } share)
                 {
@@ -456,7 +506,7 @@ namespace BrateTor.Game.UI
             BuildingSpec spec = t.SpecFor(b.Kind);
             // All park sizes share the hub's name, and the size and look go into the setting line
             // instead.
-            v.Title = Title(Tools.BuildingName(Tools.ParkSizeOf(b.Kind) != null ? BuildingKind.ParkHub : b.Kind));
+            v.Title = Title(Tools.BuildingName(Tools.ParkSizeOf(b.Kind) != null ? BuildingKind.Park : b.Kind));
             if (Tools.ParkSizeOf(b.Kind) is { } size)
             {
                 v.Setting = Tools.ParkLookName(Tools.ParkSetting(size, b.Look));
@@ -647,7 +697,7 @@ namespace BrateTor.Game.UI
         private static void OfWay(InspectView v, Mirror m, Tile t, int i, NetworkFlags network)
         {
             v.Hovers = true;
-            NetworkFlags road = network & (NetworkFlags.Road2Lane | NetworkFlags.StreetRoad | NetworkFlags.DirtRoad);
+            NetworkFlags road = network & (NetworkFlags.Road | NetworkFlags.Street | NetworkFlags.Dirt);
             bool rail = Rails.IsTrack(m.Map, i);
             // Rail is tested before roads, so a level crossing reads as rail. Among roads, street
             // beats dirt beats two-lane. A bridge deck carrying none of these falls through to the
@@ -655,9 +705,9 @@ namespace BrateTor.Game.UI
             Way way = rail
                 ? (Stations.IsPlatform(m.Map, i) ? Way.Platform
                     : Rails.IsCrossing(m.Map, i) ? Way.Crossing : Way.Rail)
-                : road.HasFlag(NetworkFlags.StreetRoad) ? Way.Street
-                : road.HasFlag(NetworkFlags.DirtRoad) ? Way.Dirt
-                : road.HasFlag(NetworkFlags.Road2Lane) ? Way.Road
+                : road.HasFlag(NetworkFlags.Street) ? Way.Street
+                : road.HasFlag(NetworkFlags.Dirt) ? Way.Dirt
+                : road.HasFlag(NetworkFlags.Road) ? Way.Road
                 : Paths.IsPath(m.Map, i) ? (Paths.IsTrail(m.Map, i) ? Way.Trail : Way.Walkway)
                 : Way.Bridge;
             bool bridge = Bridges.IsDeck(m.Map, i);
@@ -700,8 +750,8 @@ namespace BrateTor.Game.UI
             v.Hovers = true;
             v.Title = Title(Strings.Get(zone switch
             {
-                Zone.Residential => "inspect.zone.housing",
-                Zone.Commercial => "inspect.zone.retail",
+                Zone.Housing => "inspect.zone.housing",
+                Zone.Retail => "inspect.zone.retail",
                 Zone.Office => "inspect.zone.office",
                 _ => "inspect.zone.production",
             }));
@@ -709,9 +759,9 @@ namespace BrateTor.Game.UI
             {
                 v.Setting = Names.Density(zone, (Density)m.Density[i]);
             }
-            if (zone == Zone.Residential)
+            if (zone == Zone.Housing)
             {
-                int rate = m.TaxRates[ZoneExtensions.Index(Zone.Residential)];
+                int rate = m.TaxRates[ZoneExtensions.Index(Zone.Housing)];
                 // No lot exists on a bare zone tile, so the outlook is taken with a default
                 // commute and no lot.
                 if (HomeStatus(HomeView.Outlook(m.Map, m.Lots, i, default, m.Tick, rate, m.Development, m.Tuning, m.Facts.HomeLand), m, null, default) is { } outlook)
@@ -771,7 +821,7 @@ namespace BrateTor.Game.UI
             {
                 BrateTor.Sim.Resource.Fertile => "inspect.resource.fertile",
                 BrateTor.Sim.Resource.Forest => "inspect.resource.forest",
-                BrateTor.Sim.Resource.Rich => "inspect.resource.deposits",
+                BrateTor.Sim.Resource.Deposits => "inspect.resource.deposits",
                 _ => "inspect.resource.deposits",
             };
             return Row("inspect.row.resource", Strings.Get("inspect.value.resource",
@@ -804,9 +854,9 @@ namespace BrateTor.Game.UI
             // Activity and supported density apply only to zones ordered at or below Residential
             // and to offices, and only on land tiles. Offices are judged as offices and all others
             // as housing.
-            if ((zone <= Zone.Residential || zone == Zone.Office) && m.Terrain[i] == (byte)Terrain.Land)
+            if ((zone <= Zone.Housing || zone == Zone.Office) && m.Terrain[i] == (byte)Terrain.Land)
             {
-                Zone verdict = zone == Zone.Office ? Zone.Office : Zone.Residential;
+                Zone verdict = zone == Zone.Office ? Zone.Office : Zone.Housing;
                 rows.Add(Row("inspect.row.activity", debug ? Number(m.Activity[i])
                     : Word(ActivityWords, InspectWords.ActivityBand(m.Activity[i]))));
                 Density hold = ActivityPass.Supports(m.Map, i, m.MailRead, m.Tuning, verdict);
@@ -823,7 +873,7 @@ namespace BrateTor.Game.UI
             string Measure(byte value, string[] words, Func<byte, int> band) =>
                 debug ? Of(value, 255) : Word(words, band(value));
             List<Fact> rows = new List<Fact>();
-            if (zone == Zone.Commercial)
+            if (zone == Zone.Retail)
             {
                 rows.Add(Row("inspect.row.desirability",
                     Measure(m.RetailDesirability[i], DesirabilityWords, InspectWords.LandValueBand)));
@@ -840,7 +890,7 @@ namespace BrateTor.Game.UI
             else
             {
                 rows.Add(Row("inspect.row.land_value", Measure(m.LandValue[i], LandValueWords, InspectWords.LandValueBand)));
-                if (zone == Zone.Residential)
+                if (zone == Zone.Housing)
                 {
                     rows.Add(Row("inspect.row.desirability",
                         Measure(m.Desirability[i], DesirabilityWords, InspectWords.LandValueBand)));
@@ -859,7 +909,7 @@ namespace BrateTor.Game.UI
             rows.Add(Row("inspect.row.crime", Measure(m.Crime[i], CrimeWords, InspectWords.PollutionBand), Level(m.Crime[i])));
             rows.Add(Row("inspect.row.police", Measure(m.PoliceCover[i], PoliceWords, InspectWords.CoverBand)));
             rows.Add(Row("inspect.row.fire", Measure(m.FireCover[i], FireWords, InspectWords.CoverBand)));
-            return new FactGroup(Strings.Get("inspect.group.area"), rows, driver: true);
+            return new FactGroup(Strings.Get("inspect.group.area"), rows, Grid: true);
         }
         /// <summary>
         /// Band values other than 2 and 3 stay plain.
@@ -885,10 +935,10 @@ namespace BrateTor.Game.UI
                 RebuildWait.LandValue => "inspect.upzoned.land_value",
                 RebuildWait.Activity => "inspect.upzoned.activity",
                 RebuildWait.Unpowered => "inspect.upzoned.unpowered",
-                RebuildWait.NoJobs => "inspect.office_upzoned.not_staffed",
+                RebuildWait.NoWorker => "inspect.office_upzoned.not_staffed",
                 RebuildWait.TooYoung => "inspect.upzoned.too_young",
-                RebuildWait.Custom => "inspect.office_upzoned.not_wanted",
-                RebuildWait.Treasury => "inspect.upzoned.no_credit",
+                RebuildWait.NotGrowing => "inspect.office_upzoned.not_wanted",
+                RebuildWait.NoCredit => "inspect.upzoned.no_credit",
                 _ => "inspect.upzoned.soon",
             });
         }
@@ -905,26 +955,26 @@ namespace BrateTor.Game.UI
                     return (Strings.Get("inspect.status.no_fit"), Tone.Warn);
                 case HomeOutlook.NoPlant:
                     return (Strings.Get("inspect.status.no_plant"), Tone.Bad);
-                case HomeOutlook.RoadOut:
+                case HomeOutlook.NoRoadOut:
                     return (Strings.Get("inspect.status.no_road_out"), Tone.Bad);
                 case HomeOutlook.Unpowered:
                     return (NoPower(m, lot), Tone.Bad);
-                case HomeOutlook.NoVacancy:
+                case HomeOutlook.Jobless:
                     return (Strings.Get("inspect.status.out_of_work"), Tone.Bad);
-                case HomeOutlook.Poor:
+                case HomeOutlook.TooPoorLand:
                     return (Strings.Get("inspect.status.too_poor_land"), Tone.Warn);
                 case HomeOutlook.Settling:
                     return (Strings.Get("inspect.status.settling"), Tone.Plain);
-                case HomeOutlook.Quiet:
+                case HomeOutlook.TooQuiet:
                     return (Strings.Get("inspect.status.too_quiet"), Tone.Warn);
                 case HomeOutlook.Downzoned:
                     return (Strings.Get("inspect.status.downzoned"), Tone.Warn);
-                case HomeOutlook.FarFromWork:
+                case HomeOutlook.TooFar:
                     return (Strings.Get("inspect.status.too_far_from_work"), Tone.Warn);
                 case HomeOutlook.Upzoned:
                     return (InspectPanel.UpzonedText(m, lot, commute), Tone.Plain);
-                case HomeOutlook.NotCompared:
-                case HomeOutlook.WillBid:
+                case HomeOutlook.Full:
+                case HomeOutlook.HasRoom:
                     return Mood(m, lot);
                 default:
                     return null;
@@ -967,7 +1017,7 @@ namespace BrateTor.Game.UI
             Zot.NoSchool => "inspect.status.no_school",
             Zot.NoClinic => "inspect.status.no_clinic",
             Zot.Crime => "inspect.status.crime",
-            Zot.NoNearerJobs => "inspect.status.no_nearer_jobs",
+            Zot.LongCommute => "inspect.status.no_nearer_jobs",
             _ => null,
         };
 
@@ -980,7 +1030,7 @@ namespace BrateTor.Game.UI
             Vacated.LongCommute => "inspect.vacated.long_commute",
             Vacated.NoShop => "inspect.vacated.no_shop",
             Vacated.NoJob => "inspect.vacated.no_job",
-            Vacated.NoPower => zone == Zone.Residential ? "inspect.vacated.no_power"
+            Vacated.NoPower => zone == Zone.Housing ? "inspect.vacated.no_power"
                 : "inspect.vacated.closed_no_power",
             Vacated.NoWater => "inspect.vacated.no_water",
             Vacated.ShortOfWork => "inspect.vacated.short_of_work",
@@ -989,29 +1039,29 @@ namespace BrateTor.Game.UI
             Vacated.Crime => "inspect.vacated.crime",
             Vacated.Unhappy => "inspect.vacated.unhappy",
             Vacated.MovedOn => "inspect.vacated.moved_on",
-            Vacated.Unwanted => "inspect.vacated.no_one_came",
+            Vacated.NoOneCame => "inspect.vacated.no_one_came",
             Vacated.FewCustomers => "inspect.vacated.few_customers",
-            Vacated.NoWorkers => "inspect.vacated.no_staff",
+            Vacated.NoStaff => "inspect.vacated.no_staff",
             Vacated.NoRoad => "inspect.vacated.no_road",
             Vacated.Unsold => "inspect.vacated.unsold",
-            Vacated.Weak => "inspect.vacated.low_demand",
-            Vacated.OwnerChanged => "inspect.vacated.changed_hands",
-            Vacated.Base => "inspect.vacated.poor_location",
+            Vacated.LowDemand => "inspect.vacated.low_demand",
+            Vacated.ChangedHands => "inspect.vacated.changed_hands",
+            Vacated.PoorLocation => "inspect.vacated.poor_location",
             _ => null,
         };
 
         private static string TermKey(MoodTerm term, bool good) => term switch
         {
-            MoodTerm.Services => good ? "inspect.mood.nice_area" : "inspect.mood.poor_area",
+            MoodTerm.Desirability => good ? "inspect.mood.nice_area" : "inspect.mood.poor_area",
             MoodTerm.Commute => good ? "inspect.mood.short_commute" : "inspect.mood.seeking_nearer_work",
-            MoodTerm.GoodsNearby => good ? "inspect.mood.shops_nearby" : "inspect.mood.short_of_shops",
-            MoodTerm.UnspentMoney => "inspect.mood.out_of_work",
-            MoodTerm.Utilities => "inspect.mood.no_power",
+            MoodTerm.Shop => good ? "inspect.mood.shops_nearby" : "inspect.mood.short_of_shops",
+            MoodTerm.Job => "inspect.mood.out_of_work",
+            MoodTerm.Power => "inspect.mood.no_power",
             MoodTerm.Water => "inspect.mood.no_water",
-            MoodTerm.Jobs => "inspect.mood.short_of_work",
-            MoodTerm.Education => good ? "inspect.mood.good_school" : "inspect.mood.short_of_schooling",
-            MoodTerm.Health => good ? "inspect.mood.clinic_nearby" : "inspect.mood.short_of_healthcare",
-            MoodTerm.Safety => "inspect.mood.crime",
+            MoodTerm.SecondJob => "inspect.mood.short_of_work",
+            MoodTerm.School => good ? "inspect.mood.good_school" : "inspect.mood.short_of_schooling",
+            MoodTerm.Clinic => good ? "inspect.mood.clinic_nearby" : "inspect.mood.short_of_healthcare",
+            MoodTerm.Crime => "inspect.mood.crime",
             _ => null,
         };
         /// <summary>
@@ -1019,7 +1069,7 @@ namespace BrateTor.Game.UI
         /// recorded.
         /// </summary>
         public static ShopFacts? ShopIn(Mirror m, Lot lot) =>
-            lot != null && lot.Zone == Zone.Commercial && !LotTable.IsVacant(m.Map, lot)
+            lot != null && lot.Zone == Zone.Retail && !LotTable.IsVacant(m.Map, lot)
             && m.Facts.Shops.TryGetValue(m.Index(lot.X, lot.Y), out ShopFacts facts) ? facts : null;
         private static Fact? Commute(LotCommute commute)
         {
@@ -1082,7 +1132,7 @@ namespace BrateTor.Game.UI
             bool flat = lowest == highest;
             string shape = Slopes.Of(map, x, y) switch
             {
-                TileSlope.Level =>
+                TileSlope.Flat =>
                     flat ? "inspect.slope.flat" : "inspect.slope.flat_range",
                 TileSlope.Ramp =>
                     Slopes.ClimbsNorthSouth(map, x, y)

@@ -224,12 +224,12 @@ public partial class InspectPanel : PanelContainer
     void RefreshDebug(Mirror m, Tile t)
     {
         var i = m.Index(t.X, t.Y);
-        var zone = m.Zone[i];
+        var zone = (Zone)m.Zone[i];
         // The building's own lot if it is one, else the empty cell's, so either shows the trail that built it.
         var lot = m.LotAt(i) ?? (m.Map.Claim[i] is var id && id != 0 && m.Lots.TryGet(id, out var l) ? l : null);
-        // Roadside cells take no growth score, verdict or happiness, so every debug panel is
+        // Unzoned cells take no growth score, verdict or happiness, so every debug panel is
         // hidden for them.
-        var land = zone != BrateTor.Sim.Zone.Roadside;
+        var land = zone != BrateTor.Sim.Zone.None;
         // Unzoned ground shows no score and no verdict; the happiness shows only for a lot that has one.
         _scoreTitle.Visible = _score.Visible = _verdict.Visible = land;
         // The happiness panel is hidden on every pass and only ShowMood turns it back on. A lot
@@ -240,7 +240,7 @@ public partial class InspectPanel : PanelContainer
 
         // Housing is scored by its own outlook rather than the growth score, and returns before
         // the shop and growth rows.
-        if (zone == Zone.Residential) { RefreshHome(m, i, lot); return; }
+        if (zone == Zone.Housing) { RefreshHome(m, i, lot); return; }
 
         // The shop's own counters, when the lot is one.
         ShopFacts? shop = InspectFacts.ShopIn(m, lot);
@@ -251,7 +251,7 @@ public partial class InspectPanel : PanelContainer
         _scoreTitle.Text = lot == null ? "Growth score" : "Growth score (lot)";
         // Factories show neither row. Zones that hold desirability show it, and the rest show land
         // value.
-        var ldvRow = zone == Zone.Factory
+        var ldvRow = zone == Zone.Manufacturing
             ? Array.Empty<(string, string)>()
             : GrowthPass.HoldsDesirability(zone)
                 ? [("Desirability", Signed(s.Desirability))]
@@ -267,9 +267,9 @@ public partial class InspectPanel : PanelContainer
         // The industry and factory no-buyer texts take precedence over the general verdict
         // whenever demand is at or under the grow threshold. The factory text needs no road out as
         // well.
-        _verdict.Text = zone == Zone.Industrial && s.Demand <= tuning.GrowThreshold
+        _verdict.Text = zone == Zone.Manufacturing && s.Demand <= tuning.GrowThreshold
             ? "No buyer: the town needs no more industry jobs, and factories don't sell outside."
-            : zone == Zone.Factory && !m.Development.RoadOut && s.Demand <= tuning.GrowThreshold
+            : zone == Zone.Manufacturing && !m.Development.RoadOut && s.Demand <= tuning.GrowThreshold
                 ? "No buyer: the town has no road out, and needs no more industry jobs."
                 : Verdict(s, zone, m.Built[i], vacant, tuning);
         // Only shops with unfilled jobs, Short above 0, add the help-wanted note.
@@ -297,10 +297,10 @@ public partial class InspectPanel : PanelContainer
             ("Desirability", Points(Avg(MoodTerm.Desirability))),
             ("Commute", Points(Avg(MoodTerm.Commute))),
             ("Shop", Points(Avg(MoodTerm.Shop))),
-            ("No job", Points(Avg(MoodTerm.NoEmployed))),
-            ("No power", Points(Avg(MoodTerm.NoPower))),
-            ("No water", Points(Avg(MoodTerm.NoWater))),
-            ("Short of work", Points(Avg(MoodTerm.Underemployed))),
+            ("No job", Points(Avg(MoodTerm.Job))),
+            ("No power", Points(Avg(MoodTerm.Power))),
+            ("No water", Points(Avg(MoodTerm.Water))),
+            ("Short of work", Points(Avg(MoodTerm.SecondJob))),
             ("School", Points(Avg(MoodTerm.School))),
             ("Clinic", Points(Avg(MoodTerm.Clinic))),
             ("Crime", Points(Avg(MoodTerm.Crime))),
@@ -312,7 +312,7 @@ public partial class InspectPanel : PanelContainer
             var reasons = string.Join(", ", h.Mood.Reasons().Take(2).Select(r => r.Item1));
             // The unhappy count shows only once it has started.
             var gone = h.Unhappy > 0 ? $", unhappy {h.Unhappy} of {m.Tuning.UnhappyCycles}" : "";
-            rows.Add(((h.Level == Wealth.High ? "H$$" : "H$"),
+            rows.Add(((h.Level == Wealth.Mid ? "H$$" : "H$"),
                 $"{h.Happiness} to {h.Mood.Target:0}{gone}{(reasons == "" ? "" : ": " + reasons)}"));
         }
         _mood.SetRows(rows);
@@ -328,7 +328,7 @@ public partial class InspectPanel : PanelContainer
     void RefreshHome(Mirror m, int i, Lot? lot)
     {
         var t = m.Tuning;
-        var tax = m.TaxRates[Zone.Residential.Index()];
+        var tax = m.TaxRates[Zone.Housing.Index()];
         // A cell with no lot has no commute of its own.
         var commute = lot is not null ? m.Commutes.GetValueOrDefault(m.Index(lot.X, lot.Y)) : default;
         var outlook = HomeView.Outlook(
@@ -337,9 +337,9 @@ public partial class InspectPanel : PanelContainer
         // breakdown.
         var appeal = outlook switch
         {
-            HomeOutlook.Appeal or HomeOutlook.Wants
+            HomeOutlook.TooPoor or HomeOutlook.OpenLand
                 or HomeOutlook.Vacant or HomeOutlook.HasRoom
-                or HomeOutlook.OverCommute
+                or HomeOutlook.TooFar
                 => true,
             _ => false,
         };
@@ -360,7 +360,7 @@ public partial class InspectPanel : PanelContainer
             rows.Add(("Reach", her.Reach(t) is { } reach ? $"{reach} tiles" : "none"));
             // And the reach an H$$ household would have.
             var ritual = HomeView.Appeal(
-                m.Map, m.Lots, i, outlook, tax, t, Wealth.High);
+                m.Map, m.Lots, i, outlook, tax, t, Wealth.Mid);
             rows.Add(("Reach, H$$", ritual.Reach(t) is { } reachR ? $"{reachR} tiles" : "none"));
             _scoreTitle.Text = "Before commute";
             _score.SetRows(rows);
@@ -383,32 +383,32 @@ public partial class InspectPanel : PanelContainer
             HomeOutlook.NoRoad => lot == null
                 ? "No road: no lot here could face one."
                 : "No road at its front: nobody new comes, and households leave after a wait.",
-            HomeOutlook.NoLot => "No lot fits here.",
-            HomeOutlook.LandValue =>
+            HomeOutlook.NoFit => "No lot fits here.",
+            HomeOutlook.TooPoorLand =>
                 $"Land value too low for its density: nothing plants here until it rises.",
-            HomeOutlook.Warming =>
+            HomeOutlook.Settling =>
                 $"Settling: nothing plants until it has waited {t.ZoneSettleTicks} ticks from zoning "
                 + "(simulation.md, Settling).",
-            HomeOutlook.Activity =>
+            HomeOutlook.TooQuiet =>
                 $"Too little town around it for its density: nothing plants here until Activity rises.",
             HomeOutlook.Downzoned =>
                 $"Zoned less dense: takes no new households, and comes down when the last one leaves.",
-            HomeOutlook.HoldRebuild => UpzonedText(m, lot, commute),
-            HomeOutlook.Unpowered => $"Nobody comes until the town has a power plant.",
-            HomeOutlook.Stranded => 
+            HomeOutlook.Upzoned => UpzonedText(m, lot, commute),
+            HomeOutlook.NoPlant => $"Nobody comes until the town has a power plant.",
+            HomeOutlook.NoRoadOut => 
                 "Nobody new comes until a plant has a road out to a highway.",
-            HomeOutlook.Appeal => $"Nobody would choose this, even next to their job (needs above" +
+            HomeOutlook.TooPoor => $"Nobody would choose this, even next to their job (needs above" +
                 $" {t.GrowThreshold:0.00}).",
-            HomeOutlook.Wants => $"An open job in reach brings a household to build here.",
+            HomeOutlook.OpenLand => $"An open job in reach brings a household to build here.",
             HomeOutlook.Building => "Under construction.",
             HomeOutlook.Vacant => "Vacant: an open job in reach brings a household back."
                 + $" It's demolished after {t.VacantDemolishCycles / 8d:0.#}"
                 + " months.",
-            HomeOutlook.Dark => "No power: nobody new comes, and households look elsewhere after a wait.",
+            HomeOutlook.Unpowered => "No power: nobody new comes, and households look elsewhere after a wait.",
             HomeOutlook.Jobless => JoblessText(m, lot, commute),
             HomeOutlook.HasRoom => "Has room: an open job in reach brings a household.",
             HomeOutlook.Full => "Full.",
-            HomeOutlook.OverCommute =>
+            HomeOutlook.TooFar =>
                 $"Too far from work: past {t.CommuteMax} tiles, or unhappy for the commute alone "
                     + "(homes-near-work.md).",
             _ => "",
@@ -440,7 +440,7 @@ public partial class InspectPanel : PanelContainer
         {
             RebuildWait.Settling => Strings.Get("inspect.upzoned.settling"),
             RebuildWait.Narrow => Strings.Get("inspect.upzoned.narrow"),
-            RebuildWait.Occupied => Strings.Get("inspect.upzoned.neighbors"),
+            RebuildWait.Neighbors => Strings.Get("inspect.upzoned.neighbors"),
             RebuildWait.LandValue => Strings.Get("inspect.upzoned.land_value"),
             RebuildWait.Activity => Strings.Get("inspect.upzoned.activity"),
             RebuildWait.NotFull => Strings.Get("inspect.upzoned.not_full"),

@@ -64,7 +64,7 @@ public partial class LoadingScreen : Node {
 		_coverFade?.Kill();
 		_cover.Modulate = Colors.White;
 		_cover.Visible = true;
-		_cover.ShowNotice(waiting: false);
+		_cover.ShowNotice(fade: false);
 		await ToSignal(RenderingServer.Singleton, RenderingServer.SignalName.FramePostDraw);
 		_ready = make();
 	}
@@ -73,10 +73,10 @@ public partial class LoadingScreen : Node {
 	// it the hidden cover fades in.
 	void ShowCover() {
 		if (!Over) {
-			_cover.ShowNotice(waiting: true);
+			_cover.ShowNotice(fade: true);
 			return;
 		}
-		_cover.ShowNotice(waiting: false);
+		_cover.ShowNotice(fade: false);
 		_cover.Modulate = new Color(1, 1, 1, 0);
 		_cover.Visible = true;
 		_coverFade = CreateTween();

@@ -50,7 +50,7 @@ public static class Menu
     public static IEnumerable<(string Folder, RegionFile Manifest)> Regions(string regionsFolder)
     {
         // A missing folder gives an empty list rather than an error.
-        List<(string, RegionFile)> regions = [];
+        List<(string Folder, RegionFile Manifest)> regions = [];
         if (!Directory.Exists(regionsFolder))
         {
             return regions;

@@ -130,7 +130,7 @@ public partial class MiniMap : Control
         if (ShowsOverlay)
         {
             var zones = Overlay.Picture;
-            if (zones is not null && Overlay.Mode != OverlayMode.None)
+            if (zones is not null && Overlay.Mode != Render.Overlay.None)
             {
                 DrawTextureRect(zones, rect, false, null);
             }

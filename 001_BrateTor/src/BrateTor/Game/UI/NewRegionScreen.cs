@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using BrateTor.Sim;
 using Godot;
+using static Godot.Control;
 using Task = System.Threading.Tasks.Task;
 
 namespace BrateTor.Game.UI;

@@ -333,7 +333,7 @@ public partial class OverlayPanel : PanelContainer
             _choices.AddChild(Heading(Strings.Get("panels.overlay.open_to")));
             // Only the low and medium wealth levels are offered here.
             AddRadio(_choices, group, Strings.Get("panels.overlay.h_low"), Strings.Get("panels.overlay.jobs.h_low.tip"), Overlay.JobsLevel == Wealth.Low, () => Overlay.SetJobsLevel(Wealth.Low));
-            AddRadio(_choices, group, Strings.Get("panels.overlay.h_mid"), Strings.Get("panels.overlay.jobs.h_mid.tip"), Overlay.JobsLevel == Wealth.Medium, () => Overlay.SetJobsLevel(Wealth.Medium));
+            AddRadio(_choices, group, Strings.Get("panels.overlay.h_mid"), Strings.Get("panels.overlay.jobs.h_mid.tip"), Overlay.JobsLevel == Wealth.Mid, () => Overlay.SetJobsLevel(Wealth.Mid));
             return;
         }
         if (mode == Render.Overlay.Desirability)

@@ -124,7 +124,7 @@ public sealed class RegionImage
         }
 
         // Only road exports become crossings; every other export point is counted as a highway.
-        ExportPoint[] highways = map.ExportPoints.Where(p => p.Kind == ExportKind.Road).ToArray();
+        ExportPoint[] highways = map.ExportPoints.Where(p => p.Kind == ExportKind.Highway).ToArray();
 
         RegionCityInfo info = new(
             cx, cy, city.Name, city.Founded, city.Census.Population, city.Date, RegionGen.Playable(map, city.Tuning),
@@ -285,14 +285,14 @@ public sealed class RegionImage
     {
         return Resources.Shown(map, i) switch
         {
-            Resource.Ore => ForestColor,
-            Resource.Soil => FertileColor,
-            Resource.Mine => DepositsColor,
+            BrateTor.Sim.Resource.Forest => ForestColor,
+            BrateTor.Sim.Resource.Fertile => FertileColor,
+            BrateTor.Sim.Resource.Deposits => DepositsColor,
             _ => (Ground)map.Ground[i] switch
             {
-                Ground.Dunes => SandColor,
+                Ground.Sand => SandColor,
                 Ground.Meadow => MeadowColor,
-                Ground.Steppe => DryGrassColor,
+                Ground.DryGrass => DryGrassColor,
                 Ground.Rock => RockColor,
                 Ground.Desert => DesertColor,
                 Ground.Mesa => MesaColor,

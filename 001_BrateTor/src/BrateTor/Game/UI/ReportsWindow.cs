@@ -641,7 +641,7 @@ public partial class ReportsWindow : FloatingPanel
             // Groups are closed by default; only the open ones are remembered.
             var expanded = open.Contains(group.Id);
             if (head.Toggle is { } glyph)
-                glyph.Shape = expanded ? Glyph.Shapes.ChevronDown : Glyph.Shapes.ChevronRight;
+                glyph.Shape = expanded ? Glyph.Shapes.Open : Glyph.Shapes.Closed;
             for (var i = 0; i < lines.Length; i++)
             {
                 // A line idle this month, the month before and in the current
@@ -738,7 +738,7 @@ public partial class ReportsWindow : FloatingPanel
             _ => row.Ink,
         };
         row.Change.Paint(ink);
-        row.Arrow.Shape = change > 0 ? Glyph.Shapes.Increase : Glyph.Shapes.Decrease;
+        row.Arrow.Shape = change > 0 ? Glyph.Shapes.Up : Glyph.Shapes.Down;
         row.Arrow.Color = ink;
     }
 
@@ -915,4 +915,11 @@ public partial class ReportsWindow : FloatingPanel
             }
         }
     }
+}
+
+/// <summary>Colouring for the report's labels.</summary>
+public static class LabelInk
+{
+    /// <summary>Sets the colour the label's text is drawn in.</summary>
+    public static void Paint(this Label label, Color color) => label.AddThemeColorOverride("font_color", color);
 }

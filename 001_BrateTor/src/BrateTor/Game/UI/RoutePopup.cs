@@ -115,7 +115,7 @@ public partial class RoutePopup : PanelContainer
 
         // Where it says its trips go from: the house itself, not its centre of
         // gravity — a trip is measured off the cell the person steps out of.
-        var facts = InspectFacts.Of(m, t, chase: false);
+        var facts = InspectFacts.Of(m, t, debug: false);
         var lot = facts.Lot;
         // Building corners are in tiles, so the centre is scaled by 32 pixels a tile. X 4 and W 3
         // give (4 + 1.5) × 32 = 176.
@@ -148,7 +148,7 @@ public partial class RoutePopup : PanelContainer
             // An empty focus means nothing stands on the tile. Otherwise the thing is there but
             // has no counted trips.
             _box.AddChild(InspectCard.Line(
-                Strings.Get(view.Focus is RouteFocus.Empty ? "inspect.route.nothing_here" : "inspect.route.no_routes"),
+                Strings.Get(view.Focus is RouteFocus.None ? "inspect.route.nothing_here" : "inspect.route.no_routes"),
                 InspectCard.Regular,
                 14,
                 Palette.Muted));

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Godot;
 using BrateTor.Sim;
-using BrateTor.Game.Data;
 
 namespace BrateTor.Game.UI;
 

@@ -50,7 +50,7 @@ public partial class ToolController : Node
     /// <summary>
     /// There is one entry per zone index, each starting on Low.
     /// </summary>
-    readonly Density[] _densities = { Density.Low, Density.Low, Density.Low, Density.Low };
+    readonly Density[] _densities = { Density.Single, Density.Single, Density.Single, Density.Single };
     /// <summary>
     /// The starting cap for each park size comes from ParkSizes, indexed by (int)ParkSize.
     /// </summary>
@@ -96,7 +96,7 @@ public partial class ToolController : Node
     /// The tree tool's settings: species, how thick, brush radius, and whether
     /// the brush clears instead of plants.
     public Species TreeSpecies { get; private set; } = Species.Oak;
-    public TreeDensity TreeDensity { get; private set; } = TreeDensity.Normal;
+    public TreeDensity TreeDensity { get; private set; } = TreeDensity.Medium;
     public int BrushRadius { get; private set; } = 1;
     public bool TreeClear { get; private set; }
 
@@ -149,7 +149,7 @@ public partial class ToolController : Node
         var a = new Tile(Mirror.Width / 2, Mirror.Height / 2);
         var command = Tools.IsPlaceTool(_tool)
             ? Tools.Build(_tool, a, a, false, Density, Facing, default, default, Mirror.Tuning,
-                settingId: _tool == Tool.Park ? Tools.ParkSetting(ParkSize, ParkLook) : 0)
+                look: _tool == Tool.Park ? Tools.ParkSetting(ParkSize, ParkLook) : 0)
             : null;
         Map.ToolPreview.Ghost.Warm((command == null ? null : GhostOf(command, false))?.Building);
     }
@@ -251,7 +251,7 @@ public partial class ToolController : Node
     {
         LandOp = op;
         // The op is applied at once only to a square or circle selection that isn't being dragged.
-        if (_tool is Tool.LandSquare or Tool.LandCircle && Selection is { } s && _grab == Grab.None)
+        if (_tool is Tool.LandRect or Tool.LandCircle && Selection is { } s && _grab == Grab.None)
             Committed?.Invoke(LandCommand(s));
     }
 
@@ -338,7 +338,7 @@ public partial class ToolController : Node
                 if (MouseTile() is { } t)
                 {
                     _start = t;
-                    if (_tool is Tool.LandSquare or Tool.LandCircle) StartGrab(t);
+                    if (_tool is Tool.LandRect or Tool.LandCircle) StartGrab(t);
                     if (_tool == Tool.Trees)
                     {
                         // Every press starts a fresh stroke.
@@ -366,9 +366,9 @@ public partial class ToolController : Node
 
     Vector2 MouseLocal() => Map.GroundAt(Map.ToLocal(GetViewport().GetCanvasTransform().AffineInverse() * _mouse));
     /// <summary>
-    /// Building and SiteSector pick with PickAt, and every other tool uses TileAt.
+    /// Inspect and ShowRoute pick with PickAt, and every other tool uses TileAt.
     /// </summary>
-    Vector2I RawMouseTile() => _tool is Tool.Building or Tool.SiteSector
+    Vector2I RawMouseTile() => _tool is Tool.Inspect or Tool.ShowRoute
         ? Map.PickAt(MouseLocal())
         : Map.TileAt(MouseLocal());
 
@@ -409,7 +409,7 @@ public partial class ToolController : Node
         }
         // Square and circle commit nothing on release. The selection stays, and PressLandOp
         // commits it.
-        if (_tool == Tool.LandSquare || _tool == Tool.LandCircle) { FollowGrab(); _grab = Grab.None; return; }
+        if (_tool == Tool.LandRect || _tool == Tool.LandCircle) { FollowGrab(); _grab = Grab.None; return; }
         if (_tool == Tool.Trees)
         {
             // Last tile goes under the cursor's now, not its last Paint — a press
@@ -439,7 +439,7 @@ public partial class ToolController : Node
         Tools.Zones(_tool) ? CurrentZoneChoice(ZoneChoices(start)) : default,
         DragDiamond(start), Mirror.Tuning,
         join: _tool == Tool.SiteZone ? CurrentJoin(JoinChoices(start)).Join?.At : null,
-        settingId: _tool == Tool.Park ? Tools.ParkSetting(ParkSize, ParkLook) : 0);
+        look: _tool == Tool.Park ? Tools.ParkSetting(ParkSize, ParkLook) : 0);
 
     // Trees paint their own list as you go: every brush stop on the way from
     // the last painted tile to the cursor's joins the stroke, once.
@@ -490,13 +490,13 @@ public partial class ToolController : Node
         var what = clear ? Strings.Get("tools.preview.clear_trees", ("radius", BrushRadius), ("cost", cost))
                          : Strings.Get("tools.preview.trees",
             ("species", Strings.Lower(Tools.SettingName(Tool.Trees, (byte)TreeSpecies))),
-            ("density", Strings.Lower(Strings.Get(Tools.TreeDensities.First(d => d.Density == TreeDensity).Name))),
+            ("density", Strings.Lower(Strings.Get(Tools.TreeDensities.First(d => d.Density == TreeDensity).NameKey))),
             ("radius", BrushRadius), ("cost", cost));
         if (check.Verdict.Rejected is { } reason)
         {
             // An empty result gets a message that fits planting or clearing instead of the generic
             // reason.
-            var why = reason != RejectReason.NothingToDoHere ? Tools.Describe(reason)
+            var why = reason != RejectReason.Blocked ? Tools.Describe(reason)
                     : clear ? Strings.Get("tools.reject.no_trees_to_clear")
                     : Strings.Get("tools.reject.nothing_takes_trees");
             what += "  " + why;
@@ -535,8 +535,8 @@ public partial class ToolController : Node
         var shapes = Mirror.Tuning.ShapesFor(zone, density);
         return Zoning.SidesFirst(
             Zoning.Merge(Zoning.Choices(Mirror.Map, r, zone, density), Zoning.Choices(Mirror.Map, d, zone, density)),
-            c => (c.Diamond ? Zoning.Plan(Mirror.Map, d, c.Aim, zone, density, shapes, drawn: true)
-                            : Zoning.Plan(Mirror.Map, r, c.Aim, zone, density, shapes, drawn: true)).Count);
+            c => (c.Diamond ? Zoning.Plan(Mirror.Map, d, c.Aim, zone, density, shapes, trim: true)
+                            : Zoning.Plan(Mirror.Map, r, c.Aim, zone, density, shapes, trim: true)).Count);
     }
 
     /// The choice the preview would take — the pinned one if it's still on
@@ -696,14 +696,14 @@ public partial class ToolController : Node
         // Just the cursor's tile while there's nothing selected yet.
         var cursor = MouseLocal();
         // Square and circle with nothing selected show only the cursor's tile, with no text.
-        if (_tool != Tool.LandTile && Selection == null) { view.Show(new[] { (end, TileCheck.Flat) }, null, true, cursor); return; }
+        if (_tool != Tool.LandTile && Selection == null) { view.Show(new[] { (end, TileCheck.Ok) }, null, true, cursor); return; }
         var rect = Selection ?? new Sim.Rect(end.X, end.Y, 1, 1);
         var check = Tools.Check(LandCommand(rect), Mirror);
         var what = LandOp == Sim.LandOp.Flatten ? Strings.Get("tools.preview.flatten_to", ("level", LandLevel))
-                 : Strings.Get(Tools.LandOps.First(o => o.Op == LandOp).Name);
+                 : Strings.Get(Tools.LandOps.First(o => o.Op == LandOp).NameKey);
         var why = check.Verdict.Rejected switch
         {
-            RejectReason.NothingToDoHere => Tools.WhyBlocked((TerraformCmd)check.Command, Mirror),
+            RejectReason.Blocked => Tools.WhyBlocked((TerraformCmd)check.Command, Mirror),
             { } r => Tools.Describe(r),
             _    => Tools.Money(check.Verdict.Cost),
         };
@@ -717,14 +717,14 @@ public partial class ToolController : Node
         bool over = GetViewport().GuiGetHoveredControl() != null;
         // No grid with no tool or a picking tool, nor off the map or under a
         // panel while nothing's being drawn.
-        if (_tool is Tool.None or Tool.Building or Tool.SiteSector || _start == null && (over || MouseTile() == null)) { Map.Grid.Hide(); return; }
+        if (_tool is Tool.None or Tool.Inspect or Tool.ShowRoute || _start == null && (over || MouseTile() == null)) { Map.Grid.Hide(); return; }
         Map.Grid.ShowAt(MouseLocal());
     }
 
     void UpdatePreview()
     {
         Map.BorderSpots.Show(NearBorder() ? Mirror.Map : null, Mirror.Tuning);
-        Map.SiteFronts.Show(_tool is Tool.HomesteadZone or Tool.Campground or Tool.OutpostZone ? Mirror : null);
+        Map.SiteFronts.Show(_tool is Tool.Farmhouse or Tool.LumberCamp or Tool.MineHead ? Mirror : null);
         var view = Map.ToolPreview;
         var onUI = GetViewport().GuiGetHoveredControl() != null;// no glyph past the panel or the keys
         // The land preview shows while a square or circle selection exists, while dragging, or
@@ -739,7 +739,7 @@ public partial class ToolController : Node
         {
             var lot = Mirror.LotAt(Mirror.Index(pin.X, pin.Y));
             IEnumerable<Tile> spots = lot != null ? lot.Tiles() : new[] { pin };
-            view.Show(spots.Select(t => (t, TileCheck.Flat)).ToList(), null, true, MouseLocal());
+            view.Show(spots.Select(t => (t, TileCheck.Ok)).ToList(), null, true, MouseLocal());
             return;
         }
         if (_tool == Tool.None || (_start == null && (onUI || MouseTile() == null)))
@@ -749,11 +749,11 @@ public partial class ToolController : Node
         }
         var at = MouseLocal();
         var end = ClampedMouseTile();
-        if (_tool is Tool.Building or Tool.SiteSector)
+        if (_tool is Tool.Inspect or Tool.ShowRoute)
         {
             var lot = Mirror.LotAt(Mirror.Index(end.X, end.Y));
             IEnumerable<Tile> spots = lot is { } spot ? spot.Tiles() : new[] { end };
-            view.Show(spots.Select(t => (t, TileCheck.Flat)).ToList(), null, true, at);
+            view.Show(spots.Select(t => (t, TileCheck.Ok)).ToList(), null, true, at);
             return;
         }
         if (_tool == Tool.Trees)
@@ -814,7 +814,7 @@ public partial class ToolController : Node
         }
         view.Show(check.Tiles, what, check.Verdict.Ok, at, facing, check.Arrows, siteReach, check.Outline, check.Graded,
                   GhostOf(command, !check.Verdict.Ok), command, _tool == Tool.Housing ? Density : default(Density),
-                  _tool == Tool.SiteZone ? Zone.Settlement : Tools.ZoneOf(_tool));
+                  _tool == Tool.SiteZone ? Zone.Site : Tools.ZoneOf(_tool));
     }
 
     Ghost GhostOf(Command command, bool blocked)
@@ -828,7 +828,7 @@ public partial class ToolController : Node
         if (command is PlaceSiteCmd site)
         {
             int side = Mirror.Tuning.SiteSize;
-            return OnMap(site.X, site.Y, side, side) ? new(null, new Sim.Lot(0, Zone.Settlement, site.X, site.Y, side, side, site.Facing, 0), site.Kind, blocked) : null;
+            return OnMap(site.X, site.Y, side, side) ? new(null, new Sim.Lot(0, Zone.Site, site.X, site.Y, side, side, site.Facing, 0), site.Kind, blocked) : null;
         }
         return null;
     }

@@ -115,33 +115,33 @@ public static class ToolIcons
     /// </summary>
     public static string OfDensity(Zone zone, Density density) => zone switch
     {
-        Zone.Residential => density switch
+        Zone.Housing => density switch
         {
-            Density.LowDensity => Single,
-            Density.MediumDensity => Multi,
-            Density.HighDensity => WalkUp,
-            Density.VeryHighDensity => MidRise,
-            Density.UltraHighDensity => HighRise,
+            Density.Single => Single,
+            Density.Multi => Multi,
+            Density.WalkUp => WalkUp,
+            Density.MidRise => MidRise,
+            Density.HighRise => HighRise,
             _ => Tower,
         },
-        Zone.Commercial => density switch
+        Zone.Retail => density switch
         {
-            Density.LowDensity => Neighborhood,
-            Density.MediumDensity => Community,
+            Density.Single => Neighborhood,
+            Density.Multi => Community,
             _ => Regional,
         },
         Zone.Office => density switch
         {
-            Density.LowDensity => OfficePark,
-            Density.MediumDensity => Office,
-            Density.HighDensity => MidRise,
-            Density.VeryHighDensity => HighRise,
+            Density.Single => OfficePark,
+            Density.Multi => Office,
+            Density.WalkUp => MidRise,
+            Density.MidRise => HighRise,
             _ => Tower,
         },
         _ => density switch
         {
-            Density.LowDensity => Shed,
-            Density.MediumDensity => Factory,
+            Density.Single => Shed,
+            Density.Multi => Factory,
             _ => Works,
         },
     };
@@ -411,7 +411,8 @@ public static class ToolIcons
         // may not exceed 96.
         var tile = 32;
         var size = 3 * tile;
-        var ground = TileAtlas.GroundTile(TSim.Ground.Grass);
+        // The first look of plain ground, the same in every icon.
+        var ground = TileAtlas.GroundTile(TSim.Ground.Plain, 0);
         var picture = Image.CreateEmpty(size, size, false, Image.Format.Rgba8);
         for (var i = 0; i < 9; i++)
         {
@@ -551,7 +552,7 @@ public static class ToolIcons
         Tool.Trees => KeyPictures.Trees((Species)setting, side),
         Tool.Farmhouse => KeyPictures.OfSite(TSim.SiteKind.Farmhouse, side),
         Tool.LumberCamp => KeyPictures.OfSite(TSim.SiteKind.LumberCamp, side),
-        Tool.MineHead => KeyPictures.OfSite(TSim.SiteKind.Mine, side),
+        Tool.MineHead => KeyPictures.OfSite(TSim.SiteKind.MineHead, side),
         Tool.Bulldoze => KeyPictures.Bulldozer(side),
         _ when Tools.PlaceKind(tool) is var kind && kind != BuildingKind.None => KeyPictures.Of(kind, side),
         _ => null,

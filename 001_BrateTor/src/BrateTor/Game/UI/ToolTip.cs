@@ -163,12 +163,12 @@ public static class ToolTip
                 // A setting of zero or below reads as the lowest density, 1, the same clamp
                 // Picture uses, so the label and the picture agree.
                 var density = (Density)(byte)Math.Max(1, setting);
-                var chosen = Tools.DensitiesOf(zone).FirstOrDefault(d => d.Density == density).Label;
+                var chosen = Tools.DensitiesOf(zone).FirstOrDefault(d => d.Density == density).Name;
                 // A null label adds no builds note, leaving only the cost line.
                 if (chosen != null)
                     stats.Add(new(Strings.Get("tools.tip.builds", ("builds", chosen)), null, true));
                 break;
-            case Tool.Concede: case Tool.Annex: case Tool.Reclaim:
+            case Tool.Farmhouse: case Tool.LumberCamp: case Tool.MineHead:
                 stats.Add(new(Money(t.SiteCost)));
                 // A site is square, SiteSize on each side.
                 stats.Add(Size(t.SiteSize, t.SiteSize));
@@ -194,9 +194,9 @@ public static class ToolTip
                         stats.Add(new Stat(Strings.Get("tools.tip.power"), Strings.Get("tools.tip.megawatts", ("mw", Math.Round(spec.PowerKw / 1000.0, 1)))));
                     if (kind == BuildingKind.WaterTower)
                         stats.Add(new Stat(Strings.Get("tools.tip.water"), Strings.Get("tools.tip.gallons", ("count", t.WaterTowerCapacity))));
-                    if (kind == BuildingKind.Trailhead)
+                    if (kind == BuildingKind.TrailHead)
                         stats.Add(new Stat(Strings.Get("tools.tip.hikers"), Strings.Get("tools.tip.hikers_value", ("count", (int)Math.Round(t.TrailheadHikers)))));
-                    if (kind == BuildingKind.TransitStation)
+                    if (kind == BuildingKind.Station)
                         stats.Add(new Stat(Strings.Get("tools.tip.capacity"), Riders(t.StationCapacity)));
                     if (spec.Range > 0)
                         stats.Add(new Stat(Strings.Get("tools.tip.reach"), Strings.Plural("tools.tip.tiles", spec.Range, ("count", spec.Range))));
@@ -237,8 +237,8 @@ public static class ToolTip
     {
         BuildingKind.School => (t.SchoolStartJobs, t.SchoolJobs, t.SchoolJobUpkeep),
         BuildingKind.Clinic => (t.ClinicStartJobs, t.ClinicJobs, t.ClinicJobUpkeep),
-        BuildingKind.PoliceStation => (t.PoliceStartJobs, t.PoliceJobs, t.PoliceJobUpkeep),
-        BuildingKind.FireStation => (t.FireStartJobs, t.FireJobs, t.FireJobUpkeep),
+        BuildingKind.Police => (t.PoliceStartJobs, t.PoliceJobs, t.PoliceJobUpkeep),
+        BuildingKind.Fire => (t.FireStartJobs, t.FireJobs, t.FireJobUpkeep),
         _ => null,
     };
 

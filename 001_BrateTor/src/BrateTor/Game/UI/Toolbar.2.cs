@@ -7,7 +7,7 @@ namespace BrateTor.Game.UI;
 /// <summary>
 /// One row of the palette: the tools that occupy the same slot, shown under a localised label.
 /// </summary>
-public sealed record ToolGroup(string LabelKey, Tool[] Members)
+public sealed record ToolGroup(string LabelKey, params Tool[] Members)
 {
     /// <summary>
     /// Looked up on every read rather than stored, so the record keeps only the key.

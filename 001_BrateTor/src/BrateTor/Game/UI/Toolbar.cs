@@ -300,7 +300,7 @@ public partial class Toolbar : Control
     {
         Tool.Housing => Palette.Zone(Zone.Housing.Index()),
         Tool.Retail => Palette.Zone(Zone.Retail.Index()),
-        Tool.Production => Palette.Zone(Zone.Production.Index()),
+        Tool.Production => Palette.Zone(Zone.Manufacturing.Index()),
         Tool.Office => Palette.Zone(Zone.Office.Index()),
         _ => null,
     };
@@ -488,11 +488,11 @@ public partial class Toolbar : Control
         var c = Controller;
         // Park sizes, a spacer, then four looks. Look names come from the current size, so they
         // change when the size does.
-        yield return new KeyRow(t => t == Tool.Park, [.. Tools.ParkSizes.Select(s => new RowKey(() => ToolIcons.OfParkSize(s.Size), () => Variation(s.Name, s.Detail), () => c.ParkSize == s.Size, () => c.SetParkSize(s.Size))), null, .. Enumerable.Range(0, 4).Select(k => new RowKey(() => ToolIcons.OfLook((ParkLook)k), () => Variation(Tools.ParkLooksOf(c.ParkSize)[k].Item2, Tools.ParkLooksOf(c.ParkSize)[k].Item3), () => c.ParkLook == k, () => c.SetParkLook(k), null, "", side => ToolIcons.PictureSoon(Tool.Park, Tools.ParkSetting(c.ParkSize, k), side)))]);
+        yield return new KeyRow(t => t == Tool.Park, [.. Tools.ParkSizes.Select(s => new RowKey(() => ToolIcons.OfParkSize(s.Size), () => Variation(s.NameKey, s.DetailKey), () => c.ParkSize == s.Size, () => c.SetParkSize(s.Size))), null, .. Enumerable.Range(0, 4).Select(k => new RowKey(() => ToolIcons.OfLook((ParkLook)k), () => Variation(Tools.ParkLooksOf(c.ParkSize)[k].Item2, Tools.ParkLooksOf(c.ParkSize)[k].Item3), () => c.ParkLook == k, () => c.SetParkLook(k), null, "", side => ToolIcons.PictureSoon(Tool.Park, Tools.ParkSetting(c.ParkSize, k), side)))]);
         var densities = Tools.TreeDensities;
         int DensityIndex() => Array.FindIndex(densities, d => d.Item1 == c.TreeDensity);
         // A species key is never lit while clearing is on.
-        yield return new KeyRow(t => t == Tool.Trees, [.. Tools.TreeSpecies.Select(s => new RowKey(() => ToolIcons.OfSpecies(s.Species), () => Variation(s.Name, s.Detail), () => !c.TreeClear && c.TreeSpecies == s.Species, () => c.SetTreeSpecies(s.Species), null, "", side => ToolIcons.PictureSoon(Tool.Trees, (byte)s.Species, side))), null
+        yield return new KeyRow(t => t == Tool.Trees, [.. Tools.TreeSpecies.Select(s => new RowKey(() => ToolIcons.OfSpecies(s.Species), () => Variation(s.NameKey, s.DetailKey), () => !c.TreeClear && c.TreeSpecies == s.Species, () => c.SetTreeSpecies(s.Species), null, "", side => ToolIcons.PictureSoon(Tool.Trees, (byte)s.Species, side))), null
             , new RowKey(() => ToolIcons.OfTreeDensity(c.TreeDensity), () => Strings.Get("tools.trees.density_key", ("name", Strings.Get(densities[DensityIndex()].Item2)), ("detail", Strings.Lower(Strings.Get(densities[DensityIndex()].Item3)))), () => false, () => c.SetTreeDensity(densities[(DensityIndex() + 1) % densities.Length].Item1))
             , new RowKey(() => "M10 4a5 5 0 1 0 0 10a5 5 0 1 0 0-10M10 14v6M4 4l16 16", () => Strings.Get("tools.trees.clear_key"), () => c.TreeClear, () => c.SetTreeClear(!c.TreeClear))
             , new RowKey(() => ToolIcons.Brush(c.BrushRadius), () => Strings.Get("tools.trees.brush_key", ("radius", c.BrushRadius)), () => false, () => c.StepBrush(1), () => c.StepBrush(-1), "[ ]")]);
@@ -512,7 +512,7 @@ public partial class Toolbar : Control
         return new KeyColumn(t => t == tool, BandOf(tool), [.. Tools.DensitiesOf(zone).Select(d =>
         {
             var densities = Names.Density(zone, d.Density);
-            var builds = d.Builds;
+            var builds = d.Name;
             // Locked with a reason until Tools.Open allows the density. The tip then shows what
             // unlocks it instead of the hint.
             return new ColumnKey(ToolIcons.OfDensity(zone, d.Density), () => Tools.Open(zone, d.Density, c.Mirror) ? null : Strings.Get("tools.density_key.locked", ("density", densities), ("builds", builds), ("unlocks", Tools.Unlocks(zone, d.Density, c.Mirror.Tuning))), Strings.Get("tools.density_key", ("density", densities), ("builds", builds)), () => c.DensityOf(zone) == d.Density, () => c.SetDensity(zone, d.Density), side => ToolIcons.DensityPictureSoon(zone, d.Density, side), locked
@@ -570,7 +570,7 @@ public partial class Toolbar : Control
             // 228], first 1, two 60-pixel keys: keys at y 4 and 68, frame at y 160 and 132 tall.
             // first + Count must not pass the end of rows.
             var top = rows[first];
-            for (var k = 0; k < _keys.Length; k++) _keys[k].Button.Position = new Vector2(ColumnPad, ColumnPad + rows[first + k] - top);
+            for (var k = 0; k < _keys.Length; k++) _keys[k].Button.Button.Position = new Vector2(ColumnPad, ColumnPad + rows[first + k] - top);
             Root.Position = new Vector2(left, top - ColumnPad);
             Root.Size = new Vector2(_key + 2 * ColumnPad, rows[first + _keys.Length - 1] - top + _key + 2 * ColumnPad);
         }
@@ -619,7 +619,7 @@ public partial class Toolbar : Control
         _fixed.Add(_office);
         // the resources key: whichever site tool it last left in hand, with the others one step away
         _fixed.Add(new Fixed(c, "fixed_4", Strings.Get("tools.fixed.resources"), "M12 3l6 6l-6 12l-6-12zM6 9h12", ResourcesBadge, SiteTools, () => c.SetTool(_lastSite), step => c.SetTool(Next(SiteTools, c.Tool, step)), Strings.Get("tools.fixed.tip_column")));
-        _fixed.Add(new Fixed(c, "fixed_5", Strings.Get("tools.fixed.manufacturing"), ToolIcons.Of(Tool.Production), ManufacturingBadge, [Tool.Production], () => c.SetTool(Tool.Production), step => c.StepDensity(Zone.Production, step), DensityTip(Tool.Production)));
+        _fixed.Add(new Fixed(c, "fixed_5", Strings.Get("tools.fixed.manufacturing"), ToolIcons.Of(Tool.Production), ManufacturingBadge, [Tool.Production], () => c.SetTool(Tool.Production), step => c.StepDensity(Zone.Manufacturing, step), DensityTip(Tool.Production)));
         // the landscaping key: whichever land shape it last stood on, with the others one step away
         _fixed.Add(new Fixed(c, "fixed_6", Strings.Get("tools.group.landscaping"), "M2 19l6-9l4 5l3-4l7 8zM8 10l2-3l2 3", LandscapingBadge, LandShapes, () => c.SetTool(c.LandShape), step => c.SetTool(Next(LandShapes, c.Tool, step)), Strings.Get("tools.fixed.tip_shape")));
         // Placed at the origin; LayColumn spreads them out.
@@ -673,7 +673,7 @@ public partial class Toolbar : Control
                     key.Button.SetDragPreview(DragPreview(key.Picture));
                     return Hotbar.DragData(held, Hotbar.RowSet(slot / 10), slot % 10);
                 }),
-                Callable.From<Vector2, Variant, bool>((_, data) => Hotbar.FromDrag(data, out _, out _, out _)),
+                Callable.From<Vector2, Variant, bool>((at, data) => Hotbar.FromDrag(data, out _, out _, out _)),
                 Callable.From<Vector2, Variant>((_, data) => DropOnSlot(slot, data)));
             _slots.Add(key);
             // Slots 0–9 fill the top row and 10–19 the bottom.

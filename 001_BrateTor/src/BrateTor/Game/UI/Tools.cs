@@ -69,16 +69,16 @@ public static class Tools
         BuildingKind.Police => Strings.Get("common.building.police"),
         BuildingKind.Fire => Strings.Get("common.building.fire"),
         BuildingKind.WaterTower => Strings.Get("common.building.water_tower"),
-        BuildingKind.Court => Strings.Get("common.building.court"),
-        BuildingKind.Tennis => Strings.Get("common.building.tennis"),
-        BuildingKind.Ballfield => Strings.Get("common.building.ballfield"),
+        BuildingKind.BasketballCourt => Strings.Get("common.building.court"),
+        BuildingKind.TennisCourts => Strings.Get("common.building.tennis"),
+        BuildingKind.BaseballField => Strings.Get("common.building.ballfield"),
         BuildingKind.Plaza => Strings.Get("common.building.plaza"),
-        BuildingKind.Soccer => Strings.Get("common.building.soccer"),
-        BuildingKind.Football => Strings.Get("common.building.football"),
+        BuildingKind.SoccerPitch => Strings.Get("common.building.soccer"),
+        BuildingKind.FootballField => Strings.Get("common.building.football"),
         BuildingKind.Skatepark => Strings.Get("common.building.skatepark"),
-        BuildingKind.Rink => Strings.Get("common.building.rink"),
+        BuildingKind.IceRink => Strings.Get("common.building.rink"),
         BuildingKind.Gym => Strings.Get("common.building.gym"),
-        BuildingKind.Pool => Strings.Get("common.building.pool"),
+        BuildingKind.CommunityPool => Strings.Get("common.building.pool"),
         BuildingKind.SplashPad => Strings.Get("common.building.splash_pad"),
         BuildingKind.ParkMedium => Strings.Get("common.building.park_medium"),
         BuildingKind.ParkLarge => Strings.Get("common.building.park_large"),
@@ -538,7 +538,7 @@ public static class Tools
     {
         Tool.Housing => Zone.Housing,
         Tool.Retail => Zone.Retail,
-        Tool.Production => Zone.Production,
+        Tool.Production => Zone.Manufacturing,
         Tool.Office => Zone.Office,
         _ => Zone.None,
     };
@@ -548,7 +548,7 @@ public static class Tools
     {
         Zone.Housing => Tool.Housing,
         Zone.Retail => Tool.Retail,
-        Zone.Production => Tool.Production,
+        Zone.Manufacturing => Tool.Production,
         Zone.Office => Tool.Office,
         _ => Tool.None,
     };
@@ -560,18 +560,18 @@ public static class Tools
     /// <summary>A zone aim's name for the preview's hint line.</summary>
     public static string Describe(ZoneAim aim) => aim switch
     {
-        ZoneAim.Vertical => Strings.Get("tools.aim.north_south"),
-        ZoneAim.Horizontal => Strings.Get("tools.aim.east_west"),
-        ZoneAim.DiagonalNorthEast => Strings.Get("tools.aim.northeast_southwest"),
-        ZoneAim.DiagonalNorthWest => Strings.Get("tools.aim.southeast_northwest"),
-        ZoneAim.Rotate90 => Strings.Get("tools.aim.north"),
-        ZoneAim.Rotate180 => Strings.Get("tools.aim.east"),
-        ZoneAim.Rotate270 => Strings.Get("tools.aim.south"),
-        ZoneAim.Rotate0 => Strings.Get("tools.aim.west"),
-        ZoneAim.Rotate45 => Strings.Get("tools.aim.northeast"),
-        ZoneAim.Rotate135 => Strings.Get("tools.aim.southeast"),
-        ZoneAim.Rotate225 => Strings.Get("tools.aim.southwest"),
-        ZoneAim.Rotate315 => Strings.Get("tools.aim.northwest"),
+        ZoneAim.NorthSouth => Strings.Get("tools.aim.north_south"),
+        ZoneAim.EastWest => Strings.Get("tools.aim.east_west"),
+        ZoneAim.NorthEastSouthWest => Strings.Get("tools.aim.northeast_southwest"),
+        ZoneAim.SouthEastNorthWest => Strings.Get("tools.aim.southeast_northwest"),
+        ZoneAim.North => Strings.Get("tools.aim.north"),
+        ZoneAim.East => Strings.Get("tools.aim.east"),
+        ZoneAim.South => Strings.Get("tools.aim.south"),
+        ZoneAim.West => Strings.Get("tools.aim.west"),
+        ZoneAim.NorthEast => Strings.Get("tools.aim.northeast"),
+        ZoneAim.SouthEast => Strings.Get("tools.aim.southeast"),
+        ZoneAim.SouthWest => Strings.Get("tools.aim.southwest"),
+        ZoneAim.NorthWest => Strings.Get("tools.aim.northwest"),
         _ => "",
     };
 
@@ -596,7 +596,7 @@ public static class Tools
             ((Density)1, "tools.density.retail.neighborhood"), ((Density)2, "tools.density.retail.community"),
             ((Density)3, "tools.density.retail.regional"),
         },
-        Zone.Production => new[]
+        Zone.Manufacturing => new[]
         {
             ((Density)1, "tools.density.production.low"), ((Density)2, "tools.density.production.medium"),
             ((Density)3, "tools.density.production.high"),
@@ -698,16 +698,16 @@ public static class Tools
         Tool.CoalPlant => BuildingKind.CoalPlant,
         Tool.WaterTower => BuildingKind.WaterTower,
         Tool.Park => BuildingKind.Park,
-        Tool.Court => BuildingKind.Court,
-        Tool.Tennis => BuildingKind.Tennis,
-        Tool.Ballfield => BuildingKind.Ballfield,
+        Tool.Court => BuildingKind.BasketballCourt,
+        Tool.Tennis => BuildingKind.TennisCourts,
+        Tool.Ballfield => BuildingKind.BaseballField,
         Tool.Plaza => BuildingKind.Plaza,
-        Tool.Soccer => BuildingKind.Soccer,
-        Tool.Football => BuildingKind.Football,
+        Tool.Soccer => BuildingKind.SoccerPitch,
+        Tool.Football => BuildingKind.FootballField,
         Tool.Skatepark => BuildingKind.Skatepark,
-        Tool.Rink => BuildingKind.Rink,
+        Tool.Rink => BuildingKind.IceRink,
         Tool.Gym => BuildingKind.Gym,
-        Tool.Pool => BuildingKind.Pool,
+        Tool.Pool => BuildingKind.CommunityPool,
         Tool.SplashPad => BuildingKind.SplashPad,
         Tool.School => BuildingKind.School,
         Tool.Clinic => BuildingKind.Clinic,
@@ -760,7 +760,7 @@ public static class Tools
     public static string WhyBlocked(TerraformCmd command, Mirror m)
         => Sim.Terraform.Check(command, m.Map, m.Tuning) is null
            && Sim.Terraform.Plan(command, m.Map, m.Tuning).Blocks is [var first, ..]
-            ? Describe(first.Why)
+            ? Describe(first.Block)
             : Strings.Get("tools.reject.nothing_to_move");
 
     /// <summary>The blueprint a building-line command carries — null for any
@@ -784,7 +784,7 @@ public static class Tools
 
         return path.All(t => m.Map.InBounds(t.X, t.Y)) && Grading.Needed(path, m.Map)
                && Grading.Plan(path, m.Map, m.Tuning) is { Blocks: [var first, ..] }
-            ? GradingBlocked(first.Why)
+            ? GradingBlocked(first.Block)
             : Describe(RejectReason.Blocked);
     }
 
@@ -830,7 +830,7 @@ public static class Tools
                 graded = [];
                 var blocked = plan.Blocks.Select(b => b.Tile).ToHashSet();
                 foreach (var t in Touched(map, plan))
-                    if (blocked.Contains(t)) tiles.Add((t, TileCheck.Invalid));
+                    if (blocked.Contains(t)) tiles.Add((t, TileCheck.Blocked));
                     else if (!whole.Contains(t)) graded.Add(t);
 
                 // Only a plan with no blocks is asked which tiles would still fault after grading.
@@ -853,8 +853,8 @@ public static class Tools
             // stub is Valid, a bridge deck takes the deck check, and anything else takes the plain
             // rail-tile check. Grading tiles were added earlier, so a blocked tile on the path can
             // appear twice.
-            tiles.Add((t, trackFaults.Contains(t) ? TileCheck.Invalid
-                : stubs.Contains(t) ? TileCheck.Valid
+            tiles.Add((t, trackFaults.Contains(t) ? TileCheck.Blocked
+                : stubs.Contains(t) ? TileCheck.Ok
                 : bridges.OnDeck[i] ? DeckCheck(map, bridges, t) : Validation.RailTile(map, map.Index(t.X, t.Y))));
         }
         return grade;
@@ -865,7 +865,7 @@ public static class Tools
     /// deck check would say.
     /// </summary>
     private static TileCheck DeckCheck(Map map, BridgePlan bridges, Tile t)
-        => bridges.Fault is not null ? TileCheck.Invalid : Bridges.DeckTile(map, map.Index(t.X, t.Y));
+        => bridges.Fault is not null ? TileCheck.Blocked : Bridges.DeckTile(map, map.Index(t.X, t.Y));
 
     /// <summary>The money a path's bridges will cost.</summary>
     public static long BridgeCost(Command command, Mirror m)
@@ -924,13 +924,13 @@ public static class Tools
         // any grading block. A grade fault with no blocked plan falls to the plain Blocked line.
         var map = m.Map;
         var path = command.Path;
-        if (path.Any(t => !map.InBounds(t.X, t.Y))) return Describe(RejectReason.OffMap);
+        if (path.Any(t => !map.InBounds(t.X, t.Y))) return Describe(RejectReason.OutOfBounds);
         if (OpenBridge(path, m)) return OpenBridgeWords;
-        if (path.Any(t => Validation.RailTile(map, map.Index(t.X, t.Y)) == TileCheck.Invalid)) return Describe(RejectReason.Blocked);
+        if (path.Any(t => Validation.RailTile(map, map.Index(t.X, t.Y)) == TileCheck.Blocked)) return Describe(RejectReason.Blocked);
         if (!Rails.TrackCrosses(map, path))
             return Strings.Get("tools.reject.rail_crossing");
         if (Rails.GradeFault(map, path, m.Tuning) is not null && Sim.RailGrading.Plan(path, map, m.Tuning) is { Blocks: [var first, ..] })
-            return GradingBlocked(first.Why);
+            return GradingBlocked(first.Block);
         return Describe(RejectReason.Blocked);
     }
 
@@ -948,14 +948,14 @@ public static class Tools
     public static string Describe(LandBlock why) => why switch
     {
         LandBlock.Water => Strings.Get("tools.land_block.water"),
-        LandBlock.Border => Strings.Get("tools.land_block.border"),
-        LandBlock.Road => Strings.Get("tools.land_block.road"),
+        LandBlock.Pier => Strings.Get("tools.land_block.border"),
+        LandBlock.Street => Strings.Get("tools.land_block.road"),
         LandBlock.Building => Strings.Get("tools.land_block.building"),
         LandBlock.Lot => Strings.Get("tools.land_block.lot"),
         LandBlock.Zone => Strings.Get("tools.land_block.zone"),
-        LandBlock.Claim => Strings.Get("tools.land_block.claim"),
-        LandBlock.Rail => Strings.Get("tools.land_block.rail"),
-        LandBlock.Bridge => Strings.Get("tools.land_block.bridge"),
+        LandBlock.Extension => Strings.Get("tools.land_block.claim"),
+        LandBlock.Track => Strings.Get("tools.land_block.rail"),
+        LandBlock.Span => Strings.Get("tools.land_block.bridge"),
         LandBlock.Walkway => Strings.Get("tools.land_block.walkway"),
         _ => Strings.Get("tools.land_block.other"),
     };
@@ -971,10 +971,10 @@ public static class Tools
         var map = m.Map;
         var path = command.Path;
         if (path.All(t => map.InBounds(t.X, t.Y))
-            && path.All(t => Paths.PathTile(map, map.Index(t.X, t.Y), true) != TileCheck.Invalid)
+            && path.All(t => Paths.PathTile(map, map.Index(t.X, t.Y), true) != TileCheck.Blocked)
             && Validation.WalkwayFault(map, path) is not null
             && Grading.Plan(path, map, m.Tuning, built: Paths.Built) is { Blocks: [var first, ..] })
-            return GradingBlocked(first.Why);
+            return GradingBlocked(first.Block);
         return Describe(RejectReason.Blocked);
     }
 
@@ -982,8 +982,8 @@ public static class Tools
     public static string Describe(RejectReason reason, Command command, Mirror m) => (reason, command) switch
     {
         (RejectReason.Blocked, RailCmd rail) => WhyBlocked(rail, m),
-        (RejectReason.StreetTooSteep, RailCmd) => Strings.Get("tools.reject.rail_too_steep"),
-        (RejectReason.StreetBanked, RailCmd) => Strings.Get("tools.reject.rail_banked"),
+        (RejectReason.TooSteep, RailCmd) => Strings.Get("tools.reject.rail_too_steep"),
+        (RejectReason.Banked, RailCmd) => Strings.Get("tools.reject.rail_banked"),
         (RejectReason.Blocked, PlaceCmd { Kind: BuildingKind.Station or BuildingKind.Depot } p)
             when m.Tuning.SpecFor(p.Kind) is { } spec
                  && Stations.Size(spec, p.Facing) is var (w, h)
@@ -991,12 +991,12 @@ public static class Tools
             => Strings.Get("tools.reject.station_track"),
         (RejectReason.Blocked, PlaceCmd { Kind: BuildingKind.MayorsHouse }) when m.HasMayorsHouse
             => Strings.Get("tools.reject.mayors_house_built"),
-        (RejectReason.StreetTooSteep, PlaceCmd { Kind: BuildingKind.TrailHead })
+        (RejectReason.TooSteep, PlaceCmd { Kind: BuildingKind.TrailHead })
             => Strings.Get("tools.reject.trail_head_flat"),
         (RejectReason.Blocked, TerraformCmd terraform) => WhyBlocked(terraform, m),
         (RejectReason.Blocked, WalkwayCmd walkway) => WhyBlocked(walkway, m),
-        (RejectReason.StreetTooSteep, WalkwayCmd) => Strings.Get("tools.reject.walkway_too_steep"),
-        (RejectReason.StreetBanked, WalkwayCmd) => Strings.Get("tools.reject.walkway_banked"),
+        (RejectReason.TooSteep, WalkwayCmd) => Strings.Get("tools.reject.walkway_too_steep"),
+        (RejectReason.Banked, WalkwayCmd) => Strings.Get("tools.reject.walkway_banked"),
         (RejectReason.Blocked, _) when PathOf(command) is { } path => WhyBlocked(path, m),
         _ => Describe(reason),
     };
@@ -1043,19 +1043,19 @@ public static class Tools
     /// </summary>
     public static string Describe(RejectReason reason) => reason switch
     {
-        RejectReason.OffMap => Strings.Get("tools.reject.off_map"),
+        RejectReason.OutOfBounds => Strings.Get("tools.reject.off_map"),
         RejectReason.Blocked => Strings.Get("tools.reject.blocked"),
-        RejectReason.PinchPoint => Strings.Get("tools.reject.gap"),
-        RejectReason.InsufficientFunds => Strings.Get("tools.reject.funds"),
+        RejectReason.NotAdjacent => Strings.Get("tools.reject.gap"),
+        RejectReason.Insufficient => Strings.Get("tools.reject.funds"),
         RejectReason.NoBrateTor => Strings.Get("tools.reject.no_bratetor"),
-        RejectReason.StreetTooSteep => Strings.Get("tools.reject.too_steep"),
-        RejectReason.StreetBanked => Strings.Get("tools.reject.banked"),
-        RejectReason.StreetTooSharp => Strings.Get("tools.reject.too_sharp"),
-        RejectReason.OffRoad => Strings.Get("tools.reject.not_a_spot"),
-        RejectReason.ExtendRoadsOnly => Strings.Get("tools.reject.roads_only"),
-        RejectReason.ExtendBend => Strings.Get("tools.reject.bent"),
-        RejectReason.ExtendTooLong => Strings.Get("tools.reject.too_long"),
-        RejectReason.ExtendNeedsRoad => Strings.Get("tools.reject.no_road"),
+        RejectReason.TooSteep => Strings.Get("tools.reject.too_steep"),
+        RejectReason.Banked => Strings.Get("tools.reject.banked"),
+        RejectReason.TooSharp => Strings.Get("tools.reject.too_sharp"),
+        RejectReason.NotASpot => Strings.Get("tools.reject.not_a_spot"),
+        RejectReason.RoadsOnly => Strings.Get("tools.reject.roads_only"),
+        RejectReason.Bent => Strings.Get("tools.reject.bent"),
+        RejectReason.TooLong => Strings.Get("tools.reject.too_long"),
+        RejectReason.NoRoad => Strings.Get("tools.reject.no_road"),
         RejectReason.Unread => Strings.Get("tools.reject.unread"),
         _ => Strings.Get("tools.reject.invalid"),
     };
@@ -1227,7 +1227,7 @@ public static class Tools
             return all;
         }
 
-        void FrameAreaAndPlan(IEnumerable<Tile> area, List<(Tile, Facing)> plan, Zone zone, Density density)
+        void FrameAreaAndPlan(IEnumerable<Tile> area, List<(Tile Tile, Facing Facing)> plan, Zone zone, Density density)
         {
             arrows = [];
             // Area tiles the plan leaves out are painted Invalid and counted in dead. This runs
@@ -1237,7 +1237,7 @@ public static class Tools
             foreach (var t in area)
                 if (!planned.Contains(t))
                 {
-                    tiles.Add((t, TileCheck.Invalid));
+                    tiles.Add((t, TileCheck.Blocked));
                     dead++;
                 }
 
@@ -1246,7 +1246,7 @@ public static class Tools
             // therefore never anchors a neighbour's arrow, and a tile whose facing is taken is in
             // neither set.
             foreach (var (at, facing) in plan)
-                if (Validation.ZonePlanTile(map, map.Index(at.X, at.Y), zone, density, facing) != TileCheck.Invalid)
+                if (Validation.ZonePlanTile(map, map.Index(at.X, at.Y), zone, density, facing) != TileCheck.Blocked)
                     facingAt[at] = facing; // Check's own verdict per tile — a taken facing is in neither set
             foreach (var (t, facing) in plan)
             {
@@ -1268,14 +1268,14 @@ public static class Tools
             // unmarked.
             foreach (var i in Validation.ZonedBy(map, plan, zone, density))
                 if (!planned.Contains(new Tile(i % map.Width, i / map.Width)))
-                    tiles.Add((new Tile(i % map.Width, i / map.Width), TileCheck.Valid)); // zoned under the drag
+                    tiles.Add((new Tile(i % map.Width, i / map.Width), TileCheck.Ok)); // zoned under the drag
         }
 
         void FrameRect(Rect r, Func<int, TileCheck> check)
         {
             for (var y = r.Y; y < r.Y + r.H; y++)
                 for (var x = r.X; x < r.X + r.W; x++)
-                    tiles.Add((new Tile(x, y), map.InBounds(x, y) ? check(map.Index(x, y)) : TileCheck.Invalid));
+                    tiles.Add((new Tile(x, y), map.InBounds(x, y) ? check(map.Index(x, y)) : TileCheck.Blocked));
         }
 
         void Frame(Tile[] path, Func<Map, int, TileCheck> check, bool road = true)
@@ -1295,9 +1295,9 @@ public static class Tools
                 land = plan;
                 graded = [];
                 var whole = new HashSet<Tile>(path);
-                var touched = plan.Blocks.ToDictionary(b => b.Tile, b => b.Why);
+                var touched = plan.Blocks.ToDictionary(b => b.Tile, b => b.Block);
                 foreach (var t in Touched(map, plan))
-                    if (touched.ContainsKey(t)) tiles.Add((t, TileCheck.Invalid));
+                    if (touched.ContainsKey(t)) tiles.Add((t, TileCheck.Blocked));
                     else if (!whole.Contains(t)) graded.Add(t);
             }
 
@@ -1307,9 +1307,9 @@ public static class Tools
                 // Off-map comes first, before any index is taken. A deck tile takes the bridge's
                 // check, and any other tile takes the tool's own check. A non-null slope entry for
                 // the same index then overrides all of these as Invalid.
-                var tileCheck = !map.InBounds(t.X, t.Y) ? TileCheck.Invalid
+                var tileCheck = !map.InBounds(t.X, t.Y) ? TileCheck.Blocked
                     : bridges?.OnDeck[i] == true ? DeckCheck(map, bridges, t) : check(map, map.Index(t.X, t.Y));
-                tiles.Add((t, slope?[i] is not null ? TileCheck.Invalid : tileCheck)); // uphill of anything says why — one shape
+                tiles.Add((t, slope?[i] is not null ? TileCheck.Blocked : tileCheck)); // uphill of anything says why — one shape
             }
         }
 
@@ -1319,7 +1319,7 @@ public static class Tools
             var stubs = path.All(t => map.InBounds(t.X, t.Y)) && Borders.StubsFor(map, path, mode, m.Tuning) is { } points
                 ? points.SelectMany(p => p.Stub()).Select(t => map.Index(t.X, t.Y)).ToHashSet()
                 : new HashSet<int>();
-            return (mm, i) => stubs.Contains(i) ? TileCheck.Valid : check(mm, i);
+            return (mm, i) => stubs.Contains(i) ? TileCheck.Ok : check(mm, i);
         }
 
         switch (command)
@@ -1342,17 +1342,17 @@ public static class Tools
             case DezoneCmd z:
                 // Grading, not Invalid, marks a tile the drag would leave alone. Bulldoze and the
                 // site-zone claim frame the same way.
-                FrameRect(z.Rect, i => map.Zone[i] != 0 ? TileCheck.Valid : TileCheck.Grading);
+                FrameRect(z.Rect, i => map.Zone[i] != 0 ? TileCheck.Ok : TileCheck.Skip);
                 break;
             case BulldozeCmd b:
                 // A tile reads Valid when the rectangle would clear something on it. Bratetor
                 // tiles never read Valid here, even with a building on them.
                 FrameRect(b.Rect, i => map.Lot[i] != 0 || map.Network[i] != 0 || map.Rail[i] != 0 || map.Path[i] != 0 || map.Claim[i] != 0 ||
-                    (map.Building[i] != 0 && m.BuildingAt(i) is not { Kind: BuildingKind.BrateTor }) ? TileCheck.Valid : TileCheck.Grading);
+                    (map.Building[i] != 0 && m.BuildingAt(i) is not { Kind: BuildingKind.BrateTor }) ? TileCheck.Ok : TileCheck.Skip);
                 // the way out — where the paint carries what would go
                 foreach (var point in Borders.StubsIn(map, b.Rect))
                     foreach (var t in point.Stub())
-                        if (!b.Rect.Contains(t.X, t.Y)) tiles.Add((t, TileCheck.Valid));
+                        if (!b.Rect.Contains(t.X, t.Y)) tiles.Add((t, TileCheck.Ok));
 
                 // Any deck tile in the rectangle brings in its whole bridge run, including deck
                 // tiles past the rectangle's edge. Tiles already in a collected run skip the
@@ -1363,7 +1363,7 @@ public static class Tools
                         deckRun.UnionWith(Bridges.RunAt(map, t.X, t.Y));
                 foreach (var i in deckRun)
                     if (!b.Rect.Contains(i % map.Width, i / map.Width))
-                        tiles.Add((new Tile(i % map.Width, i / map.Width), TileCheck.Valid));
+                        tiles.Add((new Tile(i % map.Width, i / map.Width), TileCheck.Ok));
                 break;
             case RoadCmd r:
                 Frame(r.Path, WithStubs(r.Path, ExportMode.Road, Validation.RoadTile));
@@ -1399,24 +1399,24 @@ public static class Tools
                 // Footprint tiles off the map read Invalid through FrameRect. Platform tiles off
                 // the map are skipped, and the ones on it share one colour, because PlatformFits
                 // judges the strip as a whole.
-                FrameRect(new Rect(p.X, p.Y, w, h), i => Validation.PlaceTile(map, i) ? TileCheck.Valid : TileCheck.Invalid);
+                FrameRect(new Rect(p.X, p.Y, w, h), i => Validation.PlaceTile(map, i) ? TileCheck.Ok : TileCheck.Blocked);
                 if (!Stations.HasPlatform(p.Kind)) break;
                 // the platform strip — Invalid where it doesn't fit
                 var fits = Stations.PlatformFits(map, p.X, p.Y, w, h, p.Facing);
                 foreach (var t in Stations.Platform(p.X, p.Y, w, h, p.Facing))
-                    if (map.InBounds(t.X, t.Y)) tiles.Add((t, fits ? TileCheck.Valid : TileCheck.Invalid));
+                    if (map.InBounds(t.X, t.Y)) tiles.Add((t, fits ? TileCheck.Ok : TileCheck.Blocked));
                 break;
             case PlaceSiteCmd s:
                 // a footprint on the sites' own ground
                 FrameRect(new Rect(s.X, s.Y, m.Tuning.SiteSize, m.Tuning.SiteSize),
-                    i => SiteZones.FootprintTile(map, i, Sites.SectorOf(s.Kind)) ? TileCheck.Valid : TileCheck.Invalid);
+                    i => SiteZones.FootprintTile(map, i, Sites.SectorOf(s.Kind)) ? TileCheck.Ok : TileCheck.Blocked);
                 break;
             case SiteZoneCmd s:
                 // The claim the drag would add, then an arrow on each added
                 // tile that borders ground already claimed for the same target.
                 var plan = SiteZones.Plan(map, s.Rect, s.Start, s.Join, m.Tuning);
                 var adds = new HashSet<int>(plan.Tiles);
-                FrameRect(s.Rect, i => adds.Contains(i) ? TileCheck.Valid : TileCheck.Grading);
+                FrameRect(s.Rect, i => adds.Contains(i) ? TileCheck.Ok : TileCheck.Skip);
                 // Arrows appear only when the drag joins a claim. Each added tile gets one arrow
                 // for every side whose neighbour already belongs to the plan's target, so a corner
                 // tile can carry two.
@@ -1435,12 +1435,12 @@ public static class Tools
             case OpenCrossingCmd o:
                 if (!Borders.EdgeOf(map, o.X, o.Y, out var ox, out var oy)) break;
                 foreach (var t in Borders.PointAt(map, ox, oy, ExportMode.Road).Stub())
-                    tiles.Add((t, verdict.Ok ? TileCheck.Valid : TileCheck.Invalid));
+                    tiles.Add((t, verdict.Ok ? TileCheck.Ok : TileCheck.Blocked));
                 break;
 
             case CloseCrossingCmd c:
                 if (Borders.ExportAt(map, c.X, c.Y) is not { } exportPoint) break;
-                foreach (var t in exportPoint.Stub()) tiles.Add((t, TileCheck.Valid));
+                foreach (var t in exportPoint.Stub()) tiles.Add((t, TileCheck.Ok));
                 break;
 
             // Whole parcels in the brush's footprint, each graded by the
@@ -1450,12 +1450,12 @@ public static class Tools
                 // player chose.
                 var capped = Forest.CapOf(p.Density, m.Tuning);
                 foreach (var t in p.Tiles)
-                    tiles.Add((t, map.InBounds(t.X, t.Y) ? Forest.PlantTile(map, map.Index(t.X, t.Y), p.Species, capped) : TileCheck.Invalid));
+                    tiles.Add((t, map.InBounds(t.X, t.Y) ? Forest.PlantTile(map, map.Index(t.X, t.Y), p.Species, capped) : TileCheck.Blocked));
                 break;
 
             case ClearTreesCmd cl:
                 foreach (var t in cl.Tiles)
-                    tiles.Add((t, map.InBounds(t.X, t.Y) ? Forest.ClearTile(map, map.Index(t.X, t.Y)) : TileCheck.Invalid));
+                    tiles.Add((t, map.InBounds(t.X, t.Y) ? Forest.ClearTile(map, map.Index(t.X, t.Y)) : TileCheck.Blocked));
                 break;
 
             // The cut or the fill's own painted shape, the tiles around it the
@@ -1469,9 +1469,9 @@ public static class Tools
                 {
                     var blockedSet = new HashSet<Tile>(tPlan.Blocks.Select(b => b.Tile));
                     var shape = new HashSet<Tile>(tPlan.Shape);
-                    foreach (var t in tPlan.Shape) tiles.Add((t, blockedSet.Contains(t) ? TileCheck.Invalid : TileCheck.Valid));
+                    foreach (var t in tPlan.Shape) tiles.Add((t, blockedSet.Contains(t) ? TileCheck.Blocked : TileCheck.Ok));
                     foreach (var t in Touched(map, tPlan))
-                        if (shape.Add(t)) tiles.Add((t, blockedSet.Contains(t) ? TileCheck.Invalid : TileCheck.Grading));
+                        if (shape.Add(t)) tiles.Add((t, blockedSet.Contains(t) ? TileCheck.Blocked : TileCheck.Skip));
                     land = tPlan;
                 }
                 break;
@@ -1484,7 +1484,7 @@ public static class Tools
             // them, and only the off-path stub tiles are added.
             var startSet = new HashSet<Tile>(PathOf(command) ?? ((RailCmd)command).Path);
             foreach (var t in NewStubs(command, m.Map, m.Tuning).SelectMany(p => p.Stub()))
-                if (!startSet.Contains(t)) tiles.Add((t, TileCheck.Valid));
+                if (!startSet.Contains(t)) tiles.Add((t, TileCheck.Ok));
         }
 
         return new Preview(command, verdict, tiles, arrows, diamondFrame, dead, land, graded, tooSmall);
@@ -1508,7 +1508,7 @@ public static class Tools
             var whole = new HashSet<Tile>(path);
             var blocked = plan.Blocks.Select(b => b.Tile).ToHashSet();
             foreach (var t in Touched(map, plan))
-                if (blocked.Contains(t)) tiles.Add((t, TileCheck.Invalid));
+                if (blocked.Contains(t)) tiles.Add((t, TileCheck.Blocked));
                 else if (!whole.Contains(t)) graded.Add(t);
         }
 
@@ -1518,8 +1518,8 @@ public static class Tools
         for (var i = 0; i < path.Length; i++)
         {
             var t = path[i];
-            tiles.Add((t, links ? TileCheck.Invalid
-                : slope?[i] is null ? Paths.PathTile(map, map.Index(t.X, t.Y), walkway) : TileCheck.Invalid));
+            tiles.Add((t, links ? TileCheck.Blocked
+                : slope?[i] is null ? Paths.PathTile(map, map.Index(t.X, t.Y), walkway) : TileCheck.Blocked));
         }
     }
 
