@@ -1,5 +1,4 @@
 using System.Text.Json.Nodes;
-using BrateTor.Sim;
 using Xunit;
 
 namespace BrateTor.Sim.Tests;

@@ -1,30 +1,28 @@
 using System.IO.Compression;
 using System.Text.Json;
-using BrateTor.Sim;
 using Xunit;
 
 namespace BrateTor.Sim.Tests;
 
 public class SaveTests
 {
-    /// <summary>A blank town with a highway coming in from the west edge.</summary>
+    /// <summary>A blank town with a highway at the west edge.</summary>
     internal static City Blank()
     {
         var city = new City("Testville", 48, 48, 11);
-        var highway = new ExportPoint(ExportKind.HighwayToDistant, 0, 24, Facing.East, 4);
+        var highway = new ExportPoint(ExportKind.Highway, 0, 24, Facing.West, 1);
         city.Map.ExportPoints.Add(highway);
         MapGen.Lay(city.Map, highway);
         return city;
     }
 
-    /// <summary>A road on from the highway, homes and shops zoned along it, and a powered coal plant.</summary>
+    /// <summary>A road in from the highway, homes and shops zoned along it, and a coal plant facing it.</summary>
     internal static Command[] Founding() =>
     [
-        new RoadCmd([.. Enumerable.Range(3, 36).Select(x => new Tile(x, 24))]),
+        new RoadCmd([.. Enumerable.Range(0, 40).Select(x => new Tile(x, 24))]),
         new ZoneCmd(new Rect(6, 20, 24, 4), Zone.Housing),
         new ZoneCmd(new Rect(6, 25, 12, 2), Zone.Retail),
-        new PlaceCmd(BuildingKind.CoalPlant, 34, 28),
-        new PowerLineCmd([.. Enumerable.Range(25, 4).Select(y => new Tile(33, y))]),
+        new PlaceCmd(BuildingKind.CoalPlant, 34, 20, Facing.South),
     ];
 
     private static City Town(int ticks)
@@ -47,7 +45,9 @@ public class SaveTests
     [Fact]
     public void SavedTownLoadsBackAndRunsOnAlike()
     {
-        var city = Town(300);
+        var city = Town(100);
+        Assert.NotEmpty(city.Lots.Households);
+        Assert.NotEmpty(city.Arrivals);
         string folder = Directory.CreateTempSubdirectory().FullName;
         try
         {
@@ -57,7 +57,7 @@ public class SaveTests
             Assert.Equal(StateHash.Of(city), StateHash.Of(loaded));
 
             // What a save leaves out is rebuilt, so both go on the same way.
-            for (int t = 0; t < 60; t++)
+            for (int t = 0; t < 240; t++)
             {
                 city.Step();
                 loaded.Step();
