@@ -1,0 +1,344 @@
+using Xunit;
+
+namespace BrateTor.Game.Tests;
+
+/// <summary>One town founded from the demo region and built up with the city screen's tools, in one game;
+/// each test reads its own part of what the game printed (from its "mark" line to the next).</summary>
+public sealed class ToolTown
+{
+    const string Script = """
+        wait TitleScreen
+        wait 10
+        press Regions
+        wait RegionScreen
+        wait 3s
+        click RegionPicture 300 300
+        wait 5
+        press "Found town"
+        wait CityScreen
+        wait no LoadingScreen
+        wait 10
+        press x
+        wait 0.001s
+        action hotbar_3
+        click tile 105 115
+        wait 1s
+        click tile 130 118
+        wait LineEdit 20
+        type Testville
+        key Enter
+        wait 0.5s
+        action open_build
+        wait 2
+        show
+        key Escape
+        wait 0.002s
+        action open_build
+        type Dirt
+        wait 2
+        show
+        key Enter
+        drag tile 150 112 150 123
+        wait 1s
+        wait 0.003s
+        action hotbar_1
+        drag tile 124 124 156 124
+        wait 1s
+        action hotbar_2
+        drag tile 140 112 140 123
+        wait 1s
+        wait 0.004s
+        action fixed_1
+        wait 2
+        show
+        drag tile 125 125 131 129
+        wait 1s
+        action rotate_building
+        drag tile 125 131 131 134
+        wait 1s
+        action fixed_2
+        drag tile 133 125 137 127
+        wait 1s
+        action fixed_5
+        drag tile 141 125 147 128
+        wait 1s
+        action fixed_3
+        wait 2
+        show
+        wait 0.005s
+        action tool_dezone
+        drag tile 125 125 126 126
+        wait 1s
+        action tool_bulldoze
+        drag tile 155 124 156 124
+        wait 1s
+        wait 0.006s
+        action open_build
+        type Trail
+        key Enter
+        drag tile 126 114 134 114
+        wait 1s
+        action open_build
+        type Walkway
+        key Enter
+        drag tile 126 116 134 116
+        wait 1s
+        action open_build
+        type Railway
+        key Enter
+        drag tile 125 136 158 136
+        wait 1s
+        wait 0.007s
+        action open_build
+        type Coal
+        key Enter
+        click tile 152 130
+        wait 1s
+        show
+        action open_build
+        type Trailhead
+        key Enter
+        click tile 132 122
+        wait 1s
+        action open_build
+        type Lawn
+        key Enter
+        click tile 137 130
+        wait 1s
+        action open_build
+        type Basketball
+        key Enter
+        click tile 137 133
+        wait 1s
+        action open_build
+        type Skatepark
+        key Enter
+        click tile 142 131
+        wait 1s
+        action open_build
+        type Coal
+        key Enter
+        click tile 100 115
+        wait 1s
+        wait 0.008s
+        action open_build
+        type Trees
+        key Enter
+        drag tile 145 114 149 117
+        wait 1s
+        action open_build
+        type "Landscape a tile"
+        key Enter
+        click tile 158 112
+        wait 1s
+        wait 0.009s
+        action fixed_1
+        key Escape
+        wait 2
+        show
+        wait 0.010s
+        action tool_inspect
+        click tile 128 127
+        wait 1s
+        show
+        key Escape
+        wait 0.011s
+        action tool_route
+        click tile 138 124
+        wait 1s
+        show
+        key Escape
+        wait 0.012s
+        action open_overlays
+        wait 2
+        press Power
+        wait 5
+        show
+        press Jobs
+        wait 5
+        show
+        key Escape
+        wait 0.013s
+        action fixed_1
+        action next_option
+        drag tile 127 138 131 140
+        wait 1s
+        wait 0.014s
+        action open_build
+        type Lawn
+        key Enter
+        press "Grove: A stand of shady trees."
+        click tile 147 131
+        wait 1s
+        wait 0.015s
+        action open_build
+        type "Landscape a tile"
+        key Enter
+        action land_lower
+        click tile 158 114
+        wait 1s
+        press Flatten
+        press +
+        click tile 158 116
+        wait 1s
+        wait 0.016s
+        """;
+
+    public Game Game { get; } = Game.Run(Script);
+
+    /// <summary>What the game printed from the mark line to the next mark.</summary>
+    public string Part(int mark)
+    {
+        string from = $"> wait 0.{mark:000}s", to = $"> wait 0.{mark + 1:000}s";
+        int start = Game.Output.IndexOf(from, StringComparison.Ordinal);
+        Assert.True(start >= 0, Game.ToString());
+        int end = Game.Output.IndexOf(to, start, StringComparison.Ordinal);
+        return Game.Output[start..(end < 0 ? Game.Output.Length : end)];
+    }
+
+    /// <summary>The screens the part printed, each as its lines.</summary>
+    public List<List<string>> Shows(int mark) => Part(mark).Split("> show").Skip(1)
+        .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
+        .ToList();
+}
+
+/// <summary>The city screen's tools (Toolbar, BuildPanel, ToolController, Tools) through the sim and back.</summary>
+public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
+{
+    [Fact]
+    public void The_town_hall_is_placed_once_on_land_and_not_on_water()
+    {
+        var part = town.Part(1);
+        Assert.Contains("CommandRejected { Command = PlaceCmd { Kind = BrateTor, X = 104, Y = 114", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = BrateTor, X = 129, Y = 117, Facing = South, Look = 0 }, Cost = 1000 }", part);
+        // Once it stands, the build panel offers no second one.
+        var panel = town.Shows(1).Single();
+        Assert.Contains("ToolTipButton: Town Hall [off]", panel);
+        Assert.Contains("ToolTipButton: Coal Plant", panel);
+        Assert.Contains("ToolTipButton: School [off]", panel);
+    }
+
+    [Fact]
+    public void The_build_search_keeps_the_matches_and_Enter_picks_the_first()
+    {
+        var part = town.Part(2);
+        var panel = town.Shows(2).Single();
+        Assert.Contains("ToolTipButton: Dirt Road", panel);
+        Assert.DoesNotContain("ToolTipButton: Coal Plant", panel);
+        Assert.Contains("CommandAccepted { Command = DirtRoadCmd", part);
+    }
+
+    [Fact]
+    public void Roads_and_streets_are_dragged_from_the_hotbar_and_priced()
+    {
+        var part = town.Part(3);
+        Assert.Contains("CommandAccepted { Command = RoadCmd { Path = BrateTor.Sim.Tile[] }, Cost = 330 }", part);
+        Assert.Contains("CommandAccepted { Command = StreetCmd { Path = BrateTor.Sim.Tile[] }, Cost = 60 }", part);
+    }
+
+    [Fact]
+    public void The_zone_keys_zone_each_kind_and_rotate_turns_the_arrangement()
+    {
+        var part = town.Part(4);
+        Assert.Contains("ToolTipButton: (Housing) [on]", town.Shows(4)[0]);
+        Assert.Contains("ZoneCmd { Rect = Rect { X = 125, Y = 125, W = 7, H = 5 }, Zone = Housing, Density = Single, Aim = NorthSouth }", part);
+        Assert.Contains("ZoneCmd { Rect = Rect { X = 125, Y = 131, W = 7, H = 4 }, Zone = Housing, Density = Single, Aim = West }", part);
+        Assert.Contains("Zone = Retail", part);
+        Assert.Contains("Zone = Manufacturing", part);
+        // Offices stay locked in a new town: their key does nothing.
+        Assert.DoesNotContain("Zone = Office", part);
+        Assert.Contains("ToolTipButton: (Offices open as the town grows.) [off]", town.Shows(4)[1]);
+    }
+
+    [Fact]
+    public void Dezone_and_bulldoze_clear_the_dragged_rectangle()
+    {
+        var part = town.Part(5);
+        Assert.Contains("CommandAccepted { Command = DezoneCmd { Rect = Rect { X = 125, Y = 125, W = 2, H = 2 } }", part);
+        Assert.Contains("CommandAccepted { Command = BulldozeCmd { Rect = Rect { X = 155, Y = 124, W = 2, H = 1 } }", part);
+    }
+
+    [Fact]
+    public void Trails_walkways_and_rail_are_laid_from_the_build_panel()
+    {
+        var part = town.Part(6);
+        Assert.Contains("CommandAccepted { Command = TrailCmd", part);
+        Assert.Contains("CommandAccepted { Command = WalkwayCmd", part);
+        Assert.Contains("CommandAccepted { Command = RailCmd", part);
+    }
+
+    [Fact]
+    public void Buildings_are_placed_centred_on_the_click_and_refused_over_water()
+    {
+        var part = town.Part(7);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = CoalPlant, X = 151, Y = 129, Facing = South, Look = 0 }, Cost = 3000 }", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = Park, X = 137, Y = 130", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = BasketballCourt", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = Skatepark", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = TrailHead, X = 132, Y = 122", part);
+        // The caption under the pointer, where the plant now stands, says no before a click.
+        Assert.Contains("PreviewLabel: Coal Plant  Free  Something is in the way [refused]", town.Shows(7).Single());
+        Assert.Contains("CommandRejected { Command = PlaceCmd { Kind = CoalPlant, X = 99, Y = 114, Facing = South, Look = 0 }, Reason = Blocked }", part);
+    }
+
+    [Fact]
+    public void Trees_are_planted_with_the_brush_and_land_is_raised_a_tile()
+    {
+        var part = town.Part(8);
+        Assert.Contains("CommandAccepted { Command = PlantTreesCmd { Species = Oak, Density = Medium", part);
+        Assert.Contains("CommandAccepted { Command = TerraformCmd { Op = Raise, Rect = Rect { X = 158, Y = 112, W = 1, H = 1 }", part);
+    }
+
+    [Fact]
+    public void The_next_option_key_steps_the_zone_density()
+    {
+        Assert.Contains("CommandAccepted { Command = ZoneCmd { Rect = Rect { X = 127, Y = 138, W = 5, H = 3 }, Zone = Housing, Density = Multi", town.Part(13));
+    }
+
+    [Fact]
+    public void The_park_size_and_look_go_into_the_placement()
+    {
+        Assert.Matches("CommandAccepted { Command = PlaceCmd { Kind = Park, X = \\d+, Y = \\d+, Facing = South, Look = 1 }", town.Part(14));
+    }
+
+    [Fact]
+    public void The_land_keys_and_options_lower_and_flatten_a_tile()
+    {
+        var part = town.Part(15);
+        Assert.Contains("CommandAccepted { Command = TerraformCmd { Op = Lower, Rect = Rect { X = 158, Y = 114, W = 1, H = 1 }", part);
+        Assert.Contains("TerraformCmd { Op = Flatten, Rect = Rect { X = 158, Y = 116, W = 1, H = 1 }, Round = False, Level = 1 }", part);
+    }
+
+    [Fact]
+    public void Escape_puts_the_tool_down()
+    {
+        Assert.DoesNotContain("ToolTipButton: (Housing) [on]", town.Shows(9).Single());
+        Assert.DoesNotContain("GameMenu", town.Part(9));
+    }
+
+    [Fact]
+    public void Inspect_opens_the_card_of_the_clicked_tile()
+    {
+        var card = town.Shows(10).Single();
+        Assert.Contains("Button: Inspect [on]", card);
+        Assert.Contains("Label: Land value", card);
+    }
+
+    [Fact]
+    public void Routes_from_a_road_open_the_legend_with_its_filters()
+    {
+        var legend = town.Shows(11).Single();
+        Assert.Contains("CheckBox: Commutes [on]", legend);
+        Assert.Contains("CheckBox: Freight train [on]", legend);
+        Assert.Contains("Label: No routes pass through here.", legend);
+    }
+
+    [Fact]
+    public void Each_overlay_shows_its_own_legend()
+    {
+        var shows = town.Shows(12);
+        Assert.Contains("CheckBox: Power [on]", shows[0]);
+        Assert.Contains("CheckBox: Jobs [on]", shows[1]);
+        Assert.DoesNotContain("CheckBox: Power [on]", shows[1]);
+    }
+}
