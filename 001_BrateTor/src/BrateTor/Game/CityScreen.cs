@@ -241,9 +241,9 @@ public partial class CityScreen : Node
         // Swap the forms, keeping the camera's place: switch the form, then put the camera
         // back where its centre was in flat coordinates.
         var flat = _mapView!.ToFlat(_camera!.Position);
-        _mapView.SetMode(_mapView.Mode == MapViewMode.Cube
+        _mapView.SetMode(_mapView.Mode == MapViewMode.Isometric
                              ? MapViewMode.TopDown
-                             : MapViewMode.Cube);
+                             : MapViewMode.Isometric);
 
         _camera!.CenterOn(_mapView.ToView(flat));
         _hud!.ShowView(_mapView.Mode);
