@@ -164,7 +164,11 @@ public class Viewport : Node
                 if (e is InputEventMouse me)
                 {
                     var copy = (InputEventMouse)me.Duplicate();
-                    copy.Position = c.GetGlobalTransformWithCanvas().AffineInverse() * me.GlobalPosition;
+                    // A control in a popup window is placed within that window, which sits at its Position.
+                    var at = me.GlobalPosition;
+                    for (var n = c.GetParent(); n != null; n = n.GetParent())
+                        if (n is Window w && n.GetParent() != null) at -= (Vector2)w.Position;
+                    copy.Position = c.GetGlobalTransformWithCanvas().AffineInverse() * at;
                     ev = copy;
                 }
                 var cc = c;

@@ -10,11 +10,12 @@
 //   choose ITEM [in NAME]            pick an item of an option button, item list or tree
 //   activate ITEM [in NAME]          pick it and activate it (a double click)
 //   set NAME VALUE                   drag a slider to VALUE
-//   key KEY                          e.g. Escape, Enter, F11, Quoteleft, Shift+Key1, a
-//   action NAME                      the key the action is bound to, e.g. pause, open_build
+//   key KEY [hold|up]                e.g. Escape, Enter, F11, Quoteleft, Shift+Key1, a (hold: it stays down; up: let go)
+//   action NAME [hold|up]            the key the action is bound to, e.g. pause, open_build
 //   click|doubleclick|rightclick tile X Y    on the map, aimed with MapView.ToScreen
 //   click|doubleclick|rightclick NAME X Y    at a point of a control (its own pixels, or 25% of its size)
 //   drag tile X1 Y1 X2 Y2 [right|middle] [hold] | drag NAME X1 Y1 X2 Y2 [hold]   (hold: the button stays down)
+//   drag NAME X1 Y1 onto NAME2 X2 Y2 [hold]   from a point of one control to a point of another
 //   release [right|middle]           let the button go where the pointer is
 //   wheel up|down [N] [tile X Y | NAME X Y]   turn the wheel N notches (at that place)
 //   file PATH                        answer the open file dialog
@@ -161,12 +162,12 @@ public sealed class Player
                 return Frames(1);
             }
             case "key":
-                return Key(ParseKey(Arg(1)));
+                return Key(ParseKey(Arg(1)), w.Skip(2).FirstOrDefault());
             case "action":
             {
                 var key = InputMap.ActionGetEvents(Arg(1)).OfType<InputEventKey>().FirstOrDefault()
                     ?? throw new HostError($"no key is bound to the action {w[1]}");
-                return Key(Copy(key));
+                return Key(Copy(key), w.Skip(2).FirstOrDefault());
             }
             case "click":
             case "doubleclick":
@@ -178,7 +179,7 @@ public sealed class Player
             case "drag":
             {
                 var from = Point(Arg(1), Arg(2), Arg(3));
-                var to = Point(Arg(1), Arg(4), Arg(5));
+                var to = Arg(4) == "onto" ? Point(Arg(5), Arg(6), Arg(7)) : Point(Arg(1), Arg(4), Arg(5));
                 return Drag(from, to, ButtonOf(w.Skip(6)), hold: w.Skip(6).Contains("hold"));
             }
             case "release":
@@ -427,11 +428,13 @@ public sealed class Player
         });
     }
 
-    IEnumerable<int> Key(InputEventKey down)
+    /// <summary>A key's press and let-go; "hold" sends only the press, "up" only the let-go.</summary>
+    IEnumerable<int> Key(InputEventKey down, string? half = null)
     {
-        down.Pressed = true;
+        down.Pressed = half != "up";
         Send(down);
         yield return 0;
+        if (half != null) yield break;
         var up = Copy(down);
         up.Pressed = false;
         Send(up);

@@ -2,9 +2,52 @@ using Xunit;
 
 namespace BrateTor.Game.Tests;
 
-/// <summary>One town founded from the demo region and built up with the city screen's tools, in one game;
+/// <summary>A town founded from the demo region and built up with the city screen's tools, in one game;
 /// each test reads its own part of what the game printed (from its "mark" line to the next).</summary>
-public sealed class ToolTown
+public abstract class MarkedTown(string script)
+{
+    /// <summary>Founds Testville on the demo region's first town.</summary>
+    protected const string Founding = """
+        wait TitleScreen
+        wait 10
+        press Regions
+        wait RegionScreen
+        wait 3s
+        click RegionPicture 300 300
+        wait 5
+        press "Found town"
+        wait CityScreen
+        wait no LoadingScreen
+        wait 10
+        press x
+        action hotbar_3
+        click tile 130 118
+        wait LineEdit 20
+        type Testville
+        key Enter
+        wait 0.5s
+
+        """;
+
+    public Game Game { get; } = Game.Run(script);
+
+    /// <summary>What the game printed from the mark line to the next mark.</summary>
+    public string Part(int mark)
+    {
+        string from = $"> wait 0.{mark:000}s", to = $"> wait 0.{mark + 1:000}s";
+        int start = Game.Output.IndexOf(from, StringComparison.Ordinal);
+        Assert.True(start >= 0, Game.ToString());
+        int end = Game.Output.IndexOf(to, start, StringComparison.Ordinal);
+        return Game.Output[start..(end < 0 ? Game.Output.Length : end)];
+    }
+
+    /// <summary>The screens the part printed, each as its lines.</summary>
+    public List<List<string>> Shows(int mark) => Part(mark).Split("> show").Skip(1)
+        .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
+        .ToList();
+}
+
+public sealed class ToolTown() : MarkedTown(Script)
 {
     const string Script = """
         wait TitleScreen
@@ -183,23 +226,119 @@ public sealed class ToolTown
         wait 1s
         wait 0.016s
         """;
+}
 
-    public Game Game { get; } = Game.Run(Script);
-
-    /// <summary>What the game printed from the mark line to the next mark.</summary>
-    public string Part(int mark)
-    {
-        string from = $"> wait 0.{mark:000}s", to = $"> wait 0.{mark + 1:000}s";
-        int start = Game.Output.IndexOf(from, StringComparison.Ordinal);
-        Assert.True(start >= 0, Game.ToString());
-        int end = Game.Output.IndexOf(to, start, StringComparison.Ordinal);
-        return Game.Output[start..(end < 0 ? Game.Output.Length : end)];
-    }
-
-    /// <summary>The screens the part printed, each as its lines.</summary>
-    public List<List<string>> Shows(int mark) => Part(mark).Split("> show").Skip(1)
-        .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
-        .ToList();
+/// <summary>A second town, seen from farther out (the wheel zooms out), for the drags held mid-way, the refusals,
+/// rail stops, resource sites and the hotbar.</summary>
+public sealed class FarTown() : MarkedTown(Founding + Script)
+{
+    const string Script = """
+        wheel down 3 tile 130 118
+        wait 3
+        wait 0.001s
+        action hotbar_1
+        drag tile 125 118 133 122 hold
+        wait 3
+        show
+        action flip_line hold
+        wait 3
+        show
+        release
+        action flip_line up
+        wait 1s
+        wait 0.002s
+        drag tile 124 124 140 130 hold
+        wait 3
+        key Escape
+        wait 3
+        release
+        drag tile 124 124 140 130 hold
+        wait 3
+        rightclick tile 140 130
+        wait 3
+        release
+        wait 0.5s
+        wait 0.003s
+        action fixed_1
+        drag tile 60 105 200 160 hold
+        wait 3
+        show
+        release
+        wait 0.5s
+        key Escape
+        action open_build
+        type "Town Hall"
+        press "Town Hall"
+        click tile 140 140
+        wait 0.5s
+        key Escape
+        wait 0.004s
+        action open_build
+        type Railway
+        key Enter
+        drag tile 110 152 140 152
+        wait 0.5s
+        action open_build
+        type "Train Station"
+        key Enter
+        click tile 120 153
+        wait 0.5s
+        action open_build
+        type "Train Depot"
+        key Enter
+        click tile 132 153
+        wait 0.5s
+        action open_build
+        type "Site Claim"
+        key Enter
+        drag tile 194 118 200 124
+        wait 0.5s
+        action open_build
+        type Farmhouse
+        key Enter
+        click tile 197 121
+        wait 0.5s
+        key Escape
+        wait 0.005s
+        key Shift+Key2
+        wait 2
+        show
+        key Shift+Key1
+        press "The top row's set. Shift and a number key picks another."
+        wait 2
+        press "Show set 3 here"
+        wait 2
+        show
+        key Shift+Key1
+        wait 0.006s
+        drag "Road. Right-click to change." 50% 50% onto "Empty. Right-click to choose what goes here." 50% 50%
+        wait 2
+        show
+        action open_build
+        type Coal
+        drag "Coal Plant" 50% 50% onto "Empty. Right-click to choose what goes here." 50% 50%
+        wait 2
+        show
+        key Escape
+        wait 0.007s
+        rightclick "Empty. Right-click to choose what goes here." 50% 50%
+        wait 2
+        show
+        press "Water Tower"
+        wait 2
+        show
+        wait 0.008s
+        action open_overlays
+        wait 2
+        press Traffic
+        wait 2
+        press Volume
+        wait 2
+        press Walkers
+        wait 3
+        show
+        wait 0.009s
+        """;
 }
 
 /// <summary>The city screen's tools (Toolbar, BuildPanel, ToolController, Tools) through the sim and back.</summary>
@@ -340,5 +479,86 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
         Assert.Contains("CheckBox: Power [on]", shows[0]);
         Assert.Contains("CheckBox: Jobs [on]", shows[1]);
         Assert.DoesNotContain("CheckBox: Power [on]", shows[1]);
+    }
+}
+
+/// <summary>The map tools' drags held mid-way, what the sim refuses, rail stops, resource sites and the hotbar.</summary>
+public class CityToolMoreTests(FarTown town) : IClassFixture<FarTown>
+{
+    /// <summary>The caption under the pointer, and the hotbar's filled slots.</summary>
+    static string Caption(List<string> show) => show.Single(l => l.StartsWith("PreviewLabel: "));
+    static List<string> Slots(List<string> show) => show.Where(l => l.EndsWith("Right-click to change.)") || l.EndsWith("change.) [off]")).ToList();
+
+    [Fact]
+    public void A_held_drag_is_priced_first_and_flip_line_takes_the_other_bend()
+    {
+        var shows = town.Shows(1);
+        // Down then across passes the town hall's side and digs the slope; across first runs into the hall.
+        Assert.Equal("PreviewLabel: $90 earthworks $40", Caption(shows[0]));
+        Assert.Equal("PreviewLabel: Free  Something is in the way [refused]", Caption(shows[1]));
+        Assert.Contains("CommandRejected { Command = RoadCmd { Path = BrateTor.Sim.Tile[] }, Reason = Blocked }", town.Part(1));
+    }
+
+    [Fact]
+    public void Escape_and_a_right_click_mid_drag_drop_it()
+    {
+        Assert.DoesNotContain("CommandAccepted { Command = RoadCmd", town.Part(2));
+    }
+
+    [Fact]
+    public void What_the_town_cannot_pay_for_or_have_twice_is_refused()
+    {
+        var part = town.Part(3);
+        Assert.Contains("PreviewLabel: $29,015  Not enough funds", Caption(town.Shows(3).Single()));
+        Assert.Contains("CommandRejected { Command = ZoneCmd { Rect = Rect { X = 60, Y = 105, W = 141, H = 56 }, Zone = Housing, Density = Single, Aim = South }, Reason = Insufficient }", part);
+        Assert.DoesNotContain("CommandAccepted", part);
+    }
+
+    [Fact]
+    public void Stations_and_depots_go_beside_the_rail_and_farms_on_claimed_fields()
+    {
+        var part = town.Part(4);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = Station, X = 119, Y = 153, Facing = South, Look = 0 }, Cost = 500 }", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = Depot, X = 131, Y = 153, Facing = South, Look = 0 }, Cost = 500 }", part);
+        Assert.Contains("CommandAccepted { Command = SiteZoneCmd { Rect = Rect { X = 194, Y = 118, W = 7, H = 7 }", part);
+        Assert.Contains("CommandAccepted { Command = PlaceSiteCmd { Kind = Farmhouse, X = 197, Y = 121, Facing = South }", part);
+    }
+
+    [Fact]
+    public void The_hotbar_rows_show_the_set_picked_by_key_or_tab()
+    {
+        // The set tabs are the last numbered buttons (after the speed buttons).
+        static string[] Tabs(List<string> show) => show.Where(l => l.Length > 8 && l[8..].All(char.IsDigit) && l.StartsWith("Button: ")).TakeLast(2).ToArray();
+        var shows = town.Shows(5);
+        // Shift+2 puts set 2 (empty) in the top row and swaps set 1 to the bottom; the top tab's picker then shows set 3.
+        Assert.Equal(["Button: 2", "Button: 1"], Tabs(shows[0]));
+        Assert.Equal(["Button: 3", "Button: 2"], Tabs(shows[1]));
+        Assert.Empty(Slots(shows[1]));
+    }
+
+    [Fact]
+    public void Slots_take_drags_from_other_slots_and_from_the_build_panel()
+    {
+        var shows = town.Shows(6);
+        Assert.Equal(["ToolTipButton: (Street. Right-click to change.)", "ToolTipButton: (Road. Right-click to change.)"], Slots(shows[0]));
+        Assert.Equal("ToolTipButton: (Coal Plant, facing south. Right-click to change.)", Slots(shows[1])[0]);
+    }
+
+    [Fact]
+    public void A_right_click_on_a_slot_chooses_what_it_holds()
+    {
+        var shows = town.Shows(7);
+        Assert.Contains("Label: Set 1, slot 4", shows[0]);
+        Assert.Contains("ToolTipButton: (Water Tower. Right-click to change.) [off]", Slots(shows[1]));
+    }
+
+    [Fact]
+    public void The_traffic_overlay_measures_volume_on_the_way_picked()
+    {
+        var show = town.Shows(8).Single();
+        Assert.Contains("CheckBox: Volume [on]", show);
+        Assert.Contains("CheckBox: Walkers [on]", show);
+        Assert.Contains("Label: Heavy", show);
+        Assert.DoesNotContain("Label: Jammed", show);
     }
 }

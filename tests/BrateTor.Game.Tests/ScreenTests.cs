@@ -260,13 +260,16 @@ public class SettingsTests
     }
 
     [Fact]
-    public void An_unknown_value_in_the_file_warns_and_the_default_is_used()
+    public void An_unknown_value_in_the_file_warns_and_the_command_line_locks_what_it_sets()
     {
         var user = Game.NewUserFolder();
-        File.WriteAllText(Path.Combine(user, "settings.cfg"), "[settings]\n\nmusic_volume=\"33\"\n");
-        var game = Game.RunIn(user, "wait TitleScreen\npress Settings\nwait SettingsPanel\npress Sound\nshow\npress Quit\n", "--no-saves");
+        File.WriteAllText(Path.Combine(user, "settings.cfg"), "[settings]\n\nmusic_volume=\"33\"\npalette=\"mist\"\n");
+        var game = Game.RunIn(user, "wait TitleScreen\npress Settings\nwait SettingsPanel\npress Sound\nshow\n"
+            + "press Graphics\nshow\npress Quit\n", "--max-fps", "20", "--", "--no-saves", "--palette", "slate");
         Assert.Contains("Unknown music_volume 33", game.Errors);
         Assert.Equal("OptionButton: 50%", After(game.Shows[0], "Label: Music volume"));
+        Assert.Equal("OptionButton: Slate [off]", After(game.Shows[1], "Label: Colors"));
+        Assert.Equal("OptionButton: Match the screen [off]", After(game.Shows[1], "Label: Frame rate"));
     }
 
     [Fact]

@@ -389,9 +389,10 @@ public partial class LotBrowser : Control
             return new Grid([""], kinds.Select(k => k.Name).ToArray(), cells);
         });
 
-    // A building at its only look, under its catalog name.
+    // A building at its only look, under its catalog name; a kind with no catalog spec goes by its
+    // own name, and Buildings shows it as a draw error.
     internal static (BuildingKind, int, string) Kind(BuildingKind kind)
-        => (kind, 0, global::BrateTor.Sim.Catalog.Default.First(s => s.Kind == kind).Name);
+        => (kind, 0, global::BrateTor.Sim.Catalog.Default.FirstOrDefault(s => s.Kind == kind)?.Name ?? Words(kind.ToString()));
 
     // A building once per look in T.
     internal static (BuildingKind, int, string)[] Looks<T>(BuildingKind kind) where T : struct, Enum
