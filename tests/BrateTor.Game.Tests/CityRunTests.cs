@@ -10,16 +10,14 @@ public sealed class RunTown
 {
     const string Script = """
         wait TitleScreen
-        wait 10
         press Regions
-        wait RegionScreen
-        wait 3s
+        wait "Towns founded"
         click RegionPicture 100 100
-        wait 5
+        wait "Found town"
         press "Found town"
         wait CityScreen
         wait no LoadingScreen
-        wait 10
+        wait x
         press x
         wait 0.001s
         action hotbar_3
@@ -31,7 +29,7 @@ public sealed class RunTown
         show
         type "Newton"
         key Enter
-        wait 0.5s
+        wait Newton
         show
         wait 0.002s
         action tool_bulldoze
@@ -55,6 +53,7 @@ public sealed class RunTown
         click Toolbar 640 360
         wait 1s
         wait 0.003s
+        click MiniMap 58% 55%
         press "Switch to the 3D view"
         press "Turn the view right"
         click tile 150 140
@@ -64,28 +63,38 @@ public sealed class RunTown
         click MiniMap 20 20
         wait 2
         click Toolbar 640 360
+        click Toolbar 840 360
+        wheel up 2 Toolbar 640 360
+        click Toolbar 840 360
         wait 0.5s
         key Escape
         wait 0.004s
         action open_mail
-        wait 0.5s
+        wait "A house for the mayor"
         show
         key Escape
         wait 0.005s
         press 3
-        wait 4s
+        wait "February 1, 1"
         show
         action pause
-        wait 0.5s
+        wait "The game is paused."
         show
         wait 1s
         show
         press "The game is paused."
-        wait 1s
+        wait no "The game is paused."
         show
         wait 0.006s
         action open_reports
+        wait "Civic buildings"
+        show
+        click "Civic buildings" 5 5
         wait 2
+        action open_reports
+        wait 2
+        action open_reports
+        wait "Civic buildings"
         show
         press Census
         wait 2
@@ -152,8 +161,11 @@ public sealed class RunTown
         .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
         .ToList();
 
-    /// <summary>The tiles the bulldozer was sent to in the part, in order.</summary>
-    public List<(int X, int Y)> Bulldozed(int mark) => Regex.Matches(Part(mark), @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)")
+    /// <summary>What the game printed from the mark line on: the sim's answers may come in a little late.</summary>
+    public string From(int mark) => Game.Output[Game.Output.IndexOf($"> wait 0.{mark:000}s", StringComparison.Ordinal)..];
+
+    /// <summary>The tiles the bulldozer was sent to from the view's part on, in order.</summary>
+    public List<(int X, int Y)> Bulldozed => Regex.Matches(From(2), @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)")
         .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).ToList();
 
     public string Settings => File.ReadAllText(Path.Combine(Game.UserFolder, "settings.cfg"));
@@ -184,9 +196,8 @@ public class CityRunTests(RunTown town) : IClassFixture<RunTown>
     [Fact]
     public void Pan_keys_and_a_middle_drag_move_the_view_and_the_minimap_takes_it_there()
     {
-        // The sim's answers may come in a little late: the parts are read together.
-        var at = town.Bulldozed(2).Concat(town.Bulldozed(3)).ToList();
-        Assert.Equal(5, at.Count);
+        var at = town.Bulldozed;
+        Assert.Equal(7, at.Count);
         // Right pans east on the map view; dragging up-left moves the view down-right.
         Assert.True(at[1].X > at[0].X && at[1].Y == at[0].Y, string.Join(" ", at));
         Assert.True(at[2].X > at[1].X && at[2].Y > at[1].Y, string.Join(" ", at));
@@ -197,16 +208,25 @@ public class CityRunTests(RunTown town) : IClassFixture<RunTown>
     public void The_turned_3D_view_aims_at_the_tile_clicked()
     {
         var shows = town.Shows(3);
-        Assert.Equal((150, 140), town.Bulldozed(2).Concat(town.Bulldozed(3)).ElementAt(3));
+        Assert.Equal((150, 140), town.Bulldozed[3]);
         // In the 3D view the turn buttons are on and the switch offers the map view.
         Assert.Contains("Button: (Turn the view right)", shows[0]);
         Assert.Contains("Button: (Switch to the map view)", shows[0]);
     }
 
     [Fact]
+    public void The_wheel_zooms_in_about_the_pointer()
+    {
+        // The same point right of the middle lies nearer the middle tile once zoomed in.
+        var at = town.Bulldozed;
+        Assert.Equal(7, at.Count);
+        Assert.True(at[6].X - at[4].X < at[5].X - at[4].X && at[6].X > at[4].X, string.Join(" ", at));
+    }
+
+    [Fact]
     public void Mail_opens_on_the_unread_letter_and_marks_it_read()
     {
-        var part = town.Part(4);
+        var part = town.From(4);
         var mail = town.Shows(4)[0];
         Assert.Contains("ReadMailCmd { Id = mayors_house }", part);
         Assert.Contains("Label: A house for the mayor", mail);
@@ -234,10 +254,20 @@ public class CityRunTests(RunTown town) : IClassFixture<RunTown>
     {
         var shows = town.Shows(6);
         Assert.Contains("CheckBox: Budget [on]", shows[0]);
-        Assert.Contains("Label: No budget yet: the first one comes at the end of the month.", shows[0]);
-        Assert.Contains("CheckBox: Census [on]", shows[1]);
-        Assert.Contains("CheckBox: Trade [off]", shows[1]);
+        Assert.Contains("CheckBox: Census [on]", shows[2]);
+        Assert.Contains("CheckBox: Trade [off]", shows[2]);
         Assert.Contains("reports_view=\"census\"", town.Settings);
+    }
+
+    [Fact]
+    public void A_closed_month_has_a_budget_whose_rows_open_and_stay_open()
+    {
+        var shows = town.Shows(6);
+        // The civic upkeep of the first month: its head, then, clicked and the window opened again, its lines.
+        Assert.Contains("Label: Civic buildings", shows[0]);
+        Assert.DoesNotContain("Label: Town hall", shows[0]);
+        Assert.Contains("Label: Town hall", shows[1]);
+        Assert.Matches("budget_open=.*expense.civic", town.Settings);
     }
 
     [Fact]
@@ -285,43 +315,179 @@ public class CityRunTests(RunTown town) : IClassFixture<RunTown>
     }
 }
 
-/// <summary>Leaving a town through the menu (GameMenu, Hud.Leaving, SimHost.Save, CityScreen.Exit, Main.Play).</summary>
-public class CityLeaveTests
+/// <summary>A town founded, then saved and left each way the menu offers, in one game; then opened again in the same
+/// user folder with --continue and the start-view flags while its file can't be written (a directory stands where
+/// the save writes first), and last with --load of its file.</summary>
+public sealed class SavedTown
 {
-    [Fact]
-    public void Save_and_exit_writes_the_town_and_the_title_offers_it_again()
+    const string Found = """
+        wait TitleScreen
+        press Regions
+        wait "Towns founded"
+        click RegionPicture 100 100
+        wait "Found town"
+        press "Found town"
+        wait CityScreen
+        wait no LoadingScreen
+        wait x
+        press x
+        action hotbar_3
+        click tile 128 128
+        wait LineEdit 20
+        type "Leaveton"
+        key Enter
+        wait Leaveton
+        action fixed_2
+        drag tile 136 130 140 132
+        wait 1s
+        key Escape
+
+        """;
+
+    const string Leave = """
+        press Menu
+        press "Save and exit"
+        wait Cancel
+        press Cancel
+        wait no Cancel
+        show
+        press Menu
+        press "Save and exit"
+        wait "Back to the region"
+        press "Back to the region"
+        wait RegionScreen
+        wait "Towns founded"
+        show
+        click RegionPicture 100 100
+        wait "Open town"
+        press "Open town"
+        wait CityScreen
+        wait no LoadingScreen
+        press Menu
+        press "Save and exit"
+        wait "Back to the title screen"
+        press "Back to the title screen"
+        wait TitleScreen
+        show
+        press Continue
+        wait CityScreen
+        wait no LoadingScreen
+        press Menu
+        press "Save and exit"
+        wait "Quit to desktop"
+        press "Quit to desktop"
+        wait 600
+        """;
+
+    const string Again = """
+        wait CityScreen
+        wait no LoadingScreen
+        wait 2
+        show
+        action tool_bulldoze
+        click Toolbar 640 360
+        click Toolbar 840 360
+        action tool_inspect
+        click tile 138 131
+        wait "Growth score"
+        show
+        key Escape
+        press Menu
+        press "Save and exit"
+        wait OK
+        show
+        press OK
+        wait no OK
+        show
+        close
+        wait "Quit without saving"
+        press "Quit without saving"
+        wait 600
+        """;
+
+    public Game Left { get; }
+    public Game Continued { get; }
+    public Game Loaded { get; }
+
+    public string TownFile => Path.Combine(Left.UserFolder, "regions", "demo-region", "city-1-1.city");
+
+    public SavedTown()
     {
-        var game = Game.Run("""
-            wait TitleScreen
-            wait 10
-            press Regions
-            wait RegionScreen
-            wait 3s
-            click RegionPicture 100 100
-            wait 5
-            press "Found town"
-            wait CityScreen
-            wait no LoadingScreen
-            wait 10
-            press x
-            action hotbar_3
-            click tile 128 128
-            wait LineEdit 20
-            type "Leaveton"
-            key Enter
-            wait 0.5s
-            press Menu
-            press "Save and exit"
-            wait 1s
-            press "Back to the title screen"
-            wait TitleScreen
-            show
-            press Quit
-            """);
-        Assert.Contains("TownSaved", game.Output);
-        Assert.Contains("Button: Continue", game.Shows[^1]);
-        Assert.DoesNotContain("Button: Continue [off]", game.Shows[^1]);
-        var town = Path.Combine(game.UserFolder, "regions", "demo-region", "city-1-1.city");
-        Assert.True(File.GetLastWriteTimeUtc(town) > DateTime.UtcNow.AddMinutes(-5), game.ToString());
+        Left = Game.Run(Found + Leave);
+        var blocker = Directory.CreateDirectory(TownFile + ".tmp");
+        try
+        {
+            Continued = Game.RunIn(Left.UserFolder, Again,
+                "--continue", "--zoom", "2", "--look-at", "140,130", "--route", "128,128", "--debug");
+        }
+        finally { blocker.Delete(); }
+        Loaded = Game.Run("wait CityScreen\nwait no LoadingScreen\nwait 2\nshow\naction open_overlays\nwait 2\nshow\n",
+            "--load", TownFile, "--top-down", "--overlay", "power");
+    }
+}
+
+/// <summary>Leaving a town through the menu (GameMenu, Hud.Leaving, SimHost.Save, CityScreen.Exit, Main.Play), a save
+/// that fails (Hud.ShowNotice, CityScreen.CloseWindow), and the saved town opened from the command line (Main.ReadCity,
+/// Main.Continue, StartView, InspectPanel.Debug).</summary>
+public class CityLeaveTests(SavedTown town) : IClassFixture<SavedTown>
+{
+    static string Funds(List<string> screen) => screen.First(l => Regex.IsMatch(l, @"^Label: \$[\d,]+$"));
+
+    [Fact]
+    public void Save_and_exit_goes_back_to_the_town_the_region_the_title_or_the_desktop()
+    {
+        var game = town.Left;
+        Assert.Equal(0, game.ExitCode);
+        Assert.DoesNotContain("> wait 600", game.Output);
+        Assert.Equal(4, Regex.Matches(game.Output, "TownSaved").Count);
+        // Cancel: the town again, the menu shut.
+        Assert.Contains("Label: Leaveton", game.Shows[0]);
+        Assert.DoesNotContain("Label: Menu", game.Shows[0]);
+        // The region shows the town founded, to be opened again; the title offers it.
+        Assert.Contains("Label: Leaveton", game.Shows[1]);
+        Assert.Contains("Button: Open town", game.Shows[1]);
+        Assert.Contains("Button: Continue", game.Shows[2]);
+        Assert.True(File.GetLastWriteTimeUtc(town.TownFile) > DateTime.UtcNow.AddMinutes(-5), game.ToString());
+    }
+
+    [Fact]
+    public void The_saved_file_loads_back_to_the_same_town_with_the_overlay_asked_for()
+    {
+        var game = town.Loaded;
+        Assert.Contains("Label: Leaveton", game.Shows[0]);
+        Assert.Equal(Funds(town.Left.Shows[0]), Funds(game.Shows[0]));
+        Assert.Contains("Button: (Switch to the 3D view)", game.Shows[0]);
+        Assert.Contains("CheckBox: Power [on]", game.Shows[1]);
+    }
+
+    [Fact]
+    public void Continue_opens_the_newest_town_where_the_start_view_says_with_the_debug_card()
+    {
+        var game = town.Continued;
+        Assert.Contains("Label: Leaveton", game.Shows[0]);
+        // The route legend is up for the town hall.
+        Assert.Contains("Label: Routes", game.Shows[0]);
+        Assert.Contains("Label: Town Hall", game.Shows[0]);
+        // The middle of the view is the tile looked at; at zoom 2, 200 pixels right are three tiles, not twelve.
+        var at = Regex.Matches(game.Output, @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)")
+            .Select(m => (int.Parse(m.Groups[1].Value), int.Parse(m.Groups[2].Value))).ToList();
+        Assert.Equal([(140, 130), (143, 130)], at);
+        Assert.Contains("Label: Growth score", game.Shows[1]);
+    }
+
+    [Fact]
+    public void A_failed_save_shows_a_notice_and_the_town_stays_and_closing_asks_first()
+    {
+        var game = town.Continued;
+        Assert.Contains("HostError { What = Save", game.Output);
+        Assert.Contains(game.Shows[2], l => l.StartsWith("Label: The town couldn't be saved:"));
+        Assert.Contains("Button: OK", game.Shows[2]);
+        // Dismissed, the town and its menu stay, ready to save again.
+        Assert.DoesNotContain("Button: OK", game.Shows[3]);
+        Assert.Contains("Label: Leaveton", game.Shows[3]);
+        Assert.Contains("Button: Save and exit", game.Shows[3]);
+        Assert.Contains("AutosaveFailed", game.Output);
+        Assert.Equal(0, game.ExitCode);
+        Assert.DoesNotContain("> wait 600", game.Output);
     }
 }

@@ -115,4 +115,12 @@ public class StartTests
         Assert.Contains(game.Shows[0], l => l.StartsWith("Label:") && l.Contains("Duplex") && l.Contains("turn 1") && l.Contains("vacant"));
         Assert.Contains("Button: Lot browser", game.Shows[1]);
     }
+
+    [Fact]
+    public void The_music_player_flag_opens_the_player_and_Esc_leaves_it()
+    {
+        var game = Game.Run("wait MusicPlayerScreen\nshow\nkey Escape\nwait \"Music player\"\npress Back\npress Quit\n", "--music-player", "--no-saves");
+        Assert.Equal(0, game.ExitCode);
+        Assert.Contains("Label: No music", game.Shows[0]);
+    }
 }
