@@ -273,6 +273,8 @@ public sealed class Player
     {
         Move(Screen.ToScreen(target, target.Size / 2));
         yield return 0;
+        // A panel rebuilt by the last input is laid out in that frame: the pointer follows the control there.
+        if (Screen.ToScreen(target, target.Size / 2) is var moved && moved != _mouse) { Move(moved); yield return 0; }
         if (!Hovers(target))
             Console.Error.WriteLine($"host: line {_lineNo}: '{name}' is not under the pointer "
                 + $"({Root.GuiGetHoveredControl()?.GetType().Name ?? "nothing"} is); using the keyboard");

@@ -11,14 +11,13 @@ public abstract class MarkedTown(string script)
         wait TitleScreen
         wait 10
         press Regions
-        wait RegionScreen
-        wait 3s
+        wait "Towns founded"
         click RegionPicture 300 300
-        wait 5
+        wait "Found town"
         press "Found town"
         wait CityScreen
         wait no LoadingScreen
-        wait 10
+        wait x
         press x
         action hotbar_3
         click tile 130 118
@@ -53,14 +52,13 @@ public sealed class ToolTown() : MarkedTown(Script)
         wait TitleScreen
         wait 10
         press Regions
-        wait RegionScreen
-        wait 3s
+        wait "Towns founded"
         click RegionPicture 300 300
-        wait 5
+        wait "Found town"
         press "Found town"
         wait CityScreen
         wait no LoadingScreen
-        wait 10
+        wait x
         press x
         wait 0.001s
         action hotbar_3
@@ -184,11 +182,26 @@ public sealed class ToolTown() : MarkedTown(Script)
         click tile 128 127
         wait 1s
         show
+        click tile 152 130
+        wait 1s
+        show
+        action tool_route
+        action tool_inspect
+        wheel up 0 tile 130 118
+        wait 0.1s
+        show
+        wait 0.4s
+        show
         key Escape
         wait 0.011s
         action tool_route
         click tile 138 124
         wait 1s
+        show
+        press Commutes
+        show
+        press x
+        wait 2
         show
         key Escape
         wait 0.012s
@@ -331,13 +344,84 @@ public sealed class FarTown() : MarkedTown(Founding + Script)
         action open_overlays
         wait 2
         press Traffic
-        wait 2
         press Volume
-        wait 2
         press Walkers
         wait 3
         show
         wait 0.009s
+        press Water
+        show
+        press "Road access"
+        show
+        press Pollution
+        show
+        press Noise
+        show
+        press "Land value"
+        show
+        press Resources 2
+        show
+        press Desirability
+        show
+        press "Mid-wage shops"
+        show
+        press Happiness
+        show
+        press Schools
+        show
+        press Healthcare
+        show
+        press "Police cover"
+        show
+        press Crime
+        show
+        press "Fire cover"
+        show
+        press Topography
+        show
+        press Density
+        show
+        press Wealth
+        show
+        wait 0.010s
+        """;
+}
+
+/// <summary>A third town, with a road out to the border and a coal plant beside it, left to run until people move in.</summary>
+public sealed class HomeTown() : MarkedTown(Founding + Script)
+{
+    const string Script = """
+        action hotbar_1
+        drag tile 124 124 156 124
+        wait 1s
+        wheel down 8 tile 156 124
+        wait 2
+        action pan_right hold
+        wait 0.3s
+        action pan_right up
+        wait 3
+        drag tile 156 124 255 124
+        wait 1s
+        action fixed_1
+        drag tile 125 125 131 129
+        wait 1s
+        action fixed_5
+        drag tile 141 125 147 128
+        wait 1s
+        action open_build
+        type Coal
+        key Enter
+        click tile 165 121
+        wait 1s
+        key Escape
+        press "Speed 3"
+        wait no "Population 0" 60
+        wait 0.001s
+        action tool_inspect
+        click tile 128 125
+        wait 1s
+        show
+        wait 0.002s
         """;
 }
 
@@ -456,20 +540,30 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
     }
 
     [Fact]
-    public void Inspect_opens_the_card_of_the_clicked_tile()
+    public void Inspect_opens_the_card_of_a_tile_or_building_and_the_hover_card_waits()
     {
-        var card = town.Shows(10).Single();
-        Assert.Contains("Button: Inspect [on]", card);
-        Assert.Contains("Label: Land value", card);
+        var shows = town.Shows(10);
+        Assert.Contains("Button: Inspect [on]", shows[0]);
+        Assert.Contains("Label: Land value", shows[0]);
+        Assert.Contains("Label: Coal Plant", shows[1]);
+        Assert.Contains("Label: Workers", shows[1]);
+        // With no card open, the pointer's own card comes after 0.3 s over the town hall.
+        Assert.DoesNotContain("Label: Town Hall", shows[2]);
+        Assert.Contains("Label: Town Hall", shows[3]);
     }
 
     [Fact]
-    public void Routes_from_a_road_open_the_legend_with_its_filters()
+    public void Routes_from_a_road_open_the_legend_whose_filters_and_close_button_work()
     {
-        var legend = town.Shows(11).Single();
-        Assert.Contains("CheckBox: Commutes [on]", legend);
-        Assert.Contains("CheckBox: Freight train [on]", legend);
-        Assert.Contains("Label: No routes pass through here.", legend);
+        var shows = town.Shows(11);
+        Assert.Contains("CheckBox: Commutes [on]", shows[0]);
+        Assert.Contains("CheckBox: Freight train [on]", shows[0]);
+        Assert.Contains("Label: No routes pass through here.", shows[0]);
+        Assert.Contains("CheckBox: Commutes", shows[1]);
+        Assert.Contains("CheckBox: Shopping trips [on]", shows[1]);
+        // Its x closes the legend and the popup with it.
+        Assert.DoesNotContain("CheckBox: Shopping trips [on]", shows[2]);
+        Assert.DoesNotContain("Label: No routes pass through here.", shows[2]);
     }
 
     [Fact]
@@ -560,5 +654,45 @@ public class CityToolMoreTests(FarTown town) : IClassFixture<FarTown>
         Assert.Contains("CheckBox: Walkers [on]", show);
         Assert.Contains("Label: Heavy", show);
         Assert.DoesNotContain("Label: Jammed", show);
+    }
+
+    [Fact]
+    public void Every_other_overlay_is_switched_on_from_the_panel_with_its_own_legend()
+    {
+        (string Name, string Legend)[] overlays = [("Water", "On wells"), ("Road access", "Cut off from the border"),
+            ("Pollution", "High"), ("Noise", "Loud"), ("Land value", "High"), ("Resources", "Fertile soil"),
+            ("Desirability", "Desirable to"), ("Desirability", "Desirable to"), ("Happiness", "Happy"),
+            ("Schools", "No school in reach"), ("Healthcare", "No clinic in reach"), ("Police cover", "Good cover"),
+            ("Crime", "Low"), ("Fire cover", "No cover"), ("Topography", "Rough ground"), ("Density", "Tower"),
+            ("Wealth", "Mid-wage shop")];
+        var shows = town.Shows(9);
+        Assert.Equal(overlays.Length, shows.Count);
+        for (int n = 0; n < overlays.Length; n++)
+        {
+            var (name, legend) = overlays[n];
+            Assert.Contains($"CheckBox: {name} [on]", shows[n]);
+            Assert.Contains($"Label: {legend}", shows[n]);
+            // The panel's title names it, and the one before it is off.
+            Assert.Contains($"Label: {name}", shows[n]);
+            if (n > 0 && overlays[n - 1].Name != name) Assert.Contains($"CheckBox: {overlays[n - 1].Name}", shows[n]);
+        }
+        // Desirability's view is one of its four choices.
+        Assert.Contains("CheckBox: Low-wage homes [on]", shows[6]);
+        Assert.Contains("CheckBox: Mid-wage shops [on]", shows[7]);
+        Assert.DoesNotContain("CheckBox: Low-wage homes [on]", shows[7]);
+    }
+}
+
+/// <summary>Inspecting a home that grew while time ran.</summary>
+public class CityHomeTests(HomeTown town) : IClassFixture<HomeTown>
+{
+    [Fact]
+    public void A_grown_home_shows_its_households_in_the_card()
+    {
+        var card = town.Shows(1).Single();
+        Assert.Contains("Label: Single-family Housing", card);
+        Assert.Contains("Label: HOME", card);
+        Assert.Contains("Label: 1 of 1", card);
+        Assert.Contains("Label: 1 low-wage", card);
     }
 }
