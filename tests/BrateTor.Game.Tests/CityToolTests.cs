@@ -387,7 +387,8 @@ public sealed class FarTown() : MarkedTown(Founding + Script)
         """;
 }
 
-/// <summary>A third town, with a road out to the border and a coal plant beside it, left to run until people move in.</summary>
+/// <summary>A third town, with a road out to the border and a coal plant beside it, left to run until people move in;
+/// then its census, once a month has closed.</summary>
 public sealed class HomeTown() : MarkedTown(Founding + Script)
 {
     const string Script = """
@@ -419,9 +420,23 @@ public sealed class HomeTown() : MarkedTown(Founding + Script)
         wait 0.001s
         action tool_inspect
         click tile 128 125
-        wait 1s
+        wait Wealth 30
         show
         wait 0.002s
+        press x
+        action open_reports
+        press Census
+        wait Workers 120
+        show
+        click Households 50% 50%
+        wait 2
+        show
+        action open_reports
+        wait 2
+        action open_reports
+        wait 2
+        show
+        wait 0.003s
         """;
 }
 
@@ -694,5 +709,18 @@ public class CityHomeTests(HomeTown town) : IClassFixture<HomeTown>
         Assert.Contains("Label: HOME", card);
         Assert.Contains("Label: 1 of 1", card);
         Assert.Contains("Label: 1 low-wage", card);
+    }
+
+    [Fact]
+    public void Census_rows_opened_after_a_month_stay_open_and_are_remembered()
+    {
+        var shows = town.Shows(2);
+        Assert.Contains("Label: Workers", shows[0]);
+        Assert.DoesNotContain("Label: Low-wage", shows[0]);
+        Assert.Contains("Label: Low-wage", shows[1]);
+        Assert.Contains("Label: Low-wage", shows[2]);
+        var settings = File.ReadAllText(Path.Combine(town.Game.UserFolder, "settings.cfg"));
+        Assert.Contains("budget_open=PackedStringArray(\"census.households\")", settings);
+        Assert.Contains("reports_view=\"census\"", settings);
     }
 }

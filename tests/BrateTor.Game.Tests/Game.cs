@@ -1,5 +1,8 @@
 using System.Diagnostics;
 
+// Each game runs the sim in real time: one at a time, so that a slow machine doesn't starve them.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace BrateTor.Game.Tests;
 
 /// <summary>One run of the game in the host (stubs/GodotHost), as a person starts it: input lines in,
