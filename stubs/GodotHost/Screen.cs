@@ -50,7 +50,7 @@ public static class Screen
         if (c.TooltipText is { Length: > 0 } tip) yield return tip;
         if (c is LineEdit { PlaceholderText: { Length: > 0 } hint }) yield return hint;
         if (c is not Label && c.GetParent() is Node parent && c.GetIndex() > 0
-            && parent.GetChild<Node>(c.GetIndex() - 1) is Label { Text: { Length: > 0 } label })
+            && parent.GetChild<Node>(c.GetIndex() - 1) is Label { Visible: true, Text: { Length: > 0 } label })
             yield return label;
     }
 

@@ -491,3 +491,62 @@ public class CityLeaveTests(SavedTown town) : IClassFixture<SavedTown>
         Assert.DoesNotContain("> wait 600", game.Output);
     }
 }
+
+/// <summary>A town that spends all its funds on coal plants and is left to run into debt at the top speed until it is
+/// bankrupt, then kept open, paused, until five minutes have passed since it opened.</summary>
+public sealed class BrokeTown() : MarkedTown(Founding + Script)
+{
+    const string Script = """
+        action open_build
+        type Coal
+        key Enter
+        click tile 152 130
+        click tile 157 130
+        click tile 162 130
+        click tile 167 130
+        click tile 152 135
+        click tile 157 135
+        click tile 162 135
+        click tile 167 135
+        wait 1s
+        key Escape
+        press "Speed 3"
+        wait 0.001s
+        wait Bankrupt 300
+        show
+        press "Keep watching"
+        wait no Bankrupt
+        show
+        action pause
+        wait 0.002s
+        wait Saving... 200
+        wait no Saving... 30
+        wait 0.003s
+        """;
+}
+
+/// <summary>Debt, bankruptcy (City.CloseMonth, Hud.ShowEvent) and the timed autosave (SimHost.Run) as time runs.</summary>
+public class CityBrokeTests(BrokeTown town) : IClassFixture<BrokeTown>
+{
+    [Fact]
+    public void A_year_in_debt_brings_the_bankruptcy_notice_which_can_be_put_aside()
+    {
+        var part = town.Part(1);
+        Assert.Contains("FundsNegative", part);
+        Assert.Contains("WentBankrupt", part);
+        var shows = town.Shows(1);
+        Assert.Contains("Label: The town has been in debt for 12 months. The bank has taken over its books.", shows[0]);
+        Assert.Contains("Button: Leave the town", shows[0]);
+        // Kept watching: the notice goes and the town runs on at the speed it had.
+        Assert.DoesNotContain("Label: Bankrupt", shows[1]);
+        Assert.Contains("Button: 3 [on]", shows[1]);
+    }
+
+    [Fact]
+    public void An_open_town_is_autosaved_five_minutes_after_it_opened()
+    {
+        var part = town.Part(2);
+        Assert.Contains("AutosaveStarted", part);
+        Assert.Contains("TownAutoSaved", part);
+    }
+}

@@ -1,10 +1,11 @@
+using System.Text.RegularExpressions;
 using Xunit;
 
 namespace BrateTor.Game.Tests;
 
 /// <summary>A town founded from the demo region and built up with the city screen's tools, in one game;
 /// each test reads its own part of what the game printed (from its "mark" line to the next).</summary>
-public abstract class MarkedTown(string script)
+public abstract class MarkedTown(string script, params string[] args)
 {
     /// <summary>Founds Testville on the demo region's first town.</summary>
     protected const string Founding = """
@@ -28,7 +29,7 @@ public abstract class MarkedTown(string script)
 
         """;
 
-    public Game Game { get; } = Game.Run(script);
+    public Game Game { get; } = Game.Run(script, args);
 
     /// <summary>What the game printed from the mark line to the next mark.</summary>
     public string Part(int mark)
@@ -260,8 +261,9 @@ public sealed class FarTown() : MarkedTown(Founding + Script)
         action flip_line up
         wait 1s
         wait 0.002s
-        drag tile 124 124 140 130 hold
+        drag tile 100 144 100 159 hold
         wait 3
+        show
         key Escape
         wait 3
         release
@@ -389,7 +391,7 @@ public sealed class FarTown() : MarkedTown(Founding + Script)
 
 /// <summary>A third town, with a road out to the border and a coal plant beside it, left to run until people move in;
 /// then its census, once a month has closed.</summary>
-public sealed class HomeTown() : MarkedTown(Founding + Script)
+public sealed class HomeTown() : MarkedTown(Founding + Script, "--dev")
 {
     const string Script = """
         action hotbar_1
@@ -437,6 +439,19 @@ public sealed class HomeTown() : MarkedTown(Founding + Script)
         wait 2
         show
         wait 0.003s
+        press x
+        action pause
+        key Quoteleft
+        type "fire start 128 125"
+        key Enter
+        key Quoteleft
+        wait "A fire is burning on 1 lot." 30
+        show
+        action tool_bulldoze
+        press "A fire is burning on 1 lot."
+        wait 2
+        click Toolbar 640 360
+        wait 1s
         """;
 }
 
@@ -609,8 +624,10 @@ public class CityToolMoreTests(FarTown town) : IClassFixture<FarTown>
     }
 
     [Fact]
-    public void Escape_and_a_right_click_mid_drag_drop_it()
+    public void A_road_over_water_is_priced_with_its_bridge_and_Escape_and_a_right_click_mid_drag_drop_it()
     {
+        // Sixteen tiles of road across twelve of water: the deck, fourteen tiles with its ends, is priced apart.
+        Assert.Equal("PreviewLabel: $160 bridge $700", Caption(town.Shows(2).Single()));
         Assert.DoesNotContain("CommandAccepted { Command = RoadCmd", town.Part(2));
     }
 
@@ -698,7 +715,7 @@ public class CityToolMoreTests(FarTown town) : IClassFixture<FarTown>
     }
 }
 
-/// <summary>Inspecting a home that grew while time ran.</summary>
+/// <summary>Inspecting a home that grew while time ran, then setting it on fire from the console (AlertZots).</summary>
 public class CityHomeTests(HomeTown town) : IClassFixture<HomeTown>
 {
     [Fact]
@@ -722,5 +739,19 @@ public class CityHomeTests(HomeTown town) : IClassFixture<HomeTown>
         var settings = File.ReadAllText(Path.Combine(town.Game.UserFolder, "settings.cfg"));
         Assert.Contains("budget_open=PackedStringArray(\"census.households\")", settings);
         Assert.Contains("reports_view=\"census\"", settings);
+    }
+
+    [Fact]
+    public void The_fire_alert_counts_the_burning_lots_and_its_zot_brings_the_fire_to_the_middle_of_the_view()
+    {
+        Assert.Contains("TextureButton: (A fire is burning on 1 lot.)", town.Shows(3).Single());
+        // Events print when the sim hands them over, so the rest of the output is read, not only this part.
+        var rest = town.Game.Output[town.Game.Output.IndexOf("> wait 0.003s", StringComparison.Ordinal)..];
+        var fire = Regex.Match(rest, @"FireStarted \{ Lot = \d+, X = (\d+), Y = (\d+)");
+        // Bulldoze clicked in the middle of the view after the zot: on the burning lot, not where the view was.
+        var middle = Regex.Match(rest, @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)");
+        Assert.True(fire.Success && middle.Success, town.Game.ToString());
+        for (int i = 1; i <= 2; i++)
+            Assert.InRange(int.Parse(middle.Groups[i].Value) - int.Parse(fire.Groups[i].Value), -1, 1);
     }
 }

@@ -42,7 +42,7 @@ public sealed class Game
         using var process = Process.Start(start)!;
         var output = process.StandardOutput.ReadToEndAsync();
         var errors = process.StandardError.ReadToEndAsync();
-        if (!process.WaitForExit(TimeSpan.FromMinutes(3)))
+        if (!process.WaitForExit(TimeSpan.FromMinutes(8)))
         {
             process.Kill(true);
             throw new TimeoutException("the game did not end:\n" + output.Result + errors.Result);

@@ -339,6 +339,28 @@ public class StepTests2
         Assert.Empty(rows);
     }
 
+    [Fact]
+    public void Twelve_closes_in_debt_make_the_town_bankrupt_once_and_a_close_in_credit_clears_it()
+    {
+        var city = new City("test", 40, 24, 3);
+        Assert.IsType<CommandAccepted>(city.Apply(new PlaceCmd(BuildingKind.CoalPlant, 34, 6, Facing.South)));
+        city.Funds = 10;                    // the plant's upkeep takes it below zero at the first close
+        Steps(city, 11 * Month + 1);
+        var events = city.DrainEvents();
+        Assert.Single(events.OfType<FundsNegative>());
+        Assert.Empty(events.OfType<WentBankrupt>());
+        Assert.False(city.Bankrupt);
+        Steps(city, Month);
+        Assert.Single(city.DrainEvents().OfType<WentBankrupt>());
+        Assert.True(city.Bankrupt);
+        Steps(city, Month);                 // still in debt: no second notice
+        Assert.Empty(city.DrainEvents().OfType<WentBankrupt>());
+        city.Funds = 10_000;
+        Steps(city, Month);
+        Assert.False(city.Bankrupt);
+        Assert.Equal(0, city.NegativeMonths);
+    }
+
     // ---- demand ----
 
     [Fact]
