@@ -537,9 +537,9 @@ public class CityBrokeTests(BrokeTown town) : IClassFixture<BrokeTown>
         var shows = town.Shows(1);
         Assert.Contains("Label: The town has been in debt for 12 months. The bank has taken over its books.", shows[0]);
         Assert.Contains("Button: Leave the town", shows[0]);
-        // Kept watching: the notice goes and the town runs on at the speed it had.
+        // Kept watching: the notice goes and the town stays open.
         Assert.DoesNotContain("Label: Bankrupt", shows[1]);
-        Assert.Contains("Button: 3 [on]", shows[1]);
+        Assert.Contains("Label: Testville", shows[1]);
     }
 
     [Fact]

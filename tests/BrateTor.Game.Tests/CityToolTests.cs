@@ -238,6 +238,11 @@ public sealed class ToolTown() : MarkedTown(Script)
         press +
         click tile 158 116
         wait 1s
+        action flip_line hold
+        click tile 158 112
+        action flip_line up
+        click tile 158 118
+        wait 1s
         wait 0.016s
         """;
 }
@@ -555,11 +560,14 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
     }
 
     [Fact]
-    public void The_land_keys_and_options_lower_and_flatten_a_tile()
+    public void The_land_keys_and_options_lower_and_flatten_a_tile_and_a_held_flip_line_samples_the_level()
     {
         var part = town.Part(15);
         Assert.Contains("CommandAccepted { Command = TerraformCmd { Op = Lower, Rect = Rect { X = 158, Y = 114, W = 1, H = 1 }", part);
         Assert.Contains("TerraformCmd { Op = Flatten, Rect = Rect { X = 158, Y = 116, W = 1, H = 1 }, Round = False, Level = 1 }", part);
+        // The click with flip_line held takes the raised tile's height and changes nothing there.
+        Assert.DoesNotContain("Rect = Rect { X = 158, Y = 112", part);
+        Assert.Contains("TerraformCmd { Op = Flatten, Rect = Rect { X = 158, Y = 118, W = 1, H = 1 }, Round = False, Level = 3 }", part);
     }
 
     [Fact]
