@@ -168,6 +168,17 @@ public sealed class ToolTown() : MarkedTown(Script)
         key Enter
         drag tile 145 114 149 117
         wait 1s
+        press "Birch: Slender, pale trees."
+        press "Medium: Trees a little apart. Click for the next."
+        press "Brush radius 1. Click for bigger, right-click for smaller."
+        drag tile 146 121 146 122 hold
+        wait 2
+        show
+        release
+        wait 1s
+        press "Clear trees instead of planting"
+        drag tile 145 114 146 114
+        wait 1s
         action open_build
         type "Landscape a tile"
         key Enter
@@ -540,10 +551,14 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
     }
 
     [Fact]
-    public void Trees_are_planted_with_the_brush_and_land_is_raised_a_tile()
+    public void Trees_are_planted_with_the_brush_species_and_density_chosen_then_cleared_and_land_is_raised_a_tile()
     {
         var part = town.Part(8);
         Assert.Contains("CommandAccepted { Command = PlantTreesCmd { Species = Oak, Density = Medium", part);
+        // The row's keys: another species, the next density, a wider brush, then clearing.
+        Assert.Contains(town.Shows(8).Single(), l => l.StartsWith("PreviewLabel: Plant birch, dense, radius 2: $"));
+        Assert.Contains("CommandAccepted { Command = PlantTreesCmd { Species = Birch, Density = Dense", part);
+        Assert.Contains("CommandAccepted { Command = ClearTreesCmd", part);
         Assert.Contains("CommandAccepted { Command = TerraformCmd { Op = Raise, Rect = Rect { X = 158, Y = 112, W = 1, H = 1 }", part);
     }
 
