@@ -6,7 +6,7 @@ namespace BrateTor.Game.Tests;
 /// <summary>One town founded from the demo region and run from the city screen, in one game: naming, the view,
 /// mail, speeds, reports, the floating windows, the Esc chain, the menu, the tutorial and the alerts. Each test
 /// reads its own part of what the game printed (from its "mark" line to the next).</summary>
-public sealed class RunTown
+public sealed class RunTown() : MarkedTown(Script)
 {
     const string Script = """
         wait TitleScreen
@@ -143,26 +143,6 @@ public sealed class RunTown
         show
         wait 0.011s
         """;
-
-    public Game Game { get; } = Game.Run(Script);
-
-    /// <summary>What the game printed from the mark line to the next mark.</summary>
-    public string Part(int mark)
-    {
-        string from = $"> wait 0.{mark:000}s", to = $"> wait 0.{mark + 1:000}s";
-        int start = Game.Output.IndexOf(from, StringComparison.Ordinal);
-        Assert.True(start >= 0, Game.ToString());
-        int end = Game.Output.IndexOf(to, start, StringComparison.Ordinal);
-        return Game.Output[start..(end < 0 ? Game.Output.Length : end)];
-    }
-
-    /// <summary>The screens the part printed, each as its lines.</summary>
-    public List<List<string>> Shows(int mark) => Part(mark).Split("> show").Skip(1)
-        .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
-        .ToList();
-
-    /// <summary>What the game printed from the mark line on: the sim's answers may come in a little late.</summary>
-    public string From(int mark) => Game.Output[Game.Output.IndexOf($"> wait 0.{mark:000}s", StringComparison.Ordinal)..];
 
     /// <summary>The tiles the bulldozer was sent to from the view's part on, in order.</summary>
     public List<(int X, int Y)> Bulldozed => Regex.Matches(From(2), @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)")

@@ -45,6 +45,9 @@ public abstract class MarkedTown(string script, params string[] args)
     public List<List<string>> Shows(int mark) => Part(mark).Split("> show").Skip(1)
         .Select(s => s.Split('\n').TakeWhile(l => !l.StartsWith("> ")).Select(l => l.Trim()).Where(l => l.Length > 0).ToList())
         .ToList();
+
+    /// <summary>What the game printed from the mark line on: the sim's answers may come in a little late.</summary>
+    public string From(int mark) => Game.Output[Game.Output.IndexOf($"> wait 0.{mark:000}s", StringComparison.Ordinal)..];
 }
 
 public sealed class ToolTown() : MarkedTown(Script)
@@ -768,8 +771,7 @@ public class CityHomeTests(HomeTown town) : IClassFixture<HomeTown>
     public void The_fire_alert_counts_the_burning_lots_and_its_zot_brings_the_fire_to_the_middle_of_the_view()
     {
         Assert.Contains("TextureButton: (A fire is burning on 1 lot.)", town.Shows(3).Single());
-        // Events print when the sim hands them over, so the rest of the output is read, not only this part.
-        var rest = town.Game.Output[town.Game.Output.IndexOf("> wait 0.003s", StringComparison.Ordinal)..];
+        var rest = town.From(3);
         var fire = Regex.Match(rest, @"FireStarted \{ Lot = \d+, X = (\d+), Y = (\d+)");
         // Bulldoze clicked in the middle of the view after the zot: on the burning lot, not where the view was.
         var middle = Regex.Match(rest, @"BulldozeCmd \{ Rect = Rect \{ X = (\d+), Y = (\d+)");
