@@ -1,5 +1,3 @@
-using System.Text.Json.Serialization;
-
 namespace BrateTor.Sim;
 
 /// <param name="HomeLots">Housing lots counted.</param>
@@ -9,12 +7,7 @@ namespace BrateTor.Sim;
 /// <param name="CostSum">Sum of the served routes' tile costs.</param>
 /// <param name="Crowded">Of those, how many sit over their clinic's patient room.</param>
 /// <param name="Rating">The town's health: route service weighted by residents, 0 to 1.</param>
-public readonly record struct ClinicTotals(int HomeLots, int Routed, int Residents, int Served, long CostSum, int Crowded = 0, double Rating = 0)
-{
-    /// <summary>Mean route length in tiles over the served homes.</summary>
-    [JsonIgnore]
-    public double MeanTiles => Served == 0 ? 0 : (double)CostSum / Served / 100d;
-}
+public readonly record struct ClinicTotals(int HomeLots, int Routed, int Residents, int Served, long CostSum, int Crowded = 0, double Rating = 0);
 
 public sealed class ClinicRoute : ServiceRoute
 {
@@ -77,13 +70,7 @@ public static class Clinics
 
     /// <summary>Staff on each clinic: the commuters at a plant whose job is a clinic.</summary>
     public static Dictionary<ushort, int> Staff(BuildingTable buildings, CommuterTable commuters)
-    {
-        var staff = new Dictionary<ushort, int>();
-        foreach (CommuteGroup g in commuters.All)
-            if (g.AtPlant && buildings.TryGet(g.Job, out Building b) && IsClinic(b))
-                staff[g.Job] = staff.GetValueOrDefault(g.Job) + g.Size;
-        return staff;
-    }
+        => Responders.Staff(buildings, commuters, IsClinic);
 
     public static Dictionary<ushort, int> Patients(LotTable lots, ClinicRouteTable routes)
     {

@@ -2,7 +2,7 @@
 // alerts they raise as a person would (the alert's cancel button), and turns a person's touches into what
 // the platform does for them.
 using System.Collections;
-using CoreLib.Helpers;
+using CoreLib.Services;
 using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 
@@ -27,7 +27,7 @@ public class Phone
             lock (Alerts) Alerts.Add($"{alert.Title}: {alert.Message} [{alert.Cancel}]");
             alert.SetResult(false);
         });
-        AppConfig.FeedBaseUrl = feedUrl;
+        new ThmService().GetSite("Bratetor").FeedBaseUrl = feedUrl;
 
         App = new Bratetor.App();
         App.SendStart();

@@ -1,6 +1,5 @@
 using Bratetor.ViewModels;
 using CoreLib;
-using CoreLib.Helpers;
 using CoreLib.Services;
 using Xunit;
 
@@ -29,15 +28,14 @@ public class RuleTests : IClassFixture<Feed>
     }
 
     [Fact]
-    public async Task The_feed_service_uses_the_sites_address_unless_one_is_set_and_throws_on_error_answers()
+    public async Task The_feed_service_asks_the_sites_address_and_throws_on_error_answers()
     {
         feed.Start();
         var site = new ThmService().GetSite("Bratetor");
         var service = new ThFeedService();
-        var (setting, address) = (AppConfig.FeedBaseUrl, site.FeedBaseUrl);
+        var address = site.FeedBaseUrl;
         try
         {
-            AppConfig.FeedBaseUrl = null;
             site.FeedBaseUrl = feed.Server.Url + "/";
             var page = await service.GetFeed(site, "tipsheet", 2, 2);
             Assert.Equal("A guide to the new recycling rules", Assert.Single(page).Title);
@@ -46,7 +44,7 @@ public class RuleTests : IClassFixture<Feed>
         }
         finally
         {
-            (AppConfig.FeedBaseUrl, site.FeedBaseUrl) = (setting, address);
+            site.FeedBaseUrl = address;
         }
         Assert.Equal("GET /api/feed?site=bratetor&section=tipsheet&page=2&size=2 -> 200 (1)", feed.Requests[0]);
     }

@@ -7,10 +7,5 @@ namespace CoreLib.Helpers
     {
         public static Site Site { get; set; }
         public static string AppDomain { get; set; }
-
-        /// <summary>
-        /// The feed's address; when null, the site's own FeedBaseUrl.
-        /// </summary>
-        public static string FeedBaseUrl { get; set; }
     }
 }

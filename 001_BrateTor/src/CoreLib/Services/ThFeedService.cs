@@ -22,7 +22,7 @@ namespace CoreLib.Services
         /// </summary>
         public async Task<IEnumerable<Article>> GetFeed(Site site, string section, int pageIndex, int pageSize)
         {
-            var feed = (AppConfig.FeedBaseUrl ?? site.FeedBaseUrl).TrimEnd('/');
+            var feed = site.FeedBaseUrl.TrimEnd('/');
             var url = $"{feed}/api/feed?site={WebUtility.UrlEncode(AppConfig.AppDomain)}&section={WebUtility.UrlEncode(section)}&page={pageIndex}&size={pageSize}";
 
             using (var response = await client.GetAsync(url))

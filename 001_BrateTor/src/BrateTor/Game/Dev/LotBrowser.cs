@@ -308,7 +308,7 @@ public partial class LotBrowser : Control
 
         entries.Add(new Entry("Zoned", "Manufacturing", o => LotGrid(o, Zone.Manufacturing, default, t.ShapesFor(Zone.Manufacturing)), true, true));
 
-        foreach (var density in new[] { Density.Single, Density.WalkUp })
+        foreach (var density in new[] { Density.Single, Density.Multi })
         {
             var type = Densities.OfficeType(density);
             entries.Add(new Entry("Zoned", "Office " + Densities.Name(Zone.Office, density),
@@ -338,7 +338,7 @@ public partial class LotBrowser : Control
         entries.Add(Buildings("Parks", "Trail head", Kind(BuildingKind.TrailHead)));
         entries.Add(Buildings("Play", "Recreation", Kind(BuildingKind.SplashPad), Kind(BuildingKind.CommunityPool),
                               Kind(BuildingKind.Skatepark), Kind(BuildingKind.DogPark)));
-        entries.Add(Buildings("Play", "Sports", Kind(BuildingKind.BaseballField), Kind(BuildingKind.BasketballCourt), Kind(BuildingKind.FootballField), Kind(BuildingKind.SoccerPitch), Kind(BuildingKind.TennisCourts)));
+        entries.Add(Buildings("Play", "Sports", Kind(BuildingKind.BaseballField), Kind(BuildingKind.BasketballCourt), Kind(BuildingKind.FootballField)));
         entries.Add(Buildings("Play", "Leisure", Kind(BuildingKind.Gym), Kind(BuildingKind.Museum), Kind(BuildingKind.IceRink),
                               Kind(BuildingKind.Plaza)));
 

@@ -16,14 +16,7 @@ public partial class StatsPanel : Control
         SetAnchorsAndOffsetsPreset(LayoutPreset.TopRight);
         GrowHorizontal = GrowDirection.Begin;
         var panel = new PanelContainer { MouseFilter = MouseFilterEnum.Ignore };
-        panel.AddThemeStyleboxOverride("panel", new StyleBoxFlat
-        {
-            BgColor = new Color(0.05f, 0.06f, 0.08f, 0.8f),
-            ContentMarginLeft = 8,
-            ContentMarginRight = 8,
-            ContentMarginTop = 4,
-            ContentMarginBottom = 4,
-        });
+        panel.AddThemeStyleboxOverride("panel", UI.Palette.Box(new Color(0.05f, 0.06f, 0.08f, 0.8f), radius: 0));
         _text = new Label { HorizontalAlignment = HorizontalAlignment.Right };
         _text.AddThemeFontSizeOverride("font_size", 13);
         _text.AddThemeColorOverride("font_color", new Color(0.85f, 0.88f, 0.9f));

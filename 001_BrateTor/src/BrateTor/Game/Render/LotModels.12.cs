@@ -328,18 +328,24 @@ public static partial class LotModels
     // --- the mayor's house ---------------------------------------------
 
     /// <summary>The mayor's house: its lot's half extents, its colours, and the surfaces made from them.</summary>
-    private sealed class HouseKit
+    private sealed class lt
     {
         public float hx, hy;
         public Rgb brick, trim, shutter;
         public Material door, glass;
+
+        /// <summary>An X authored on the 48 reference, scaled to the lot's hx.</summary>
+        public float btg(float px) => ScaleX(px, hx);
+
+        /// <summary>A Y authored on the 48 reference, scaled to the lot's hy.</summary>
+        public float bth(float py) => ScaleY(py, hy);
 
         /// <summary>
         /// A brick wall <paramref name="width"/> long under the 25-high eaves: a window with a
         /// shutter either side in each bay of each floor, the bays stretched so a whole number of
         /// them spans the wall, and a trim band under the eaves. The seed picks which panes are lit.
         /// </summary>
-        public Material Wall(float width, int seed)
+        public Material bti(float width, int seed)
         {
             float every = width / System.MathF.Max(1f, System.MathF.Round(width / 10f)), shift = seed * every * 7f;
             Material windows = Materials.Windows(Materials.Brick(brick), 25f, trim, false, 11f, 3.5f, 6f, every, 4f, 1.5f);
@@ -356,16 +362,16 @@ public static partial class LotModels
         }
 
         /// <summary>Inside the front arch: the door.</summary>
-        public Rgb Doorway(float u, float v) => door(u, v);
+        public Rgb btj(float u, float v) => door(u, v);
 
         /// <summary>The glazed wing: glass over a trim sill.</summary>
-        public Rgb WingFace(float u, float v) => v < 1.5f ? trim : glass(u, v);
+        public Rgb btk(float u, float v) => v < 1.5f ? trim : glass(u, v);
     }
 
     public static Model MayorsHouse(float hx, float hy)
     {
         var m = new Model();
-        var house = new HouseKit { hx = hx, hy = hy };
+        var house = new lt { hx = hx, hy = hy };
         house.brick = Rgb.Hex(0x9C4B39);
         house.trim = Rgb.Hex(0xF2EEE2);
         var roofing = Rgb.Hex(0x4C5560);
@@ -376,29 +382,29 @@ public static partial class LotModels
         // grounds
         Yard(m, new(house.hx, house.hy, 0, false, Ground.Plain, 1), Materials.Grass(Palette.Lawn, 0));
         // the main block's footprint
-        var gx0 = ScaleX(-21f, house.hx); var gx1 = ScaleX(21f, house.hx);
-        var gz0 = ScaleY(-17f, house.hy);
-        var gz1 = ScaleY(9f, house.hy);
+        var gx0 = house.btg(-21f); var gx1 = house.btg(21f);
+        var gz0 = house.bth(-17f);
+        var gz1 = house.bth(9f);
         // a walk from the street to the steps, a gravel drive beside the house,
         // and a paved terrace behind it
-        var walkX = ScaleX(-2.5f, house.hx); var walkX1 = ScaleX(2.5f, house.hx); var walkS = ScaleY(-48f, house.hy); var walkN = gz0 - 6f;
+        var walkX = house.btg(-2.5f); var walkX1 = house.btg(2.5f); var walkS = house.bth(-48f); var walkN = gz0 - 6f;
         m.Ground(walkX, walkS, walkX1, walkN, Materials.Paving(Palette.Stone, 5f), 0.4f);
-        m.Ground(ScaleX(23f, house.hx), ScaleY(-48f, house.hy), ScaleX(31f, house.hx), ScaleY(30f, house.hy), Materials.Gravel(Rgb.Hex(0xB5AB95)), 0.35f);
-        m.Ground(gx0, gz1, gx1, gz1 + ScaleY(7f, house.hy), Materials.Paving(Palette.Stone, 6f), 0.4f);
+        m.Ground(house.btg(23f), house.bth(-48f), house.btg(31f), house.bth(30f), Materials.Gravel(Rgb.Hex(0xB5AB95)), 0.35f);
+        m.Ground(gx0, gz1, gx1, gz1 + house.bth(7f), Materials.Paving(Palette.Stone, 6f), 0.4f);
 
         var dx = gx1 - gx0; var dz = gz1 - gz0;
-        var southWall = house.Wall(dx, 5);
-        var sideWall = house.Wall(dz, 3);
+        var southWall = house.bti(dx, 5);
+        var sideWall = house.bti(dz, 3);
 
         // a dark panelled door
         house.door = new((u, v) => System.Math.Abs(u - 3f) < SkatePadZ ? Rgb.Hex(0x1E2A24) : v % 3f < 0.4f ? Rgb.Hex(0x22362C) : Rgb.Hex(0x2C4A3A));
 
         // the front entrance: a trim surround with an arch over it
         southWall = Materials.Patch(southWall, dx / 2 - 4.5f, dx / 2 + 4.5f, 1.5f, 11f, Materials.Flat(house.trim));
-        southWall = Materials.Arch(southWall, dx / 2, 1.5f, 3f, PipeWall, house.Doorway);
-        // This face is built from a fresh house.Wall call rather than southWall, so its door has
+        southWall = Materials.Arch(southWall, dx / 2, 1.5f, 3f, PipeWall, house.btj);
+        // This face is built from a fresh house.bti call rather than southWall, so its door has
         // neither the trim surround nor the arch.
-        var porchSouth = Materials.Patch(house.Wall(dx, 5), dx / 2 - 2.5f, dx / 2 + 2.5f, 1.5f, 9f, Materials.Door(Rgb.Hex(0x2C4A3A)));
+        var porchSouth = Materials.Patch(house.bti(dx, 5), dx / 2 - 2.5f, dx / 2 + 2.5f, 1.5f, 9f, Materials.Door(Rgb.Hex(0x2C4A3A)));
         m.Box(gx0, gz0, gx1, gz1, 0, 25, new[] { southWall, sideWall, porchSouth, sideWall }, null);
         m.Box(gx0 - 1, gz0 - 1, gx1 + 1, gz1 + 1, 25, 26.5f, Materials.Flat(house.trim), Materials.Flat(house.trim), false);
         var eaveY = 26.5f; var ridge = PipeWall;
@@ -409,7 +415,7 @@ public static partial class LotModels
         var dormFace = Materials.Patch(dormTrim, 1f, 4f, 0.8f, 4.2f, (u, v) => Materials.Glass(u, v, 5f));
         foreach (var ax in new[] { -12f, 0f, 12f })
         {
-            var x = ScaleX(ax, house.hx);
+            var x = house.btg(ax);
             var pitch = eaveY + 1.5f; var roof = pitch + 5f;
             m.Box(x - 2.5f, gz0 + 2f, x + 2.5f, gz0 + 7f, pitch, roof, new[] { dormFace, dormTrim, dormTrim, dormTrim }, null, false);
             m.Gable(x - 2.5f, gz0 + 2f, x + 2.5f, gz0 + 7f, roof, 2.5f, Materials.Shingles(roofing), dormTrim, false, 0.6f);
@@ -425,7 +431,7 @@ public static partial class LotModels
                 Materials.Flat(Rgb.Hex(0x8C8A84)), Materials.Flat(Rgb.Hex(0x6E6C68)), false);
         }
         // the portico: a raised floor and four columns
-        var bx0 = ScaleX(9f, house.hx);
+        var bx0 = house.btg(9f);
         var bz0 = gz0 - 6f;
         var bz1 = gz0;
         m.Box(-bx0 - 1f, bz0 - 1f, bx0 + 1f, bz1, 0, 2,
@@ -439,14 +445,14 @@ public static partial class LotModels
         m.Gable(-bx0, bz0, bx0, bz1 + 1, 23.5f, 6f, Materials.Shingles(roofing), pediment, false, 0.8f);
         // steps up to the portico
         for (var pz = 0; pz < 2; pz++)
-            m.Box(ScaleX(-6f, house.hx), bz0 - 1 - (2 - pz) * RailTop, ScaleX(6f, house.hx), bz0 - 1, pz * 2f / 2, (pz + 1) * 2f / 2,
+            m.Box(house.btg(-6f), bz0 - 1 - (2 - pz) * RailTop, house.btg(6f), bz0 - 1, pz * 2f / 2, (pz + 1) * 2f / 2,
                 Materials.Stucco(Palette.Stone), Materials.Stucco(Palette.Stone), false);
 
         // a glazed single-storey wing to the west, with a balustrade on its roof
-        var wx0 = ScaleX(-30f, house.hx); var wx1 = gx0;
-        var wz0 = ScaleY(-9f, house.hy); var wz1 = ScaleY(5f, house.hy);
+        var wx0 = house.btg(-30f); var wx1 = gx0;
+        var wz0 = house.bth(-9f); var wz1 = house.bth(5f);
         house.glass = Materials.Curtain(ParkingAisle, house.trim, null, null, DeckRailing, ParkingAisle);
-        var wBf = new Material(house.WingFace);
+        var wBf = new Material(house.btk);
         m.Box(wx0, wz0, wx1, wz1, 0, 11, wBf, Materials.Flat(Rgb.Hex(0x8E9196)));
         m.Box(wx0 - 0.5f, wz0 - 0.5f, wx1, wz1 + 0.5f, 11, ParkingAisle, Materials.Flat(house.trim), Materials.Flat(house.trim), false);
         // The balustrade runs along the wing's front, back and west end. The east end meets the
@@ -455,16 +461,16 @@ public static partial class LotModels
         m.Box(wx0, wz0, wx0 + 0.5f, wz1, ParkingAisle, 14, Materials.Flat(house.trim), null, false);
 
         // an iron fence along the street, open at the walk
-        var ry0 = ScaleY(-46f, house.hy);
+        var ry0 = house.bth(-46f);
         // The fence opens from -4.5 to 4.5, wider than the 5-wide walk.
-        foreach (var (x0, x1) in new (float, float)[] { (ScaleX(-31f, house.hx), ScaleX(-4.5f, house.hx)), (ScaleX(4.5f, house.hx), ScaleX(22f, house.hx)) })
+        foreach (var (x0, x1) in new (float, float)[] { (house.btg(-31f), house.btg(-4.5f)), (house.btg(4.5f), house.btg(22f)) })
         {
             m.Box(x0, ry0 - SkatePadZ, x1, ry0 + SkatePadZ, 4.5f, 5f, Materials.Flat(fence), null, false);
             for (var x = x0; x <= x1; x += 1.6f)
                 m.Box(x - 0.15f, ry0 - 0.15f, x + 0.15f, ry0 + 0.15f, 0, 5.5f, Materials.Flat(fence), null, false);
         }
         // brick gate piers, capped in trim
-        foreach (var ax in new[] { ScaleX(-4.5f, house.hx) - 1f, ScaleX(4.5f, house.hx) + 1f, ScaleX(22f, house.hx) + 1f })
+        foreach (var ax in new[] { house.btg(-4.5f) - 1f, house.btg(4.5f) + 1f, house.btg(22f) + 1f })
         {
             m.Box(ax - 1.2f, ry0 - 1.2f, ax + 1.2f, ry0 + 1.2f, 0, 7, Materials.Brick(house.brick), Materials.Flat(house.trim));
             m.Cylinder(ax, ry0, 0.9f, 7, 8.5f, Materials.Flat(house.trim), null, 8, false);
@@ -473,26 +479,26 @@ public static partial class LotModels
         // planters along the front wall; a shrub either side of the steps
         m.Box(gx0 + 1, gz0 - 3, -bx0 - 2, gz0 - 0.5f, 0, 3, Materials.Flat(green), Materials.Grass(green, 0), false);
         m.Box(bx0 + 2, gz0 - 3, gx1 - 1, gz0 - 0.5f, 0, 3, Materials.Flat(green), Materials.Grass(green, 0), false);
-        foreach (var x in new[] { ScaleX(-6.5f, house.hx), ScaleX(6.5f, house.hx) }) m.Shrub(x, bz0 - 7, 2.2f, (int)x + 3, green);
+        foreach (var x in new[] { house.btg(-6.5f), house.btg(6.5f) }) m.Shrub(x, bz0 - 7, 2.2f, (int)x + 3, green);
 
         // the set pieces: the flag, two trees out front, and a car on the drive
-        Flagpole(m, ScaleX(-16, house.hx), ScaleY(-32, house.hy), ParkTile);
-        m.Tree(ScaleX(15, house.hx), ScaleY(-34, house.hy), 6, 9, 11);
-        m.Tree(ScaleX(-27, house.hx), ScaleY(-40, house.hy), 5, 8, 5);
-        Car(m, ScaleX(27, house.hx), ScaleY(16, house.hy), Rgb.Hex(0x1F2A3C));
+        Flagpole(m, house.btg(-16), house.bth(-32), ParkTile);
+        m.Tree(house.btg(15), house.bth(-34), 6, 9, 11);
+        m.Tree(house.btg(-27), house.bth(-40), 5, 8, 5);
+        Car(m, house.btg(27), house.bth(16), Rgb.Hex(0x1F2A3C));
 
         // a garden behind the house: hedged on three sides, crossed by two
         // gravel paths, with flowerbeds in the quarters and a fountain in the middle
-        var gardenX0 = ScaleX(-29f, house.hx); var gardenX1 = ScaleX(21f, house.hx);
-        var gardenZ0 = gz1 + ScaleY(9f, house.hy); var gardenZ1 = ScaleY(45, house.hy);
+        var gardenX0 = house.btg(-29f); var gardenX1 = house.btg(21f);
+        var gardenZ0 = gz1 + house.bth(9f); var gardenZ1 = house.bth(45);
         // The hedges run along the back and both sides, leaving the garden open toward the
         // terrace.
         foreach (var (x0, z0, x1, z1) in new (float, float, float, float)[] {
             (gardenX0, gardenZ1 - 1.5f, gardenX1, gardenZ1), (gardenX0, gardenZ0, gardenX0 + 1.5f, gardenZ1), (gardenX1 - 1.5f, gardenZ0, gardenX1, gardenZ1) })
             m.Box(x0, z0, x1, z1, 0, DeckRailing, Materials.Flat(green), Materials.Grass(green, 0), false);
-        // This path is offset from the garden's centre by ScaleX(4f, house.hx), not centred.
-        var pathX = (gardenX0 + gardenX1) / 2 + ScaleX(4f, house.hx); var pathZ = (gardenZ0 + gardenZ1) / 2;
-        m.Ground(pathX - 1.5f, gz1 + ScaleY(7f, house.hy), pathX + 1.5f, gardenZ1 - 1.5f, Materials.Gravel(Rgb.Hex(0xCFC6B0)), 0.4f);
+        // This path is offset from the garden's centre by house.btg(4f), not centred.
+        var pathX = (gardenX0 + gardenX1) / 2 + house.btg(4f); var pathZ = (gardenZ0 + gardenZ1) / 2;
+        m.Ground(pathX - 1.5f, gz1 + house.bth(7f), pathX + 1.5f, gardenZ1 - 1.5f, Materials.Gravel(Rgb.Hex(0xCFC6B0)), 0.4f);
         m.Ground(gardenX0 + 1.5f, pathZ - 1.5f, gardenX1 - 1.5f, pathZ + 1.5f, Materials.Gravel(Rgb.Hex(0xCFC6B0)), 0.4f);
 
         // flowers in red, yellow and white among the leaves
@@ -503,8 +509,8 @@ public static partial class LotModels
         m.Ground(pathX - 5f, pathZ - 5f, pathX + 5f, pathZ + 5f, Materials.Paving(Palette.Stone, 4f), 0.45f);
         m.Cylinder(pathX, pathZ, 4f, 0.45f, RailTop, Materials.Stucco(Palette.Stone), Materials.Flat(Rgb.Hex(0x5F95B8)), 14, false);
         m.Cylinder(pathX, pathZ, 0.8f, RailTop, 4.5f, Materials.Stucco(Palette.Stone), Materials.Stucco(Palette.Stone), 8, false);
-        m.Tree(ScaleX(PadY0, house.hx), ScaleY(40f, house.hy), 5.5f, 8f, 0x11);
-        m.Tree(ScaleX(27f, house.hx), ScaleY(40f, house.hy), 6f, 9f, 0x17);
+        m.Tree(house.btg(PadY0), house.bth(40f), 5.5f, 8f, 0x11);
+        m.Tree(house.btg(27f), house.bth(40f), 6f, 9f, 0x17);
         return m;
     }
 

@@ -327,10 +327,11 @@ public static partial class LotModels
         return m;
     }
 
-    // Chain-link round a rectangle, posted about every eight metres. gate leaves a gap of that
-    // half-width in the middle of the south side.
     // The wire mesh between the posts has an upright wire about every this many metres.
     private const float Panels = 1.5f;
+
+    // Chain-link round a rectangle, posted about every eight metres. gate leaves a gap of that
+    // half-width in the middle of the south side.
     private static void ChainFence(Model m, float x0, float y0, float x1, float y1, float gate)
     {
         using var _ = m.Piece();

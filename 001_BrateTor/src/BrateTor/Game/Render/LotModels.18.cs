@@ -170,29 +170,32 @@ public static partial class LotModels
     /// Coordinates are authored on a reference where 48 stands for the full half extent; with hx =
     /// 24, px = 12 becomes 6.
     /// </summary>
-    internal static float ScaleX(float px, float hx)
+    private static float ScaleX(float px, ref LotModels.li scope)
     {
-        return px * hx / 48f;
+        return px * scope.hx / 48f;
     }
-    internal static float ScaleY(float px, float hy)
+    private static float ScaleY(float px, ref LotModels.li scope)
     {
-        return px * hy / 48f;
+        return px * scope.hy / 48f;
     }
+    /// <summary>ScaleX and ScaleY for half extents given as they are.</summary>
+    private static float ScaleX(float px, float hx) => px * hx / 48f;
+    private static float ScaleY(float py, float hy) => py * hy / 48f;
     /// <summary>
     /// X and Y scale separately, so on a lot that isn't square the layout stretches rather than
     /// keeping its proportions.
     /// </summary>
-    private static Vector2 ScalePoint(float x, float y, float hx, float hy)
+    private static Vector2 ScalePoint(float x, float y, ref LotModels.li scope)
     {
-        return new Vector2(ScaleX(x, hx), ScaleY(y, hy));
+        return new Vector2(ScaleX(x, ref scope), ScaleY(y, ref scope));
     }
     /// <summary>
     /// Opening receives only hx, and its Y is then multiplied by hy / hx, so with hx = 20 and hy =
     /// 30 the Y grows by 1.5. An hx of zero makes the result non-finite.
     /// </summary>
-    private static Vector2 OpeningOnSide(int side, float hx, float hy)
+    private static Vector2 OpeningOnSide(int side, ref LotModels.li scope)
     {
-        return Opening(3, side, hx) * new Vector2(1f, hy / hx);
+        return Opening(3, side, scope.hx) * new Vector2(1f, scope.hy / scope.hx);
     }
 
     /// <summary>The point with its Y replaced.</summary>
@@ -202,7 +205,7 @@ public static partial class LotModels
     }
 
     /// <summary>A thin upright post centred on (x, y), standing from 0 to 6 in the wire material.</summary>
-    private static void Post(float x, float y, (Model m, Material wire) scope)
+    private static void Post(float x, float y, ref LotModels.mc scope)
     {
         // The post is 2 × SkatePadZ wide on both axes. Its top at 6 lines up with the top of the
         // rails.
@@ -210,7 +213,7 @@ public static partial class LotModels
     }
 
     /// <summary>A thin rail at height 5.6 to 6 along a constant-y line, from x = <paramref name="from"/> to <paramref name="to"/>.</summary>
-    private static void RailAlongX(float from, float to, float y, (Model m, Material wire) scope)
+    private static void RailAlongX(float from, float to, float y, ref LotModels.mc scope)
     {
         // The rail is 0.3 thick and fills 5.6 to 6, so it sits flush with the top of the posts
         // from Post.
@@ -218,13 +221,13 @@ public static partial class LotModels
     }
 
     /// <summary>The constant-x counterpart of <see cref="RailAlongX"/>.</summary>
-    private static void RailAlongY(float from, float to, float x, (Model m, Material wire) scope)
+    private static void RailAlongY(float from, float to, float x, ref LotModels.mc scope)
     {
         scope.m.Box(x - 0.15f, from, x + 0.15f, to, 5.6f, 6f, scope.wire, null, false);
     }
 
     /// <summary>Whether (x, y) lies within one unit of the stored point on both axes.</summary>
-    private static bool IsNear(float x, float y, (float a, float b) scope)
+    private static bool IsNear(float x, float y, ref LotModels.mk scope)
     {
         // The test is a square, not a circle, and it is strict: a point exactly one unit off on
         // either axis does not count as near.
@@ -242,9 +245,15 @@ public static partial class LotModels
     // ───────────────────────────────────────────────────────────────────────
 
     /// <summary>A lot's half extents, look variant, occupancy, ground and frontage.</summary>
-    private record struct Site(float Hx, float Hy, int Variant, bool Vacant,
+    private record struct Site(float Hx, float Hy, int Variant = 0, bool Vacant = false,
         Ground Ground = default, int Frontage = 1)
     {
+        /// <summary>An X authored on the 48 reference, scaled to this lot's Hx.</summary>
+        public float X(float px) => ScaleX(px, Hx);
+
+        /// <summary>A Y authored on the 48 reference, scaled to this lot's Hy.</summary>
+        public float Y(float py) => ScaleY(py, Hy);
+
         /// <summary>
         /// Each palette wraps by its own length, so one Variant picks from palettes of different
         /// lengths independently: Variant 5 takes index 1 of a four-colour array and index 2 of a
@@ -256,6 +265,25 @@ public static partial class LotModels
 
     /// <summary>One shopfront's face and its fittings.</summary>
     private record struct ShopLook(Rgb Wall, Rgb Cloth, Rgb Stripe, Rgb Board, Rgb Letters, Rgb Door, Rgb[] Display, float Glass);
+
+    /// <summary>A lot's half extents, as <see cref="ScalePoint"/> and <see cref="OpeningOnSide"/> read them.</summary>
+    private struct li
+    {
+        public float hx, hy;
+    }
+
+    /// <summary>The model that <see cref="Post"/> and the rails draw into, and their material.</summary>
+    private struct mc
+    {
+        public Model m;
+        public Material wire;
+    }
+
+    /// <summary>The stored point that <see cref="IsNear"/> measures from.</summary>
+    private struct mk
+    {
+        public float a, b;
+    }
 
     private sealed partial class FacadeKit
     {

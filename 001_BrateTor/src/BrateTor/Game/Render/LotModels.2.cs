@@ -430,17 +430,17 @@ namespace BrateTor.Game.Render
         public static Model Clinic(float hx, float hy)
         {
             var m = new Model();
-            var site = new Site(hx, hy, 0, false);
+            var site = new Site(hx, hy);
             Yard(m, site, Materials.Grass(Palette.Lawn, 0));
             var frame = Rgb.Hex(0x3C4A52);
             var copper = Rgb.Hex(0xA4705A);
             // Parking runs from the lot edge at -hy to Y(-29). The walk then covers -29 to -24,
             // just short of the main block at -22.
-            Parking(m, site, -hy, ScaleY(-29f, hy), 4, null);
-            m.Ground(ScaleX(-48f, hx), ScaleY(-29f, hy), ScaleX(48f, hx), ScaleY(-24f, hy),
+            Parking(m, site, -hy, site.Y(-29f), 4, null);
+            m.Ground(site.X(-48f), site.Y(-29f), site.X(48f), site.Y(-24f),
                 Materials.Paving(Palette.Walk, 5f), 0.4f);
-            float fx0 = ScaleX(-44f, hx), fx1 = ScaleX(20f, hx);
-            float fy0 = ScaleY(-22f, hy), fy1 = ScaleY(22f, hy);
+            float fx0 = site.X(-44f), fx1 = site.X(20f);
+            float fy0 = site.Y(-22f), fy1 = site.Y(22f);
             // The main block's walls: white render with windows on each floor, the bays
             // stretched so a whole number of them spans the wall.
             Material SpanX(float width) => Materials.Windows(Materials.Stucco(ClinicWhite), 26f, frame,
@@ -450,11 +450,11 @@ namespace BrateTor.Game.Render
                 Materials.Gravel(copper), 1.5f, 1f);
             // The rooftop units start 0.6 above the 26-high roof.
             foreach (var (ux, vy) in new[] { (-30f, 4f), (-12f, 10f) })
-                m.Box(ScaleX(ux, hx) - 4, ScaleY(vy, hy) - 3, ScaleX(ux, hx) + 4, ScaleY(vy, hy) + 3,
+                m.Box(site.X(ux) - 4, site.Y(vy) - 3, site.X(ux) + 4, site.Y(vy) + 3,
                     26.6f, 31, Materials.Corrugated(Palette.Metal), Materials.Flat(Rgb.Hex(0x8E9092)), true);
-            float ix0 = ScaleX(-24f, hx), ix1 = ScaleX(-4f, hx);
+            float ix0 = site.X(-24f), ix1 = site.X(-4f);
             // At -28 the annex front stands on the walk.
-            float iy = ScaleY(-28f, hy);
+            float iy = site.Y(-28f);
             var curtain = Materials.Curtain(ParkingAisle, frame, null, null, 5f, ParkingAisle);
             var clinicSouth = Materials.Patch(curtain, (ix1 - ix0) / 2f - 4f, (ix1 - ix0) / 2f + 4f,
                 0, 8, Materials.Door(Rgb.Hex(0x3C3840)));
@@ -478,9 +478,9 @@ namespace BrateTor.Game.Render
             m.Box(cx - 5, fy0 - 0.8f, cx + 5, fy0, 14f, 24f,
                 new[] { cross, Materials.Flat(ClinicWhite), Materials.Flat(ClinicWhite), Materials.Flat(ClinicWhite) },
                 Materials.Flat(ClinicWhite), false);
-            float bx0 = ScaleX(22f, hx), bx1 = ScaleX(46f, hx);
-            float by0 = ScaleY(-6f, hy), by1 = ScaleY(20f, hy);
-            m.Ground(bx0, ScaleY(-29f, hy), bx1, by1,
+            float bx0 = site.X(22f), bx1 = site.X(46f);
+            float by0 = site.Y(-6f), by1 = site.Y(20f);
+            m.Ground(bx0, site.Y(-29f), bx1, by1,
                 Materials.Asphalt(Palette.Tarmac, 0f, ParkingAisle), 0.35f);
             foreach (float lapY in new[] { by0 + 2f, by1 - 2f })
                 m.Box(bx1 - 2f, lapY - 0.6f, bx1 - 0.8f, lapY + 0.6f, 0, 14f, Materials.Flat(frame), null, false);
@@ -490,13 +490,13 @@ namespace BrateTor.Game.Render
                 Materials.Flat(copper), false);
             m.Solids.Add(new Model.Solid(fx1, bx1, by0, by1, 14f, 15.5f));
             m.Box(fx1, by0, bx1, by0 + 0.4f, 15.5f, 18, Materials.Flat(CrossRed), null, false);
-            Ambulance(m, ScaleX(34f, hx), ScaleY(RailY, hy));
+            Ambulance(m, site.X(34f), site.Y(RailY));
             for (float wy = -42f; wy <= -28f; wy += DeckRailing)
-                m.Shrub(ScaleX(wy, hx), ScaleY(-24.5f, hy), 2f, (int)wy);
+                m.Shrub(site.X(wy), site.Y(-24.5f), 2f, (int)wy);
             for (float wx = 0f; wx <= 16f; wx += DeckRailing)
-                m.Shrub(ScaleX(wx, hx), ScaleY(-24.5f, hy), 2f, (int)wx + 7);
+                m.Shrub(site.X(wx), site.Y(-24.5f), 2f, (int)wx + 7);
             foreach (var (tx, ty) in new[] { (-40f, 36f), (-20f, 40f), (2f, 36f), (24f, 40f), (42f, 30f) })
-                m.Tree(ScaleX(tx, hx), ScaleY(ty, hy), 6f, 9f, (int)(tx * 5 + ty));
+                m.Tree(site.X(tx), site.Y(ty), 6f, 9f, (int)(tx * 5 + ty));
             return m;
         }
     }

@@ -18,6 +18,9 @@ public static partial class LotModels
         Model m = new Model();
         Rgb brick = Rgb.Hex(0xA0573F), stone = Rgb.Hex(0xD9D1BB), trim = Rgb.Hex(0xF0EBDC);
         Rgb stratA = Rgb.Hex(0x515C66), stratB = Rgb.Hex(0x5FA592), stratC = Rgb.Hex(0xD8B24A), stratD = Rgb.Hex(0x2B2F33);
+        // The layout is authored on the 48 reference and scaled to this lot.
+        float AtX(float px) => ScaleX(px, hx);
+        float AtY(float py) => ScaleY(py, hy);
         // A hall wall: brick over a stone plinth, a row of tall windows on each floor and a trim band
         // under the eaves. The seed shifts the wall by whole bays, so each face lights other panes.
         Material HallWall(float width, float height, float floor, int seed)
@@ -29,22 +32,22 @@ public static partial class LotModels
         }
         Yard(m, new Site(hx, hy, 0, false, Ground.Plain, 1), Materials.Grass(Palette.Lawn));
         // Paved forecourts south of the hall and the walk north of it.
-        m.Ground(ScaleX(-30, hx), ScaleY(-48, hy), ScaleX(30, hx), ScaleY(-33, hy), Materials.Paving(Palette.Stone, 8f));
-        m.Ground(ScaleX(-14, hx), ScaleY(-33, hy), ScaleX(14, hx), ScaleY(-22, hy), Materials.Paving(Palette.Stone, 8f));
-        m.Ground(ScaleX(-4, hx), ScaleY(30, hy), ScaleX(4, hx), ScaleY(48, hy), Materials.Paving(Palette.Walk, 6f));
+        m.Ground(AtX(-30), AtY(-48), AtX(30), AtY(-33), Materials.Paving(Palette.Stone, 8f));
+        m.Ground(AtX(-14), AtY(-33), AtX(14), AtY(-22), Materials.Paving(Palette.Stone, 8f));
+        m.Ground(AtX(-4), AtY(30), AtX(4), AtY(48), Materials.Paving(Palette.Walk, 6f));
         // Side wings, each with its own hipped roof over a trim band.
         foreach ((float wx0, float wx1) in new[] { (-43f, -25f), (25f, 43f) })
         {
-            Material wingFront = HallWall(ScaleX(wx1 - wx0, hx), 28, 11.5f, 2);
-            Material wingSide = HallWall(ScaleY(32, hy), 28, 11.5f, 3);
-            m.Box(ScaleX(wx0, hx), ScaleY(-6, hy), ScaleX(wx1, hx), ScaleY(26, hy), 0, 28, [wingFront, wingSide, wingFront, wingSide], null, true);
-            m.Box(ScaleX(wx0, hx) - 1, ScaleY(-6, hy) - 1, ScaleX(wx1, hx) + 1, ScaleY(26, hy) + 1, 28, 30, Materials.Flat(trim), Materials.Flat(trim));
-            m.Hip(ScaleX(wx0, hx), ScaleY(-6, hy), ScaleX(wx1, hx), ScaleY(26, hy), 30, 9, Materials.Shingles(stratA), 1f);
+            Material wingFront = HallWall(AtX(wx1 - wx0), 28, 11.5f, 2);
+            Material wingSide = HallWall(AtY(32), 28, 11.5f, 3);
+            m.Box(AtX(wx0), AtY(-6), AtX(wx1), AtY(26), 0, 28, [wingFront, wingSide, wingFront, wingSide], null, true);
+            m.Box(AtX(wx0) - 1, AtY(-6) - 1, AtX(wx1) + 1, AtY(26) + 1, 28, 30, Materials.Flat(trim), Materials.Flat(trim));
+            m.Hip(AtX(wx0), AtY(-6), AtX(wx1), AtY(26), 30, 9, Materials.Shingles(stratA), 1f);
         }
         // The central hall: an arched gateway on the south face, a door on the north.
-        float w = ScaleX(50, hx);
+        float w = AtX(50);
         Material b = HallWall(w, 40, 17.5f, 5);
-        Material sides = HallWall(ScaleY(44, hy), 40, 17.5f, 4);
+        Material sides = HallWall(AtY(44), 40, 17.5f, 4);
         // The dark strip at u = 4.5 splits the two leaves. Rails run every 5 up.
         Material doors = new Material((u, v) => Math.Abs(u - 4.5f) < 0.5f ? Rgb.Hex(0x2E2118)
             : v % 5f < 0.6f ? Rgb.Hex(0x4A3324) : Rgb.Hex(0x5F4330));
@@ -52,46 +55,46 @@ public static partial class LotModels
         Material sideS = Materials.Patch(b, w / 2 - 8, w / 2 + 8, 5, 22, Materials.Stucco(stone));
         sideS = Materials.Arch(sideS, w / 2, 5, 4.5f, 16, new Material(doors));
         Material front = Materials.Patch(b, w / 2 - 3, w / 2 + 3, 5, 14, Materials.Door(Rgb.Hex(0x4A3324)));
-        m.Box(ScaleX(-25, hx), ScaleY(-14, hy), ScaleX(25, hx), ScaleY(30, hy), 0, 40, [sideS, sides, front, sides], null, true);
-        m.Box(ScaleX(-25, hx) - 1.5f, ScaleY(-14, hy) - 1.5f, ScaleX(25, hx) + 1.5f, ScaleY(30, hy) + 1.5f, 40, 42.5f, Materials.Flat(trim), Materials.Flat(trim));
-        m.Hip(ScaleX(-25, hx), ScaleY(-14, hy), ScaleX(25, hx), ScaleY(30, hy), 42.5f, 15, Materials.Shingles(stratA), 1.5f);
+        m.Box(AtX(-25), AtY(-14), AtX(25), AtY(30), 0, 40, [sideS, sides, front, sides], null, true);
+        m.Box(AtX(-25) - 1.5f, AtY(-14) - 1.5f, AtX(25) + 1.5f, AtY(30) + 1.5f, 40, 42.5f, Materials.Flat(trim), Materials.Flat(trim));
+        m.Hip(AtX(-25), AtY(-14), AtX(25), AtY(30), 42.5f, 15, Materials.Shingles(stratA), 1.5f);
 
         // A low back porch on the north face.
-        m.Box(-4.5f, ScaleY(30, hy), 4.5f, ScaleY(30, hy) + 3, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 4), false);
+        m.Box(-4.5f, AtY(30), 4.5f, AtY(30) + 3, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 4), false);
 
         // The arcaded forebody: a podium, four columns carrying an entablature,
         // a gable with a disc in its face, and steps down to the forecourt.
-        float sq = ScaleX(19, hx), axs = ScaleY(-26, hy), bRow = ScaleY(-14, hy);
+        float sq = AtX(19), axs = AtY(-26), bRow = AtY(-14);
         // The podium runs back to bRow, the hall's south face, so it butts onto the hall.
         m.Box(-sq - 1.5f, axs - 1.5f, sq + 1.5f, bRow, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 5), true);
         foreach (float ox in new float[]{-16.5f, -5.5f, 5.5f, 16.5f})
         {
-            m.Cylinder(ScaleX(ox, hx), axs + 2, 1.9f, 5f, 31, Materials.Flat(trim), null, 8, true);
+            m.Cylinder(AtX(ox), axs + 2, 1.9f, 5f, 31, Materials.Flat(trim), null, 8, true);
             // The capital boxes are centred on the columns at axs + 2 and top out at 31, where the
             // entablature starts.
-            m.Box(ScaleX(ox, hx) - 2.4f, axs - 0.4f, ScaleX(ox, hx) + 2.4f, axs + 4.4f, 29.5f, 31, Materials.Flat(trim), null);
+            m.Box(AtX(ox) - 2.4f, axs - 0.4f, AtX(ox) + 2.4f, axs + 4.4f, 29.5f, 31, Materials.Flat(trim), null);
         }
         m.Box(-sq, axs, sq, bRow, 31, 38, Materials.Stucco(trim), null, true);
         m.Box(-sq - 1, axs - 1, sq + 1, bRow, 38, 39.5f, Materials.Flat(trim), Materials.Flat(trim));
         Material disc = Materials.Disc(Materials.Stucco(trim), sq, 4, 2.2f, Rgb.Hex(0x3C5A6A));
         // The gable runs past the hall's south face so it meets the hall roof.
-        m.Gable(-sq, axs, sq, ScaleY(-1, hy), 39.5f, 11, Materials.Shingles(stratA), disc, false, 1f);
+        m.Gable(-sq, axs, sq, AtY(-1), 39.5f, 11, Materials.Shingles(stratA), disc, false, 1f);
         for (int sh = 0; sh < 4; sh++)
         {
             // All four treads end at the podium's edge, and each one up is 2.2 shallower and 1.25
             // higher. The top tread, 3.75 to 5, meets the 5-high podium.
             float y0 = axs - 1.5f - (4 - sh) * 2.2f;
-            m.Box(ScaleX(-13, hx), y0, ScaleX(13, hx), axs - 1.5f, sh * 5f / 4, (sh + 1) * 5f / 4, Materials.Stucco(stone), Materials.Stucco(stone.Tone(1.05f)));
+            m.Box(AtX(-13), y0, AtX(13), axs - 1.5f, sh * 5f / 4, (sh + 1) * 5f / 4, Materials.Stucco(stone), Materials.Stucco(stone.Tone(1.05f)));
         }
         // Lamp pedestals flanking the steps.
         foreach (float cx in new float[] { -15.5f, 15.5f })
         {
-            m.Box(ScaleX(cx, hx) - 1.5f, axs - 11, ScaleX(cx, hx) + 1.5f, axs - 8, 0, 6, Materials.Stucco(stone), Materials.Stucco(stone));
-            m.Box(ScaleX(cx, hx) - 0.4f, axs - 9.9f, ScaleX(cx, hx) + 0.4f, axs - 9.1f, 6, 13, Materials.Flat(stratD), null);
-            m.Cylinder(ScaleX(cx, hx), axs - 9.5f, 1.3f, 13, 15.5f, Materials.Flat(Rgb.Hex(0xF6EFC9)), Materials.Flat(stratD), 8, false);
+            m.Box(AtX(cx) - 1.5f, axs - 11, AtX(cx) + 1.5f, axs - 8, 0, 6, Materials.Stucco(stone), Materials.Stucco(stone));
+            m.Box(AtX(cx) - 0.4f, axs - 9.9f, AtX(cx) + 0.4f, axs - 9.1f, 6, 13, Materials.Flat(stratD), null);
+            m.Cylinder(AtX(cx), axs - 9.5f, 1.3f, 13, 15.5f, Materials.Flat(Rgb.Hex(0xF6EFC9)), Materials.Flat(stratD), 8, false);
         }
         // The clock tower: brick shaft, clock stage, open belfry, drum and dome.
-        float apex = ScaleY(8, hy);
+        float apex = AtY(8);
         Material shaft = Materials.Stucco(stone), bricks = Materials.Brick(brick);
         Material sideT = new Material(bricks);
         // The tower starts at 40, the hall's eave height, and each stage's base is the top of the
@@ -111,7 +114,7 @@ public static partial class LotModels
         m.Box(-0.5f, apex - 0.5f, 0.5f, apex + 0.5f, 112, 119, Materials.Flat(stratC), null);
         m.Cylinder(0, apex, 1.1f, 114, 116, Materials.Flat(stratC), Materials.Flat(stratC), 8, false);
         // A flagpole on a round base by the south-west forecourt, its flag at the top.
-        float rope = ScaleY(-41, hy), pl = ScaleX(-34, hx), plY = ScaleY(-37, hy);
+        float rope = AtY(-41), pl = AtX(-34), plY = AtY(-37);
         m.Ground(pl - 5, plY - 5, pl + 5, plY + 5, Materials.Paving(Palette.Stone, 5f));
         m.Cylinder(pl, plY, 3f, 0.4f, 2.5f, Materials.Stucco(stone), Materials.Stucco(stone), 10, false);
         m.Box(pl - 0.4f, plY - 0.4f, pl + 0.4f, plY + 0.4f, 2.5f, 44, Materials.Flat(Rgb.Hex(0xD6D6D2)), null);
@@ -120,18 +123,18 @@ public static partial class LotModels
         // the pole top at 44. The light band is its middle third.
         m.Faces.Add(new Model.Face(new[] { new Vector3(pl - 13, plY, 34), new Vector3(pl, plY, 34), new Vector3(pl, plY, 44), new Vector3(pl - 13, plY, 44) }, dx, true));
         // A monument on its plinth by the south-east forecourt.
-        float deck = ScaleX(23, hx);
+        float deck = AtX(23);
         m.Box(deck - DeckRailing, rope - DeckRailing, deck + DeckRailing, rope + DeckRailing, 0.4f, 7, Materials.Stucco(stone), Materials.Stucco(stone));
         m.Cylinder(deck, rope, RailTop, 7, 14, Materials.Flat(Rgb.Hex(0x4F6F62)), null, 8, true);
         m.Cylinder(deck, rope, 1.2f, 14, 16.5f, Materials.Flat(Rgb.Hex(0x5A7C6E)), Materials.Flat(Rgb.Hex(0x5A7C6E)), 8, false);
         // Shrubs along the fronts and backs of both wings.
         for (float x = 27; x <= 41; x += 3.5f)
-            foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * ScaleX(x, hx), ScaleY(-8.5f, hy), 2.4f, (int)x);
+            foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * AtX(x), AtY(-8.5f), 2.4f, (int)x);
         for (float x = 22; x <= 41; x += 4.5f)
-            foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * ScaleX(x, hx), ScaleY(29, hy), 2.2f, (int)x + 3);
+            foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * AtX(x), AtY(29), 2.2f, (int)x + 3);
         // Trees at the corners of the grounds.
         foreach ((float cy, float ha) in new[] { (41f, -36f), (-41f, -18f), (41f, -18f), (-39f, 39f), (39f, 39f) })
-            m.Tree(ScaleX(cy, hx), ScaleY(ha, hy), 6, 9, (int)(cy + ha));
+            m.Tree(AtX(cy), AtY(ha), 6, 9, (int)(cy + ha));
         return m;
     }
 

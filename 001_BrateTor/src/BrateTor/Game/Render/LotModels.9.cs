@@ -345,20 +345,21 @@ public static partial class LotModels
     public static Model FireStation(float hx, float hy, int home = 3)
     {
             var model = new Model();
+            // The layout is authored on the 48 reference and scaled to this lot.
+            float bsl(float px) => ScaleX(px, hx);
+            float bsm(float py) => ScaleY(py, hy);
             var rug = new Site(hx, hy, 0, false, Ground.Plain, 1);
             Yard(model, rug, Materials.Grass(Palette.Lawn, 0));
             var frame = Rgb.Hex(0xE4DED2);
             var darkLine = Rgb.Hex(0x8F8D88);
             // The pavement along the front and the paved apron before the bays.
-            model.Ground(ScaleX(-48, hx), ScaleY(-34, hy), ScaleX(48, hx), ScaleY(-29, hy), Materials.Paving(Palette.Walk, 5), 0.4f);
-            model.Ground(ScaleX(-40, hx), ScaleY(-29, hy), ScaleX(20, hx), ScaleY(-16, hy), Materials.Paving(Palette.Stone, 8), 0.4f);
-            float x0 = ScaleX(-40, hx), x1 = ScaleX(20, hx), y0 = ScaleY(-16, hy), y1 = ScaleY(24, hy);
+            model.Ground(bsl(-48), bsm(-34), bsl(48), bsm(-29), Materials.Paving(Palette.Walk, 5), 0.4f);
+            model.Ground(bsl(-40), bsm(-29), bsl(20), bsm(-16), Materials.Paving(Palette.Stone, 8), 0.4f);
+            float x0 = bsl(-40), x1 = bsl(20), y0 = bsm(-16), y1 = bsm(24);
             // The station's brickwork, and the storey over the bays with a row of windows in it.
-            Material brickwork = Materials.Brick(FireBrick), upper = Materials.Windows(brickwork, 13.5f, frame, false, 13.5f, 4, 6);
-            Rgb Brickwork(float u, float v) => brickwork(u, v);
-            Rgb UpperFloor(float u, float v) => upper(u, v);
-            var walls = new Material(Brickwork);
-            model.Box(x0, y0, x1, y1, 12.5f, 26, new Material(UpperFloor), null, true);
+            Material bsn = Materials.Brick(FireBrick), bso = Materials.Windows(bsn, 13.5f, frame, false, 13.5f, 4, 6);
+            var walls = new Material(bsn);
+            model.Box(x0, y0, x1, y1, 12.5f, 26, new Material(bso), null, true);
             model.Parapet(x0, y0, x1, y1, 26, FireBrick.Tone(0.9f), Materials.Gravel(darkLine), 1.5f, 1f);
             var pillar = Materials.Brick(FireBrick);
             var rule = Rgb.Hex(0x3B3735);
@@ -380,33 +381,33 @@ public static partial class LotModels
                 int needed = b == 0 ? 0 : b == 2 ? 1 : 2;
                 if (home > needed)
                     if (b != 1) FireEngine(model, bx, y0 + 1);
-                    else FireEngine(model, bx, ScaleY(-22, hy));
+                    else FireEngine(model, bx, bsm(-22));
             }
             // The hose tower with its louvred band and a cornice.
-            float gx0 = ScaleX(-40, hx), gx1 = ScaleX(-26, hx), gy0 = ScaleY(PipeWall, hy), gy1 = ScaleY(24, hy);
+            float gx0 = bsl(-40), gx1 = bsl(-26), gy0 = bsm(PipeWall), gy1 = bsm(24);
             var gate = new Material((u, v) => v is > 40 and < 45 && u % 2 < 1 ? Palette.Dark : Materials.Brick(FireBrick)(u, v));
             model.Box(gx0, gy0, gx1, gy1, 0, 48, gate, null, true);
             model.Box(gx0 - 0.8f, gy0 - 0.8f, gx1 + 0.8f, gy1 + 0.8f, 48, 50, Materials.Flat(FireBrick.Tone(0.8f)), Materials.Flat(darkLine), true);
             // The side yard with a carport on four posts and the ambulance
             // under it, a hydrant, the flagpole, a row of shrubs and trees.
-            float cx0 = ScaleX(24, hx), cx1 = ScaleX(46, hx), cy0 = ScaleY(-34, hy), pad = ScaleY(26, hy);
+            float cx0 = bsl(24), cx1 = bsl(46), cy0 = bsm(-34), pad = bsm(26);
             model.Ground(cx0, cy0, cx1, pad, Materials.Asphalt(Palette.Tarmac, 0, ParkingAisle), 0.35f);
-            model.Box(cx0 + 1, ScaleY(-4, hy), cx1 - 1, ScaleY(18, hy), ParkingAisle, 13.2f, Materials.Flat(Palette.Metal), Materials.Corrugated(Palette.Metal));
+            model.Box(cx0 + 1, bsm(-4), cx1 - 1, bsm(18), ParkingAisle, 13.2f, Materials.Flat(Palette.Metal), Materials.Corrugated(Palette.Metal));
             // The carport roof is registered in Solids with the same bounds as the box above, so
             // the two must move together.
-            model.Solids.Add(new Model.Solid(cx0 + 1, cx1 - 1, ScaleY(-4, hy), ScaleY(18, hy), ParkingAisle, 13.2f));
+            model.Solids.Add(new Model.Solid(cx0 + 1, cx1 - 1, bsm(-4), bsm(18), ParkingAisle, 13.2f));
             foreach (var post in new[] { cx0 + 1.5f, cx1 - 1.5f })
-                foreach (var tz in new[] { ScaleY(-3.5f, hy), ScaleY(17.5f, hy) })
+                foreach (var tz in new[] { bsm(-3.5f), bsm(17.5f) })
                     model.Box(post - 0.4f, tz - 0.4f, post + 0.4f, tz + 0.4f, 0, ParkingAisle, Materials.Flat(Palette.Dark));
-            Ambulance(model, (cx0 + cx1) / 2, ScaleY(7, hy));
-            float gzx = ScaleX(-44, hx), gzz = ScaleY(-24, hy);
+            Ambulance(model, (cx0 + cx1) / 2, bsm(7));
+            float gzx = bsl(-44), gzz = bsm(-24);
             model.Box(gzx - 0.8f, gzz - 0.8f, gzx + 0.8f, gzz + 0.8f, 0, 3, Materials.Flat(FireRed), Materials.Flat(FireRed.Tone(1.15f)));
-            Flagpole(model, ScaleX(16, hx), ScaleY(-24, hy), 30);
+            Flagpole(model, bsl(16), bsm(-24), 30);
             // This places ten shrubs, at r = -12 to 19.5.
             for (float r = -12; r <= 20; r += 3.5f)
-                model.Shrub(ScaleX(-44, hx), ScaleY(r, hy), 2, (int)r);
+                model.Shrub(bsl(-44), bsm(r), 2, (int)r);
             foreach (var (tx, tz) in new[] { (RailY, 38f), (4f, 40f), (36f, 38f) })
-                model.Tree(ScaleX(tx, hx), ScaleY(tz, hy), 6f, 9f, (int)(tx * 5 + tz));
+                model.Tree(bsl(tx), bsm(tz), 6f, 9f, (int)(tx * 5 + tz));
 
         return model;
     }

@@ -1,5 +1,6 @@
 using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Linq;
 using Godot;
 using BrateTor.Sim;
 
@@ -156,7 +157,7 @@ public partial class RailLayer : Node2D
         else if (_mirror is not null)
         {
             map = _mirror.Map;
-            tiles = System.Linq.Enumerable.Where(System.Linq.Enumerable.Range(0, map.TileCount), i => !_skip.Contains(i));
+            tiles = Enumerable.Range(0, map.TileCount).Where(i => !_skip.Contains(i));
             buildings = _mirror.Buildings;
         }
         else return;

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Concurrent;
 using System.Linq;
-using System.Threading;
 using System.Threading.Tasks;
 using Godot;
 using BrateTor.Sim;
@@ -38,18 +37,12 @@ public sealed class StructureArt
         // result. The atlas is turned for this art's camera turn.
         _trees = new Lazy<TreeSprite[]>(DrawTreeAtlas);
     }
+
     /// <summary>
     /// The art for a view turn (0 to 3), made on first use and kept, so every layer and screen
     /// drawing that turn shares one set of sprites.
     /// </summary>
-    public static StructureArt For(int turn)
-    {
-        var art = Turns[turn];
-        if (art is not null) return art;
-        // Two threads asking at once may both make one; the first stored is what both get.
-        Interlocked.CompareExchange(ref Turns[turn], new StructureArt(Iso.Turns[turn], LotArt.Shared), null);
-        return Turns[turn];
-    }
+    public static StructureArt For(int turn) => Turns[turn] ??= new StructureArt(Iso.Turns[turn], LotArt.Shared);
 
     /// <summary>A lot, as the lot art draws it for the camera's turn.</summary>
     public StructureSprite Lot(Lot lot, LotState state, Ground ground, SiteKind site, int roadCorners)

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Numerics;
+using BrateTor.Sim;
 
 namespace BrateTor.Game.Render;
 
@@ -33,9 +34,6 @@ public static class TrackArt
     private const float BallastHalf = 8f, TieHalf = 6.5f, TieEvery = 4f, RailOffset = 3.5f, RailHalf = 0.7f;
     /// <summary>Gate posts stand this far along the road from the track's middle.</summary>
     private const float PostOffTrack = 9f;
-
-    private static readonly int[] Dx = [0, 1, 1, 1, 0, -1, -1, -1];
-    private static readonly int[] Dy = [-1, -1, 0, 1, 1, 1, 0, -1];
 
     private static readonly Rgb Ballast = Rgb.Hex(0x8A8378), Tie = Rgb.Hex(0x5B4636), Rail = Rgb.Hex(0xB8BCC0),
         RailEdge = Rgb.Hex(0x5E6266), Deck = Rgb.Hex(0x7E7A72), Slab = Rgb.Hex(0xC9C4B8), SafetyLine = Rgb.Hex(0xE0C040),
@@ -100,7 +98,7 @@ public static class TrackArt
     {
         var ends = new List<Vector2>();
         for (int d = 0; d < 8; d++)
-            if ((links & (1 << d)) != 0) ends.Add(new Vector2(Dx[d], Dy[d]) * Reach);
+            if ((links & (1 << d)) != 0) ends.Add(new Vector2(Roads.Dx[d], Roads.Dy[d]) * Reach);
         var runs = new List<Run>();
         if (ends.Count == 0)
             runs.Add(Measure([new(-Reach * 0.6f, 0), new(Reach * 0.6f, 0)], 0, false));
@@ -203,7 +201,7 @@ public static class TrackArt
     private static float PlatformAt(int direction, Vector2 at)
     {
         if (direction < 0) return 0;
-        var toward = new Vector2(Dx[direction & 7], Dy[direction & 7]);
+        var toward = new Vector2(Roads.Dx[direction & 7], Roads.Dy[direction & 7]);
         float outward = Vector2.Dot(at, toward);
         if (outward < BallastHalf || outward > Reach) return 0;
         return outward < BallastHalf + 1.2f ? 2 : 1;
@@ -221,13 +219,11 @@ public static class TrackArt
         var (distance, along, run, past) = Nearest(runs, at);
         if (past) return (default, 0);
         // A dead end carries a buffer across its end at the centre.
-        if (run is not null && runs.Count == 1 && BitCount(key.Links) == 1 && along > run.Length - 1.5f && distance <= RailOffset + 1.5f)
+        if (run is not null && runs.Count == 1 && BitOperations.PopCount((uint)key.Links) == 1 && along > run.Length - 1.5f && distance <= RailOffset + 1.5f)
             return (Buffer, 1);
         float rail = Cover(RailHalf, MathF.Abs(distance - RailOffset));
         if (rail <= 0) return (default, 0);
         // The rail's head is bright; its outer edge darker.
         return (distance > RailOffset + 0.3f ? RailEdge : Rail, rail);
     }
-
-    private static int BitCount(int bits) => System.Numerics.BitOperations.PopCount((uint)bits);
 }

@@ -157,7 +157,7 @@ public static class Palette
     }
 
     // A same-colour re-paint is a no-op, so callers can paint unconditionally.
-    public static void Paint(Label label, Color color)
+    public static void Paint(this Label label, Color color)
     {
         // GetThemeColor returns the resolved colour, so an override equal to the inherited theme
         // colour is skipped as well.

@@ -916,10 +916,3 @@ public partial class ReportsWindow : FloatingPanel
         }
     }
 }
-
-/// <summary>Colouring for the report's labels.</summary>
-public static class LabelInk
-{
-    /// <summary>Sets the colour the label's text is drawn in.</summary>
-    public static void Paint(this Label label, Color color) => label.AddThemeColorOverride("font_color", color);
-}

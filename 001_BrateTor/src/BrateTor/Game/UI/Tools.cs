@@ -991,7 +991,7 @@ public static class Tools
             => Strings.Get("tools.reject.station_track"),
         (RejectReason.Blocked, PlaceCmd { Kind: BuildingKind.MayorsHouse }) when m.HasMayorsHouse
             => Strings.Get("tools.reject.mayors_house_built"),
-        (RejectReason.TooSteep, PlaceCmd { Kind: BuildingKind.TrailHead })
+        (RejectReason.Sloped, PlaceCmd { Kind: BuildingKind.TrailHead })
             => Strings.Get("tools.reject.trail_head_flat"),
         (RejectReason.Blocked, TerraformCmd terraform) => WhyBlocked(terraform, m),
         (RejectReason.Blocked, WalkwayCmd walkway) => WhyBlocked(walkway, m),
