@@ -8,14 +8,12 @@ namespace Microsoft.AppCenter
     public static class AppCenter
     {
         /// <summary>
-        /// The app secret and the services of the last Start.
+        /// The services of the last Start.
         /// </summary>
-        public static string AppSecret { get; private set; }
         public static IReadOnlyList<Type> Services { get; private set; } = new Type[0];
 
         public static void Start(string appSecret, params Type[] services)
         {
-            AppSecret = appSecret;
             Services = services;
             Console.WriteLine("[AppCenter] start: " + string.Join(", ", services.Select(s => s.Name)));
         }

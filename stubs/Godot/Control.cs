@@ -368,7 +368,8 @@ public class Control : CanvasItem
         DropFunc = dropFunc;
     }
 
-    public void SetDragPreview(Control control) => Viewport.SetDragPreview(control);
+    /// <summary>Draws no preview: nothing is shown under the pointer.</summary>
+    public void SetDragPreview(Control control) { }
 
     /// <summary>The engine's measure of text: a fixed width a character, no font read.</summary>
     internal Vector2 TextSize(string text)

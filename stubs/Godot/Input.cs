@@ -106,11 +106,7 @@ public class InputEventMouseMotion : InputEventMouse
     public Vector2 Relative { get; set; }
 }
 
-public class InputEventJoypadButton : InputEvent
-{
-    public bool Pressed { get; set; }
-    public override bool IsPressed() => Pressed;
-}
+public class InputEventJoypadButton : InputEvent { }
 
 /// <summary>The input state, kept as events arrive; events are queued and handed to the tree each frame.</summary>
 public static class Input

@@ -25,8 +25,6 @@ public class Node : GodotObject
     bool _readyNotified, _readyDone;
     internal bool ProcessEnabled = true;
 
-    public Node() { }
-
     public StringName Name { get; set; } = "";
 
     public virtual void _Ready() { }
@@ -213,7 +211,6 @@ public class Node : GodotObject
 
 public class MainLoop : GodotObject
 {
-    public virtual void _Initialize() { }
     /// <summary>One frame; true when the loop should end.</summary>
     public virtual bool _Process(double delta) => false;
     public virtual void _Finalize() { }
@@ -228,7 +225,6 @@ public class SceneTree : MainLoop
     internal readonly List<Tween> Tweens = new();
     internal readonly List<Node> DeleteQueue = new();
     bool _quit;
-    long _frame;
     internal double Fps;
 
     public SceneTree()
@@ -240,10 +236,6 @@ public class SceneTree : MainLoop
 
     public Window Root { get; }
     public bool AutoAcceptQuit { get; set; } = true;
-    public long GetFrame() => _frame;
-
-    /// <summary>Host: whether each frame calls _Draw on the items that asked to be redrawn.</summary>
-    public bool HostDraws { get; set; } = true;
 
     public void Quit(int exitCode = 0)
     {
@@ -276,11 +268,10 @@ public class SceneTree : MainLoop
         foreach (var t in Tweens.ToList()) if (!t.Step(delta)) Tweens.Remove(t);
         FlushDeferred();
         Control.Layout(Root);
-        if (HostDraws) CanvasItem.DrawQueued(Root);
+        CanvasItem.DrawQueued(Root);
         List<Node> doomed;
         lock (DeleteQueue) { doomed = DeleteQueue.ToList(); DeleteQueue.Clear(); }
         foreach (var n in doomed) Node.Guard(n.Free);
-        _frame++;
         RenderingServer.Singleton.EmitToAwaiters(RenderingServer.SignalName.FramePostDraw);
         FlushDeferred();
         return _quit;

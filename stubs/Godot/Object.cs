@@ -55,25 +55,14 @@ public class GodotObject : IDisposable
     }
 }
 
-public interface IAwaiter<out TResult> : INotifyCompletion
-{
-    bool IsCompleted { get; }
-    TResult GetResult();
-}
-
-public interface IAwaitable<out TResult>
-{
-    IAwaiter<TResult> GetAwaiter();
-}
-
-public class SignalAwaiter : IAwaiter<Variant[]>, IAwaitable<Variant[]>
+public class SignalAwaiter : INotifyCompletion
 {
     Action? _continuation;
     Variant[] _result = Array.Empty<Variant>();
     public bool IsCompleted { get; private set; }
     public void OnCompleted(Action continuation) => _continuation = continuation;
     public Variant[] GetResult() => _result;
-    public IAwaiter<Variant[]> GetAwaiter() => this;
+    public SignalAwaiter GetAwaiter() => this;
 
     internal void Complete(Variant[] args)
     {
@@ -187,11 +176,9 @@ public static class RenderingServer
 
     /// <summary>Host: what the video adapter is said to be.</summary>
     public static string HostVideoAdapterName { get; set; } = "";
-    /// <summary>Host: the kind of video adapter.</summary>
-    public static RenderingDevice.DeviceType HostVideoAdapterType { get; set; } = RenderingDevice.DeviceType.Other;
 
     public static string GetVideoAdapterName() => HostVideoAdapterName;
-    public static RenderingDevice.DeviceType GetVideoAdapterType() => HostVideoAdapterType;
+    public static RenderingDevice.DeviceType GetVideoAdapterType() => RenderingDevice.DeviceType.Other;
 
     public static Rid CanvasItemCreate() => Rid.Fresh();
     public static void CanvasItemClear(Rid item) { }

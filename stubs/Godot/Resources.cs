@@ -48,6 +48,8 @@ public class Image : Resource
     }
 
     public byte[] GetData() => (byte[])_data.Clone();
+    /// <summary>An image of its own with this one's size, format and pixels.</summary>
+    internal Image Copy() => CreateFromData(_width, _height, false, _format, _data);
     public int GetWidth() => _width;
     public int GetHeight() => _height;
     public Vector2I GetSize() => new(_width, _height);
@@ -129,7 +131,6 @@ public class Image : Resource
     {
         if (format == _format) return;
         var old = (Image)Duplicate();
-        old._data = _data;
         _format = format;
         _data = new byte[_width * _height * BytesPerPixel(format)];
         for (int y = 0; y < _height; y++)
@@ -286,21 +287,15 @@ public class Texture : Resource { }
 public class Texture2D : Texture
 {
     internal Image? Kept;
-    public virtual Image GetImage() => Kept == null ? null : (Image)Kept.Duplicate();
+    public virtual Image GetImage() => Kept == null ? null : Kept.Copy();
     public virtual Vector2 GetSize() => Kept == null ? Vector2.Zero : Kept.GetSize();
 }
 
 public class ImageTexture : Texture2D
 {
     public ImageTexture() { }
-    public static ImageTexture CreateFromImage(Image image) => new() { Kept = CopyOf(image) };
-    public void Update(Image image) => Kept = CopyOf(image);
-    static Image CopyOf(Image image) => Image.CreateFromData(image.GetWidth(), image.GetHeight(), false, Format(image), image.GetData());
-    static Image.Format Format(Image image)
-    {
-        int bytes = image.GetData().Length / Math.Max(1, image.GetWidth() * image.GetHeight());
-        return bytes switch { 1 => Image.Format.L8, 2 => Image.Format.Rg8, 3 => Image.Format.Rgb8, _ => Image.Format.Rgba8 };
-    }
+    public static ImageTexture CreateFromImage(Image image) => new() { Kept = image.Copy() };
+    public void Update(Image image) => Kept = image.Copy();
 }
 
 public class Gradient : Resource
@@ -342,9 +337,8 @@ public class Shader : Resource
 
 public class ShaderMaterial : Material
 {
-    readonly Dictionary<string, Variant> _params = new();
     public Shader Shader { get; set; }
-    public void SetShaderParameter(StringName param, Variant value) => _params[param] = value;
+    public void SetShaderParameter(StringName param, Variant value) { }
 }
 
 /// <summary>A font measured at a fixed width a character; nothing is read or drawn.</summary>

@@ -13,7 +13,6 @@ public class Viewport : Node
     static Vector2 _mouse, _pressAt;
     static Variant _dragData;
     static bool _dragging;
-    static Control? _dragPreview;
 
     internal Camera2D? CurrentCamera;
 
@@ -58,8 +57,6 @@ public class Viewport : Node
         if (_hovered != null && (_hovered == node || node.IsAncestorOf(_hovered))) _hovered = null;
         if (_mouseFocus != null && (_mouseFocus == node || node.IsAncestorOf(_mouseFocus))) _mouseFocus = null;
     }
-
-    internal static void SetDragPreview(Control control) => _dragPreview = control;
 
     /// <summary>Hands an event to the nodes: _Input in reverse tree order, then the GUI, then _UnhandledInput,
     /// stopping wherever it is marked handled.</summary>
@@ -138,7 +135,6 @@ public class Viewport : Node
         var data = _dragData;
         _dragging = false;
         _dragData = default;
-        _dragPreview = null;
         for (var c = at; c != null; c = c.GetParent() as Control)
         {
             var local = c.GetGlobalTransformWithCanvas().AffineInverse() * _mouse;
@@ -257,13 +253,9 @@ public class Window : Viewport
             _visible = value;
             if (!value) DropFocusWithin(this);
             Control.MarkLayout();
-            OnVisibilityChanged();
         }
     }
 
-    internal virtual void OnVisibilityChanged() { }
-
-    public void Show() => Visible = true;
     public void Hide() => Visible = false;
 
     public void PopupCentered(Vector2I? minsize = null)

@@ -72,15 +72,10 @@ public class BaseButton : Control
         if (ToggleMode)
         {
             if (_pressed && _group != null) return;
-            _pressed = !_pressed;
-            if (_pressed) UnpressGroup();
-            Toggled?.Invoke(_pressed);
+            ButtonPressed = !_pressed;
         }
-        OnActivated();
         Pressed?.Invoke();
     }
-
-    internal virtual void OnActivated() { }
 
     internal override void EngineGuiInput(InputEvent e)
     {
@@ -555,7 +550,7 @@ public class FileDialog : ConfirmationDialog
     public void HostChoose(string path)
     {
         Hide();
-        if (Directory.Exists(path)) { CurrentDir = path; DirSelected?.Invoke(path); }
-        else { CurrentDir = Path.GetDirectoryName(path) ?? ""; FileSelected?.Invoke(path); }
+        if (Directory.Exists(path)) DirSelected?.Invoke(path);
+        else FileSelected?.Invoke(path);
     }
 }

@@ -34,7 +34,7 @@ public sealed class Player
     readonly Lines _lines;
     IEnumerator<int>? _current;
     int _lineNo;
-    bool _ended, _lastWasClose;
+    bool _ended;
     Vector2 _mouse;
     MouseButtonMask _buttons;
 
@@ -82,7 +82,6 @@ public sealed class Player
             if (line.Length == 0 || line.StartsWith('#')) continue;
             Console.Out.WriteLine("> " + line);
             var words = Words(line);
-            _lastWasClose = words[0] == "close";
             _current = Lazily(words).GetEnumerator();
         }
     }
@@ -93,16 +92,10 @@ public sealed class Player
         foreach (var f in Run(words)) yield return f;
     }
 
-    /// <summary>At the end of the input: the person closes the window, unless that was the last thing they did.</summary>
+    /// <summary>The person closes the window; <see cref="ClosedAt"/> keeps when they first did.</summary>
     public void Close()
     {
-        if (!_lastWasClose) CloseWindow();
         ClosedAt ??= DateTime.UtcNow;
-    }
-
-    void CloseWindow()
-    {
-        ClosedAt = DateTime.UtcNow;
         _tree.Notification((int)Node.NotificationWMCloseRequest);
     }
 
@@ -201,7 +194,7 @@ public sealed class Player
                 return Frames(1);
             }
             case "close":
-                CloseWindow();
+                Close();
                 return Frames(1);
             case "show":
                 foreach (var line in Screen.Show(Root)) Console.Out.WriteLine("  " + line);

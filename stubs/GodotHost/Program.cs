@@ -53,7 +53,6 @@ public static class Program
     {
         var tree = new SceneTree();
         tree.Root.Size = size;
-        tree._Initialize();
         // As the engine does, what the game throws while starting is printed, and the frames go on.
         try { tree.Root.AddChild(new BrateTor.Game.Main { Name = "Main" }); }
         catch (Exception e) { GD.PushError(e.ToString()); }
@@ -61,7 +60,6 @@ public static class Program
         var player = new Player(tree, lines);
         var clock = System.Diagnostics.Stopwatch.StartNew();
         double last = 0;
-        DateTime? closedAt = null;
         int code = 0;
         while (true)
         {
@@ -69,10 +67,9 @@ public static class Program
             {
                 if (player.Failed) { code = 3; break; }
                 // The person is done: the window is closed, as when they close it.
-                if (closedAt == null) { player.Close(); closedAt = DateTime.UtcNow; }
+                if (player.ClosedAt == null) player.Close();
             }
-            if (player.ClosedAt is { } at) closedAt ??= at;
-            if (closedAt is { } since && DateTime.UtcNow - since > CloseGrace)
+            if (player.ClosedAt is { } since && DateTime.UtcNow - since > CloseGrace)
             {
                 Console.Error.WriteLine("host: the game did not quit after its window was closed");
                 code = 4;

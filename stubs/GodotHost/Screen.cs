@@ -35,7 +35,6 @@ public static class Screen
     /// <summary>The text a control shows, if it shows one.</summary>
     public static string? TextOf(Node node) => node switch
     {
-        OptionButton o => o.Text,
         Button b => b.Text,
         Label l => l.Text,
         LineEdit e => e.Text,

@@ -59,11 +59,7 @@ public sealed class FeedServer : IDisposable
     (int Status, string Body, int? Count) Answer(HttpListenerRequest request)
     {
         var q = request.QueryString;
-        if (request.HttpMethod != "GET")
-            return (405, "{}", null);
-        if (request.Url!.AbsolutePath == "/health")
-            return (200, "{\"ok\":true}", null);
-        if (request.Url.AbsolutePath != "/api/feed" || q["site"] != (string?)data["site"])
+        if (request.Url!.AbsolutePath != "/api/feed" || q["site"] != (string?)data["site"])
             return (404, "{\"error\":\"not found\"}", null);
         if (string.IsNullOrEmpty(q["section"]) || !int.TryParse(q["page"], out var page) || page < 1
             || !int.TryParse(q["size"], out var size) || size < 1)
