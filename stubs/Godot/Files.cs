@@ -366,7 +366,7 @@ public static class ResourceLoader
                 GD.PushError($"Failed loading resource: {path}.");
                 return null;
             }
-            Cache[path] = loaded;
+            if (cacheMode != CacheMode.Ignore) Cache[path] = loaded;
             return loaded as T;
         }
     }

@@ -206,11 +206,11 @@ public class ConsoleKeyTests
     }
 
     [Fact]
-    public void A_text_file_changed_while_the_game_runs_is_read_again()
+    public void A_text_file_changed_while_the_game_runs_is_read_again_and_shows()
     {
         string game = typeof(GodotHost.Program).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>()
             .First(a => a.Key == "GameFolder").Value!;
-        string res = Game.NewUserFolder();
+        string res = Game.NewUserFolder(), user = Game.NewUserFolder();
         File.Copy(Path.Combine(game, "project.godot"), Path.Combine(res, "project.godot"));
         foreach (var file in Directory.GetFiles(Path.Combine(game, "Text"), "*", SearchOption.AllDirectories))
         {
@@ -221,11 +221,25 @@ public class ConsoleKeyTests
         string po = Directory.GetFiles(res, "strings.po", SearchOption.AllDirectories)[0];
         var edit = Task.Run(async () =>
         {
-            await Task.Delay(TimeSpan.FromSeconds(5));
+            // Once the region screen has drawn its previews, the texts were read and the console watches them.
+            for (var end = DateTime.UtcNow.AddMinutes(2); DateTime.UtcNow < end
+                && Directory.GetFiles(user, "*.png", SearchOption.AllDirectories).Length == 0;)
+                await Task.Delay(200);
+            File.WriteAllText(po, File.ReadAllText(po).Replace("\"Population {population}\"", "\"Townsfolk {population}\""));
             File.SetLastWriteTimeUtc(po, DateTime.UtcNow.AddMinutes(1));
         });
-        var run = Game.Run("wait TitleScreen\nwait 10s\npress Quit\n", "--res", res, "--", "--dev", "--no-saves");
+        var run = Game.RunIn(user, """
+            wait TitleScreen
+            press Regions
+            wait "Pick a town on the map."
+            doubleclick RegionPicture 300 200
+            wait CityScreen 60
+            wait no LoadingScreen 10
+            wait "Townsfolk 0" 60
+            close
+            """, "--res", res, "--", "--dev");
         edit.Wait();
         Assert.Contains("read strings.po again", run.Output);
+        Assert.True(run.ExitCode == 0, run.ToString());
     }
 }
