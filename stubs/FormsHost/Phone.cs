@@ -61,8 +61,10 @@ public class Phone
             case "pull": ((IElementController)Find<RefreshView>(CurrentPage).First()).SetValueFromRenderer(RefreshView.IsRefreshingProperty, true); break;
             case "scroll": Find<CollectionView>(CurrentPage).First().SendRemainingItemsThresholdReached(); break;
             case "tap": Tap(int.Parse(arg)); break;
+            case "doubletap": DoubleTap(arg); break;
             case "press": ((IButtonController)Find<Button>(CurrentPage).First(b => b.Text == arg)).SendClicked(); break;
             case "pick": Pick(int.Parse(arg)); break;
+            case "share": Find<ImageButton>(Shell.GetTitleView(CurrentPage)).First().SendClicked(); break;
             default: throw new ArgumentException("unknown input: " + line);
         }
         Appear();
@@ -94,6 +96,14 @@ public class Phone
         tap.Command.Execute(tap.CommandParameter);
     }
 
+    /// <summary>Double-taps the label whose text starts with that text, as the platform does for its two-tap gestures.</summary>
+    void DoubleTap(string text)
+    {
+        var label = Find<Label>(CurrentPage).First(l => Text(l)?.StartsWith(text) == true);
+        foreach (var tap in label.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired == 2))
+            tap.SendTapped(label);
+    }
+
     /// <summary>Picks the nth (from 1) row of the page's list view.</summary>
     void Pick(int n)
     {
@@ -119,7 +129,7 @@ public class Phone
         switch (element)
         {
             case Label label:
-                var text = label.FormattedText?.Spans.Aggregate("", (s, span) => s + span.Text) ?? label.Text;
+                var text = Text(label);
                 if (!string.IsNullOrWhiteSpace(text)) lines.Add("  " + text);
                 return;
             case Button button: lines.Add($"  [{button.Text}]"); return;
@@ -147,6 +157,8 @@ public class Phone
         foreach (var child in ((IElementController)element).LogicalChildren)
             Print(child, lines);
     }
+
+    static string? Text(Label label) => label.FormattedText?.Spans.Aggregate("", (s, span) => s + span.Text) ?? label.Text;
 
     /// <summary>Creates each item's view from the list's template, as a renderer does when the item scrolls in.</summary>
     static IEnumerable<View> Realize(ItemsView items)

@@ -1,7 +1,8 @@
 // The phone platform's part for the Bratetor app, as a program:
 //   FormsHost [--feed URL] [input ...]
 // Without --feed it starts the NewsServer stand-in on 127.0.0.1 (a free port) with its sample articles.
-// Each input ("show", "flyout TIPSHEET", "pull", "scroll", "tap 2", "vip", "press Navigate Section", "pick 1", "back", "link testpage" (an app link))
+// Each input ("show", "flyout TIPSHEET", "pull", "scroll", "tap 2", "doubletap App Version", "vip", "press Navigate Section",
+// "share" (the title bar's button), "pick 1", "back", "link testpage" (an app link))
 // is one argument; without any, lines are read from standard input. The screen is printed at the start and after each input.
 using FormsHost;
 using NewsServer;

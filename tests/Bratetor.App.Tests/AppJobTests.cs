@@ -7,6 +7,7 @@ using CoreLib.Services.Interfaces;
 using Microsoft.AppCenter;
 using Microsoft.AppCenter.Analytics;
 using Microsoft.AppCenter.Crashes;
+using Xamarin.Essentials;
 using Xamarin.Forms;
 using Xunit;
 
@@ -20,6 +21,17 @@ public class AppJobTests : IClassFixture<Feed>
     public AppJobTests(Feed feed) => this.feed = feed;
 
     static SectionPageViewModel Section(FormsHost.Phone phone) => (SectionPageViewModel)phone.CurrentPage.BindingContext;
+
+    /// <summary>What the phone prints while it carries out that input.</summary>
+    static string Printed(FormsHost.Phone phone, string input)
+    {
+        var console = Console.Out;
+        var printed = new StringWriter();
+        Console.SetOut(printed);
+        try { phone.Do(input); }
+        finally { Console.SetOut(console); }
+        return printed.ToString().Trim();
+    }
 
     [Fact]
     public void Launch_registers_services_reads_the_site_builds_the_shell_and_starts_analytics()
@@ -94,17 +106,61 @@ public class AppJobTests : IClassFixture<Feed>
     }
 
     [Fact]
-    public void About_lists_the_sites_links_and_leads_to_the_hidden_test_page()
+    public void About_shows_its_title_the_apps_version_and_build_and_the_sites_links()
     {
         var phone = feed.Start();
 
-        // what AboutPage binds; the page itself also shows AppInfo's version, which only a device has
-        var about = new AboutPageViewModel();
-        Assert.Equal("About", about.Title);
-        Assert.Equal(new[] { "Contact Us", "Terms of Use", "Privacy Policy" }, about.AboutLinks.Select(l => l.Title));
+        phone.Do("flyout ABOUT");
 
-        about.NavigateCommand.Execute(null);
+        Assert.Equal(new[] { "== About (AboutPage)", "  Bratetor Mobile", $"  App Version {AppInfo.VersionString} ({AppInfo.BuildString})",
+            "  Contact Us", "  Terms of Use", "  Privacy Policy" }, phone.Show());
+    }
+
+    [Fact]
+    public void Picking_an_about_link_opens_its_address_in_the_web_view()
+    {
+        var phone = feed.Start();
+        phone.Do("flyout ABOUT");
+
+        phone.Do("pick 2");
+
+        var page = Assert.IsType<WebViewPage>(phone.CurrentPage);
+        Assert.Equal("https://www.newssite.example/terms", ((UrlWebViewSource)((WebView)page.Content).Source).Url);
+    }
+
+    [Fact]
+    public void Double_tapping_the_version_line_opens_the_hidden_test_page()
+    {
+        var phone = feed.Start();
+        phone.Do("flyout ABOUT");
+
+        phone.Do("doubletap App Version");
+
         Assert.IsType<TestPage>(phone.CurrentPage);
+    }
+
+    [Fact]
+    public void Open_Web_Browser_and_Learn_more_open_the_site_through_the_launcher()
+    {
+        var phone = feed.Start();
+        phone.Do("link testpage");
+
+        Assert.Contains("launcher: open https://www.newssite.example", Printed(phone, "press Open Web Browser"));
+        Assert.Contains("launcher: open https://www.newssite.example", Printed(phone, "press Learn more"));
+    }
+
+    [Fact]
+    public void Social_Share_and_the_web_views_share_button_share_what_their_view_models_build()
+    {
+        var phone = feed.Start();
+        var article = Section(phone).Articles[0];
+        phone.Do("link testpage");
+
+        Assert.Contains("share: Share Text | test one | https://www.newssite.example", Printed(phone, "press Social Share"));
+
+        phone.Do("back");
+        phone.Do("tap 1");
+        Assert.Contains($"share: {article.Title} |  | {article.Url}", Printed(phone, "share"));
     }
 
     [Fact]
