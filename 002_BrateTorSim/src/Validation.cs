@@ -473,7 +473,7 @@ public static class Validation
     /// also take variants 1 to 3. Public so the UI gate and the server agree.
     /// </summary>
     public static bool LookFits(BuildingKind kind, int look) => look == 0
-        || look > 0 && look < ((kind == BuildingKind.Park || kind == BuildingKind.Museum || kind == BuildingKind.Garden) ? 4 : 0);
+        || look > 0 && look < ((kind == BuildingKind.Park || kind == BuildingKind.ParkMedium || kind == BuildingKind.ParkLarge || kind == BuildingKind.Museum || kind == BuildingKind.Garden) ? 4 : 0);
 
     private static Verdict ValidatePlaceSite(PlaceSiteCmd c, Map map, long funds, Tuning tuning)
     {

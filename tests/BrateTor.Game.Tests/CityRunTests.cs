@@ -472,14 +472,26 @@ public class CityLeaveTests(SavedTown town) : IClassFixture<SavedTown>
     }
 }
 
-/// <summary>A town that spends all its funds on coal plants and is left to run into debt at the top speed until it is
-/// bankrupt, then kept open, paused, until five minutes have passed since it opened.</summary>
-public sealed class BrokeTown() : MarkedTown(Founding + Script)
+/// <summary>A town that spends all its funds on coal plants, from a hotbar slot chosen in the settings, and is left to
+/// run into debt at the top speed until it is bankrupt, then kept open, paused, until five minutes have passed since it opened.</summary>
+public sealed class BrokeTown() : MarkedTown(Hotbar + Founding + Script)
 {
-    const string Script = """
-        action open_build
-        type Coal
+    const string Hotbar = """
+        wait TitleScreen
+        press Settings
+        wait SettingsPanel
+        press Hotbar
+        wait 2
+        rightclick "Set 1, slot 4" 10 10
+        type coal
         key Enter
+        wait 2
+        press Close
+
+        """;
+
+    const string Script = """
+        action hotbar_4
         click tile 152 130
         click tile 157 130
         click tile 162 130
@@ -498,6 +510,12 @@ public sealed class BrokeTown() : MarkedTown(Founding + Script)
         wait no Bankrupt
         show
         action pause
+        action open_mail
+        wait "● The town is in debt / February 1, 1"
+        press "● The town is in debt / February 1, 1"
+        wait 2
+        show
+        key Escape
         wait 0.002s
         wait Saving... 200
         wait no Saving... 30
@@ -520,6 +538,19 @@ public class CityBrokeTests(BrokeTown town) : IClassFixture<BrokeTown>
         // Kept watching: the notice goes and the town stays open.
         Assert.DoesNotContain("Label: Bankrupt", shows[1]);
         Assert.Contains("Label: Testville", shows[1]);
+    }
+
+    [Fact]
+    public void A_building_put_in_a_hotbar_slot_in_the_settings_is_placed_from_that_slot_in_town() =>
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = CoalPlant, X = 151, Y = 129, Facing = South, Look = 0 }", town.Game.Output);
+
+    [Fact]
+    public void The_debt_letter_tells_the_months_left_and_the_status_line_claims_no_sign_for_last_months_net()
+    {
+        var shows = town.Shows(1);
+        // The arrow and the colour tell a gain from a loss.
+        Assert.Contains(shows[1], l => Regex.IsMatch(l, @"^Label: \$[\d,]+ a month$"));
+        Assert.Contains(shows[2], l => Regex.IsMatch(l, @"^Label: The town's funds are down to -\$[\d,]+\. If they are still below zero in 11 months, the bank steps in\."));
     }
 
     [Fact]

@@ -241,6 +241,14 @@ public sealed class ToolTown() : MarkedTown(Script)
         press "Grove: A stand of shady trees."
         click tile 147 131
         wait 1s
+        press "Large: A big park for the whole town."
+        press "Botanical Garden: Glasshouses and flower beds."
+        click tile 154 119
+        wait 1s
+        show
+        press "Lake Park: A lake with paths around it."
+        click tile 154 115
+        wait 1s
         wait 0.015s
         action open_build
         type "Landscape a tile"
@@ -351,6 +359,10 @@ public sealed class FarTown() : MarkedTown(Founding + Script)
         action open_build
         type Coal
         drag "Coal Plant" 50% 50% onto "Empty. Right-click to choose what goes here." 50% 50%
+        wait 2
+        show
+        type sports
+        drag Sports 50% 50% onto "Empty. Right-click to choose what goes here." 50% 50%
         wait 2
         show
         key Escape
@@ -574,7 +586,12 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
     [Fact]
     public void The_park_size_and_look_go_into_the_placement()
     {
-        Assert.Matches("CommandAccepted { Command = PlaceCmd { Kind = Park, X = \\d+, Y = \\d+, Facing = South, Look = 1 }", town.Part(14));
+        var part = town.Part(14);
+        Assert.Matches("CommandAccepted { Command = PlaceCmd { Kind = Park, X = \\d+, Y = \\d+, Facing = South, Look = 1 }", part);
+        // A large park's look key builds the look it names.
+        Assert.StartsWith("PreviewLabel: Park, botanical garden ", town.Shows(14).Single().Single(l => l.StartsWith("PreviewLabel: ")));
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = ParkLarge, X = 153, Y = 118, Facing = South, Look = 0 }", part);
+        Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = ParkLarge, X = 153, Y = 114, Facing = South, Look = 1 }", part);
     }
 
     [Fact]
@@ -694,13 +711,15 @@ public class CityToolMoreTests(FarTown town) : IClassFixture<FarTown>
         var shows = town.Shows(6);
         Assert.Equal(["ToolTipButton: (Street. Right-click to change.)", "ToolTipButton: (Road. Right-click to change.)"], Slots(shows[0]));
         Assert.Equal("ToolTipButton: (Coal Plant, facing south. Right-click to change.)", Slots(shows[1])[0]);
+        // A group's heading goes in as the group; the search field that reads the same in lower case is not it.
+        Assert.Contains(Slots(shows[2]), l => l.StartsWith("ToolTipButton: (Sports: Basketball Court, "));
     }
 
     [Fact]
     public void A_right_click_on_a_slot_chooses_what_it_holds()
     {
         var shows = town.Shows(7);
-        Assert.Contains("Label: Set 1, slot 4", shows[0]);
+        Assert.Contains("Label: Set 1, slot 5", shows[0]);
         Assert.Contains("ToolTipButton: (Water Tower. Right-click to change.) [off]", Slots(shows[1]));
     }
 

@@ -339,8 +339,8 @@ public class SettingsTests
         Assert.Contains("Button: (Set 1, slot 2: Road)", game.Shows[0]);
         Assert.Contains("Button: (Set 2, slot 1: Water Tower)", game.Shows[0]);
         string cfg = Cfg(game);
-        Assert.Contains("set1=PackedStringArray(\"Street 0 South\", \"Road 0 South\", \"School 0 SouthEast\"", cfg);
-        Assert.Contains("set2=PackedStringArray(\"WaterTower 0 SouthEast\"", cfg);
+        Assert.Contains("set1=PackedStringArray(\"Street 0 South\", \"Road 0 South\", \"School 0 South\"", cfg);
+        Assert.Contains("set2=PackedStringArray(\"WaterTower 0 South\"", cfg);
     }
 }
 

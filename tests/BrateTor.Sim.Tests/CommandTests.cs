@@ -229,6 +229,9 @@ public sealed class CommandTests
         Reject(city, new PlaceCmd(BuildingKind.School, 2, 2), RejectReason.Unread);
         Reject(city, new PlaceCmd(BuildingKind.Park, 11, 11), RejectReason.Blocked);
         Reject(city, new PlaceCmd(BuildingKind.Park, 2, 2, Look: 9), RejectReason.Invalid);
+        // Parks of every size take the four looks the build tools offer.
+        Accept(city, new PlaceCmd(BuildingKind.ParkMedium, 2, 20, Look: 3));
+        Accept(city, new PlaceCmd(BuildingKind.ParkLarge, 6, 20, Look: 3));
         Reject(city, new PlaceCmd(BuildingKind.Park, Side, 2), RejectReason.OutOfBounds);
 
         city.MailRead.Add("school");

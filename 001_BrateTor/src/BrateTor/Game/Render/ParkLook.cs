@@ -7,4 +7,4 @@ public enum ParkLook { Lawn, Grove, Fountain, Playground }
 public enum MediumParkLook { DuckPond, CommunityGarden, GazeboGreen, DogPark }
 
 /// <summary>The looks of a large park, by <c>Building.Look</c>.</summary>
-public enum LargeParkLook { Meadow, AdventurePlayground, BotanicalGarden, LakePark }
+public enum LargeParkLook { BotanicalGarden, LakePark, Meadow, AdventurePlayground }

@@ -38,9 +38,9 @@ public partial class BuildPanel : PanelContainer
 
     public ToolController Controller { get; init; }
     /// <summary>
-    /// Without a controller, new entries face south-east.
+    /// Without a controller, new entries face south, as a controller starts.
     /// </summary>
-    private Facing Facing => Controller?.Facing ?? Facing.SouthEast;
+    private Facing Facing => Controller?.Facing ?? Facing.South;
 
     /// <summary>Which hotbar slot this is choosing for, and the current pick wherever there is one to reuse.</summary>
     private int _slot = -1;
