@@ -50,6 +50,19 @@ public static class DemoRegion
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException)
 		{
 			Godot.GD.PushError($"can't install the demo region: {e.Message}");
+			// The regions folder did not exist before this install, so a partial one is removed
+			// and a later run tries again.
+			try
+			{
+				if (Directory.Exists(regionsFolder))
+				{
+					Directory.Delete(regionsFolder, recursive: true);
+				}
+			}
+			catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException)
+			{
+				Godot.GD.PushError($"can't remove the partial demo region: {cleanup.Message}");
+			}
 		}
 	}
 
