@@ -397,8 +397,9 @@ public sealed class SimHost : IDisposable
     {
         try
         {
-            _city = BrateTor.Sim.Save.ReadFile(path, null);
-            RegionFolder.SettleCrossings(path, _city);
+            var city = BrateTor.Sim.Save.ReadFile(path, null);
+            RegionFolder.SettleCrossings(path, city);
+            _city = city;
             // Queued commands are cleared only when the load succeeds, so a failed load leaves the
             // current town and its queue as they were.
             _commands.Clear();
