@@ -414,7 +414,7 @@ public partial class EngineLayer : Node2D
 		Mirror m = _mirror;
 		// Nothing has been drawn yet, so there is no mesh to project with.
 		if (m is null || _mesh is null) return;
-		float shown = Mathf.Clamp((_zoom - MinZoom) / 0.08f, 0, 1);
+		float shown = Mathf.Clamp((_zoom - CrewZoom) / 0.25f, 0, 1);
 		if (shown <= 0) return;
 		foreach (Engine e in _engines.Values)
 		{
