@@ -52,6 +52,7 @@ public partial class FlameLayer : Node2D {
                 DrawColoredPolygon(Tongue(Vector2.Zero, wide, tall), Outer);
                 DrawColoredPolygon(Tongue(new Vector2(0, -wide * .2f), wide * .55f, tall * .6f), Inner);
             }
+            DrawSetTransform(Vector2.Zero, 0, null);
         }
         DrawSetTransform(Vector2.Zero, 0, null);
     }
