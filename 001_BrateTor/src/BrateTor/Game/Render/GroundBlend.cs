@@ -565,8 +565,8 @@ public sealed class GroundBlend
 				vec3 c = texelFetch(atlas, ivec2(cell * height_tile) + local, 0).rgb;
 
 				// Tint over many tiles: lighter and darker, and for grass, drier and lusher.
-				vec2 t = texture(tint_noise, flat_pos / tint_span).rg - 0.5;
-				float bright = t.r, hue = t.g;
+				vec2 wash = texture(tint_noise, flat_pos / tint_span).rg - 0.5;
+				float bright = wash.r, hue = wash.g;
 				if (kind == 0 || kind == 2) {
 					c = hue > 0.0 ? mix(c, vec3(0.549, 0.604, 0.333), hue * 0.7)
 						: mix(c, vec3(0.298, 0.541, 0.267), -hue * 0.6);
