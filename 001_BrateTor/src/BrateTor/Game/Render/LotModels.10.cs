@@ -139,7 +139,7 @@ public static partial class LotModels
         });
         // The brick plinth the barrel sits on.
         m.Box(-half + 1f, y0 + 1f, half - 1f, dy1 - 1f, 0f, 1.2f, Materials.Brick(Rgb.Hex(0x9C5A44)));
-        var barrel = Materials.Patch(band, half - g - 3f, half - g + 3f, 0f, 7f,
+        var barrel = Materials.Patch(band, 0f, 6f, 0f, 7f,
             s.Vacant ? Materials.Flat(Palette.Boards) : Materials.Door(Rgb.Hex(0x8A9094)));
         m.Box(-half + g, y0, half - g, dy1, 1.2f, PipeWall, [band, band, band, band], Materials.Flat(steel.Tone(0.92f)), true);
         // Its rounded end caps, then the roof between them.
