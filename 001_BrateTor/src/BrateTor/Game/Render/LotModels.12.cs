@@ -302,7 +302,7 @@ public static partial class LotModels
                     m.Box(bx - 0.2f, eastOfBowl, bx + 0.2f, westOfBowl, wallH + 6f, wallH + 6.5f, cedar, null, false);
             }
             for (var cx = sx0 * 0.3f; cx <= sx0 - 3; cx += 5)
-                m.Shrub(cx, dy0 + 2.5f, 1.6f, (int)cx + s.Variant, HedgeGreen);
+                m.Shrub(cx, dy0 - 2.5f, 1.6f, (int)cx + s.Variant, HedgeGreen);
         }
         var walks = new System.Collections.Generic.List<(float, float)>();
         foreach (var ax in doors)
