@@ -61,10 +61,10 @@ public static partial class LotModels
             float outerR = r + width / 2, innerR = r - width / 2;
             // At the same 0.4 height as Line, so rings and lines sit level.
             m.Poly(Materials.Flat(Chalk),
-                new Vector3(x + MathF.Cos(a0) * innerR, y + MathF.Sin(a0) * innerR, 0.4f),
-                new Vector3(x + MathF.Cos(a1) * innerR, y + MathF.Sin(a1) * innerR, 0.4f),
+                new Vector3(x + MathF.Cos(a0) * outerR, y + MathF.Sin(a0) * outerR, 0.4f),
                 new Vector3(x + MathF.Cos(a1) * outerR, y + MathF.Sin(a1) * outerR, 0.4f),
-                new Vector3(x + MathF.Cos(a0) * outerR, y + MathF.Sin(a0) * outerR, 0.4f));
+                new Vector3(x + MathF.Cos(a1) * innerR, y + MathF.Sin(a1) * innerR, 0.4f),
+                new Vector3(x + MathF.Cos(a0) * innerR, y + MathF.Sin(a0) * innerR, 0.4f));
         }
     }
 
