@@ -615,7 +615,7 @@ public static partial class LotModels
             float top = cz + height, between = MathF.Min(outer, floor), upon = MathF.Max(outer, floor);
             m.Box(between, y0, upon, y1, 0f, top, under, deck, true);
             // The coping is 0.6 wide on the deck's inner edge, stepping inward by sign.
-            m.Box(floor - (0.6f * sign), y0, floor, y1, top, top + 0.6f, rail, rail, false);
+            m.Box(MathF.Min(floor, floor - (0.6f * sign)), y0, MathF.Max(floor, floor - (0.6f * sign)), y1, top, top + 0.6f, rail, rail, false);
             const int steps = 5;
             for (int k = 0; k < steps; k++)
             {
