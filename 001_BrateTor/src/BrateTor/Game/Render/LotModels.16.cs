@@ -43,6 +43,7 @@ public static partial class LotModels
             { P(left, y0, z0), P(left, y1, z0), P(right, y1, z1), P(right, y0, z1) }, material, true));
         m.Faces.Add(new Model.Face(new[] { P(left, y0, z0), P(right, y0, z0), P(right, y0, z1) }, side, true));
         m.Faces.Add(new Model.Face(new[] { P(left, y1, z0), P(right, y1, z0), P(right, y1, z1) }, side, true));
+        m.Faces.Add(new Model.Face(new[] { P(right, y0, z0), P(right, y1, z0), P(right, y1, z1), P(right, y0, z1) }, side, true));
         m.Solids.Add(new Model.Solid(x0, x1, y0, y1, z0, z0 + rise / 2));
     }
 
