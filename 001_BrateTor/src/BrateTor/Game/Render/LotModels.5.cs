@@ -505,7 +505,7 @@ public static partial class LotModels
         Yard(m, s, Materials.Paving(Palette.Stone, 8f));
         float hx = s.Hx - Math.Min(4f, s.Hx * 0.18f);
         var (y0, y1, rows) = Footprint(s, s.Hy - Math.Min(3f, s.Hy * 0.15f), 5f, 64f,
-            -s.Hy + Math.Min(5f, s.Hy * 0.45f), true);
+            -s.Hy + Math.Min(5f, s.Hy * 0.45f), false);
         float depth = y1 - y0, width = 2 * hx;
         Rgb wallc = s.Variant % 4 == 1 ? Rgb.Hex(0xCBBFA4) : Rgb.Hex(0xB9A58C);
         Rgb band = s.Variant % 4 == 1 ? Rgb.Hex(0x2F4F6F) : Rgb.Hex(0x7A3F33);
