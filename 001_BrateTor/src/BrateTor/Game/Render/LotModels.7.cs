@@ -130,7 +130,7 @@ public static partial class LotModels
         // Shrubs along the fronts and backs of both wings.
         for (float x = 27; x <= 41; x += 3.5f)
             foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * AtX(x), AtY(-8.5f), 2.4f, (int)x);
-        for (float x = 22; x <= 41; x += 4.5f)
+        for (float x = 27.5f; x <= 41; x += 4.5f)
             foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * AtX(x), AtY(29), 2.2f, (int)x + 3);
         // Trees at the corners of the grounds.
         foreach ((float cy, float ha) in new[] { (41f, -36f), (-41f, -18f), (41f, -18f), (-39f, 39f), (39f, 39f) })
