@@ -142,7 +142,7 @@ public static class Materials
                     return frame; // the window's frame
                 // The hash uses bay and floor cells, not pixels, so about 28% of panes light up in
                 // whole blocks rather than as speckle.
-                return Noise(Cell(u, every), Cell(v, floor), 11) > 0.72f ? LitWindow : Glass(u, v, height);
+                return Noise(Cell(u, every), Cell(v - ground, floor), 11) > 0.72f ? LitWindow : Glass(u, v, height);
             }
             // The sill: a ledge just under the glazing, not a row of wall noise.
             if (vf >= sill - 1 && vf < sill && uw >= 0.5f && uw < 2.5f + wide) return frame.Tone(0.9f);
@@ -224,7 +224,7 @@ public static class Materials
         // the radius.
         bool hand = OnHand(du, dv, -MathF.PI / 3, r * 0.5f) || OnHand(du, dv, MathF.PI / 3, r * 0.74f);
         // Hour ticks just inside the bezel.
-        bool tick = d >= r - 2.2f && Mod(angle + (MathF.PI / 12), MathF.PI / 6) < 0.16f;
+        bool tick = d >= r - 2.2f && Mod(angle + (0.16f / 2), MathF.PI / 6) < 0.16f;
         return hand || tick ? Rgb.Hex(0x2D2A26) : Rgb.Hex(0xF6F1DF);
     };
 
