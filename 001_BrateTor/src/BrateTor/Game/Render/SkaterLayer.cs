@@ -285,7 +285,8 @@ public partial class SkaterLayer : Node2D
                 float angle = Mathf.Tau * i / members + (seed % 7) * .3f;
                 float distance = members == 2 ? 1.2f : 1.5f;
                 Vector2 speaker = mid + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * distance;
-                int talking = (int)Mathf.PosMod(Mathf.Floor(time / TalkSeconds) + seed % members, members);
+                // Members arrive .7 s apart, so adding that back gives every member the same clock.
+                int talking = (int)Mathf.PosMod(Mathf.Floor((time + i * .7f) / TalkSeconds), members);
                 return (speaker, (mid - speaker).Normalized(), talking == i ? Pose.Talk : Pose.Stand);
             }
             case Doing.Sit:
