@@ -248,6 +248,7 @@ public partial class StructureLayer : Node2D
         foreach (var chunk in _chunks)
             RenderingServer.FreeRid(chunk.Item);
         _chunks = [];
+        _slotOf = [];
         // With no chunks left, the next layout counts as resized and makes a fresh set.
         _layoutStale = true;
     }
