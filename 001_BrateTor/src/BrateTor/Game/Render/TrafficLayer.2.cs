@@ -384,7 +384,7 @@ public partial class TrafficLayer : Node2D
             float wanted = FreeSpeed(m, c.Tile) * c.Pace / (1 + JamSlowing * piled * piled);
             float ahead = RoomAhead(m, i, c, out bool yielding);
 
-            c.Yield = yielding ? c.Yield + dt : 0;
+            c.Yield = yielding ? c.Yield + dt : c.Yield >= YieldSeconds ? c.Yield : 0;
 
             // A closed exit stops the car a body short of the tile's end.
             bool gated = GatedAhead(m, c);
@@ -433,6 +433,7 @@ public partial class TrafficLayer : Node2D
                 c.In = c.Out;
                 c.Out = ChooseOut(m, c.Tile, c.In);
                 c.T = 0;
+                c.Yield = 0;
                 // The trip ends after Left tiles.
                 if (--c.Left <= 0) c.Leaving = true;
             }
@@ -480,7 +481,7 @@ public partial class TrafficLayer : Node2D
 
                 float space = (o.T - c.T) * tileLength;
                 // This is zero when both are the same kind.
-                space += (Length(o) - Length(c)) / 2;
+                space += (Length(c) - Length(o)) / 2;
                 ahead = Math.Min(ahead, space);
             }
 
@@ -504,7 +505,7 @@ public partial class TrafficLayer : Node2D
                         ahead = Math.Min(ahead,
                             (1 - c.T) * tileLength
                             + o.T * SegmentLength(m, o)
-                            + (Length(o) - Length(c)) / 2);
+                            + (Length(c) - Length(o)) / 2);
                         continue;
                     }
 
