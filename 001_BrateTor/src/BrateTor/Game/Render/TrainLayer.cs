@@ -436,8 +436,11 @@ public partial class TrainLayer : Node2D
             }
         }
         var animating = false;
+        // Each crossing's barriers move once per frame, however many posts it has.
+        var stepped = new HashSet<int>();
         foreach (var g in _gates)
         {
+            if (!stepped.Add(g.Tile)) continue;
             float up = _lowered.GetValueOrDefault(g.Tile);
             // A barrier takes GateSeconds, 1.2 s, to travel fully down or up.
             float to = Math.Clamp(up + (_closed.Contains(g.Tile) ? dt : -dt) / GateSeconds, 0, 1);
