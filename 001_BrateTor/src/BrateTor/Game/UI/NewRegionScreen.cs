@@ -366,8 +366,8 @@ public partial class NewRegionScreen : CanvasLayer
             ShowStatus(
                 Strings.Get("screens.new_region.save_failed", ("problem", done.Exception!.InnerException?.Message ?? "")),
                 Palette.Alarm);
-            // The preview is kept, so the player can try the save again.
-            _use.Disabled = false;
+            // The preview is kept, so the player can try the save again if the controls still match it.
+            _use.Disabled = _stale;
             return;
         }
 
