@@ -266,6 +266,9 @@ public sealed class ToolTown() : MarkedTown(Script)
         click tile 158 118
         wait 1s
         wait 0.016s
+        action open_overlays
+        wait 2
+        show
         """;
 }
 
@@ -646,6 +649,10 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
         Assert.Contains("CheckBox: Power [on]", shows[0]);
         Assert.Contains("CheckBox: Jobs [on]", shows[1]);
         Assert.DoesNotContain("CheckBox: Power [on]", shows[1]);
+        // Opened under the land tool, the list checks the topography it forces, and the jobs picked before it are off.
+        var forced = town.Shows(16).Single();
+        Assert.Contains("CheckBox: Topography [on]", forced);
+        Assert.DoesNotContain("CheckBox: Jobs [on]", forced);
     }
 }
 

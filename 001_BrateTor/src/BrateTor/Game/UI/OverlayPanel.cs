@@ -257,9 +257,9 @@ public partial class OverlayPanel : PanelContainer
         _title!.Text = NameOf(mode);
         if (_items.TryGetValue(mode, out var item))
         {
-            // Checks the box without emitting its signals. The shared group unchecks the previous
-            // overlay.
-            item.SetPressedNoSignal(true);
+            // Checks the box without emitting Pressed, so no pick is reported. The shared group
+            // unchecks the previous overlay.
+            item.ButtonPressed = true;
         }
         // The current traffic view is passed so the Traffic legend matches the measure already
         // chosen.
