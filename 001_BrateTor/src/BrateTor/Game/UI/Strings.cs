@@ -50,7 +50,7 @@ public static class Strings
         var text = TranslationServer.Translate(key).ToString();
         if (text == key) return $"[{key}]"; // No text under that name: show the name, loudly
 
-        return args.Length == 0 ? text : TextFormat.Fill(text, Culture, args);
+        return TextFormat.Fill(text, Culture, args);
     }
 
     /// The same as Godot's plural lookup, except it shows the name in brackets when there
