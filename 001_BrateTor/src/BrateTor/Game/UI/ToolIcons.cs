@@ -654,7 +654,7 @@ public static class ToolIcons
 
     private static readonly Dictionary<(string Path, int Size), ImageTexture> Drawn = [];
     private static readonly Dictionary<(Tool Lead, int Size), ImageTexture> Badges = [];
-    private static readonly Dictionary<(string Path, int Size), ImageTexture> KeyBadges = [];
+    private static readonly Dictionary<(string Path, string Color, int Size), ImageTexture> KeyBadges = [];
     private static readonly Dictionary<(string Path, string Color, int Size), ImageTexture> Signs = [];
 
     // The densities' pictures, as textures.
@@ -695,7 +695,7 @@ public static class ToolIcons
     /// </summary>
     public static ImageTexture? KeyBadge(string path, string color, int size)
     {
-        if (KeyBadges.TryGetValue((path, size), out var cached))
+        if (KeyBadges.TryGetValue((path, color, size), out var cached))
         {
             return cached;
         }
@@ -709,7 +709,7 @@ public static class ToolIcons
             $"<g transform=\"translate(4.2 4.2) scale(0.65)\" fill=\"none\" stroke=\"#fff\" stroke-width=\"2.4\" " +
             $"stroke-linecap=\"round\" stroke-linejoin=\"round\"><path d=\"{path}\"/></g></svg>", size / 24f);
         cached = ImageTexture.CreateFromImage(image);
-        KeyBadges[(path, size)] = cached;
+        KeyBadges[(path, color, size)] = cached;
         return cached;
     }
 
