@@ -35,7 +35,7 @@ namespace Bratetor.ViewModels
         }
 
         bool isBusy = false;
-        public bool IsBusy { get { return isBusy; } set { SetProperty(ref isBusy, value); } }
+        public bool IsBusy { get { return isBusy; } set { if (SetProperty(ref isBusy, value)) { IsNotBusy = !isBusy; } } }
 
         bool isNotBusy = true;
         public bool IsNotBusy { get { return isNotBusy; } private set { SetProperty(ref isNotBusy, value); } }
