@@ -711,6 +711,8 @@ public static partial class ArrivalPass
         var ready = day.Tick + t.RebuildTicks;
         for (var i = 0; i < households.Count; i++)
             if (jobs[i].First is { } first) built |= Rehouse(day, lot, households[i], first, jobs[i].Second, ready);
+            else day.Arrivals.Add(new(lot.Id, map.Index(lot.X, lot.Y), 0, false, -1, households[i].Residents, households[i].Workers,
+                                      ready, true, null, households[i], true, households[i].Level, Wealth.Low, 0));
         return built;
     }
 

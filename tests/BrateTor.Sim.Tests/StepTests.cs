@@ -95,6 +95,21 @@ public class StepTests
     }
 
     [Fact]
+    public void RebuiltHomeTakesBackItsJoblessHousehold()
+    {
+        var city = Town(Quiet, plant: false, homes: 1);
+        var home = city.Lots.All.Single(l => l.Zone == Zone.Housing);
+        var day = ArrivalPass.NewDay(city.Map, city.Lots, city.Buildings, city.Commuters, city.Arrivals, city.Rebuilds,
+            city.ShopRoutes, 0, city.Rng, city.Tuning, city.Tick, []);
+        ArrivalPass.Rebuild(day, home, Density.Single);
+
+        // The household waits for the new house, then moves back in.
+        Assert.Single(city.Arrivals);
+        while (city.Arrivals.Count > 0 && city.Tick < 4 * city.Tuning.RebuildTicks) city.Step();
+        Assert.Equal(home.Id, Households(city).Single().Lot);
+    }
+
+    [Fact]
     public void LongCommuteMovesHouseholdCloserToWork()
     {
         // With CommuteMax 40 the neutral commute is 20 tiles; the homes at x 2-4 are some 30 tiles
