@@ -115,6 +115,7 @@ public sealed class LotTable : IdTable<Lot>
         var built = map.Built[map.Index(lot.X, lot.Y)];
         var resized = lot with { X = p.X, Y = p.Y, W = p.W, H = p.H, Facing = p.Facing };
         Replace(resized);
+        Stamp(map, lot, 0, 0);
         Stamp(map, resized, resized.Id, built);
         return resized;
     }
