@@ -48,10 +48,10 @@ public static partial class ArrivalPass
         // for two-worker households.
         day.Work = new(() => OpenWork(day, open, jobless));
         var anyMid = AnyMidOpen(open);
-        var shortOnShops = routes == null ? 0 : ShoppingPass.Short(lots, commuters, routes, arrivals, t);   // i93
-        var shortOnSchools = schools != null && buildings.All.Any(Schools.IsSchool) ? Schools.Short(lots, buildings, commuters, schools, arrivals, t) : 0;  // i108
-        var shortOnClinics = clinics != null && buildings.All.Any(Clinics.IsClinic) ? Clinics.Short(lots, buildings, commuters, clinics, arrivals, t) : 0;     // #82
-        var shortOnPolice = Responders.Short(map, buildings, commuters, arrivals);             // #120
+        var shortOnShops = routes == null ? 0 : ShoppingPass.Short(lots, commuters, routes, arrivals, t);
+        var shortOnSchools = schools != null && buildings.All.Any(Schools.IsSchool) ? Schools.Short(lots, buildings, commuters, schools, arrivals, t) : 0;
+        var shortOnClinics = clinics != null && buildings.All.Any(Clinics.IsClinic) ? Clinics.Short(lots, buildings, commuters, clinics, arrivals, t) : 0;
+        var shortOnPolice = Responders.Short(map, buildings, commuters, arrivals);
 
         var brought = 0;
         for (var tries = 0; brought < t.ArrivalsPerTick && tries < t.SearchTries; tries++)
@@ -84,7 +84,7 @@ public static partial class ArrivalPass
         return built;
     }
 
-    // Every resident's job — lot residents plus commuters away (i59). A worker away still
+    // Every resident's job — lot residents plus commuters away. A worker away still
     // fills their place.
     public static Dictionary<ushort, int> Employed(LotTable lots, CommuterTable commuters)
     {
@@ -117,7 +117,7 @@ public static partial class ArrivalPass
         return n == 0 && mid == 0 ? low : Math.Min(low, here.Count - n) + Math.Min(mid, n);
     }
 
-    // The hands without work: who's Low and who Mid (i61).
+    // The hands without work: who's Low and who Mid.
     public static (int Low, int Mid) WithoutWork(IReadOnlyList<Household> here, int low, int mid)
     {
         var idle = Unemployed(here, low, mid);
@@ -174,11 +174,11 @@ public static partial class ArrivalPass
         var empty = Math.Max(0, open.Values.Where(n => n > 0).Sum() - jobless);
         var (homes, jobs) = (0, 0);
         foreach (var h in lots.Households) { homes++; jobs += h.Workers; }
-        var share = homes == 0 ? 1 : Math.Max(1.0, (double)jobs / homes);   // share <= 1 read as no data (i39)
+        var share = homes == 0 ? 1 : Math.Max(1.0, (double)jobs / homes);   // share <= 1 read as no data
         return Math.Min(1, t.ArrivalShare * empty / (240.0 * share));
     }
 
-    // How good the streets feel; scales arrivals (#47).
+    // How good the streets feel; scales arrivals.
     public static double Appeal(LotTable lots, Tuning t)
     {
         long sum = 0; var n = 0;
@@ -537,10 +537,10 @@ public static partial class ArrivalPass
             .Select(o => new KeyValuePair<int, int>(o.Key, o.Value - Spare(o.Key))).OrderBy(o => o.Key).ToList();
         // Each tier is ordered by key, so the weighted draw below lands on the same job for the
         // same rng value whatever the dictionary's order.
-        if (best.Count == 0 && shopShort) best = open.Where(o => o.Value > 0 && ShoppingPass.IsShopSlot(lots, o.Key) && (JobSlot.Level(o.Key) == Wealth.Low ? lowRoom : midRoom)).OrderBy(o => o.Key).ToList();    // i93
-        if (best.Count == 0 && schoolShort && lowRoom) best = open.Where(o => o.Value > 0 && Schools.IsSchoolSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();    // i108
-        if (best.Count == 0 && clinicShort && lowRoom) best = open.Where(o => o.Value > 0 && Clinics.IsClinicSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();     // #82
-        if (best.Count == 0 && policeShort && lowRoom) best = open.Where(o => o.Value > 0 && Responders.IsSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();  // #120
+        if (best.Count == 0 && shopShort) best = open.Where(o => o.Value > 0 && ShoppingPass.IsShopSlot(lots, o.Key) && (JobSlot.Level(o.Key) == Wealth.Low ? lowRoom : midRoom)).OrderBy(o => o.Key).ToList();
+        if (best.Count == 0 && schoolShort && lowRoom) best = open.Where(o => o.Value > 0 && Schools.IsSchoolSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();
+        if (best.Count == 0 && clinicShort && lowRoom) best = open.Where(o => o.Value > 0 && Clinics.IsClinicSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();
+        if (best.Count == 0 && policeShort && lowRoom) best = open.Where(o => o.Value > 0 && Responders.IsSlot(buildings, o.Key)).OrderBy(o => o.Key).ToList();
         if (best.Count == 0) best = open.Where(o => o.Value > 0 && !JobSlot.IsPlant(o.Key) && (JobSlot.Level(o.Key) == Wealth.Low ? lowRoom : midRoom)).OrderBy(o => o.Key).ToList();
         if (best.Count == 0 && lowRoom) best = open.Where(o => o.Value > 0 && JobSlot.IsPlant(o.Key)).OrderBy(o => o.Key).ToList();
         var all = best.Sum(o => o.Value);
@@ -782,7 +782,7 @@ public static partial class ArrivalPass
             found2.RemoveAt(pick);
             var stays = StaysHome(day, cand, who);
             if (WouldBeUnhappy(day, cand, stays))
-                continue;   // #88: the occupants would walk on the next decision
+                continue;   // the occupants would walk on the next decision
             var desirability = Desirability(map, cand, level);
             // Mid places below MidPlaceMin are always refused. Low places below DesirabilityLow
             // pass only with DesirabilityLowChance.
@@ -819,7 +819,7 @@ public static partial class ArrivalPass
     private static List<Candidate> Best(List<Candidate> found, Tuning t)
         => found.Where(c => c.Score > t.GrowThreshold).OrderByDescending(c => c.Score).ThenBy(c => c.Tile).ToList();
 
-    // Each household's own job: those who hold a slot keep it (i59), an
+    // Each household's own job: those who hold a slot keep it, an
     // open one goes to the next.
     internal static (HeldJob? First, HeldJob? Second)[] ShareJobs(IReadOnlyList<Household> households, IEnumerable<CommuteGroup> groups)
     {
@@ -845,7 +845,7 @@ public static partial class ArrivalPass
             if (h.Workers >= 2) result[i].Item2 = TakeUnit(h, h.Job2);
         }
 
-        // Then take where there's room (#63): Mid first; Low takes Mid when Mid's full (i94).
+        // Then take where there's room: Mid first; Low takes Mid when Mid's full.
         var low = new Queue<HeldJob>();
         var mid = new Queue<HeldJob>();
         for (var i = 0; i < units.Count; i++)
@@ -986,7 +986,7 @@ public static partial class ArrivalPass
             ? who
             : who with { Workers = (byte)(who.Workers - 1), AtHome = (byte)(who.AtHome + 1) };
 
-    // #88's gate: the mood the household would settle into at the candidate.
+    // The gate on unhappy places: the mood the household would settle into at the candidate.
     private static bool WouldBeUnhappy(Day day, Candidate c, Newcomer who)
         => day.Shops is not null && PlaceMood(day, c, who).Target < day.T.UnhappyBelow;
 
@@ -1172,7 +1172,7 @@ public static partial class ArrivalPass
             var cand = found[pick];
             found.RemoveAt(pick);
             var stays = StaysHome(day, cand, who);
-            if (WouldBeUnhappy(day, cand, stays)) continue;   // #88
+            if (WouldBeUnhappy(day, cand, stays)) continue;
             // Seekers are always Low, so Low desirability is the test.
             if (DesirabilityPass.At(map, cand.Home is { } h ? map.Index(h.X, h.Y) : cand.Tile, Wealth.Low) < t.DesirabilityLow && !rng.Chance(t.DesirabilityLowChance))
                 continue;
@@ -1208,7 +1208,7 @@ public static partial class ArrivalPass
     }
 
     private static void Join(Map map, Lot home, CommuterTable commuters, Household household, HeldJob? first, HeldJob? second, Tuning t)
-    {   // arrival groups join by (job,level) (i45)
+    {   // arrival groups join by (job,level)
         if (first is not null) Join(map, home, commuters, first, t);
         if (second is not null) Join(map, home, commuters, second, t);
         Hold(household, first, second);

@@ -23,7 +23,7 @@ public sealed record MilestoneReached(string Id) : SimEvent;
 
 /// <summary>A spot the town can send someone to. A road tile and the way crossing it, or a
 /// rail platform, and where it stands. It leads the player's eye to what it is for; rail and
-/// road are simply two routes to an edge (DESIGN.md §3.20, §3.23).</summary>
+/// road are simply two routes to an edge.</summary>
 public sealed record ExportPoint(
     ExportKind Kind,
     int X,

@@ -6,7 +6,7 @@ namespace BrateTor.Sim;
 
 /// <summary>
 /// Fire: the trouble that no amount of chirps can improve around, and the
-/// other crew on call (DESIGN.md §3.25, the sibling of police §3.24). They
+/// other crew on call, the sibling of police. They
 /// answer together: a crisis recalls every crew, fire first, and stays until
 /// the last blaze is out or the last lot has burned. Pure rules the systems
 /// apply: one place to read how the two differ, and the tests read those.
@@ -18,7 +18,7 @@ public static class Fire
     /// <summary>
     /// How many calls the station can field with jobs men on duty. No
     /// capability reads six: how many men sleep in the back and where the
-    /// truck backs up are the player's (DESIGN §3.25.7).
+    /// truck backs up are the player's.
     /// </summary>
     public static double Room(int jobs, Tuning t) => jobs * t.FirePerJob;
 

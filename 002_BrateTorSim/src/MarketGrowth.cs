@@ -1,11 +1,11 @@
 namespace BrateTor.Sim;
 
-/// <summary>One share for every economic force, GROWTH_SYSTEM§5: clauses for jobs, retail and production (production carrying the
+/// <summary>One share for every economic force: clauses for jobs, retail and production (production carrying the
 /// manufacturing tax rate), taken at their strongest and multiplied into growth, so a city at its limit ticks exactly zero.
 /// <para>The town points one way: growth can stall but never reverses, and it only grows while a road leads out.</para></summary>
 public static class MarketGrowth
 {
-    /// <summary>Cycles in one in-game year, MECHANICS§2.</summary>
+    /// <summary>Cycles in one in-game year.</summary>
     public const int CyclesPerYear = 96;
 
     /// <summary>How far below its limit a city sits, 0 at its limit through 1 when far below. Roads are not a clause here;

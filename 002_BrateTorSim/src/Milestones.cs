@@ -1,9 +1,9 @@
 namespace BrateTor.Sim;
 
-/// <summary>The milestone letters, GROWTH_SYSTEM§10, and the unlocks they open.</summary>
+/// <summary>The milestone letters and the unlocks they open.</summary>
 public static class Milestones
 {
-    /// <summary>Each milestone pays once, the first time population reaches the threshold, MECHANICS§2.3; its threshold sits at the
+    /// <summary>Each milestone pays once, the first time population reaches the threshold; its threshold sits at the
     /// same index in the tuning's milestone populations.</summary>
     public static readonly string[] Ids =
         ["water", "school", "clinic", "safety", "apartments"];
@@ -29,15 +29,15 @@ public static class Milestones
     public static readonly string[] Letters =
         [.. Ids, Welcome, .. TutorialLetters, MayorsHouse, Offices];
 
-    /// <summary>The milestone a (zone, density) pair opens on its own, MECHANICS §8.2/§9.2: Offices for single-density offices,
+    /// <summary>The milestone a (zone, density) pair opens on its own: Offices for single-density offices,
     /// null for the rest.</summary>
     public static string DensityOpener(Zone zone, Density density) =>
         zone == Zone.Office && density == Density.Single ? Offices : null;
 
-    /// <summary>MECHANICS §9.2's Qualified check: offices are due once enough educated residents live in town.</summary>
+    /// <summary>The qualified check: offices are due once enough educated residents live in town.</summary>
     public static bool OfficesDue(Census census, Tuning t) => census.Educated >= t.OfficeUnlockMid;
 
-    /// <summary>The milestone a building's first placement opens (MECHANICS §9.2), or null when that building opens none: either
+    /// <summary>The milestone a building's first placement opens, or null when that building opens none: either
     /// station sends the one safety line. Station and depot stay silent.</summary>
     public static string Opener(BuildingKind kind) => kind switch
     {
@@ -61,7 +61,7 @@ public static class Milestones
         return id is null || read.Contains(id);
     }
 
-    /// <summary>The town size each milestone pays at, MECHANICS§2.3 (`milestonePop`), or -1 when it has none.</summary>
+    /// <summary>The town size each milestone pays at (`MilestonePop`), or -1 when it has none.</summary>
     public static int Population(string id, Tuning t)
     {
         // Ids and MilestonePop are matched by index. A tuning with fewer populations gives -1 for
@@ -74,7 +74,7 @@ public static class Milestones
     public static IEnumerable<string> Passed(int peak, Tuning t) =>
         Ids.Where(id => { int pop = Population(id, t); return pop >= 0 && peak >= pop; }).OrderBy(id => Population(id, t));
 
-    /// <summary>The (zone, density) unlocks the milestone `id` opens, MECHANICS §8.2/§9.2: first those its DensityOpener names,
+    /// <summary>The (zone, density) unlocks the milestone `id` opens: first those its DensityOpener names,
     /// then every DensityUnlock column whose population equals the milestone's, in zone order.</summary>
     public static IEnumerable<(Zone Zone, Density Density)> Opens(string id, Tuning t)
     {

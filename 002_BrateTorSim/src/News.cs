@@ -2,7 +2,7 @@ using System.Globalization;
 
 namespace BrateTor.Sim;
 
-/// <summary>A letter the sim wrote, MECHANICS§9.3: its kind, the tick it landed on, the numbers it carries in Values and whether
+/// <summary>A letter the sim wrote: its kind, the tick it landed on, the numbers it carries in Values and whether
 /// it has been read. Its id is "news." + index.</summary>
 public sealed record NewsLetter(NewsKind Kind, int Tick, long[] Values, bool Read = false)
 {
@@ -15,7 +15,7 @@ public sealed record NewsLetter(NewsKind Kind, int Tick, long[] Values, bool Rea
     public static int IndexOf(string id) =>
         id.StartsWith("news.", StringComparison.Ordinal) && int.TryParse(id.AsSpan(5), NumberStyles.None, null, out int i) ? i : -1;
 
-    /// <summary>How many ledger numbers these kinds carry, MECHANICS§9.3; everything else carries one.</summary>
+    /// <summary>How many ledger numbers these kinds carry; everything else carries one.</summary>
     public static int ValueCount(NewsKind kind) => kind switch
     {
         NewsKind.Debt => 2,
@@ -24,11 +24,11 @@ public sealed record NewsLetter(NewsKind Kind, int Tick, long[] Values, bool Rea
         _ => 1
     };
 
-    /// <summary>The kinds whose letters add up, MECHANICS §9.7: fires and disasters.</summary>
+    /// <summary>The kinds whose letters add up: fires and disasters.</summary>
     public static bool Adds(NewsKind kind) => kind is NewsKind.Fires or NewsKind.Disaster;
 }
 
-/// <summary>The day's activity grid, MECHANICS.md 4: how many people live or work around each tile, and the densities that
+/// <summary>The day's activity grid: how many people live or work around each tile, and the densities that
 /// activity supports.</summary>
 public static class ActivityPass
 {
@@ -85,15 +85,15 @@ public static class ActivityPass
         }
     }
 
-    /// <summary>A lot's activity (MECHANICS 4), read off ActivityPass's day grid.</summary>
+    /// <summary>A lot's activity, read off ActivityPass's day grid.</summary>
     public static int Of(Map map, Lot lot) => map.Activity[map.Index(lot.X, lot.Y)];
 
-    /// <summary>Whether a tile's activity reaches a density's minimum (MECHANICS §6).</summary>
+    /// <summary>Whether a tile's activity reaches a density's minimum.</summary>
     public static bool Suits(Map map, int i, Density density, Tuning t) => Suits(map, i, Zone.Housing, density, t);
     public static bool Suits(Map map, int i, Zone zone, Density density, Tuning t) => map.Activity[i] >= Densities.MinActivity(zone, density, t);
 
     /// <summary>The highest density of the zone, among those <paramref name="read"/>'s letters have unlocked, whose land value and
-    /// activity minimums tile <paramref name="i"/> clears (§9.2), else none.</summary>
+    /// activity minimums tile <paramref name="i"/> clears, else none.</summary>
     public static Density Supports(Map map, int i, IReadOnlyCollection<string> read, Tuning t, Zone zone = Zone.Housing)
     {
         Density best = Density.None;

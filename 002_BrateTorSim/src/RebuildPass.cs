@@ -9,7 +9,7 @@ namespace BrateTor.Sim;
 /// </summary>
 public static class RebuildPass
 {
-    /// <summary>Which zones have rebuilding at all. § 8.</summary>
+    /// <summary>Which zones have rebuilding at all.</summary>
     public static bool Rezones(Zone zone) => zone is Zone.Housing or Zone.Office;
 
     /// <summary>
@@ -370,7 +370,7 @@ public static class RebuildPass
 
     /// <summary>
     /// One pass of demolition, finishing construction, office rebuilding
-    /// (§ 8.3) and housing rebuilding with lot consolidation (§ 8, § 8.1).
+    /// and housing rebuilding with lot consolidation.
     ///
     /// Housing rebuilding is gated on the city actually growing.
     /// </summary>
@@ -430,7 +430,7 @@ public static class RebuildPass
         return change;
     }
 
-    /// <summary>Draws one lot by § 11's activity weighting and removes it from the list.</summary>
+    /// <summary>Draws one lot by activity weighting and removes it from the list.</summary>
     ///
     /// <remarks>
     /// Weighted, so that taking the lots in array order does not fill one
@@ -487,7 +487,7 @@ public static class RebuildPass
     }
 
     /// <summary>
-    /// § 8.3. An up-zoned office lot is demolished and left
+    /// An up-zoned office lot is demolished and left
     /// <c>under-construction</c> while a new building is worked on, drawn
     /// by activity while the office rebuild budget lasts.
     /// </summary>

@@ -4,7 +4,7 @@ using System.Linq;
 namespace BrateTor.Sim;
 
 /// <summary>
-/// The static parts of the two uniformed services (DESIGN.md §3.24, §3.25.8):
+/// The static parts of the two uniformed services:
 /// the few enough that the system's pass reads plainly without them, the
 /// ones two crews share. Which trouble a definition answers for is `Police.IsPolice` and
 /// `Fire.IsFire`; what to do about it is the systems'.
@@ -21,7 +21,7 @@ public static class Responders
         JobSlot.IsPlant(slot) && buildings.TryGet((ushort)(JobSlot.Key(slot) - 65536), out var b) && IsResponder(b);
 
     /// <summary>
-    /// The men on the books, by station (DESIGN.md §3.23.8, §3.24.7): those
+    /// The men on the books, by station: those
     /// already on the road still count; the city's search is how a man
     /// arrives. `Police.Staff` and `Fire.Staff` are the two answers.
     /// </summary>
@@ -45,8 +45,8 @@ public static class Responders
     }
 
     /// <summary>
-    /// The jobs the city is short, counted where the player is once a day
-    /// (DESIGN.md §3.17.8): nothing changes while they watch, so a player who
+    /// The jobs the city is short, counted where the player is once a day:
+    /// nothing changes while they watch, so a player who
     /// looks says a player who doesn't. Men walking the road are on the
     /// books here, not the street; the search counts arrivals against
     /// capacity itself.

@@ -11,7 +11,7 @@ public sealed record TerraformPlan(
 }
 
 /// <summary>
-/// Terraform, C67 §3 and C72 §6.
+/// Terraform.
 ///
 /// An order names tiles. The footprint is the set of distinct corner grid points their faces share,
 /// so neighbouring faces move together. Every other corner near the footprint moves only as far as
@@ -252,7 +252,7 @@ public static class Terraform
 }
 
 /// <summary>
-/// Trade, C73 §6. What a settlement makes and takes of the world.
+/// Trade. What a settlement makes and takes of the world.
 ///
 /// What a settlement makes fulfils its own need first, then the outside market if it is on the open
 /// road, in a fixed order of qualities; what is left is unsold.

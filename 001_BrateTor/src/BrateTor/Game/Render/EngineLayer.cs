@@ -4,7 +4,7 @@ using Godot;
 using BrateTor.Game.Host;
 using BrateTor.Sim;
 using static BrateTor.Sim.Roads;
-// Fire engines rolling the town (05 Weather and fire → Fire).
+// Fire engines rolling the town.
 
 namespace BrateTor.Game.Render;
 
@@ -296,7 +296,7 @@ public partial class EngineLayer : Node2D
 	/// <summary>
 	/// The engine in road-local coordinates: its shadow, the red body, the glazed
 	/// cab, the bumper, the ladder on the roof and the two red lights flashing in
-	/// anti-phase (05 Weather and fire → Look).
+	/// anti-phase.
 	/// </summary>
 	void DrawEngine(Engine e, Vector2 at, Vector2 ahead, float shown)
 	{
@@ -347,8 +347,7 @@ public partial class EngineLayer : Node2D
 	}
 
 	/// <summary>
-	/// The crew and the coupled hose (05 Weather and fire → Look → The crew and
-	/// the jet): three firefighters beside the parked engine, and the hose laid
+	/// The crew and the coupled hose: three firefighters beside the parked engine, and the hose laid
 	/// from the pump to the nozzle.
 	/// </summary>
 	void DrawCrew(Mirror m, Engine e, float shown)
@@ -405,8 +404,7 @@ public partial class EngineLayer : Node2D
 	}
 
 	/// <summary>
-	/// The water jets from the nozzles to the flames (05 Weather and fire → Look →
-	/// The crew and the jet), drawn on the front layer, each in a transform at
+	/// The water jets from the nozzles to the flames, drawn on the front layer, each in a transform at
 	/// its nozzle.
 	/// </summary>
 	internal void DrawSpray(Node2D front)
@@ -445,7 +443,7 @@ public partial class EngineLayer : Node2D
 	/// <summary>
 	/// The filled jet strip from the nozzle to the target, widening toward it,
 	/// with a bright core, streaks running along it, splash drops at the target,
-	/// and puffs of mist and steam (05 Weather and fire → Look → The crew and the jet).
+	/// and puffs of mist and steam.
 	/// </summary>
 	void DrawJet(Node2D front, Vector2 to, float alpha, int seed)
 	{

@@ -4,7 +4,7 @@ using BrateTor.Sim;
 namespace BrateTor.Game.Render;
 
 /// <summary>
-/// Bare ground's soft edges and variation (rendering.md, Materials): it
+/// Bare ground's soft edges and variation: it
 /// knows each tile's bare ground, water and crop, and the shader blends
 /// each pixel toward a neighbor with the same noise the mask edge used
 /// (a wandering boundary instead of a checkerboard step), tints by
@@ -29,7 +29,7 @@ public sealed class GroundBlend
 	/// </summary>
 	static readonly Vector2 DecalFade = new(2.4f, 3.6f);
 
-	// Crops in the wind (rendering.md, Movers): broad gusts drift across
+	// Crops in the wind: broad gusts drift across
 	// the fields with the wind and bend the stalks by a pixel. A stiff
 	// crop barely moves, a wispy one moves most.
 	const float Sway = 0.012f;
@@ -58,7 +58,7 @@ public sealed class GroundBlend
 	// reach, with a fine grain of ragged noise on top.
 	const float EdgeReach = 56f, EdgeGrain = 3f;
 
-	// Tint (rendering.md, Variation): over many tiles, brighter and
+	// Tint: over many tiles, brighter and
 	// darker, and for grass drier and lusher.
 	const float Tint = 0.12f;
 
@@ -87,7 +87,7 @@ public sealed class GroundBlend
 		Material = new ShaderMaterial { Shader = new Shader { Code = Code } };
 		heights.BindShaded(Material, false);
 		// One shared noise each: the edge warp, the tint wash and the
-		// decal blob wobble (rendering.md, Variation and Decals).
+		// decal blob wobble.
 		s_edgeNoise ??= EdgeNoise();
 		s_tintNoise ??= TintNoise();
 		s_blobNoise ??= NoiseTexture(BlobSize,
@@ -190,7 +190,7 @@ public sealed class GroundBlend
 		if (bare == null)
 			ore = 0;
 		// The ore rides the blue byte: its thickness, 0 none to 200 heavy
-		// (40 at the thinnest deposit, rendering.md, Deposit Stain).
+		// (40 at the thinnest deposit).
 		if (_kinds[i0] == kind && _kinds[i0 + 1] == look && _kinds[i0 + 2] == ore) return;
 		_kinds[i0] = kind; _kinds[i0 + 1] = look; _kinds[i0 + 2] = ore;
 		_dirty = true;
@@ -345,7 +345,7 @@ public sealed class GroundBlend
 			return h ^ (h >> 16u);
 		}
 
-		// Decals (rendering.md, Decals): 1 dirt, 2 clump, 3 stones, 4 flowers, 5 scrub.
+		// Decals: 1 dirt, 2 clump, 3 stones, 4 flowers, 5 scrub.
 		// Rolls are out of 1000, by the tile's ground.
 		int decal_type(int kind, uint roll) {
 			int r = int(roll % 1000u);
@@ -449,7 +449,7 @@ public sealed class GroundBlend
 			return ore > 0.0 ? 0.55 + 0.45 * clamp((ore - 40.0) / 160.0, 0.0, 1.0) : 0.0;
 		}
 
-		// The stain over deposits (rendering.md, Deposit Stain): the tiles'
+		// The stain over deposits: the tiles'
 		// strengths blended between their centers, so it fades out softly
 		// past a deposit's edge rather than in squares.
 		float ore_stain_at(vec2 at) {
@@ -460,7 +460,7 @@ public sealed class GroundBlend
 				mix(ore_at(i + ivec2(0, 1)), ore_at(i + ivec2(1, 1)), f.x), f.y);
 		}
 
-		// Water's color by its depth (rendering.md, Water Depth): the tiles'
+		// Water's color by its depth: the tiles'
 		// depths blended between their centers, so it shades smoothly from
 		// the shore out, lightest right at the land's edge.
 		vec3 water_color(vec2 at) {
@@ -472,7 +472,7 @@ public sealed class GroundBlend
 			return mix(shallow_color, deep_color, clamp((d - 0.5) / (deepest - 1.0), 0.0, 1.0));
 		}
 
-		// Water's shimmer (rendering.md, Shimmer): two layers of the edge noise
+		// Water's shimmer: two layers of the edge noise
 		// drifting different ways make slow swells, and thin lines where they
 		// cross a level are ripples catching the light. Sparse glints flash
 		// and fade, gone when zoomed far out. Moves by TIME, in real time.
@@ -505,7 +505,7 @@ public sealed class GroundBlend
 			return c;
 		}
 
-		// Crops in the wind (rendering.md, Crop Sway): broad gusts drift across
+		// Crops in the wind: broad gusts drift across
 		// the fields with the wind, and in them faint waves run through the
 		// stalks, and single stalks catch the light as they bend. Stiffer crops
 		// move less. Moves by TIME.

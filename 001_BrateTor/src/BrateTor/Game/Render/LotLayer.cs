@@ -59,10 +59,8 @@ public partial class LotLayer : Node2D
 
     private const float ClaimEdgeWidth = 2f;
 
-    // Claim boundaries are overlays, not art (doc/configs/design/artwork.md): a 2px
+    // Claim boundaries are overlays, not art: a 2px
     // stroke on just the sides where the claim ends.
-    // [impl clm.view.stamp-edge_overlay]
-    // [impl clm.view.stamp-edge_zero-cost]
     private void DrawClaimEdges(Mirror m)
     {
         // Claim edges are drawn per tile, not per lot, so a claim of any shape gets its outline
@@ -90,7 +88,6 @@ public partial class LotLayer : Node2D
     }
 
     // One colour per site kind, so the boundary names what kind of site the stamp is.
-    // [impl clm.view.site-description]
     private static Color ClaimEdgeColor(SiteKind kind) => kind switch
     {
         SiteKind.MineHead => new Color(0.76f, 0.69f, 0.55f),
@@ -114,7 +111,6 @@ public partial class LotLayer : Node2D
         if (_buildingsShown)
         for (int i = 0; i < m.TileCount; i++)
         {
-            // [impl wfr.stamp.burning-cells.remnants]
             if (m.Map.Rubble[i] == 0) continue;
             // Rubble sits 4 pixels in from every side of its cell, so its square is the cell size
             // minus 8.

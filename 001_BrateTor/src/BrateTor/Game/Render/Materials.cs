@@ -3,7 +3,7 @@ using Godot;
 
 namespace BrateTor.Game.Render;
 
-/// Procedural surfaces for building art (doc/configs/design/artwork.md): a material
+/// Procedural surfaces for building art: a material
 /// answers u, v (pixels across it and pixels up it) with a color.
 public static class Materials
 {
@@ -117,7 +117,6 @@ public static class Materials
         // the height at the top colour.
         float gradient = Math.Clamp(v / Math.Max(1f, height), 0f, 1f);
         Rgb a = low ?? GlassLow, b = high ?? GlassHigh;
-        // [impl city.skin.glass.gradient-and-noise]
         return a.Mix(b, (gradient * 0.8f) + (Noise(Cell(u, 9), Cell(v, 11), seed) * 0.2f));
     }
 

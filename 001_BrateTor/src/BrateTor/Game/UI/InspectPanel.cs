@@ -18,14 +18,14 @@ namespace BrateTor.Game.UI;
 /// terms and a verdict sit beside them.</summary>
 public partial class InspectPanel : PanelContainer
 {
-    /// <summary>Show the per-tile debug card (inspect.md, The debug card). Read once from the command line.</summary>
+    /// <summary>Show the per-tile debug card. Read once from the command line.</summary>
     public static readonly bool Debug =
         OS.GetCmdlineUserArgs().Contains("--debug");
 
     VBoxContainer _heading = null!;
     VBoxContainer _groups = null!;
 
-    // The facts card (inspect.md) leads with a picture of its facing, then keeps each heading beside it.
+    // The facts card leads with a picture of its facing, then keeps each heading beside it.
     TextureRect _picture = null!;
     Control _pictureFrame = null!;
 
@@ -40,7 +40,7 @@ public partial class InspectPanel : PanelContainer
     // The signature of what the card last shows: a refresh that changes none of it costs nothing.
     string _shown = "";
 
-    /// <summary>The tile the card is open on, or null when closed (inspect.md, What the player reads).</summary>
+    /// <summary>The tile the card is open on, or null when closed.</summary>
     public Tile? Tile => Visible ? _tile : null;
 
     public override void _Ready()
@@ -192,7 +192,7 @@ public partial class InspectPanel : PanelContainer
         }
     }
 
-    /// <summary>One heading across the card (inspect.md, Headings): a caption bold and gray beside a one
+    /// <summary>One heading across the card: a caption bold and gray beside a one
     /// pixel rule carried to the trailing edge. An untitled group is the break between blocks, so it draws
     /// the rule alone.</summary>
     static Control Heading(string text)
@@ -374,7 +374,7 @@ public partial class InspectPanel : PanelContainer
             ShowMood(m, home);
     }
 
-    /// <summary>Housing's reason text, one branch per outlook. facts.md, Housing cost and tax outlook.</summary>
+    /// <summary>Housing's reason text, one branch per outlook.</summary>
     static string Verdict(HomeOutlook outlook, Mirror m, Lot? lot, LotCommute commute)
     {
         var t = m.Tuning;
