@@ -24,8 +24,8 @@ public static partial class InspectWords
 
     public static string Trees(Map map, int i, Tuning t)
     {
-        var t_ = TreesAt(map, i, t);
-        string phase = new[] { "saplings", "young", "grown" }[t_.Growth];
-        return $"{t_.Species.ToString().ToLowerInvariant()}, {t_.Density.ToString().ToLowerInvariant()}, {phase} ({100 * t_.Share:0}%)";
+        var look = TreesAt(map, i, t);
+        string phase = new[] { "saplings", "young", "grown" }[look.Growth];
+        return $"{look.Species.ToString().ToLowerInvariant()}, {look.Density.ToString().ToLowerInvariant()}, {phase} ({100 * look.Share:0}%)";
     }
 }

@@ -110,14 +110,14 @@ public static class Plants
             totalKw += tuning.SpecFor(b.Kind)?.PowerKw ?? 0;
         if (totalKw == 0) return;
 
-        double loadMw = PowerPass.Load(map, lots, tuning).Total / 1000.0;
+        double loadKw = PowerPass.Load(map, lots, tuning).Total / 1000.0;
         foreach (Building b in buildings.All)
         {
             if (tuning.SpecFor(b.Kind) is not { PowerKw: > 0 } spec) continue;
 
             // Each plant takes a share of the load in proportion to its rating, converted to a
             // headcount.
-            double wanted = loadMw * spec.PowerKw / totalKw / Math.Max(1, tuning.PlantKwPerWorker);
+            double wanted = loadKw * spec.PowerKw / totalKw / Math.Max(1, tuning.PlantKwPerWorker);
             int want = (int)Math.Ceiling(wanted * tuning.PlantJobsRise);
             int floor = (int)Math.Ceiling(wanted * tuning.PlantJobsFall);
             // A crew already above floor is held at floor, never below want. With want 10, floor

@@ -220,7 +220,7 @@ public sealed class TownFacts
         var purse    = low ? lowRoute : midRoute;
         // This is true when each wealth level present has its route. A home with neither low nor
         // mid households also gets true.
-        var lacks    = (!low || lowRoute is not null) && (!mid || midRoute is not null);
+        var served   = (!low || lowRoute is not null) && (!mid || midRoute is not null);
 
         // The mid road's books, for the home that does not spend them: what a
         // mid household here is paying for its shopping, and what it is getting.
@@ -235,7 +235,7 @@ public sealed class TownFacts
         // are 0 and the shop is 0.
         homes[map.Index(current.X, current.Y)] = new(
             households.ToArray(),
-            lacks,
+            served,
             purse is null ? 0 : purse.Cost / 100.0,
             purse?.Service ?? 0,
             school is not null,

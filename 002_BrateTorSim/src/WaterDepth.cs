@@ -1,7 +1,7 @@
 namespace BrateTor.Sim;
 
 /// <summary>
-/// How far each tile is from the nearest water.
+/// How deep each water tile is: how far it lies from the nearest land.
 /// </summary>
 /// <remarks>
 /// Cells cap at <see cref="Deepest"/> — a byte per tile, "deep" everywhere past the cap.
