@@ -287,19 +287,19 @@ public static partial class LotModels
         // a cedar pergola on the roof of a wide block, and shrubs along the front
         if (!s.Vacant && sx0 >= ParkingAisle)
         {
-            var eastOfCedar = -sx0 * 0.6f;
-            var westOfCedar = sx0 * 0.1f;
-            var eastOfBowl = dy0 + 3f;
-            var westOfBowl = System.Math.Min(dy1 - 3f, dy0 + 13f);
+            var postX0 = -sx0 * 0.6f;
+            var postX1 = sx0 * 0.1f;
+            var postY0 = dy0 + 3f;
+            var postY1 = System.Math.Min(dy1 - 3f, dy0 + 13f);
             var cedar = Materials.Flat(Cedar);
             using (m.Piece())
             {
-                foreach (var (ex, fy) in new[] { (eastOfCedar, eastOfBowl), (westOfCedar, eastOfBowl), (eastOfCedar, westOfBowl), (westOfCedar, westOfBowl) })
+                foreach (var (ex, fy) in new[] { (postX0, postY0), (postX1, postY0), (postX0, postY1), (postX1, postY1) })
                     m.Box(ex - SkatePadZ, fy - SkatePadZ, ex + SkatePadZ, fy + SkatePadZ, wallH + 0.8f, wallH + 6f, cedar, null, false);
                 // Posts stand at the four corners. Beams cross every RailTop across x, resting on
                 // the posts' tops at wallH + 6.
-                for (var bx = eastOfCedar; bx <= westOfCedar; bx += RailTop)
-                    m.Box(bx - 0.2f, eastOfBowl, bx + 0.2f, westOfBowl, wallH + 6f, wallH + 6.5f, cedar, null, false);
+                for (var bx = postX0; bx <= postX1; bx += RailTop)
+                    m.Box(bx - 0.2f, postY0, bx + 0.2f, postY1, wallH + 6f, wallH + 6.5f, cedar, null, false);
             }
             for (var cx = sx0 * 0.3f; cx <= sx0 - 3; cx += 5)
                 m.Shrub(cx, dy0 - 2.5f, 1.6f, (int)cx + s.Variant, HedgeGreen);

@@ -24,26 +24,26 @@ public static partial class LotModels
         {
             // A positive upward puts the low edge (z0) at y0 and the high edge at y1; otherwise
             // the slope runs the other way.
-            var hi = upward > 0 ? y0 : y1;
-            var lo = upward > 0 ? y1 : y0;
+            var lowY = upward > 0 ? y0 : y1;
+            var highY = upward > 0 ? y1 : y0;
             m.Faces.Add(new Model.Face(new[]
-                { P(x0, hi, z0), P(x1, hi, z0), P(x1, lo, z1), P(x0, lo, z1) }, material, true));
+                { P(x0, lowY, z0), P(x1, lowY, z0), P(x1, highY, z1), P(x0, highY, z1) }, material, true));
             // Closed ends keep the wedge solid.
-            m.Faces.Add(new Model.Face(new[] { P(x0, hi, z0), P(x0, lo, z0), P(x0, lo, z1) }, side, true));
-            m.Faces.Add(new Model.Face(new[] { P(x1, hi, z0), P(x1, lo, z0), P(x1, lo, z1) }, side, true));
-            m.Faces.Add(new Model.Face(new[] { P(x0, lo, z0), P(x1, lo, z0), P(x1, lo, z1), P(x0, lo, z1) }, side, true));
+            m.Faces.Add(new Model.Face(new[] { P(x0, lowY, z0), P(x0, highY, z0), P(x0, highY, z1) }, side, true));
+            m.Faces.Add(new Model.Face(new[] { P(x1, lowY, z0), P(x1, highY, z0), P(x1, highY, z1) }, side, true));
+            m.Faces.Add(new Model.Face(new[] { P(x0, highY, z0), P(x1, highY, z0), P(x1, highY, z1), P(x0, highY, z1) }, side, true));
             // Collision is a box at half the rise, the wedge's average height; for example, a rise
             // of 4 gives a solid 2 high.
             m.Solids.Add(new Model.Solid(x0, x1, y0, y1, z0, z0 + rise / 2));
             return;
         }
-        var left = upward > 0 ? x0 : x1;
-        var right = upward > 0 ? x1 : x0;
+        var lowX = upward > 0 ? x0 : x1;
+        var highX = upward > 0 ? x1 : x0;
         m.Faces.Add(new Model.Face(new[]
-            { P(left, y0, z0), P(left, y1, z0), P(right, y1, z1), P(right, y0, z1) }, material, true));
-        m.Faces.Add(new Model.Face(new[] { P(left, y0, z0), P(right, y0, z0), P(right, y0, z1) }, side, true));
-        m.Faces.Add(new Model.Face(new[] { P(left, y1, z0), P(right, y1, z0), P(right, y1, z1) }, side, true));
-        m.Faces.Add(new Model.Face(new[] { P(right, y0, z0), P(right, y1, z0), P(right, y1, z1), P(right, y0, z1) }, side, true));
+            { P(lowX, y0, z0), P(lowX, y1, z0), P(highX, y1, z1), P(highX, y0, z1) }, material, true));
+        m.Faces.Add(new Model.Face(new[] { P(lowX, y0, z0), P(highX, y0, z0), P(highX, y0, z1) }, side, true));
+        m.Faces.Add(new Model.Face(new[] { P(lowX, y1, z0), P(highX, y1, z0), P(highX, y1, z1) }, side, true));
+        m.Faces.Add(new Model.Face(new[] { P(highX, y0, z0), P(highX, y1, z0), P(highX, y1, z1), P(highX, y0, z1) }, side, true));
         m.Solids.Add(new Model.Solid(x0, x1, y0, y1, z0, z0 + rise / 2));
     }
 

@@ -612,8 +612,8 @@ public static partial class LotModels
             // foot; for sign -1 it equals fx0, so the wall and the bottom meet.
             float outer = sign < 0 ? x0 : x1, floor = outer - (sign * deckWidth), wallHead = floor - (sign * wall);
             const float cz = PipeFlat;
-            float top = cz + height, between = MathF.Min(outer, floor), upon = MathF.Max(outer, floor);
-            m.Box(between, y0, upon, y1, 0f, top, under, deck, true);
+            float top = cz + height, deckX0 = MathF.Min(outer, floor), deckX1 = MathF.Max(outer, floor);
+            m.Box(deckX0, y0, deckX1, y1, 0f, top, under, deck, true);
             // The coping is 0.6 wide on the deck's inner edge, stepping inward by sign.
             m.Box(MathF.Min(floor, floor - (0.6f * sign)), y0, MathF.Max(floor, floor - (0.6f * sign)), y1, top, top + 0.6f, rail, rail, false);
             const int steps = 5;

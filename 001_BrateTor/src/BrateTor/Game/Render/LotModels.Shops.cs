@@ -221,7 +221,7 @@ public static partial class LotModels
     /// <paramref name="most"/> beyond that and no further than <paramref name="back"/>,
     /// and whether a lot was left in front.
     /// </summary>
-    private static (float BackZ, float YardZ, bool TwoRows) Footprint(Site s, float back, float walk, float most,
+    private static (float Near, float Far, bool Parked) Footprint(Site s, float back, float walk, float most,
         float street, bool fronts = false)
     {
         // The room runs from the site's front edge to the building's back limit, less the walk.

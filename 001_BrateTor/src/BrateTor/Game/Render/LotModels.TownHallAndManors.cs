@@ -17,7 +17,7 @@ public static partial class LotModels
     {
         Model m = new Model();
         Rgb brick = Rgb.Hex(0xA0573F), stone = Rgb.Hex(0xD9D1BB), trim = Rgb.Hex(0xF0EBDC);
-        Rgb stratA = Rgb.Hex(0x515C66), stratB = Rgb.Hex(0x5FA592), stratC = Rgb.Hex(0xD8B24A), stratD = Rgb.Hex(0x2B2F33);
+        Rgb roofSlate = Rgb.Hex(0x515C66), domeGreen = Rgb.Hex(0x5FA592), spireGold = Rgb.Hex(0xD8B24A), lampIron = Rgb.Hex(0x2B2F33);
         // The layout is authored on the 48 reference and scaled to this lot.
         float AtX(float px) => ScaleX(px, hx);
         float AtY(float py) => ScaleY(py, hy);
@@ -42,7 +42,7 @@ public static partial class LotModels
             Material wingSide = HallWall(AtY(32), 28, 11.5f, 3);
             m.Box(AtX(wx0), AtY(-6), AtX(wx1), AtY(26), 0, 28, [wingFront, wingSide, wingFront, wingSide], null, true);
             m.Box(AtX(wx0) - 1, AtY(-6) - 1, AtX(wx1) + 1, AtY(26) + 1, 28, 30, Materials.Flat(trim), Materials.Flat(trim));
-            m.Hip(AtX(wx0), AtY(-6), AtX(wx1), AtY(26), 30, 9, Materials.Shingles(stratA), 1f);
+            m.Hip(AtX(wx0), AtY(-6), AtX(wx1), AtY(26), 30, 9, Materials.Shingles(roofSlate), 1f);
         }
         // The central hall: an arched gateway on the south face, a door on the north.
         float w = AtX(50);
@@ -57,41 +57,41 @@ public static partial class LotModels
         Material front = Materials.Patch(b, w / 2 - 3, w / 2 + 3, 5, 14, Materials.Door(Rgb.Hex(0x4A3324)));
         m.Box(AtX(-25), AtY(-14), AtX(25), AtY(30), 0, 40, [sideS, sides, front, sides], null, true);
         m.Box(AtX(-25) - 1.5f, AtY(-14) - 1.5f, AtX(25) + 1.5f, AtY(30) + 1.5f, 40, 42.5f, Materials.Flat(trim), Materials.Flat(trim));
-        m.Hip(AtX(-25), AtY(-14), AtX(25), AtY(30), 42.5f, 15, Materials.Shingles(stratA), 1.5f);
+        m.Hip(AtX(-25), AtY(-14), AtX(25), AtY(30), 42.5f, 15, Materials.Shingles(roofSlate), 1.5f);
 
         // A low back porch on the north face.
         m.Box(-4.5f, AtY(30), 4.5f, AtY(30) + 3, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 4), false);
 
         // The arcaded forebody: a podium, four columns carrying an entablature,
         // a gable with a disc in its face, and steps down to the forecourt.
-        float sq = AtX(19), axs = AtY(-26), bRow = AtY(-14);
-        // The podium runs back to bRow, the hall's south face, so it butts onto the hall.
-        m.Box(-sq - 1.5f, axs - 1.5f, sq + 1.5f, bRow, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 5), true);
+        float foreHalf = AtX(19), foreFront = AtY(-26), hallFront = AtY(-14);
+        // The podium runs back to hallFront, the hall's south face, so it butts onto the hall.
+        m.Box(-foreHalf - 1.5f, foreFront - 1.5f, foreHalf + 1.5f, hallFront, 0, 5, Materials.Stucco(stone), Materials.Paving(stone, 5), true);
         foreach (float ox in new float[]{-16.5f, -5.5f, 5.5f, 16.5f})
         {
-            m.Cylinder(AtX(ox), axs + 2, 1.9f, 5f, 31, Materials.Flat(trim), null, 8, true);
-            // The capital boxes are centred on the columns at axs + 2 and top out at 31, where the
+            m.Cylinder(AtX(ox), foreFront + 2, 1.9f, 5f, 31, Materials.Flat(trim), null, 8, true);
+            // The capital boxes are centred on the columns at foreFront + 2 and top out at 31, where the
             // entablature starts.
-            m.Box(AtX(ox) - 2.4f, axs - 0.4f, AtX(ox) + 2.4f, axs + 4.4f, 29.5f, 31, Materials.Flat(trim), null);
+            m.Box(AtX(ox) - 2.4f, foreFront - 0.4f, AtX(ox) + 2.4f, foreFront + 4.4f, 29.5f, 31, Materials.Flat(trim), null);
         }
-        m.Box(-sq, axs, sq, bRow, 31, 38, Materials.Stucco(trim), null, true);
-        m.Box(-sq - 1, axs - 1, sq + 1, bRow, 38, 39.5f, Materials.Flat(trim), Materials.Flat(trim));
-        Material disc = Materials.Disc(Materials.Stucco(trim), sq, 4, 2.2f, Rgb.Hex(0x3C5A6A));
+        m.Box(-foreHalf, foreFront, foreHalf, hallFront, 31, 38, Materials.Stucco(trim), null, true);
+        m.Box(-foreHalf - 1, foreFront - 1, foreHalf + 1, hallFront, 38, 39.5f, Materials.Flat(trim), Materials.Flat(trim));
+        Material disc = Materials.Disc(Materials.Stucco(trim), foreHalf, 4, 2.2f, Rgb.Hex(0x3C5A6A));
         // The gable runs past the hall's south face so it meets the hall roof.
-        m.Gable(-sq, axs, sq, AtY(-1), 39.5f, 11, Materials.Shingles(stratA), disc, false, 1f);
+        m.Gable(-foreHalf, foreFront, foreHalf, AtY(-1), 39.5f, 11, Materials.Shingles(roofSlate), disc, false, 1f);
         for (int sh = 0; sh < 4; sh++)
         {
             // All four treads end at the podium's edge, and each one up is 2.2 shallower and 1.25
             // higher. The top tread, 3.75 to 5, meets the 5-high podium.
-            float y0 = axs - 1.5f - (4 - sh) * 2.2f;
-            m.Box(AtX(-13), y0, AtX(13), axs - 1.5f, sh * 5f / 4, (sh + 1) * 5f / 4, Materials.Stucco(stone), Materials.Stucco(stone.Tone(1.05f)));
+            float y0 = foreFront - 1.5f - (4 - sh) * 2.2f;
+            m.Box(AtX(-13), y0, AtX(13), foreFront - 1.5f, sh * 5f / 4, (sh + 1) * 5f / 4, Materials.Stucco(stone), Materials.Stucco(stone.Tone(1.05f)));
         }
         // Lamp pedestals flanking the steps.
         foreach (float cx in new float[] { -15.5f, 15.5f })
         {
-            m.Box(AtX(cx) - 1.5f, axs - 11, AtX(cx) + 1.5f, axs - 8, 0, 6, Materials.Stucco(stone), Materials.Stucco(stone));
-            m.Box(AtX(cx) - 0.4f, axs - 9.9f, AtX(cx) + 0.4f, axs - 9.1f, 6, 13, Materials.Flat(stratD), null);
-            m.Cylinder(AtX(cx), axs - 9.5f, 1.3f, 13, 15.5f, Materials.Flat(Rgb.Hex(0xF6EFC9)), Materials.Flat(stratD), 8, false);
+            m.Box(AtX(cx) - 1.5f, foreFront - 11, AtX(cx) + 1.5f, foreFront - 8, 0, 6, Materials.Stucco(stone), Materials.Stucco(stone));
+            m.Box(AtX(cx) - 0.4f, foreFront - 9.9f, AtX(cx) + 0.4f, foreFront - 9.1f, 6, 13, Materials.Flat(lampIron), null);
+            m.Cylinder(AtX(cx), foreFront - 9.5f, 1.3f, 13, 15.5f, Materials.Flat(Rgb.Hex(0xF6EFC9)), Materials.Flat(lampIron), 8, false);
         }
         // The clock tower: brick shaft, clock stage, open belfry, drum and dome.
         float apex = AtY(8);
@@ -109,24 +109,24 @@ public static partial class LotModels
         m.Box(-7, apex - 7, 7, apex + 7, 86, 99, ring, null, true);
         m.Box(-7.8f, apex - 7 - 0.8f, 7.8f, apex + 7 + 0.8f, 99, 100.5f, Materials.Flat(trim), Materials.Flat(trim));
         m.Cylinder(0, apex, 6.2f, 100.5f, 102, Materials.Flat(trim), null, 14, false);
-        m.Dome(0, apex, 6.2f, 102, PipeWall, Materials.Flat(stratB), 6, 14);
+        m.Dome(0, apex, 6.2f, 102, PipeWall, Materials.Flat(domeGreen), 6, 14);
         // spire
-        m.Box(-0.5f, apex - 0.5f, 0.5f, apex + 0.5f, 112, 119, Materials.Flat(stratC), null);
-        m.Cylinder(0, apex, 1.1f, 114, 116, Materials.Flat(stratC), Materials.Flat(stratC), 8, false);
+        m.Box(-0.5f, apex - 0.5f, 0.5f, apex + 0.5f, 112, 119, Materials.Flat(spireGold), null);
+        m.Cylinder(0, apex, 1.1f, 114, 116, Materials.Flat(spireGold), Materials.Flat(spireGold), 8, false);
         // A flagpole on a round base by the south-west forecourt, its flag at the top.
-        float rope = AtY(-41), pl = AtX(-34), plY = AtY(-37);
-        m.Ground(pl - 5, plY - 5, pl + 5, plY + 5, Materials.Paving(Palette.Stone, 5f));
-        m.Cylinder(pl, plY, 3f, 0.4f, 2.5f, Materials.Stucco(stone), Materials.Stucco(stone), 10, false);
-        m.Box(pl - 0.4f, plY - 0.4f, pl + 0.4f, plY + 0.4f, 2.5f, 44, Materials.Flat(Rgb.Hex(0xD6D6D2)), null);
-        Material dx = new Material((u, v) => v > 3.5f && v < 6.5f ? Rgb.Hex(0xF2EFE2) : Rgb.Hex(0x2F5A94));
-        // This is a vertical quad in the plane y = plY, 13 long by 10 high, whose top edge meets
+        float monumentY = AtY(-41), poleX = AtX(-34), poleY = AtY(-37);
+        m.Ground(poleX - 5, poleY - 5, poleX + 5, poleY + 5, Materials.Paving(Palette.Stone, 5f));
+        m.Cylinder(poleX, poleY, 3f, 0.4f, 2.5f, Materials.Stucco(stone), Materials.Stucco(stone), 10, false);
+        m.Box(poleX - 0.4f, poleY - 0.4f, poleX + 0.4f, poleY + 0.4f, 2.5f, 44, Materials.Flat(Rgb.Hex(0xD6D6D2)), null);
+        Material flag = new Material((u, v) => v > 3.5f && v < 6.5f ? Rgb.Hex(0xF2EFE2) : Rgb.Hex(0x2F5A94));
+        // This is a vertical quad in the plane y = poleY, 13 long by 10 high, whose top edge meets
         // the pole top at 44. The light band is its middle third.
-        m.Faces.Add(new Model.Face(new[] { new Vector3(pl - 13, plY, 34), new Vector3(pl, plY, 34), new Vector3(pl, plY, 44), new Vector3(pl - 13, plY, 44) }, dx, true));
+        m.Faces.Add(new Model.Face(new[] { new Vector3(poleX - 13, poleY, 34), new Vector3(poleX, poleY, 34), new Vector3(poleX, poleY, 44), new Vector3(poleX - 13, poleY, 44) }, flag, true));
         // A monument on its plinth by the south-east forecourt.
-        float deck = AtX(23);
-        m.Box(deck - DeckRailing, rope - DeckRailing, deck + DeckRailing, rope + DeckRailing, 0.4f, 7, Materials.Stucco(stone), Materials.Stucco(stone));
-        m.Cylinder(deck, rope, RailTop, 7, 14, Materials.Flat(Rgb.Hex(0x4F6F62)), null, 8, true);
-        m.Cylinder(deck, rope, 1.2f, 14, 16.5f, Materials.Flat(Rgb.Hex(0x5A7C6E)), Materials.Flat(Rgb.Hex(0x5A7C6E)), 8, false);
+        float monumentX = AtX(23);
+        m.Box(monumentX - DeckRailing, monumentY - DeckRailing, monumentX + DeckRailing, monumentY + DeckRailing, 0.4f, 7, Materials.Stucco(stone), Materials.Stucco(stone));
+        m.Cylinder(monumentX, monumentY, RailTop, 7, 14, Materials.Flat(Rgb.Hex(0x4F6F62)), null, 8, true);
+        m.Cylinder(monumentX, monumentY, 1.2f, 14, 16.5f, Materials.Flat(Rgb.Hex(0x5A7C6E)), Materials.Flat(Rgb.Hex(0x5A7C6E)), 8, false);
         // Shrubs along the fronts and backs of both wings.
         for (float x = 27; x <= 41; x += 3.5f)
             foreach (float sign in new float[] { -1, 1 }) m.Shrub(sign * AtX(x), AtY(-8.5f), 2.4f, (int)x);
