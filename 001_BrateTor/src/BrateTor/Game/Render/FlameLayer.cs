@@ -54,7 +54,6 @@ public partial class FlameLayer : Node2D {
             }
             DrawSetTransform(Vector2.Zero, 0, null);
         }
-        DrawSetTransform(Vector2.Zero, 0, null);
     }
 
     static readonly Color Outer = new(.95f, .38f, .08f, .9f);
