@@ -242,6 +242,7 @@ public sealed class ToolTown() : MarkedTown(Script)
         click tile 147 131
         wait 1s
         press "Large: A big park for the whole town."
+        show
         press "Botanical Garden: Glasshouses and flower beds."
         click tile 154 119
         wait 1s
@@ -591,8 +592,9 @@ public class CityToolTests(ToolTown town) : IClassFixture<ToolTown>
     {
         var part = town.Part(14);
         Assert.Matches("CommandAccepted { Command = PlaceCmd { Kind = Park, X = \\d+, Y = \\d+, Facing = South, Look = 1 }", part);
-        // A large park's look key builds the look it names.
-        Assert.StartsWith("PreviewLabel: Park, botanical garden ", town.Shows(14).Single().Single(l => l.StartsWith("PreviewLabel: ")));
+        // A large park starts on the look its width (3) numbers, and its look key builds the look it names.
+        Assert.Contains("ToolTipButton: (Adventure Playground: Climbing frames and rope bridges.) [on]", town.Shows(14)[0]);
+        Assert.StartsWith("PreviewLabel: Park, botanical garden ", town.Shows(14)[1].Single(l => l.StartsWith("PreviewLabel: ")));
         Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = ParkLarge, X = 153, Y = 118, Facing = South, Look = 0 }", part);
         Assert.Contains("CommandAccepted { Command = PlaceCmd { Kind = ParkLarge, X = 153, Y = 114, Facing = South, Look = 1 }", part);
     }

@@ -298,7 +298,7 @@ public static class Tools
     {
         (ParkSize.Small, "tools.park.size.small.name", "tools.park.size.small.detail", 1),
         (ParkSize.Medium, "tools.park.size.medium.name", "tools.park.size.medium.detail", 2),
-        (ParkSize.Large, "tools.park.size.large.name", "tools.park.size.large.detail", 1),
+        (ParkSize.Large, "tools.park.size.large.name", "tools.park.size.large.detail", 3),
     };
 
     /// <summary>Every small-park look: its <see cref="ParkLook"/>, its name
