@@ -706,7 +706,8 @@ public partial class MapView : Node2D
         var m = _mirror!;
         int i = coords.Y * m.Width + coords.X;
 
-        // A deposit's remaining reserve goes to the blend with the tile.
+        // A deposit's ore thickness goes to the blend with the tile while any reserve remains; a
+        // dug tile shows as a pit, which the blend leaves unstained.
         byte reserved = m.Resource[i] == (byte)Sim.Resource.Deposits && m.Reserve[i] > 0 ? m.ReserveCap[i] : (byte)0;
         _blend.Set(coords.X, coords.Y, m.Width, m.Height, tile, reserved);
     }
