@@ -53,15 +53,16 @@ public static class Screen
             yield return label;
     }
 
-    /// <summary>A name as `show` prints it: its lines joined with " / ".</summary>
-    static bool Same(string a, string b) => string.Equals(a.Replace("\n", " / ").Trim(), b.Trim(), StringComparison.OrdinalIgnoreCase);
+    /// <summary>Whether a control's name is the one asked for, the name read as `show` prints it: its lines joined with " / ".</summary>
+    static bool Same(string a, string b, StringComparison how = StringComparison.OrdinalIgnoreCase) =>
+        string.Equals(a.Replace("\n", " / ").Trim(), b.Trim(), how);
 
     /// <summary>The shown controls that go by that name (or, failing that, are of that class), in tree order.</summary>
     public static List<T> Find<T>(Node root, string name) where T : Control
     {
         var shown = Shown(root).OfType<T>().ToList();
         // Those called so to the letter come before those that differ only in case.
-        var named = shown.Where(c => NamesOf(c).Any(n => Same(n, name))).OrderBy(c => !NamesOf(c).Any(n => n.Trim() == name.Trim())).ToList();
+        var named = shown.Where(c => NamesOf(c).Any(n => Same(n, name))).OrderBy(c => !NamesOf(c).Any(n => Same(n, name, StringComparison.Ordinal))).ToList();
         return named.Count > 0 ? named : shown.Where(c => IsA(c, name)).ToList();
     }
 
